@@ -1,0 +1,57 @@
+using System;
+using System.Text;
+using System.Xml;
+using System.IO;
+
+namespace AlnoLio
+{
+	public class BWDOMFilter
+	{
+		private XmlDocument _doc = new XmlDocument();
+		private string[] _tags = new string[]{};
+		
+		public BWDOMFilter(params string[] tags)
+		{
+			this._tags = tags;
+		}
+		
+		public static void test()
+		{
+			BWDOMFilter f = new BWDOMFilter("pos");
+			string s = System.IO.File.ReadAllText(@"robot/10_response_0.bre");
+			string s1 = f.applyTo(s);
+			System.IO.File.WriteAllText(@"robot/10_response_0.brf", s1);
+		}
+		
+		/// <summary>
+		/// Removes every bw-namespace element named in _tags at any depth, and returns unindented
+		/// XML without a declaration. Input that has no tags or doesn't start with '&lt;' is
+		/// returned unchanged.
+		/// </summary>
+		public string applyTo(string s0)
+		{
+			if(_tags == null || _tags.Length == 0)
+                return s0;
+			if(!s0.StartsWith("<"))
+				return s0;
+			_doc.LoadXml(s0);
+            foreach(string tag in _tags)
+			{
+				string filterX = "//bw:"+tag;
+				XmlNodeList nl = _doc.DocumentElement.SelectNodes(filterX, XMLUtils.BWNSManager);
+				foreach(XmlNode n in nl)
+				{
+					n.ParentNode.RemoveChild(n);
+				}
+			}
+			XmlWriterSettings xws = new XmlWriterSettings();
+			xws.Indent = false;
+			xws.OmitXmlDeclaration = true;
+			StringBuilder sb = new StringBuilder();
+            XmlWriter xw = XmlWriter.Create(sb, xws);
+			_doc.WriteContentTo(xw);
+			xw.Close();
+			return sb.ToString();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace AlnoLio
+{
+    public class BWEventHandler
+    {
+        /// <summary>
+        /// No members; instances carry no state.
+        /// </summary>
+        public BWEventHandler() { }
+    }
+}

@@ -1,0 +1,51 @@
+using System.Windows.Forms;
+
+
+namespace AlnoLio
+{
+    //see BWKeyCollection.cs
+    public class BWKeyHook
+    {
+        /// <summary>
+        /// KeyPreview lets the form see keys before the focused control, so global shortcuts work
+        /// anywhere.
+        /// </summary>
+        public static void processAccels(Form f)
+        {
+            f.KeyPreview = true;
+            f.KeyDown += new KeyEventHandler(f_KeyUp);
+        }
+
+        private static void f_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (sender is Control)
+                travert((Control)sender, e);
+        }
+
+
+        /// <summary>
+        /// Depth-first over the control tree; the first control whose keys handle the event stops
+        /// the search, including for its siblings.
+        /// </summary>
+        private static void travert(Control c, KeyEventArgs e)
+        {
+            if (!e.Handled)
+            {
+                if (c.Tag != null && c.Tag is BWCtrl)
+                {
+                    BWCtrl bc = (BWCtrl)c.Tag;
+                    if (BWKeyCollection.process(bc, e))
+                    {
+                        e.Handled = true;
+                        e.SuppressKeyPress = true;
+                        return;
+                    }
+                }
+                foreach (Control cc in c.Controls)
+                    travert(cc, e);
+            }
+        }
+
+    }
+
+}

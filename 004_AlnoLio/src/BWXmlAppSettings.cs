@@ -1,0 +1,85 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace AlnoLio
+{
+    /// <summary>
+    /// Per-user window placement settings, stored through the user config under the name
+    /// "QuadaTecApp_Settings".
+    /// </summary>
+    public class BWXmlAppSettings : BWXmlUserConfig
+    {
+        private static BWXmlAppSettings _instance;
+
+        /// <summary>
+        /// Lazily created on first access; the null check has no locking, so the first call should
+        /// come from one thread.
+        /// </summary>
+        public static BWXmlAppSettings Default
+        {
+            get
+            {
+                if (_instance == null)
+                    _instance = new BWXmlAppSettings();
+                return _instance;
+            }
+        }
+
+        #region Con- and Destructors
+        public BWXmlAppSettings()
+            : base("QuadaTecApp_Settings")
+        {
+        }
+        #endregion
+
+        #region Daily Use
+
+        /// <summary>
+        /// Writes bounds and window state, then saves at once, so each call rewrites the stored
+        /// file.
+        /// </summary>
+        public void storeView(Form f)
+        {
+            setValue(f.Bounds, "dialog", "bounds");
+            setViewState(f.WindowState);
+            save();
+        }
+
+        public void setViewBounds(Rectangle r)
+        {
+            setValue(r, "dialog", "bounds");
+        }
+
+        public Rectangle getViewBounds(Rectangle def)
+        {
+            return getValue<Rectangle>(def, "dialog", "bounds");
+        }
+
+        public FormWindowState getViewState(FormWindowState def)
+        {
+            return getValue<FormWindowState>(def, "dialog", "state");
+        }
+
+        public void setViewState(FormWindowState state)
+        {
+            setValue(state, "dialog", "state");
+        }
+
+        /// <summary>
+        /// Falls back to "0.0" when no version is stored; a stored text that is not a valid version
+        /// makes the Version constructor throw.
+        /// </summary>
+        public Version getViewVersion()
+        {
+            string str = getValue("0.0", "dialog", "version");
+            return new Version(str);
+        }
+
+        public void setViewVersion(Version v)
+        {
+            setValue(v, "dialog", "version");
+        }
+        #endregion
+    }// eoc
+}
