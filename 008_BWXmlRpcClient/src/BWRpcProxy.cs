@@ -1,0 +1,4 @@
+namespace BWXmlRpcClient {
+    public class BWRpcProxy {
+    }
+}

@@ -1,0 +1,7 @@
+using CookComputing.XmlRpc;
+
+namespace BWXmlRpcClient {
+    public class InstanceList {
+        [XmlRpcMember("instances")] public InstanceInfo[] Instances;
+    }
+}

@@ -1,0 +1,3 @@
+namespace BWXmlRpcClient {
+    public delegate void RpcErrorDelegate(BWCom1Exception e);
+}

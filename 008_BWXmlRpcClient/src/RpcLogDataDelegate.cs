@@ -1,0 +1,3 @@
+namespace BWXmlRpcClient {
+    public delegate void RpcLogDataDelegate(string msg);
+}

@@ -1,0 +1,3 @@
+namespace BWXmlRpcClient {
+    public delegate void RpcXmlCometDataDelegate(string xml);
+}
