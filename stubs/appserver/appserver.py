@@ -1,0 +1,376 @@
+#!/usr/bin/env python3
+"""Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
+scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
+dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
+replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
+next longPollRequest), resources/<relUrl>, data/<id> (process data).
+Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
+import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
+from socketserver import ThreadingMixIn
+from xml.dom import minidom
+from xml.sax.saxutils import escape
+from xmlrpc.client import Binary, Fault
+from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
+
+# Dialog-level commands are not settled yet: wire names of the id-less cmds (the View runs cmd_<name>).
+OPEN_DIALOG_CMD = "openDialog"
+CLOSE_DIALOG_CMD = "closeDialog"
+REPLY_ROOT = "response"
+SUCCESS, LOGIN_FAILED, SESSION_INVALID, SERVER_BUSY_UPDATING = 0, -2, -3, -10
+RUNNING = 1
+
+COND = threading.Condition()          # guards everything below; long polls wait on it
+SESSIONS, METHODS, _tl = {}, {}, threading.local()
+CFG, DIR, STARTED, SERVER = {}, ".", time.time(), None
+_next = {"sid": 100, "hPrc": 0}
+
+def log(msg):
+    print(time.strftime("%H:%M:%S ") + msg, flush=True)
+
+def show(v):
+    if isinstance(v, Binary):
+        v = v.data
+    if isinstance(v, (bytes, bytearray)):
+        return "<%d bytes>" % len(v)
+    if isinstance(v, dict):
+        return "{" + ", ".join("%s: %s" % (k, show(x)) for k, x in v.items()) + "}"
+    if isinstance(v, list):
+        return "[" + ", ".join(show(x) for x in v) + "]"
+    r = repr(v)
+    return r if len(r) <= 300 else r[:300] + "...(%d chars)" % len(r)
+
+def bws(name, secret=()):
+    """Registers f as bws.<name>; each call is logged with its arguments, headers and result."""
+    def deco(f):
+        def call(*args):
+            h = getattr(_tl, "headers", None) or {}
+            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status") if h.get(k))
+            log("bws.%s(%s)%s" % (name, ", ".join("***" if i in secret else show(a) for i, a in enumerate(args)), extra))
+            try:
+                r = f(*args)
+            except Fault as x:
+                log("  -> fault %d %s" % (x.faultCode, x.faultString))
+                raise
+            log("  -> " + show(r))
+            return r
+        METHODS["bws." + name] = call
+        return f
+    return deco
+
+class Session:
+    def __init__(self, user, spec):
+        self.user, self.spec, self.procs, self.cur = user, spec, {}, -1
+        self.queue, self.data, self.uploads, self.counts, self.alive = [], {}, {}, {}, True
+
+def ses(sid):
+    s = SESSIONS.get(sid)
+    if s is None:
+        raise Fault(SESSION_INVALID, "invalid session %s" % sid)
+    return s
+
+def read(*parts):
+    with open(os.path.join(DIR, *parts), encoding="utf-8") as f:
+        return f.read()
+
+def updating():
+    """Progress 0..99 while the scenario's update time runs, else None."""
+    total = float(CFG.get("updatingSeconds", 0))
+    done = time.time() - STARTED
+    return int(100 * done / total) if done < total else None
+
+def classes():
+    return {p["id"]: p for p in CFG.get("processes", [])}
+
+def class_info(p):
+    return {"id": p["id"], "name": p.get("name", p["id"]), "description": p.get("description", "")}
+
+def frags(s, name, args):
+    """Children of replies/<name>.xml as XML text, with {argN}, {n} (calls so far) and {ph} filled in."""
+    if not re.fullmatch(r"\w[\w.-]*", name or "") or not os.path.isfile(os.path.join(DIR, "replies", name + ".xml")):
+        return ""
+    text = read("replies", name + ".xml")
+    for i, a in enumerate(args):
+        text = text.replace("{arg%d}" % i, escape(str(a)))
+    text = re.sub(r"\{arg\d+\}", "", text)
+    text = text.replace("{n}", str(s.counts.get(name.split(".")[0], 0))).replace("{ph}", str(s.cur))
+    return "".join(c.toxml() for c in minidom.parseString(text.encode("utf-8")).documentElement.childNodes)
+
+def encode(text):
+    """Reply as the client's decode reads it: plain string, or bytes after a mode byte (0x66 gzip, 0x00 raw)."""
+    mode, data = CFG.get("compression", "none"), text.encode("utf-8")
+    if mode == "gzip":
+        return Binary(b"\x66" + gzip.compress(data))
+    return Binary(b"\x00" + data) if mode == "raw" else text
+
+def push(s, text):
+    if text:
+        s.queue.append(text)
+        COND.notify_all()
+
+def start(s, cid):
+    p = classes().get(cid)
+    if p is None:
+        return -1
+    _next["hPrc"] += 1
+    h = _next["hPrc"]
+    s.procs[h] = {"handle": h, "classId": cid, "name": p.get("name", cid), "state": RUNNING}
+    s.cur = h
+    return h
+
+def dialog(s, h):
+    p = s.procs.get(h)
+    return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
+
+def finish(s, h):
+    if s.procs.pop(h, None) is None:
+        return ""
+    s.data.pop(h, None)
+    s.cur = max(s.procs) if s.procs else -1
+    return '<cmd name="%s" ph="%d"/>' % (CLOSE_DIALOG_CMD, h)
+
+def command(s, cmd, args):
+    """Reply fragments for one command; the client's fixed process commands act on the session first."""
+    s.counts[cmd] = s.counts.get(cmd, 0) + 1
+    out, num = "", (int(args[0]) if args and str(args[0]).lstrip("-").isdigit() else s.cur)
+    if cmd == "startProcess" and args:
+        num = start(s, str(args[0]))
+        cmd, args = "initProcess", [num]
+    if cmd == "initProcess" and num in s.procs:
+        s.cur = num
+        out = '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+    elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
+        s.cur = num
+    elif cmd in ("cancelProcess", "B_CAN"):
+        out = finish(s, num if cmd == "cancelProcess" else s.cur)
+    out += frags(s, cmd, args)
+    if not out:
+        log("  (no reply for %s)" % cmd)
+    push(s, frags(s, cmd + ".push", args))
+    return out
+
+def long_poll(s):
+    end = time.time() + float(CFG.get("longPollHoldSeconds", 3))
+    while not s.queue and s.alive and time.time() < end:
+        COND.wait(end - time.time())
+    out = "".join(s.queue)
+    s.queue.clear()
+    return out
+
+def reply(sid, cmds):
+    with COND:
+        s = ses(sid)
+        out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
+        return encode("<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT))
+
+@bws("getServerState")
+def get_server_state():
+    p = updating()
+    if p is None:
+        return {"state": SUCCESS, "statusText": "ready", "progress": 100}
+    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p}
+
+def new_session(user, spec):
+    if updating() is not None:
+        return SERVER_BUSY_UPDATING
+    with COND:
+        _next["sid"] += 1
+        s = SESSIONS[_next["sid"]] = Session(user, spec)
+        push(s, frags(s, "login.push", [user]))
+        return _next["sid"]
+
+@bws("login", secret=(1,))
+def login(user, passwd, lang, token, clientSpec, shellProcID, clientID, foreignKey):
+    if CFG.get("users", {}).get(user) != passwd:
+        return LOGIN_FAILED
+    return new_session(user, clientSpec)
+
+@bws("trustedLogin", secret=(0,))
+def trusted_login(securityToken, lang, clientSpec, shellProcID, clientID, foreignKey):
+    user = CFG.get("trustedTokens", {}).get(securityToken)
+    return LOGIN_FAILED if user is None else new_session(user, clientSpec)
+
+@bws("reconnect", secret=(1,))
+def reconnect(sid, securityToken):
+    return sid if sid in SESSIONS else SESSION_INVALID
+
+@bws("logout")
+def logout(sid, force):
+    with COND:
+        s = SESSIONS.pop(sid, None)
+        if s is None:
+            return SESSION_INVALID
+        s.alive = False
+        COND.notify_all()
+        return SUCCESS
+
+@bws("execCmd")
+def exec_cmd(sid, cmd, args):
+    return reply(sid, [(cmd, args)])
+
+@bws("execStateCmd")
+def exec_state_cmd(sid, stateID, cmd, args):
+    return reply(sid, [(cmd, args)])
+
+@bws("execCmdBundle")
+def exec_cmd_bundle(sid, cmds):
+    return reply(sid, [(c.get("method"), c.get("args")) for c in cmds])
+
+@bws("execStateCmdBundle")
+def exec_state_cmd_bundle(sid, stateID, cmds):
+    return reply(sid, [(c.get("method"), c.get("args")) for c in cmds])
+
+@bws("callPrcMethod")
+def call_prc_method(sid, hPrc, methodName, args):
+    with COND:
+        if hPrc in ses(sid).procs:
+            ses(sid).cur = hPrc
+    return reply(sid, [(methodName, args)])
+
+@bws("startProcess")
+def start_process(sid, processName):
+    with COND:
+        return start(SESSIONS[sid], processName) if sid in SESSIONS else SESSION_INVALID
+
+@bws("getAvailableProcesses")
+def get_available_processes(sid, searchPattern):
+    ses(sid)
+    pat = (searchPattern or "*").lower()
+    pat = pat if any(c in pat for c in "*?[") else "*" + pat + "*"
+    return {"classes": [class_info(p) for p in classes().values()
+                        if fnmatch.fnmatch(p["id"].lower(), pat) or fnmatch.fnmatch(p.get("name", "").lower(), pat)]}
+
+@bws("getRunningProcesses")
+def get_running_processes(sid):
+    with COND:
+        return {"instances": [dict(p) for p in ses(sid).procs.values()]}
+
+@bws("getProcessClassInfo")
+def get_process_class_info(sid, prcID):
+    ses(sid)
+    if prcID not in classes():
+        raise Fault(-1, "unknown process class " + str(prcID))
+    return class_info(classes()[prcID])
+
+@bws("getProcessInstanceInfo")
+def get_process_instance_info(sid, prcHndl):
+    with COND:
+        p = ses(sid).procs.get(prcHndl)
+        if p is None:
+            raise Fault(-1, "unknown process %s" % prcHndl)
+        return dict(p)
+
+@bws("killProcess")
+def kill_process(sid, pid, force):
+    with COND:
+        s = SESSIONS.get(sid)
+        if s is None:
+            return SESSION_INVALID
+        close = finish(s, pid)
+        push(s, close)
+        return SUCCESS if close else -1
+
+@bws("getProcessData")
+def get_process_data(sid, hPrc, dataFormat, subtype, id):
+    with COND:
+        fmt, data = ses(sid).data.get(hPrc, (dataFormat, None))
+    if data is None:
+        path = os.path.join(DIR, "data", os.path.basename(str(id)))
+        if not id or not os.path.isfile(path):
+            raise Fault(-1, "no data for process %s" % hPrc)
+        with open(path, "rb") as f:
+            data = f.read()
+    return {"format": fmt, "subtype": subtype or "", "id": id or "", "data": Binary(bytes(data))}
+
+@bws("setProcessData")
+def set_process_data(sid, hPrc, data, dataFormat):
+    with COND:
+        if sid not in SESSIONS:
+            return SESSION_INVALID
+        SESSIONS[sid].data[hPrc] = (dataFormat, bytes(data))
+        return SUCCESS
+
+@bws("sendFileChunk")
+def send_file_chunk(sid, hPrc, filHndl, path, offset, bytesRead, totalLength, ready, data):
+    with COND:
+        s = SESSIONS.get(sid)
+        if s is None:
+            return SESSION_INVALID
+        buf = s.uploads.setdefault((hPrc, filHndl), bytearray())
+        buf[offset:offset + bytesRead] = bytes(data)[:bytesRead]
+        if ready:
+            s.data[hPrc] = (0, bytes(s.uploads.pop((hPrc, filHndl))))
+            log("  upload of %s complete: %d bytes (client said %s)" % (path, len(s.data[hPrc][1]), totalLength))
+        return SUCCESS
+
+@bws("getResource")
+def get_resource(sid, relUrl):
+    ses(sid)
+    base = os.path.realpath(os.path.join(DIR, "resources"))
+    path = os.path.realpath(os.path.join(base, str(relUrl).split("?")[0].lstrip("/")))
+    if not path.startswith(base + os.sep) or not os.path.isfile(path):
+        raise Fault(-1, "resource not found: %s" % relUrl)
+    with open(path, "rb") as f:
+        data = f.read()
+    return {"url": relUrl, "mimeType": mimetypes.guess_type(path)[0] or "application/octet-stream", "data": Binary(data)}
+
+@bws("getDOM")
+def get_dom(sid, hPrc, path):
+    with COND:
+        s = ses(sid)
+        if hPrc not in s.procs:
+            raise Fault(-1, "unknown process %s" % hPrc)
+        return encode(dialog(s, hPrc))
+
+@bws("checkVersion")
+def check_version(versNr, clientID):
+    nums = lambda v: [int(x) for x in re.findall(r"\d+", str(v))]
+    return 1 if nums(versNr) >= nums(CFG.get("minClientVersion", "0")) else 0
+
+@bws("isCloseable")
+def is_closeable(sid):
+    with COND:
+        return bool(CFG.get("closeable", True)) or not ses(sid).procs
+
+@bws("shutdown")
+def shutdown():
+    threading.Timer(0.5, SERVER.shutdown).start()
+    return SUCCESS
+
+class Handler(SimpleXMLRPCRequestHandler):
+    rpc_paths = ()  # any path of the server URL
+
+    def do_POST(self):
+        _tl.headers = self.headers
+        super().do_POST()
+
+class Server(ThreadingMixIn, SimpleXMLRPCServer):
+    daemon_threads = True
+
+    def _dispatch(self, method, params):
+        if method not in self.funcs:
+            log("unknown method %s%s" % (method, show(list(params))))
+        return super()._dispatch(method, params)
+
+def main():
+    global CFG, DIR, SERVER, STARTED
+    ap = argparse.ArgumentParser(description="Stand-in for the application server (XML-RPC on 127.0.0.1).")
+    ap.add_argument("scenario", help="scenario folder with scenario.json")
+    ap.add_argument("--port", type=int, default=8090)
+    ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
+    ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    a = ap.parse_args()
+    DIR = a.scenario
+    CFG = json.loads(read("scenario.json"))
+    if a.updating is not None:
+        CFG["updatingSeconds"] = a.updating
+    if a.compression:
+        CFG["compression"] = a.compression
+    SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
+    for name, f in METHODS.items():
+        SERVER.register_function(f, name)
+    STARTED = time.time()
+    log("appserver stand-in on http://127.0.0.1:%d/ scenario %s" % (a.port, os.path.abspath(DIR)))
+    SERVER.serve_forever()
+
+if __name__ == "__main__":
+    main()
