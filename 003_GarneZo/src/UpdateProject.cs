@@ -227,7 +227,7 @@ namespace GarneZo {
                 ToXml(writer);
                 writer.ToXml(ms, false);
                 ms.Position = 0;
-                s = (new StreamReader(ms)).ReadToEnd();
+                s = (new StreamReader(ms, BWXml.DEFAULT_ENCODING)).ReadToEnd();
             }
             return s;
         }
@@ -246,7 +246,7 @@ namespace GarneZo {
             UpdateProject up = null;
             using (Stream stream = GenerateStreamFromString(text)) {
                 reader.Map("update-project", typeof(UpdateProject));
-                reader.ParseXML(stream, false);
+                reader.ParseXML(text, false);
                 up = (UpdateProject) reader.GetObjects()[0];
             }
             return up;

@@ -178,7 +178,7 @@ namespace GarneZo {
                 reader.Map("update-registry", typeof(UpdateRegistry));
                 reader.Map("update-projects", typeof(UpdateProjectSet));
                 reader.Map("update-project", typeof(UpdateProject));
-                reader.ParseXML(stream, false);
+                reader.ParseXML(text, false);
                 state = (UpdateRegistry) reader.GetObjects()[0];
             }
             return state;
@@ -191,7 +191,7 @@ namespace GarneZo {
                 ToXml(writer);
                 writer.ToXml(ms, false);
                 ms.Position = 0;
-                s = (new StreamReader(ms)).ReadToEnd();
+                s = (new StreamReader(ms, BWXml.DEFAULT_ENCODING)).ReadToEnd();
             }
             return s;
         }

@@ -131,7 +131,7 @@ namespace GarneZo {
                 ToXml(writer);
                 writer.ToXml(ms, false);
                 ms.Position = 0;
-                s = (new StreamReader(ms)).ReadToEnd();
+                s = (new StreamReader(ms, BWXml.DEFAULT_ENCODING)).ReadToEnd();
             }
             return s;
         }
@@ -150,7 +150,7 @@ namespace GarneZo {
             UpdateState state = null;
             using (Stream stream = GenerateStreamFromString(text)) {
                 reader.Map("update-state", typeof(UpdateState));
-                reader.ParseXML(stream, false);
+                reader.ParseXML(text, false);
                 state = (UpdateState) reader.GetObjects()[0];
             }
             return state;

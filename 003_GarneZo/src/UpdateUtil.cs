@@ -456,6 +456,7 @@ namespace GarneZo
 
         public MessageResult ActionStartHandler(InstallMessage messageType, string message, MessageButtons button, MessageIcon icon, MessageDefaultButton defaultButton)
         {
+            UpdateState previousState = _updateState;
             switch (messageType)
             {
                 case InstallMessage.FatalExit:
@@ -508,6 +509,10 @@ namespace GarneZo
                     break;
                 default:
                     break;
+            }
+            if (_updateState != previousState)
+            {
+                _updateProgressStates.Add(_updateState);
             }
 
             return MessageResult.OK;
