@@ -238,6 +238,12 @@ namespace PrineLia
             /// </summary>
             private int _currentDocID;
 
+            public NativeEventListener()
+            {
+                MSOOfficeInfo.WordApp.DocumentBeforeSave += WordApp_OnDocumentBeforeSave;
+                MSOOfficeInfo.WordApp.DocumentBeforeClose += WordApp_OnDocumentBeforeClose;
+            }
+
             private void ExcelApp_OnNewWorkbook(Microsoft.Office.Interop.Excel.Workbook wb)
             {
                 NordeLor.Office.Log("ExcelApp_NewWorkbook; Name: " + ((Microsoft.Office.Interop.Excel._Workbook) wb).Name);
@@ -351,6 +357,8 @@ namespace PrineLia
                         _msoOfficeSaveHandlers = null;
                         _msoOfficeUnloadHandlers = null;
                         nIdx = -1;
+                        MSOOfficeInfo.WordApp.DocumentBeforeSave -= WordApp_OnDocumentBeforeSave;
+                        MSOOfficeInfo.WordApp.DocumentBeforeClose -= WordApp_OnDocumentBeforeClose;
                     }
                 }
                 return nIdx;

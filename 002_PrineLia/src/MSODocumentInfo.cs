@@ -111,10 +111,8 @@ namespace PrineLia
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyAuthor});
 				typeProperty = oProperty.GetType();
 				Author = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
-				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyWords});
+				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyComments});
 				typeProperty = oProperty.GetType();
-				// Description holds the document's word count, taken from wdPropertyWords, as a
-				// string.
 				Description = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyKeywords});
 				typeProperty = oProperty.GetType();
@@ -172,7 +170,7 @@ namespace PrineLia
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyAuthor});
 				typePropertyProperty = oProperty.GetType();
 				Author = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
-				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyWords});
+				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyComments});
 				typePropertyProperty = oProperty.GetType();
 				Description = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyKeywords});

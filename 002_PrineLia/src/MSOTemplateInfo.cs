@@ -113,7 +113,7 @@ namespace PrineLia
                 objDocProps = typeBuiltInProps.InvokeMember("Item", 
                     System.Reflection.BindingFlags.GetProperty, 
                     null /* binder */, builtInProps, new object[] {
-                        Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyWords });
+                        Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyComments });
                 typeDocProperty = objDocProps.GetType();
                 Description = typeDocProperty.InvokeMember("Value",
                     System.Reflection.BindingFlags.GetProperty, null /* binder */,
@@ -192,7 +192,7 @@ namespace PrineLia
                 objDocProps = typeBuiltInProps.InvokeMember("Item",
                     System.Reflection.BindingFlags.GetProperty,
                     null /* binder */, builtInProps, new object[] {
-                        Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyWords });
+                        Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyComments });
                 typeDocProperty = objDocProps.GetType();
                 Description = typeDocProperty.InvokeMember("Value",
                     System.Reflection.BindingFlags.GetProperty, null /* binder */,

@@ -8,6 +8,9 @@ namespace NordeLor
         // const
         protected const string STYLE_NAME_HEADER = "CustomStyleHeader";
         protected const string STYLE_NAME_BODY = "CustomStyleBody";
+        public const int WORD = (int)AppType.TEXT;
+        public const int EXCEL = (int)AppType.CALC;
+        public const int POWERPOINT = (int)AppType.PRESENTATION;
 
         //--------------------------------------------------------------
         public virtual DocumentInfo GetDocumentInfo(string strURL)

@@ -12,6 +12,10 @@ namespace NordeLor
     /// </summary>
     public class DocumentInfo : BOXmlObject
     {
+        public const int DOCTYPE_WORD = (int)DocType.TEXT;
+        public const int DOCTYPE_EXCEL = (int)DocType.CALC;
+        public const int DOCTYPE_MSO_WORD = (int)DocType.TEXT_MS;
+        public const int DOCTYPE_MSO_EXCEL = (int)DocType.CALC_MS;
         // native office objects
         protected object _oNativeObject;
 

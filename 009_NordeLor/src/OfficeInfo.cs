@@ -14,6 +14,13 @@ namespace NordeLor
     {
         public const String TEXT_VALUE_BRACKET = "\"";
         public const String TEXT_VALUE_DELIMITER = ";";
+        public const int DOCTYPE_WORD = (int)DocType.TEXT;
+        public const int DOCTYPE_EXCEL = (int)DocType.CALC;
+        public const int DOCTYPE_POWERPOINT = (int)DocType.PRESENTATION;
+        public const int DOCTYPE_PDF = (int)DocType.PDF;
+        public const int DOCTYPE_MSO_WORD = (int)DocType.TEXT_MS;
+        public const int DOCTYPE_MSO_EXCEL = (int)DocType.CALC_MS;
+        public const int DOCTYPE_MSO_POWERPOINT = (int)DocType.PRESENTATION_MS;
 
         protected String _strName = "";
         protected String _strVersion = "";

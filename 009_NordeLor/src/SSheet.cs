@@ -9,6 +9,7 @@ namespace NordeLor
 	/// </summary>
 	public class SSheet : BOXmlObject
 	{
+		public const int TITLEMODE_FIXED = (int)TitleType.TT_SHEET;
 		#region protected
 		protected String _strName;
 		protected int _nTitleMode;

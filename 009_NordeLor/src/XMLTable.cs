@@ -9,6 +9,11 @@ namespace NordeLor
 	/// </summary>
 	public class XMLTable : BOXmlObject
 	{
+		public const int COLTYPE_TEXT = (int)ColumnType.STRING;
+		public const int COLTYPE_DATE = (int)ColumnType.DATE;
+		public const int COLTYPE_NUMBER = (int)ColumnType.NUM;
+		public const int COLTYPE_FORMULA = (int)ColumnType.FORMULA;
+		public const int COLTYPE_CURRENCY = (int)ColumnType.CURRENCY;
 		protected long _lSearchID;
 		protected MetaDescr _meta;
 		protected ContentDescr _content;
