@@ -113,7 +113,7 @@ namespace BWImageCapture {
         }
 
         private void checkBoxDoc_CheckedChanged(object sender, EventArgs e){
-            this.OnCapture(this, new CaptureEventArgs(this.checkBoxDoc.Checked ? CaptureEventArgs.CAction.Document : CaptureEventArgs.CAction.Normal));
+            this.OnCapture(this, new CaptureEventArgs(this.checkBoxDoc.Checked ? CaptureEventArgs.CAction.DocMode : CaptureEventArgs.CAction.PlainMode));
         }
     }
 }

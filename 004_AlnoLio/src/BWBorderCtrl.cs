@@ -10,7 +10,7 @@ namespace AlnoLio
 	{
 		public enum BWSimpleBorderStyle {none, flat, sunken};
 
-		[XmlElement("xborder", Namespace = "http://www.norrelix-net.com/2001/bwise/ehtml")]
+		[XmlElement("xborder", Namespace = BWXmlNamespace.EXTENDED_HTML)]
 		public BWExtBorder _eExtBorder;
 
 		[XmlAttribute("borderref")]

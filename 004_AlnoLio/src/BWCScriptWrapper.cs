@@ -7,9 +7,9 @@ using Microsoft.CSharp;
 
 namespace AlnoLio
 {
-	[XmlRootAttribute( "ccscript", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml",
+	[XmlRootAttribute( "ccscript", Namespace = BWXmlNamespace.EXTENDED_HTML,
 		IsNullable=false )]
-	[XmlTypeAttribute( Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="ccscript")]
+	[XmlTypeAttribute( Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="ccscript")]
 	public class BWCScriptWrapper {
 
 		private CodeDomProvider _cdp = CodeDomProvider.CreateProvider( "js" );

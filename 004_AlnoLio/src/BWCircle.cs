@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace AlnoLio
 {
-	[XmlType( Namespace = "http://www.vendor.example/2001/ehtml" )]
+	[XmlType( Namespace = BWXmlNamespace.EXTENDED_HTML )]
 	public class BWCircle : BWOpaqueDeco
 	{
 		public override void paint( Graphics g, Rectangle r )

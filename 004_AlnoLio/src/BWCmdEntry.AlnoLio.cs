@@ -3,9 +3,6 @@ using System.Text;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 using BWXmlRpcClient;
-using BWXmlRpcClient.Serialization;
-using BWXmlRpcClient.Common;   
-using XmlRpcV2 = BWXmlRpcClient.Types.XmlRpcV2;
 
 namespace AlnoLio
 {
@@ -102,7 +99,7 @@ namespace AlnoLio
                           string method, 
                           int delay, 
                           CmdMode cMode, EntryMode mode, 
-                          object[] args)
+                          params object[] args)
         {
             _session = s;
             _sender = sender;        

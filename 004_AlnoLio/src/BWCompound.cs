@@ -20,13 +20,13 @@ namespace AlnoLio
         public BWCompound()
         {
         }
-        [XmlElement("tstyle", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlElement("tstyle", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public BWStyle[] styleTemplates;
-        [XmlElement("tmenu", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlElement("tmenu", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public BWMenu[] menuTemplates;
-        [XmlElement("tborder", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlElement("tborder", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public BWExtBorder[] borderTemplates;
-        [XmlAnyElement("data", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlAnyElement("data", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public XmlElement[] _data;
         [XmlAttribute("ifocus")]
         public string _ifocus;

@@ -1,8 +1,6 @@
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
-using BWXMLUtils;
-using BWSubsysCore;
 using System.Drawing;
 
 namespace AlnoLio {

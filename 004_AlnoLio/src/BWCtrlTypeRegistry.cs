@@ -126,7 +126,7 @@ namespace AlnoLio {
 						if (!_serializeDict.ContainsKey(t))
 						{
 							var rat = new XmlRootAttribute(cSpec.xmlname);
-							rat.Namespace = "http://www.vendor.example/2001/bwise/ehtml";
+							rat.Namespace = BWXmlNamespace.EXTENDED_HTML;
 							rat.IsNullable = true;
 							XmlSerializer s = new XmlSerializer(t, rat);
 							registerTypeSer(t, s);
@@ -145,7 +145,7 @@ namespace AlnoLio {
 						if (!_serializeDict.ContainsKey(t))
 						{
 							var rat = new XmlRootAttribute(cSpec.xmlname);
-							rat.Namespace = "http://www.vendor.example/2001/bwise/ehtml";
+							rat.Namespace = BWXmlNamespace.EXTENDED_HTML;
 							rat.IsNullable = true;
 							XmlSerializer s = new XmlSerializer(t, rat);
 							registerTypeSer(t, s);
@@ -169,7 +169,7 @@ namespace AlnoLio {
 					if(es != null)
 					{
 						r = new XmlRootAttribute(es.xmlname);
-						r.Namespace = "http://www.vendor.example/2001/bwise/ehtml";
+						r.Namespace = BWXmlNamespace.EXTENDED_HTML;
 						r.IsNullable = true;
 					}
 					s = new XmlSerializer(t, r);

@@ -1,5 +1,3 @@
-using BWSubsysCore;
-using BWXMLUtils;
 using System.Windows.Forms;
 
 namespace AlnoLio {

@@ -1,7 +1,22 @@
+using System;
+using System.Drawing;
+using System.Reflection;
 using System.Xml.Serialization;
 
 namespace AlnoLio
 {
+	public abstract class BWElemSpec
+	{
+		public string xmlname;
+		public string displayname;
+		public string type;
+
+		public Assembly getElemAssembly() { throw new NotImplementedException(); }
+		public Type getElemType() { throw new NotImplementedException(); }
+		public Size getDefaultSize(Size def) { throw new NotImplementedException(); }
+		public Font getDefaultFont(Font def) { throw new NotImplementedException(); }
+	}
+
 	/// <summary>
 	/// Description of BWCtrlSpec.
 	/// </summary>

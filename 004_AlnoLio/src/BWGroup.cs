@@ -5,7 +5,7 @@ using System.Windows.Forms.VisualStyles;
 
 namespace AlnoLio
 {
-	[XmlType( Namespace = "http://www.vendor.example/2001/ehtml" )]
+	[XmlType( Namespace = BWXmlNamespace.EXTENDED_HTML )]
 	public class BWGroup : BWDeco
 	{
 		[XmlAttribute]

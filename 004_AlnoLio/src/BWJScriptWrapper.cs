@@ -13,8 +13,8 @@ namespace AlnoLio
     /// Compiles the element's embedded JScript into a JSWrapper class at runtime and calls its
     /// methods by reflection.
     /// </summary>
-    [XmlRootAttribute("cjscript", Namespace = "http://www.pelrovo.com/2001/ixsalix/ehtml", IsNullable = false)]
-    [XmlTypeAttribute("cjscript", Namespace = "http://www.pelrovo.com/2001/ixsalix/ehtml")]
+    [XmlRootAttribute("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
+    [XmlTypeAttribute("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWJScriptWrapper : IDisposable
     {
         private CodeDomProvider _cdp = CodeDomProvider.CreateProvider("js");

@@ -6,11 +6,11 @@ using System.Xml.Serialization;
 namespace AlnoLio
 {
     #region BWKeyCollection
-    [XmlType(Namespace = "http://www.pelrovo.com/2001/ixsalix/ehtml")]
+    [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWKeyCollection
     {
 
-        [XmlElement("key", Namespace = "http://www.pelrovo.com/2001/ixsalix/ehtml")]
+        [XmlElement("key", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public BWKey[] keys;
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace AlnoLio
     }
     #endregion
     #region BWKey
-    [XmlType(Namespace = "http://www.pelrovo.com/2001/ixsalix/ehtml")]
+    [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWKey
     {
         private Keys _code = Keys.None;

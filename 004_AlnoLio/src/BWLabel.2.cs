@@ -13,14 +13,14 @@ namespace AlnoLio
     /// Base for the rich-label parts read from the server markup; the element text is carried as
     /// the XML node text, not as an attribute.
     /// </summary>
-    [XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+    [XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML)]
     public class BWLabelElement
     {
         [XmlText]
         public string text;
     }
 
-    [XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+    [XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML)]
     public class BWLabelLink : BWLabelElement
     {
         /// <summary>
@@ -31,7 +31,7 @@ namespace AlnoLio
         public string cmd=string.Empty;
     }
 
-    [XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+    [XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML)]
     public class BWLabelText : BWLabelElement
     {
     }

@@ -327,7 +327,7 @@ namespace AlnoLio
         {
             simpleParseData(nCont);
             // Linked text can change size, so autosized labels tied to a target relayout.
-            if (_target != null && _layout.ASMode != BWLayout.AutosizeMode.None)
+            if (_target != null && _layout.ASMode != BWLayout.ASizeMode.none)
                 reflowLayout();
         }
 
@@ -384,9 +384,9 @@ namespace AlnoLio
             if(_ctrl != null && _layout != null)
             {
                 Size ms = BWRenderUtils.measureDisplayStringSize(_ctrl, ps);
-                if ((_layout.ASMode & BWLayout.AutosizeMode.Height) > 0)
+                if ((_layout.ASMode & BWLayout.ASizeMode.height) > 0)
                     ps.Height = ms.Height + BorderInset.Vertical;
-                if ((_layout.ASMode & BWLayout.AutosizeMode.Width) > 0)
+                if ((_layout.ASMode & BWLayout.ASizeMode.width) > 0)
                     ps.Width = ms.Width + BorderInset.Horizontal;
             }
             return ps;

@@ -12,8 +12,8 @@ namespace AlnoLio {
     /// Places a control inside its parent with two points, origin and corner. Each point is an
     /// anchor in thousandths of the parent size plus an offset in layout units.
     /// </summary>
-    [XmlRoot("pos", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false), 
-    XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="pos"),
+    [XmlRoot("pos", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false), 
+    XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="pos"),
     TypeConverter(typeof(PropertySorter))]
     public class BWLayout : IDisposable {
         public enum Relation {

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 
 namespace AlnoLio {
-  [XmlType(Namespace="http://www.vendor.example/2001/bwise/ehtml")]
+  [XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public class BWLine : BWDeco {
     private Pen _pen = null;
 

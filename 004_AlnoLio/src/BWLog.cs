@@ -286,7 +286,7 @@ namespace AlnoLio
 		public static void toFile(string name, params string[] msg) {
 		}
 
-		public static bool warning(string msg, Exception x) {
+		public static bool warning(string msg, Exception x = null) {
 			if (hasLogLevel (LogLevel.warning)) {
 				string s = BWSysUtils.unwindException(x, msg);
 				string et = string.Format ("\n\n[WARNING]({0}) {1}", DateTime.Now, s);
@@ -296,7 +296,7 @@ namespace AlnoLio
 			return false;
 		}
 
-		public static bool	error(string msg, Exception x) {
+		public static bool	error(string msg, Exception x = null) {
 			// Counted even when error logging is off, so endResponse still reports the count.
 			_responseErrors++;
 			if (hasLogLevel (LogLevel.error)) {

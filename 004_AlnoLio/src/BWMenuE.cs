@@ -35,7 +35,7 @@ namespace AlnoLio
 	public class BWBarMenu : BWToolStrip
 	{
     /** child item(s) */
-    [XmlElement("menu", Namespace="http://www.vendor.example/2001/ns/ehtml")]
+    [XmlElement("menu", Namespace=BWXmlNamespace.EXTENDED_HTML)]
     public BWMenu menu;
 		[XmlAttribute("menuref")]
 		public string _menuRef;
@@ -87,18 +87,18 @@ namespace AlnoLio
 
 	}
 
-  [XmlRootAttribute("menu", Namespace="http://www.vendor.example/2001/ns/ehtml", IsNullable = false)]
-  [XmlTypeAttribute("menu", Namespace="http://www.vendor.example/2001/ns/ehtml")]
+  [XmlRootAttribute("menu", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
+  [XmlTypeAttribute("menu", Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public class BWMenu : BWElement
   {
     /** Choice array for elem type */ 
     [XmlIgnore]
     public BWMenuElement.METypes[] MenuElemArray;
     /** item array */
-    [XmlElement("mi", typeof(BWMenuItem), Namespace="http://www.vendor.example/2001/ns/ehtml")]
-    [XmlElement("mci", typeof(BWCheckMenuItem), Namespace="http://www.vendor.example/2001/ns/ehtml")]
-    [XmlElement("msub", typeof(BWMenuSubItem), Namespace="http://www.vendor.example/2001/ns/ehtml")]
-    [XmlElement("msep", typeof(BWMenuSeparator), Namespace="http://www.vendor.example/2001/ns/ehtml")]
+    [XmlElement("mi", typeof(BWMenuItem), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+    [XmlElement("mci", typeof(BWCheckMenuItem), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+    [XmlElement("msub", typeof(BWMenuSubItem), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+    [XmlElement("msep", typeof(BWMenuSeparator), Namespace=BWXmlNamespace.EXTENDED_HTML)]
     [XmlChoiceIdentifier("MenuElemArray")]
     public BWMenuElement[] items;
 

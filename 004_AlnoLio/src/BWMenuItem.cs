@@ -95,11 +95,11 @@ namespace AlnoLio
       }
    }
 
-   [XmlType(Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName = "mi")]
-   [XmlRoot("mi", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable = false)]
+   [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "mi")]
+   [XmlRoot("mi", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
    public class BWMenuItem : BWMenuElement
    {
-      [XmlElement("events", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+      [XmlElement("events", Namespace = BWXmlNamespace.EXTENDED_HTML)]
       public BWEventCollection events;
       protected static Dictionary<string, EventHandler> evtDict;
       protected string _accel;
@@ -317,8 +317,8 @@ namespace AlnoLio
       }
    }
 
-   [XmlType(Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName = "mci")]
-   [XmlRoot("mci", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable = false)]
+   [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "mci")]
+   [XmlRoot("mci", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
    public class BWCheckMenuItem : BWMenuItem
    {
       protected bool _checked;
@@ -374,8 +374,8 @@ namespace AlnoLio
       }
    }
 
-   [XmlType(Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName = "msub")]
-   [XmlRoot("msub", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable = false)]
+   [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "msub")]
+   [XmlRoot("msub", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
    public class BWMenuSubItem  : BWMenuItem
    {
       /// <summary>
@@ -384,10 +384,10 @@ namespace AlnoLio
       [XmlIgnore()]
       public BWMenuElement.METypes[] MenuElemArray;
  
-      [XmlElement("mi", typeof(BWMenuItem), Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-      [XmlElement("mci", typeof(BWCheckMenuItem), Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-      [XmlElement("msub", typeof(BWMenuSubItem), Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-      [XmlElement("msep", typeof(BWMenuSeparator), Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+      [XmlElement("mi", typeof(BWMenuItem), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+      [XmlElement("mci", typeof(BWCheckMenuItem), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+      [XmlElement("msub", typeof(BWMenuSubItem), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+      [XmlElement("msep", typeof(BWMenuSeparator), Namespace = BWXmlNamespace.EXTENDED_HTML)]
       [XmlChoiceIdentifier("MenuElemArray")]
       public BWMenuElement[] items;
 
@@ -419,8 +419,8 @@ namespace AlnoLio
       }
    }
 
-   [XmlType(Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName = "msep")]
-   [XmlRoot("msep", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable = false)]
+   [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "msep")]
+   [XmlRoot("msep", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
    public class BWMenuSeparator : BWMenuElement
    {
       public override ToolStripItem createItem(ToolStripItemCollection col, BWMenu m)

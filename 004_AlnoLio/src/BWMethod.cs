@@ -13,8 +13,8 @@ namespace AlnoLio
 	/// represents a method specification.
 	/// This is NOT idempotent.
 	/// </summary>
-	[XmlRoot("method", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable = false)]
-	[XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="method")]
+	[XmlRoot("method", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
+	[XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="method")]
 	public class BWMethod
 	{
 		private string _host;

@@ -9,10 +9,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
 
-using BWXmlRpcServer;
-using BWHttpExtension;
 
-using BWClientModel;
 
 #endregion
 
@@ -571,14 +568,14 @@ namespace AlnoLio
     /// <summary>
     /// Serializable class to support notebook pages
     /// </summary>
-    [XmlType(Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml",
+    [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML,
              TypeName = "bookpage")]
     public class BWNotebookPage : BWCompound
     {
         /// <summary>
         /// The raw booktab element is kept as XML. Its label and image are read in postInitialize.
         /// </summary>
-        [XmlAnyElement("booktab", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlAnyElement("booktab", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public XmlNode _booktab;
         /// <summary>
         /// When true and the page has no content, the content is requested on first selection.

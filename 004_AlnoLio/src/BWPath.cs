@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace AlnoLio
 {
-	[XmlType( Namespace = "http://www.vendor.example/2001/ehtml" )]
+	[XmlType( Namespace = BWXmlNamespace.EXTENDED_HTML )]
 	public class BWPath : BWOpaqueDeco
 	{
 		[XmlAnyElement( "data" )]

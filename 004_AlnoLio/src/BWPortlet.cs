@@ -13,8 +13,8 @@ namespace AlnoLio
 	/// <summary>
 	/// eHTML ui:portlet component
 	/// </summary>
-	[XmlRoot("portlet", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false)]
-    [XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="portlet")]
+	[XmlRoot("portlet", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
+    [XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="portlet")]
 	public class BWPortlet : BWCompound, BDomContainer
 	{
         #region static members
@@ -25,7 +25,7 @@ namespace AlnoLio
         #endregion
         #region serializable properties
 
-        [XmlAnyElement("toolstrip", Namespace = "http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+        [XmlAnyElement("toolstrip", Namespace = BWXmlNamespace.EXTENDED_HTML)]
         public XmlNode toolstrip;
 
         [XmlIgnore]

@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 
 namespace AlnoLio
 {
-    [XmlTypeAttribute(Namespace = "http://www.norrelix-net.com/2001/bwise/ehtml", TypeName = "portletcontainer")]
+    [XmlTypeAttribute(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "portletcontainer")]
     public class BWPortletContainer : BWPortletPane
     {
       

@@ -10,7 +10,7 @@ namespace AlnoLio
     /// Serialized from layout XML; px, py, dx and dy are kept as raw strings.
     /// </summary>
     [XmlType(TypeName = "portletpane",
-        Namespace = "http://www.norrelix-net.com/2001/bwise/ehtml")]
+        Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWPortletPane : IDisposable
     {
         [XmlAttribute]

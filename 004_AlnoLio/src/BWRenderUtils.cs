@@ -5,8 +5,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Reflection;
 using System.Windows.Forms;
-using BWSubsysCore;
-using BWXMLUtils;
 
 namespace AlnoLio {
 	/// <summary>

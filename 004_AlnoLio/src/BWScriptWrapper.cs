@@ -7,8 +7,8 @@ using Microsoft.CSharp;
 namespace AlnoLio
 {
 
-	[XmlRoot("script", Namespace="http://www.vendor.example/2001/app/ehtml", IsNullable=false)]
-	[XmlType(TypeName="script", Namespace = "http://www.vendor.example/2001/app/ehtml")]
+	[XmlRoot("script", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
+	[XmlType(TypeName="script", Namespace = BWXmlNamespace.EXTENDED_HTML)]
 	//This instance is passed within the Script engine. It is global for this instance and can be used to provide global state for a HTML page.
 	public class BWScriptWrapper : IDisposable
 	{

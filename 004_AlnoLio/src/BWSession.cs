@@ -543,7 +543,7 @@ namespace AlnoLio
             return null;
         }
 
-        internal string createGuiStateTag(object o)
+        internal string createGuiStateTag(object o = null)
         {
             string injStrPid = this.getResourceParam("injectGuiStatePid", "false");
             if ("true".Equals(injStrPid, StringComparison.CurrentCultureIgnoreCase))

@@ -12,8 +12,8 @@ namespace AlnoLio
 	/// match CBWStyle.NS and the "slide" and "compound" mappings below, or those children are not
 	/// bound.
 	/// </summary>
-	[XmlRoot("splitcontainer", Namespace="http://www.norrelix-net.com/2001/bwise/ehtml", IsNullable=false)]
-	[XmlType(Namespace="http://www.norrelix-net.com/2001/bwise/ehtml", TypeName="splitcontainer")]
+	[XmlRoot("splitcontainer", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
+	[XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="splitcontainer")]
 	public class BWSplitContainer : BWCtrl
 	{
 		public enum SPTypes 
@@ -51,7 +51,7 @@ namespace AlnoLio
 		/// <summary>
 		/// Kept as raw XML and read in preInitialize; it only takes effect for a vertical split.
 		/// </summary>
-		[System.Xml.Serialization.XmlAnyElement("slide", Namespace="http://www.norrelix-net.com/2001/bwise/ehtml")]
+		[System.Xml.Serialization.XmlAnyElement("slide", Namespace=BWXmlNamespace.EXTENDED_HTML)]
 		public System.Xml.XmlNode _nSlide;
 
 		[System.Xml.Serialization.XmlIgnoreAttribute()]

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace AlnoLio {
 	public class BWStateStyles {
-		public enum State {initial,required,erroneous,disabled,readOnly,invisible}
+		public enum State {initial,required,erroneous,disabled,readOnly,invisible,nostate,active,focus,hover}
 		public static Dictionary<string,BWStyle> Styles = new Dictionary<string,BWStyle>();
 
 		/// <summary>

@@ -17,7 +17,7 @@ namespace AlnoLio {
 	/// wrong element names.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://www.styles.example/2001/ehtml", TypeName = "style"), XmlRoot("style", Namespace = "http://www.styles.example/2001/ehtml", IsNullable = false)]
+	[XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML, TypeName = "style"), XmlRoot("style", Namespace = BWXmlNamespace.EXTENDED_HTML, IsNullable = false)]
 	public class BWStyle {
 		[ XmlAttribute] public string id;
 		[ XmlAttribute] public string select;
@@ -28,20 +28,20 @@ namespace AlnoLio {
 		/// </summary>
 		[XmlIgnore] public BWConst.StyleType[] StyleTypeArray;
 		[XmlChoiceIdentifier("StyleTypeArray")]
-		[XmlElement("color", typeof(BWColorElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("backgroundcolor", typeof(BWBackColorElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("padding", typeof(BWPaddingElement), Namespace = "http://www.styles.example/2001/ehtml")]		
-		[XmlElement("width", typeof(BWWidthElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("font", typeof(BWFontElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("fontstyle", typeof(BWFontStyleElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("fontsize", typeof(BWFontSizeElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("fontfamily", typeof(BWFontFamilyElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("border", typeof(BWBorderElement), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("borderleft", typeof(BWBorderElementLeft), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("bordertop", typeof(BWBorderElementTop), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("borderright", typeof(BWBorderElementRight), Namespace = "http://www.styles.example/2001/ehtml")]
-		[XmlElement("borderbottom", typeof(BWBorderElementBottom), Namespace = "http://www.styles.example/2001/ehtml")]
-		[ XmlElement("attr", typeof(BWGenericStyleAttr), Namespace = "http://www.styles.example/2001/ehtml")]
+		[XmlElement("color", typeof(BWColorElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("backgroundcolor", typeof(BWBackColorElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("padding", typeof(BWPaddingElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]		
+		[XmlElement("width", typeof(BWWidthElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("font", typeof(BWFontElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("fontstyle", typeof(BWFontStyleElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("fontsize", typeof(BWFontSizeElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("fontfamily", typeof(BWFontFamilyElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("border", typeof(BWBorderElement), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("borderleft", typeof(BWBorderElementLeft), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("bordertop", typeof(BWBorderElementTop), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("borderright", typeof(BWBorderElementRight), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[XmlElement("borderbottom", typeof(BWBorderElementBottom), Namespace = BWXmlNamespace.EXTENDED_HTML)]
+		[ XmlElement("attr", typeof(BWGenericStyleAttr), Namespace = BWXmlNamespace.EXTENDED_HTML)]
 		public BWStyleAttr[] attr;
 
 		/// <summary>
@@ -491,7 +491,7 @@ namespace AlnoLio {
 			return ba;
 		}
 
-		public void applyTo(object target, string pc, string pbc, string pf, string pp) {
+		public void applyTo(object target, string pc, string pbc, string pf, string pp = null) {
 			object val = null;
 			// val is reused across steps; each applied value comes only from a successful
 			// getProperty.

@@ -1,5 +1,4 @@
 using System;
-using AlnoLio.Helper;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;

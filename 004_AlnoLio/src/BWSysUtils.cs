@@ -689,7 +689,7 @@ namespace AlnoLio
         /// Parsing ignores case, and a value is accepted only if it is a named member. Numeric
         /// strings that are not a defined value fall back to def.
         /// </summary>
-        public static TEnum parseEnum<TEnum>(string value, TEnum def) where TEnum: struct
+        public static TEnum parseEnum<TEnum>(string value, TEnum def = default(TEnum)) where TEnum: struct
         {
             if (string.IsNullOrEmpty(value))
                 return def;

@@ -41,18 +41,18 @@ public class CBWToolbar{
 ///////////////////////////////////////////////////////////////
 //TBContainer
 ///////////////////////////////////////////////////////////////
-[System.Xml.Serialization.XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="tbcontainer")]
-[System.Xml.Serialization.XmlRoot("tbcontainer", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false)]
+[System.Xml.Serialization.XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="tbcontainer")]
+[System.Xml.Serialization.XmlRoot("tbcontainer", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
 public class TBContainer {
   //--------------- Element: choice
   [XmlChoiceIdentifier ("elemArray")]
-  [XmlElement(CBWToolbar.TB_BUTTON, typeof(BWToolbarButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_CHECKBUTTON, typeof(BWToolbarCheckButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_LABEL , typeof(BWToolbarLabel),  Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_CHOICE, typeof(BWToolbarChoice), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_ENTRY, typeof(BWToolbarEntry), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_MENUBUTTON, typeof(BWToolbarMenuButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_SEPARATOR, typeof(BWToolbarSeparator), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+  [XmlElement(CBWToolbar.TB_BUTTON, typeof(BWToolbarButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_CHECKBUTTON, typeof(BWToolbarCheckButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_LABEL , typeof(BWToolbarLabel),  Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_CHOICE, typeof(BWToolbarChoice), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_ENTRY, typeof(BWToolbarEntry), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_MENUBUTTON, typeof(BWToolbarMenuButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_SEPARATOR, typeof(BWToolbarSeparator), Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public BWToolbarElement[] elem;
   ///Always contains a valid value corresponding to the set data field in choice.
   [XmlIgnore]
@@ -75,19 +75,19 @@ public class TBContainer {
 ///////////////////////////////////////////////////////////////
 //Labels & choice are attr of tab 
 
-[System.Xml.Serialization.XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="toolbar")]
-[System.Xml.Serialization.XmlRoot("toolbar", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false)]
+[System.Xml.Serialization.XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="toolbar")]
+[System.Xml.Serialization.XmlRoot("toolbar", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
 public class BWToolbar: BWToolStrip {
   //--------------- Element: choice
 
   [XmlChoiceIdentifier ("elemArray")]
-  [XmlElement(CBWToolbar.TB_BUTTON, typeof(BWToolbarButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_CHECKBUTTON, typeof(BWToolbarCheckButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_LABEL , typeof(BWToolbarLabel),  Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_CHOICE, typeof(BWToolbarChoice), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_ENTRY, typeof(BWToolbarEntry), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_MENUBUTTON, typeof(BWToolbarMenuButton), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
-  [XmlElement(CBWToolbar.TB_SEPARATOR, typeof(BWToolbarSeparator), Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+  [XmlElement(CBWToolbar.TB_BUTTON, typeof(BWToolbarButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_CHECKBUTTON, typeof(BWToolbarCheckButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_LABEL , typeof(BWToolbarLabel),  Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_CHOICE, typeof(BWToolbarChoice), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_ENTRY, typeof(BWToolbarEntry), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_MENUBUTTON, typeof(BWToolbarMenuButton), Namespace=BWXmlNamespace.EXTENDED_HTML)]
+  [XmlElement(CBWToolbar.TB_SEPARATOR, typeof(BWToolbarSeparator), Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public BWToolbarElement[] elem;
   ///Always contains a valid value corresponding to the set data field in choice.
   [XmlIgnore]
@@ -309,9 +309,9 @@ abstract public class BWToolbarElement: BWToolStripElement,
   ///////////////////////////////////////////////////////////////
   // structure
   ///////////////////////////////////////////////////////////////
-  [System.Xml.Serialization.XmlElement("events", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+  [System.Xml.Serialization.XmlElement("events", Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public BWEventCollection events;
-  [System.Xml.Serialization.XmlElement("tooltip", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+  [System.Xml.Serialization.XmlElement("tooltip", Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public BWToolTip tooltip;
 
   protected string _action;
@@ -493,7 +493,7 @@ abstract public class BWToolbarElement: BWToolStripElement,
 ///////////////////////////////////////////////////////////////
 abstract public class BWToolbarValElement: BWToolbarElement {
   protected string _val;
-  [System.Xml.Serialization.XmlElement("val", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml")]
+  [System.Xml.Serialization.XmlElement("val", Namespace=BWXmlNamespace.EXTENDED_HTML)]
   public string Val{
     // Once the item exists, its text is authoritative; the setter also keeps _val in step.
     get { if( item != null ) return item.Text; else return _val; }
@@ -504,8 +504,8 @@ abstract public class BWToolbarValElement: BWToolbarElement {
 ///////////////////////////////////////////////////////////////
 //BWToolbarLabel     
 ///////////////////////////////////////////////////////////////
-[XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="tblabel")]
-[XmlRoot("tblabel", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false)]
+[XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="tblabel")]
+[XmlRoot("tblabel", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
 public class BWToolbarLabel: BWToolbarValElement {
   override public Type getCtrlType() {
     return typeof( ToolStripLabel );
@@ -521,8 +521,8 @@ public class BWToolbarLabel: BWToolbarValElement {
 ///////////////////////////////////////////////////////////////
 //BWToolbarEntry     
 ///////////////////////////////////////////////////////////////
-[System.Xml.Serialization.XmlType(Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", TypeName="tbentry")]
-[System.Xml.Serialization.XmlRoot("tbentry", Namespace="http://www.norrelix-net.com/2001/ixsalix/ehtml", IsNullable=false)]
+[System.Xml.Serialization.XmlType(Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="tbentry")]
+[System.Xml.Serialization.XmlRoot("tbentry", Namespace=BWXmlNamespace.EXTENDED_HTML, IsNullable=false)]
 public class BWToolbarEntry: BWToolbarValElement {
 
   //---

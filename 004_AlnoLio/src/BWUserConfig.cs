@@ -98,7 +98,7 @@ namespace AlnoLio
         xmlNode = (XmlNode) this._doc.DocumentElement;
         foreach (string localName in path)
         {
-          XmlNode parentNode = xmlNode.SelectSingleNode("bw:" + localName, (IXmlNamespaceResolver) XMLUtils.BWNSManager);
+          XmlNode parentNode = xmlNode.SelectSingleNode("bw:" + localName, XMLUtils.BWNSManager);
           if (parentNode == null)
           {
             parentNode = (XmlNode) this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");

@@ -231,7 +231,7 @@ namespace AlnoLio
       if (!BWXmlConfig.AllConfigs.ContainsKey(this._fName))
         BWXmlConfig.AllConfigs.Add(this._fName, this);
       else
-        BWLog.error("Multiple config definition: " + this._fName, (object[]) null);
+        BWLog.error("Multiple config definition: " + this._fName);
     }
 
     public BWXmlConfig(Type t, string name, bool crypt, XmlConfigInitDelegate d)
@@ -247,7 +247,7 @@ namespace AlnoLio
       if (!BWXmlConfig.AllConfigs.ContainsKey(name))
         BWXmlConfig.AllConfigs.Add(name, this);
       else
-        BWLog.error("Multiple config definition: " + name, (object[]) null);
+        BWLog.error("Multiple config definition: " + name);
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ namespace AlnoLio
       return BWXmlConfig.getConfig(callingNs, section, crypt, d);
     }
 
-    public static BWXmlConfig getConfig(string ns, string section, bool crypt, XmlConfigInitDelegate d)
+    public static BWXmlConfig getConfig(string ns, string section, bool crypt = false, XmlConfigInitDelegate d = null)
     {
       // Key example: ns "Sales", section "Grid" gives "Sales_Grid", and the resource name
       // "SalesRes.Config_Grid".
@@ -441,12 +441,12 @@ namespace AlnoLio
       string str;
       try
       {
-        XmlNode selectSingleNode = dd.SelectSingleNode("bw:config/bw:targets/bw:target[@name='" + target + "']/bw:var[@name='" + var + "']", (IXmlNamespaceResolver)XMLUtils.BWNSManager);
+        XmlNode selectSingleNode = dd.SelectSingleNode("bw:config/bw:targets/bw:target[@name='" + target + "']/bw:var[@name='" + var + "']", XMLUtils.BWNSManager);
         str = selectSingleNode.Attributes["value"].Value;
       }
       catch (Exception)
       {
-        BWLog.error("Unknown client target: " + target, (object[]) null);
+        BWLog.error("Unknown client target: " + target);
         str = "$" + var;
       }
       return str;
@@ -590,7 +590,7 @@ namespace AlnoLio
         XmlNode parentNode = (XmlNode) this.DocElement;
         foreach (string localName in path)
         {
-          XmlNode xmlNode = parentNode.SelectSingleNode("bw:" + localName, (IXmlNamespaceResolver) XMLUtils.BWNSManager);
+          XmlNode xmlNode = parentNode.SelectSingleNode("bw:" + localName, XMLUtils.BWNSManager);
           if (xmlNode == null)
           {
             xmlNode = (XmlNode) this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");

@@ -5,6 +5,6 @@ namespace AlnoLio
 	/// </summary>
 	class CBWStyle
 	{
-		public const string NS = "http://www.norrelix-net.com/2001/bwise/ehtml";
+		public const string NS = BWXmlNamespace.EXTENDED_HTML;
 	}
 }

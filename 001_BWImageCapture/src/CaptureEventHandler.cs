@@ -1,0 +1,4 @@
+namespace BWImageCapture
+{
+    public delegate void CaptureEventHandler(object sender, CaptureEventArgs e);
+}

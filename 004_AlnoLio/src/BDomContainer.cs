@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace AlnoLio
+{
+	public interface BDomContainer
+	{
+		void setDOM(XmlNode n);
+	}
+}

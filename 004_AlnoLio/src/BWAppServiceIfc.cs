@@ -1,0 +1,9 @@
+namespace AlnoLio
+{
+	public interface BWAppServiceIfc
+	{
+		bool start();
+		BWAppServiceProxy.Status statStart();
+		bool stop(bool force);
+	}
+}

@@ -1,0 +1,8 @@
+namespace AlnoLio
+{
+	public class BWCJsonOptions
+	{
+		public string success;
+		public string error;
+	}
+}

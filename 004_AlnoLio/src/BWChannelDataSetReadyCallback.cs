@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void BWChannelDataSetReadyCallback(string sdata, int tm, int responseTime);
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWChannelType { none, stream, longpoll, websocket }
+}

@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public interface BWCmdEntrySniffer
+	{
+		void watchCmdEntry(BWCmdEntry e);
+	}
+}

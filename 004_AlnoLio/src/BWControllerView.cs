@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace AlnoLio
+{
+	public class BWControllerView : Control
+	{
+		public BWControllerUIIfc UIController { get; set; }
+	}
+}

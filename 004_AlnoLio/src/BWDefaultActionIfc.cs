@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public interface BWDefaultActionIfc
+	{
+		bool handleDefaultAction(BWDefaultActionType t);
+	}
+}

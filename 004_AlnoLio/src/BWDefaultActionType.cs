@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWDefaultActionType { DEFAULT_BUTTON }
+}

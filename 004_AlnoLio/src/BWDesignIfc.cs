@@ -1,0 +1,6 @@
+namespace AlnoLio
+{
+	public interface BWDesignIfc
+	{
+	}
+}

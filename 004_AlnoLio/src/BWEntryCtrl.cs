@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace AlnoLio
+{
+	public class BWEntryCtrl : TextBox
+	{
+	}
+}

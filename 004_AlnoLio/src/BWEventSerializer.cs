@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public class BWEventSerializer
+	{
+		public static readonly BWEventSerializer Default = new BWEventSerializer();
+	}
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate bool BWExtTabDelegate(BWExtTab t);
+}

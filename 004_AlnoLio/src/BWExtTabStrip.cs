@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace AlnoLio
+{
+	public class BWExtTabStrip : ToolStrip
+	{
+		public static bool GlassMode;
+	}
+}

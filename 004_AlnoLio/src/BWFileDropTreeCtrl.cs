@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public class BWFileDropTreeCtrl : BWTreeCtrl
+	{
+		public string DropFormats { get; set; }
+	}
+}

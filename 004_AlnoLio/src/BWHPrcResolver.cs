@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public interface BWHPrcResolver
+	{
+		int getHPrc();
+	}
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWMessageBoxType { none, error, warning, question, info }
+}

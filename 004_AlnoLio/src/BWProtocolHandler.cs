@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public interface BWProtocolHandler
+	{
+		bool process(BWCtrl c, BWMethod mth, params object[] args);
+	}
+}

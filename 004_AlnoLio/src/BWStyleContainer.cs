@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace AlnoLio
+{
+	public interface BWStyleContainer
+	{
+		bool hasStyleTemplates();
+		ICollection<BWStyle> getStyleTemplates();
+	}
+}

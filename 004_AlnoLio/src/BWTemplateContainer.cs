@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace AlnoLio
+{
+	public interface BWTemplateContainer
+	{
+		bool hasTemplates<T>();
+		ICollection<T> getTemplates<T>();
+	}
+}

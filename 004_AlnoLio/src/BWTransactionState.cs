@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWTransactionState { unknown, pending, finished }
+}

@@ -1,0 +1,8 @@
+namespace AlnoLio
+{
+	public interface BWVersionServiceIfc
+	{
+		string getVersion();
+		string getBuild();
+	}
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWVerticalAlignment { Top, Center, Bottom }
+}

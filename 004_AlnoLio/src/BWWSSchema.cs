@@ -1,0 +1,7 @@
+namespace AlnoLio
+{
+	public static class BWWSSchema
+	{
+		public const string XS_BOOLEAN = "boolean";
+	}
+}

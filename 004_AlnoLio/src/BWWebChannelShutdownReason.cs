@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum BWWebChannelShutdownReason { KickedBeforeTimeout = 4001, LogicalClose = 4002 }
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum EventType { unknown, xmlrpc, jscript, cjscript, help, @null }
+}

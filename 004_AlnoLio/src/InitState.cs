@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public enum InitState { none, postinit }
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void LogBeginCUDelegate(BWCmdUnit cu);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace AlnoLio
+{
+	public delegate void LogCmdLevelDelegate(Guid g, int level);
+}

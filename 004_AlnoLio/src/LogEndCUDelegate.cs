@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void LogEndCUDelegate(BWCmdUnit cu, string response);
+}

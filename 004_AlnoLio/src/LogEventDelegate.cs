@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void LogEventDelegate(LogLevel l, string msg);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace AlnoLio
+{
+	public delegate void LogRobotEndCmdDelegate(Guid g, string response);
+}

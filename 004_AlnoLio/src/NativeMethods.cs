@@ -1,0 +1,26 @@
+namespace AlnoLio
+{
+	public static class NativeMethods
+	{
+		public enum WindowMessages
+		{
+			WM_PAINT = 0x000F,
+			WM_ERASEBKGND = 0x0014,
+			WM_NCPAINT = 0x0085,
+			WM_SYNCPAINT = 0x0088,
+			WM_KEYDOWN = 0x0100,
+			WM_KEYUP = 0x0101,
+			WM_CHAR = 0x0102,
+			WM_MOUSEMOVE = 0x0200,
+			WM_LBUTTONDOWN = 0x0201,
+			WM_LBUTTONUP = 0x0202,
+			WM_LBUTTONDBLCLK = 0x0203,
+			WM_RBUTTONDOWN = 0x0204,
+			WM_RBUTTONUP = 0x0205,
+			WM_RBUTTONDBLCLK = 0x0206,
+			WM_MBUTTONDOWN = 0x0207,
+			WM_MBUTTONUP = 0x0208,
+			WM_MBUTTONDBLCLK = 0x0209
+		}
+	}
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void NotifyEventDelegate(LogLevel lvl, string msg, string detail);
+}

@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void PlaybackProgress(BWXmlConfig cfg, int cur, int total, int x);
+}

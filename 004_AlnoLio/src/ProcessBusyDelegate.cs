@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void ProcessBusyDelegate(BWPrcInfo pi, bool state, TabBusyLevel level);
+}

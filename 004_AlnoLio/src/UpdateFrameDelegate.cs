@@ -1,0 +1,6 @@
+using System.Drawing;
+
+namespace AlnoLio
+{
+	public delegate bool UpdateFrameDelegate(Image img, int frame, object tag);
+}

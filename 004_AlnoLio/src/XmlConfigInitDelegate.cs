@@ -1,0 +1,4 @@
+namespace AlnoLio
+{
+	public delegate void XmlConfigInitDelegate(BWXmlConfig c);
+}
