@@ -111,6 +111,7 @@ namespace AlnoLio
 			_args = args;
             // -1 means no timeout was given here.
             _timeout = -1;
+            _dispatchCtxID = BWResponseContext.CurrentID;
         }
 
         public BWCmdEntry(BWSession s, 
@@ -132,6 +133,7 @@ namespace AlnoLio
 			_args = args;
             // The key and method name come from the event, which must not be null.
             _timeout = evt.Timeout;
+            _dispatchCtxID = BWResponseContext.CurrentID;
         }
 
         public override string ToString()

@@ -1,19 +1,180 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using BWXmlRpcClient;
 
 namespace AlnoLio
 {
+	/// <summary>
+	/// The application's root: it holds the sessions (the main one, the current one, trusted and
+	/// slave sessions beside them), the view with its dialogs, and the UI that it tells about them;
+	/// it logs in and out.
+	/// </summary>
 	public class BWController
 	{
-		public static Dictionary<string, object> _globalDict = new Dictionary<string, object>();
+		/// <summary>
+		/// Application-wide values by key; a key that is not there reads as null.
+		/// </summary>
+		public class GlobalDict : Dictionary<string, object>
+		{
+			public new object this[string key]
+			{
+				get { object v; return TryGetValue(key, out v) ? v : null; }
+				set { base[key] = value; }
+			}
+		}
+
+		public static GlobalDict _globalDict = new GlobalDict();
+
+		private readonly List<BWSession> _sessions = new List<BWSession>();
 
 		public BWControllerUIIfc UIController { get; protected set; }
 		public BWControllerView View { get; protected set; }
 		public BWSession MainSession { get; protected set; }
 		public BWSession CurrentSession { get; protected set; }
 		public DialogContainer DlgContainer { get; protected set; }
+		public List<BWSession> Sessions { get { return _sessions; } }
 
-		public BWSession getSessionByGlobalID(int gsid) { throw new NotImplementedException(); }
-		public bool selectSession(BWSession s) { throw new NotImplementedException(); }
+		/// <summary>
+		/// Registers the controller as MainController; RobotMode starts empty (no recording or
+		/// playback), and on the UI thread its synchronization context becomes UITheadContext.
+		/// </summary>
+		public BWController(BWControllerUIIfc ui, BWControllerView view)
+		{
+			UIController = ui ?? new UIAdapter();
+			View = view ?? new BWControllerView();
+			View.UIController = UIController;
+			View.Controller = this;
+			DlgContainer = new DialogContainer();
+			_globalDict["MainController"] = this;
+			if (!_globalDict.ContainsKey("RobotMode")) _globalDict["RobotMode"] = string.Empty;
+			if (SynchronizationContext.Current is WindowsFormsSynchronizationContext)
+				_globalDict["UITheadContext"] = SynchronizationContext.Current;
+		}
+
+		public BWSession getSessionByGlobalID(int gsid)
+		{
+			lock (_sessions) return _sessions.Find(s => s.GlobalID == gsid);
+		}
+
+		public BWSession getSessionByUri(string uri)
+		{
+			lock (_sessions) return _sessions.Find(s => s.Connected && string.Equals(s.Uri, uri, StringComparison.OrdinalIgnoreCase));
+		}
+
+		public void addSession(BWSession s)
+		{
+			lock (_sessions) if (!_sessions.Contains(s)) _sessions.Add(s);
+		}
+
+		public bool selectSession(BWSession s)
+		{
+			if (s == null || getSessionByGlobalID(s.GlobalID) == null) return false;
+			CurrentSession = s;
+			BWLog.sessionChange(s);
+			return true;
+		}
+
+		/// <summary>
+		/// Logs in: the session is made (BWSession.create) and the UI told of the connection, or of
+		/// the error; then the back channel that the session asked for opens and the inactivity
+		/// watchdog starts. Null when the login failed.
+		/// </summary>
+		public BWSession login(string uri, string user, string passwd, int lang, string clientSpec, string token)
+		{
+			BWError.Code err = BWError.Code.Success;
+			BWSession s = null;
+			try
+			{
+				s = BWSession.create(this, uri, user, passwd, token, lang, clientSpec ?? string.Empty, null,
+					null, null, ref err, 0, -1, null);
+			}
+			catch (UriFormatException)
+			{
+				err = BWError.Code.MALFORMED_URI;
+			}
+			if (s == null)
+			{
+				UIController.handleLoginError(err == BWError.Code.Success ? BWError.Code.LOGIN_FAILED : err);
+				return null;
+			}
+			s._securityToken = token;
+			addSession(s);
+			if (MainSession == null) MainSession = s;
+			selectSession(s);
+			UIController.setConnected(s.Uri);
+			UIController.showConnectionInfo(s.Uri, s.SessionID);
+			openChannel(s);
+			BWActivityWatchdog.Default.start(this, 0);
+			return s;
+		}
+
+		/// <summary>
+		/// A second session beside the main one, logged in with the main session's security token.
+		/// </summary>
+		public BWSession loginTrusted(string uri)
+		{
+			if (MainSession == null) return null;
+			BWError.Code err = BWError.Code.Success;
+			BWSession s = MainSession.createTrusted(this, uri, MainSession.getResourceParam("clispec", string.Empty), null, null, null, ref err, 0, -1);
+			if (s == null)
+			{
+				UIController.handleLoginError(err);
+				return null;
+			}
+			addSession(s);
+			openChannel(s);
+			return s;
+		}
+
+		/// <summary>
+		/// The back channel of the kind and compression that the login asked for (BChannelType and
+		/// BChannelCompression of the client arguments).
+		/// </summary>
+		private void openChannel(BWSession s)
+		{
+			string spec = s.getResourceParam("clispec", string.Empty);
+			Match t = Regex.Match(spec, "[?&]BChannelType=([^&]*)");
+			Match c = Regex.Match(spec, "[?&]BChannelCompression=([^&]*)");
+			BWChannelType ct = BWSysUtils.parseEnum(t.Success ? t.Groups[1].Value : null, BWChannelType.longpoll);
+			BWCompression.Mode cm = BWSysUtils.parseEnum(c.Success ? c.Groups[1].Value : null, BWCompression.Mode.gzip);
+			s.openCometChannel(s.Uri, ct, cm, -1);
+		}
+
+		/// <summary>
+		/// Logs every session out: requestLogout with the reason, then bws.logout once the request
+		/// has been answered, then finalize, which stops the queue and the back channel. The dialogs
+		/// close and the UI is told.
+		/// </summary>
+		public void logout(BWSession.LogoutState reason)
+		{
+			BWActivityWatchdog.Default.stop();
+			BWSession[] all;
+			lock (_sessions) all = _sessions.ToArray();
+			foreach (BWSession s in all)
+			{
+				if (!s.Connected) continue;
+				s.requestLogout(reason, null);
+				DateTime end = DateTime.Now.AddSeconds(10);
+				do Thread.Sleep(50); while (s.IsComActive && DateTime.Now < end);
+				try { s.logout(false); }
+				catch (BWCom1Exception x) { BWLog.warning("logout failed", x); }
+				s.shutdownExtension();
+				s.finalize(0);
+			}
+			lock (_sessions) _sessions.Clear();
+			MainSession = null;
+			CurrentSession = null;
+			BWSysUtils.uiOp(View, delegate { DlgContainer.closeDialogs(); }, 5000);
+			UIController.loggedOut();
+		}
+
+		public void exit()
+		{
+			if (MainSession != null) logout(BWSession.LogoutState.UserClose);
+			BWSysUtils.exitSystem();
+		}
 	}
 }

@@ -1,9 +1,156 @@
+using System;
+using System.Collections;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace AlnoLio
 {
+	/// <summary>
+	/// The main content area, and the target of the server's commands that name no element: the
+	/// dialog-level commands openDialog and closeDialog, and processEvent, which carries the process
+	/// events of BWPrcInfo.
+	/// </summary>
 	public class BWControllerView : Control
 	{
 		public BWControllerUIIfc UIController { get; set; }
+		public BWController Controller { get; set; }
+
+		private BWSession sessionOf(XmlNode cmd)
+		{
+			int gsid = XMLUtils.getAttrNum(cmd, "gsid", -1);
+			return Controller.getSessionByGlobalID(gsid) ?? Controller.CurrentSession;
+		}
+
+		/// <summary>
+		/// &lt;cmd name="openDialog" ph="hPrc" [owner="dialog id"]&gt;&lt;dialog ...&gt;&lt;/cmd&gt;: a modal dialog, or one with an
+		/// owner, opens as a popup window of its process; any other becomes the process's root
+		/// dialog in the view.
+		/// </summary>
+		public void cmd_openDialog(XmlNode cmd, XmlNodeList cmdParams)
+		{
+			XmlNode dn = XMLUtils.findNode(cmdParams, "dialog");
+			BWSession s = sessionOf(cmd);
+			if (dn == null || s == null) return;
+			BWDialog dlg = BWSysUtils.deserialize<BWDialog>(typeof(BWDialog), dn);
+			if (dlg == null) return;
+			dlg._dom = dn;
+			dlg._hPrc = XMLUtils.getAttrNum(cmd, "ph", -1);
+			dlg._container = Controller.DlgContainer;
+			BWPrcInfo pi = s.getProcess(dlg._hPrc);
+			string owner = XMLUtils.getAttrVal(cmd, "owner", null);
+			if (dlg.modal || owner != null) openPopup(s, dlg, pi, owner);
+			else openRoot(s, dlg, pi);
+		}
+
+		private void openRoot(BWSession s, BWDialog dlg, BWPrcInfo pi)
+		{
+			DialogContainer dc = Controller.DlgContainer;
+			BWDialog prev = pi != null ? pi.Dialog : Array.Find(dc.Dialogs.ToArray(), d => d._hPrc == dlg._hPrc && d._form == null);
+			SuspendLayout();
+			CreateContext ctx = new CreateContext(null, this, true, s);
+			Control c = dlg.createInContext(ctx);
+			c.Dock = DockStyle.Fill;
+			ctx.applyControls();
+			dc.mapDialog(dlg);
+			if (pi != null) pi.refDlg(dlg, false);
+			else if (prev != null) prev.dispose(true);
+			dlg.activate();
+			ResumeLayout(true);
+			dlg.postInitialize(ctx);
+		}
+
+		private void openPopup(BWSession s, BWDialog dlg, BWPrcInfo pi, string owner)
+		{
+			DialogContainer dc = Controller.DlgContainer;
+			BWDialog od = dc.getActiveOwnerDialog(owner ?? "root") ?? dc.RootDialog;
+			Form f = new Form();
+			f.Text = dlg.Title ?? dlg.Id;
+			f.StartPosition = FormStartPosition.CenterParent;
+			f.ShowInTaskbar = false;
+			CreateContext ctx = new CreateContext(null, f, true, s);
+			Control c = dlg.createInContext(ctx);
+			f.ClientSize = c.Size;
+			c.Dock = DockStyle.Fill;
+			ctx.applyControls();
+			dlg._form = f;
+			dlg._owner = od;
+			f.FormClosed += (o, e) => { if (dlg._form != null) { dlg._form = null; dlg.close(); } };
+			dc.mapDialog(dlg);
+			if (pi != null) pi.registerPopupDlg(dlg.Id, dlg);
+			if (dlg.modal && od != null && od._ctrl != null) od._ctrl.Enabled = false;
+			Form of = od != null && od._ctrl != null ? od._ctrl.FindForm() : FindForm();
+			if (of != null) f.Show(of); else f.Show();
+			dlg.activate();
+			dlg.postInitialize(ctx);
+		}
+
+		/// <summary>
+		/// &lt;cmd name="closeDialog" ph="hPrc" [dlg="dialog id"]/&gt;: closes that dialog, or every dialog of
+		/// the process.
+		/// </summary>
+		public void cmd_closeDialog(XmlNode cmd, XmlNodeList cmdParams)
+		{
+			DialogContainer dc = Controller.DlgContainer;
+			string id = XMLUtils.getAttrVal(cmd, "dlg", null);
+			if (id != null)
+			{
+				dc.closeDialog(id);
+				return;
+			}
+			int ph = XMLUtils.getAttrNum(cmd, "ph", -1);
+			foreach (BWDialog d in dc.Dialogs.ToArray())
+			{
+				if (d._hPrc == ph) d.close();
+			}
+		}
+
+		/// <summary>
+		/// &lt;cmd name="processEvent" event="processCreated"&gt;&lt;Handle&gt;1&lt;/Handle&gt;...&lt;/cmd&gt;: one of BWPrcInfo's
+		/// process events, its parameters as child elements. The session's process list follows
+		/// it, and the UI controller is told.
+		/// </summary>
+		public void cmd_processEvent(XmlNode cmd, XmlNodeList cmdParams)
+		{
+			string name = XMLUtils.getAttrVal(cmd, "event", null);
+			BWSession s = sessionOf(cmd);
+			if (name == null || s == null) return;
+			Hashtable args = new Hashtable();
+			foreach (XmlNode n in cmdParams)
+			{
+				if (n is XmlElement) args[n.LocalName] = n.InnerText.Trim();
+			}
+			args["gsid"] = s.GlobalID.ToString();
+			int ph = int.Parse(args[BWPrcInfo.EVT_PARAM_PH] as string ?? "-1");
+			BWPrcInfo pi = s.getProcess(ph);
+			switch (name)
+			{
+				case BWPrcInfo.EVT_PROCESS_CREATED:
+				case BWPrcInfo.EVT_PROCESS_STARTED:
+				case BWPrcInfo.EVT_PROCESS_UPDATED:
+					if (pi == null && ph > -1)
+					{
+						pi = new BWPrcInfo(args);
+						s.Procs.Add(pi);
+					}
+					else if (pi != null)
+					{
+						object tag = pi.Tag;
+						pi.assign(new BWPrcInfo(args));
+						if (tag != null && !args.ContainsKey("tag")) pi.Tag = tag;
+					}
+					if (pi != null && (pi.IsCurrent || s._currentProcess == null))
+					{
+						s._currentProcess = pi;
+						BWLog.processChange(pi);
+						pi.activate(Controller);
+					}
+					break;
+				case BWPrcInfo.EVT_PROCESS_FINISHED:
+					if (s._currentProcess == pi) s._currentProcess = null;
+					s.processFinished(ph);
+					break;
+			}
+			UIController.triggerEvent(name, args);
+		}
 	}
 }

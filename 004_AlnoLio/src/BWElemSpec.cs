@@ -1,20 +1,42 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.Reflection;
 using System.Xml.Serialization;
 
 namespace AlnoLio
 {
+	/// <summary>
+	/// One entry of the tag table: the XML tag, the name shown to designers, the class that the tag
+	/// deserializes to, and optional defaults for its control ("width"/"height" in pixels, "font" as
+	/// the FontConverter writes it).
+	/// </summary>
 	public abstract class BWElemSpec
 	{
 		public string xmlname;
 		public string displayname;
 		public string type;
+		[DefaultValue(0)] public int width;
+		[DefaultValue(0)] public int height;
+		public string font;
 
-		public Assembly getElemAssembly() { throw new NotImplementedException(); }
-		public Type getElemType() { throw new NotImplementedException(); }
-		public Size getDefaultSize(Size def) { throw new NotImplementedException(); }
-		public Font getDefaultFont(Font def) { throw new NotImplementedException(); }
+		/// <summary>
+		/// The assembly whose table named the entry; AlnoLio for the base table.
+		/// </summary>
+		[XmlIgnore] public Assembly _asm;
+
+		public Assembly getElemAssembly() { return _asm ?? typeof(BWElemSpec).Assembly; }
+
+		public Type getElemType() { return getElemAssembly().GetType(type, false); }
+
+		public Size getDefaultSize(Size def) { return width > 0 && height > 0 ? new Size(width, height) : def; }
+
+		public Font getDefaultFont(Font def)
+		{
+			if (string.IsNullOrEmpty(font)) return def;
+			try { return BWFontFactory.get((Font)new FontConverter().ConvertFromInvariantString(font)); }
+			catch (Exception) { return def; }
+		}
 	}
 
 	/// <summary>
