@@ -96,7 +96,8 @@ namespace AlnoLio
 			if (evt == null || evt.Method == null || _session == null) return null;
 			if (_session.IsInTransaction && !passComBusy(evt)) return null;
 			BWMethod m = evt.parse(getPropChain());
-			m.Args = getEventParams(this, evt, arg, m.Args);
+			ArrayList args = getEventParams(this, evt, arg, m.Args);
+			if (args != m.Args) m.Args = args;
 			if (m.Type == EventType.xmlrpc && string.IsNullOrEmpty(m.Host))
 			{
 				BWCmdEntry ce = new BWCmdEntry(_session, this, evt, 0, BWCmdEntry.CmdMode.User,
