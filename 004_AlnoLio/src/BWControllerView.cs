@@ -152,5 +152,51 @@ namespace AlnoLio
 			}
 			UIController.triggerEvent(name, args);
 		}
+
+		/// <summary>
+		/// The main window's toolbar, as a dialog toolbar's setToolbarItems: &lt;add&gt; toolbar items,
+		/// ids in &lt;remove&gt;, &lt;enable&gt;, &lt;disable&gt;, &lt;check&gt;, &lt;uncheck&gt;, and &lt;property name= value=&gt;.
+		/// </summary>
+		public void cmd_setToolbarItems(XmlNode cmd, XmlNodeList cmdParams)
+		{
+			BWSession s = sessionOf(cmd);
+			string[] ids;
+			foreach (XmlNode n in XMLUtils.selectNodes(cmd, "add", "*"))
+			{
+				BWToolbarElement e = BWToolbar.createItem(n, s);
+				if (e != null) UIController.addToolbarItem(e.item);
+			}
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "remove", "id")) UIController.removeToolbarItems(ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "enable", "id")) UIController.setToolbarItemsEnabled(true, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "disable", "id")) UIController.setToolbarItemsEnabled(false, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "check", "id")) UIController.setToolbarItemsChecked(true, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "uncheck", "id")) UIController.setToolbarItemsChecked(false, ids);
+			foreach (XmlNode n in XMLUtils.selectNodes(cmd, "property"))
+			{
+				string name = XMLUtils.getAttrVal(n, "name"), value = XMLUtils.getAttrVal(n, "value");
+				if (name != null && XMLUtils.trySelectNodeVals(n, out ids, "id")) UIController.setToolbarItemsProperty(name, value, ids);
+			}
+		}
+
+		/// <summary>
+		/// The main window's menu "menu": &lt;add&gt; menu items (mi, mci, msub, msep), ids in &lt;remove&gt;,
+		/// &lt;enable&gt;, &lt;disable&gt;, &lt;check&gt; and &lt;uncheck&gt;.
+		/// </summary>
+		public void cmd_setMenuItems(XmlNode cmd, XmlNodeList cmdParams)
+		{
+			BWSession s = sessionOf(cmd);
+			string menu = XMLUtils.getAttrVal(cmd, "menu", string.Empty);
+			string[] ids;
+			foreach (XmlNode n in XMLUtils.selectNodes(cmd, "add", "*"))
+			{
+				BWMenuElement e = BWMenuElement.create(n);
+				if (e != null) UIController.addMenuItem(e, menu, s);
+			}
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "remove", "id")) UIController.removeMenuItems(ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "enable", "id")) UIController.setMenuItemsEnabled(true, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "disable", "id")) UIController.setMenuItemsEnabled(false, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "check", "id")) UIController.setMenuItemsChecked(true, ids);
+			if (XMLUtils.trySelectNodeVals(cmd, out ids, "uncheck", "id")) UIController.setMenuItemsChecked(false, ids);
+		}
 	}
 }

@@ -1,0 +1,49 @@
+using System;
+using System.Windows.Forms;
+using AlnoLio;
+using BWXmlRpcClient;
+
+namespace QuadaTecApp
+{
+	/// <summary>
+	/// The client program's start.
+	/// </summary>
+	public static class Program
+	{
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			MainForm f = boot();
+			if (f == null) return;
+			f.Shown += (o, e) => f.showLogin();
+			Application.Run(f);
+		}
+
+		/// <summary>
+		/// The boot steps up to the main window: the update check (the updater, when it ran,
+		/// restarts the program, so this instance ends), the configs, the type registry, the local
+		/// services, the main window with its controller, the satellite tools, the device scale,
+		/// the accelerator keys and the window's stored bounds. Null when an update ran.
+		/// </summary>
+		public static MainForm boot()
+		{
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(false);
+			if (BWSysUtils.checkForUpdate()) return null;
+			BWConfig.getEncoding();
+			BWSubsys.Default.isValid();
+			BWRuntime.init();
+			BWHttpResourceServer.Default.start();
+			BWHotKeyHook.init();
+			SkyBound.init();
+			BWAppServiceProxy.Default.start();
+			BWClient.setAllowUnsafeHeaderParsing();
+			MainForm f = new MainForm();
+			BWSysUtils.startSatelliteTools(f.Controller);
+			BWSubsys.initDeviceScale(f);
+			BWKeyHook.processAccels(f);
+			f.restoreView();
+			return f;
+		}
+	}
+}
