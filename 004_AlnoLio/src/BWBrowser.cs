@@ -179,8 +179,8 @@ namespace AlnoLio {
             return typeof(UserControl);
         }
 
-        private WebBrowser getCtrl() {
-            return (WebBrowser)_ctrl;
+        private BWWebBrowser getCtrl() {
+            return (BWWebBrowser)_ctrl;
         }
 
         public override Control beginEdit(Control parent, Control ctrl, XmlNode content, string id, Point p) {

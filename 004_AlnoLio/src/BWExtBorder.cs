@@ -9,7 +9,14 @@ namespace AlnoLio
 		[XmlAttribute("id")] public string Id;
 		[XmlAttribute("width")] public int _width = 1;
 
-		public void consolidateWidth() { throw new NotImplementedException(); }
+		/// <summary>
+		/// Settles the width before the control takes it as its inset on every side (BorderInset,
+		/// the entry height patch): a negative width counts as none.
+		/// </summary>
+		public void consolidateWidth()
+		{
+			if (_width < 0) _width = 0;
+		}
 
 		public static bool isDefault(BWExtBorder b) { return b == null; }
 
