@@ -8,7 +8,7 @@ namespace AlnoLio {
 /// Drives the VisualTips library purely through reflection, so it is never referenced at compile
 /// time.
 /// </summary>
-internal class SkyBound: IfcTooltip {
+public class SkyBound: IfcTooltip {
 	/// <summary>
 	/// When configuration is reloaded, the delegate reapplies settings to the provider and renderer
 	/// created by init.

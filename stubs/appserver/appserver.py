@@ -12,9 +12,10 @@ from xml.sax.saxutils import escape
 from xmlrpc.client import Binary, Fault
 from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
 
-# Dialog-level commands are not settled yet: wire names of the id-less cmds (the View runs cmd_<name>).
+# Wire names of the id-less cmds (the client's view runs cmd_<name>).
 OPEN_DIALOG_CMD = "openDialog"
 CLOSE_DIALOG_CMD = "closeDialog"
+PROCESS_EVENT_CMD = "processEvent"
 REPLY_ROOT = "response"
 SUCCESS, LOGIN_FAILED, SESSION_INVALID, SERVER_BUSY_UPDATING = 0, -2, -3, -10
 RUNNING = 1
@@ -113,20 +114,34 @@ def start(s, cid):
         return -1
     _next["hPrc"] += 1
     h = _next["hPrc"]
-    s.procs[h] = {"handle": h, "classId": cid, "name": p.get("name", cid), "state": RUNNING}
+    s.procs[h] = {"handle": h, "classId": cid, "name": p.get("name", cid), "state": RUNNING, "started": time.time()}
     s.cur = h
     return h
+
+def prc_event(s, name, h, **extra):
+    """A process event of BWPrcInfo with the process's parameters as child elements."""
+    p = s.procs.get(h, {"handle": h, "classId": "", "name": ""})
+    params = {"Handle": h, "ID": p["classId"], "DisplayName": p["name"], "Level": 0, "State": p.get("state", 0),
+              "StartTime": int(p.get("started", time.time()) * 1000), "Current": str(h == s.cur).lower(),
+              "VisualizationHints": "stateful"}
+    params.update(extra)
+    body = "".join("<%s>%s</%s>" % (k, escape(str(v)), k) for k, v in params.items())
+    return '<cmd name="%s" event="%s" ph="%d">%s</cmd>' % (PROCESS_EVENT_CMD, name, h, body)
 
 def dialog(s, h):
     p = s.procs.get(h)
     return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
 
 def finish(s, h):
-    if s.procs.pop(h, None) is None:
+    if h not in s.procs:
         return ""
+    out = '<cmd name="%s" ph="%d"/>' % (CLOSE_DIALOG_CMD, h) + prc_event(s, "processFinished", h)
+    s.procs.pop(h)
     s.data.pop(h, None)
     s.cur = max(s.procs) if s.procs else -1
-    return '<cmd name="%s" ph="%d"/>' % (CLOSE_DIALOG_CMD, h)
+    if s.cur > -1:
+        out += prc_event(s, "processUpdated", s.cur)
+    return out
 
 def command(s, cmd, args):
     """Reply fragments for one command; the client's fixed process commands act on the session first."""
@@ -137,9 +152,11 @@ def command(s, cmd, args):
         cmd, args = "initProcess", [num]
     if cmd == "initProcess" and num in s.procs:
         s.cur = num
-        out = '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+        out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
+        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
         s.cur = num
+        out = prc_event(s, "processUpdated", num)
     elif cmd in ("cancelProcess", "B_CAN"):
         out = finish(s, num if cmd == "cancelProcess" else s.cur)
     out += frags(s, cmd, args)

@@ -1,0 +1,479 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using AlnoLio;
+using BWXmlRpcClient;
+
+namespace QuadaTecApp
+{
+	/// <summary>
+	/// The main window and the controller's UI: menu and toolbar (with the items that the server
+	/// adds), the process tabs, the view that shows the dialogs, and a status bar with status text,
+	/// progress and the connection.
+	/// </summary>
+	public class MainForm : Form, BWControllerUIIfc
+	{
+		private readonly MenuStrip _menu = new MenuStrip();
+		private readonly ToolStripMenuItem _mFile = new ToolStripMenuItem("&Datei");
+		private readonly ToolStripMenuItem _mProcesses = new ToolStripMenuItem("&Prozesse");
+		private readonly ToolStripMenuItem _mLogout = new ToolStripMenuItem("&Abmelden");
+		private readonly ToolStripMenuItem _mExit = new ToolStripMenuItem("&Beenden");
+		private readonly ToolStrip _toolbar = new ToolStrip();
+		private readonly ToolStripButton _tbBack = new ToolStripButton("Zurück");
+		private readonly ToolStripButton _tbCancel = new ToolStripButton("Abbrechen");
+		private readonly BWExtTabStrip _tabs = new BWExtTabStrip();
+		private readonly BWControllerView _view = new BWControllerView();
+		private readonly StatusStrip _status = new StatusStrip();
+		private readonly ToolStripStatusLabel _stText = new ToolStripStatusLabel();
+		private readonly ToolStripProgressBar _stProgress = new ToolStripProgressBar();
+		private readonly ToolStripStatusLabel _stConn = new ToolStripStatusLabel();
+		private readonly Dictionary<string, BWExtTab> _prcTabs = new Dictionary<string, BWExtTab>();
+		private readonly BWController _ctrl;
+		private bool _exiting;
+		private int _inactive;
+
+		public BWController Controller { get { return _ctrl; } }
+
+		public MainForm()
+		{
+			Text = "QuadaTec";
+			ClientSize = new Size(900, 600);
+			_mLogout.Click += (o, e) => logout();
+			_mExit.Click += (o, e) => exit();
+			_mFile.DropDownItems.AddRange(new ToolStripItem[] { _mProcesses, new ToolStripSeparator(), _mLogout, _mExit });
+			_menu.Items.Add(_mFile);
+			_tbBack.Name = "back";
+			_tbCancel.Name = "cancel";
+			_tbBack.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null) pi.back(_ctrl); };
+			_tbCancel.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null) pi.cancel(_ctrl); };
+			_toolbar.Items.AddRange(new ToolStripItem[] { _tbBack, _tbCancel, new ToolStripSeparator() });
+			_tabs.Tabs.OnSelectRequest += selectTab;
+			_tabs.Tabs.OnCloseRequest += closeTab;
+			_stText.Spring = true;
+			_stText.TextAlign = ContentAlignment.MiddleLeft;
+			_stProgress.Visible = false;
+			_status.Items.AddRange(new ToolStripItem[] { _stText, _stProgress, _stConn });
+			_view.Dock = DockStyle.Fill;
+			Controls.Add(_view);
+			Controls.Add(_tabs);
+			Controls.Add(_toolbar);
+			Controls.Add(_menu);
+			Controls.Add(_status);
+			MainMenuStrip = _menu;
+			_ctrl = new BWController(this, _view);
+			setConnectedState(false);
+		}
+
+		/// <summary>
+		/// The window's bounds and state as the last run left them.
+		/// </summary>
+		public void restoreView()
+		{
+			Rectangle r = BWXmlAppSettings.Default.getViewBounds(Rectangle.Empty);
+			if (!r.IsEmpty)
+			{
+				StartPosition = FormStartPosition.Manual;
+				Bounds = r;
+			}
+			FormWindowState st = BWXmlAppSettings.Default.getViewState(FormWindowState.Normal);
+			WindowState = st == FormWindowState.Minimized ? FormWindowState.Normal : st;
+		}
+
+		protected override void OnFormClosing(FormClosingEventArgs e)
+		{
+			if (WindowState == FormWindowState.Normal) BWXmlAppSettings.Default.storeView(this);
+			else
+			{
+				BWXmlAppSettings.Default.setViewState(WindowState);
+				BWXmlAppSettings.Default.save();
+			}
+			_exiting = true;
+			if (_ctrl.MainSession != null) _ctrl.logout(BWSession.LogoutState.UserClose);
+			base.OnFormClosing(e);
+		}
+
+		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+		{
+			Control focus = null;
+			BWSysUtils.getFocusedControl(this, ref focus);
+			if (BWHotKeyHook.process(this, focus ?? ActiveControl, keyData)) return true;
+			return base.ProcessCmdKey(ref msg, keyData);
+		}
+
+		private void ui(MethodInvoker d)
+		{
+			if (IsDisposed) return;
+			if (InvokeRequired) BeginInvoke(d);
+			else d();
+		}
+
+		private void uiSync(MethodInvoker d)
+		{
+			if (IsDisposed) return;
+			if (InvokeRequired) base.Invoke(d);
+			else d();
+		}
+
+		private void setConnectedState(bool connected)
+		{
+			_mProcesses.Enabled = connected;
+			_mLogout.Enabled = connected;
+			_tbBack.Enabled = connected;
+			_tbCancel.Enabled = connected;
+		}
+
+		#region login
+		/// <summary>
+		/// Asks for server, user, password and language and logs in on a worker thread, so that the
+		/// window shows the server's update progress meanwhile; a failed login asks again.
+		/// </summary>
+		public void showLogin()
+		{
+			if (_exiting || IsDisposed) return;
+			string url = BWXmlAppSettings.Default.getValue(BWConfig.Com.getValue("http://127.0.0.1:8090/", "xmlrpc", "server"), "login", "url");
+			string user = BWXmlAppSettings.Default.getValue(string.Empty, "login", "user");
+			using (LoginDlg d = new LoginDlg(url, user))
+			{
+				if (d.ShowDialog(this) != DialogResult.OK)
+				{
+					exit();
+					return;
+				}
+				setBusy("Anmeldung an " + d.Url + " ...");
+				string u = d.Url, us = d.User, pw = d.Password;
+				BWLang.Code lang = d.Lang;
+				new Thread(() => login(u, us, pw, lang)) { IsBackground = true }.Start();
+			}
+		}
+
+		private void login(string url, string user, string passwd, BWLang.Code lang)
+		{
+			BWSession s = _ctrl.login(url, user, passwd, (int)lang, null, null);
+			ui(delegate
+			{
+				setIdle();
+				if (s == null)
+				{
+					showLogin();
+					return;
+				}
+				updateUserData(passwd, user, false, false);
+				setConnectedState(true);
+				fillProcessMenu(s);
+			});
+		}
+
+		/// <summary>
+		/// The Processes menu lists the processes that the server offers; choosing one starts it.
+		/// </summary>
+		private void fillProcessMenu(BWSession s)
+		{
+			_mProcesses.DropDownItems.Clear();
+			ClassList cl = s.getAvailableProcesses("*");
+			if (cl == null || cl.Classes == null) return;
+			foreach (ClassInfo ci in cl.Classes)
+			{
+				ToolStripMenuItem mi = new ToolStripMenuItem(ci.Name) { Name = "prc_" + ci.ID, ToolTipText = ci.Description };
+				string id = ci.ID;
+				mi.Click += (o, e) => s.startProcess(id, null);
+				_mProcesses.DropDownItems.Add(mi);
+			}
+		}
+
+		private void logout()
+		{
+			new Thread(() => _ctrl.logout(BWSession.LogoutState.UserLogout)) { IsBackground = true }.Start();
+		}
+
+		private void exit()
+		{
+			_exiting = true;
+			Close();
+			BWSysUtils.exitSystem();
+		}
+		#endregion
+
+		#region process tabs
+		private static string tabKey(Hashtable args)
+		{
+			return args["gsid"] + "_" + args[BWPrcInfo.EVT_PARAM_PH];
+		}
+
+		private BWPrcInfo currentProcess()
+		{
+			BWExtTab t = _tabs.Tabs.getTab(x => x.IsSelected);
+			if (t != null) return t.CurrentProcess;
+			return _ctrl.CurrentSession != null ? _ctrl.CurrentSession.CurrentProc : null;
+		}
+
+		private bool selectTab(BWExtTab t)
+		{
+			BWPrcInfo pi = t.CurrentProcess;
+			if (pi == null) return false;
+			pi.select(_ctrl);
+			pi.activate(_ctrl);
+			return true;
+		}
+
+		private bool closeTab(BWExtTab t)
+		{
+			if (t.CurrentProcess != null) t.CurrentProcess.closeRequest(_ctrl);
+			return false;
+		}
+
+		/// <summary>
+		/// Process events: a tab for each process that is a tab item (named and iconed after it), the
+		/// current one selected; a finished process's tab goes.
+		/// </summary>
+		public void triggerEvent(string name, Hashtable args)
+		{
+			ui(delegate
+			{
+				string key = tabKey(args);
+				BWExtTab t;
+				_prcTabs.TryGetValue(key, out t);
+				switch (name)
+				{
+					case BWPrcInfo.EVT_PROCESS_CREATED:
+					case BWPrcInfo.EVT_PROCESS_STARTED:
+					case BWPrcInfo.EVT_PROCESS_UPDATED:
+						BWSession s = _ctrl.getSessionByGlobalID(int.Parse(args["gsid"].ToString()));
+						BWPrcInfo pi = s != null ? s.getProcess(int.Parse(args[BWPrcInfo.EVT_PARAM_PH] as string ?? "-1")) : null;
+						if (pi == null || !pi.isTabItem()) return;
+						if (t == null)
+						{
+							t = new BWExtTab(pi.DspName);
+							_prcTabs[key] = t;
+							_tabs.Tabs.add(t);
+						}
+						t.CurrentProcess = pi;
+						t.Text = pi.DspName;
+						if (!string.IsNullOrEmpty(pi.IconSrc)) t.BackgroundImage = pi.getImage(s);
+						if (pi.IsCurrent) _tabs.Tabs.select(true, x => x == t);
+						setTitle(pi.DspName);
+						break;
+					case BWPrcInfo.EVT_PROCESS_FINISHED:
+						if (t != null)
+						{
+							_prcTabs.Remove(key);
+							_tabs.Tabs.removeAll(x => x == t);
+							t.Dispose();
+						}
+						break;
+					case BWPrcInfo.EVT_ERROR:
+						setProcError(args[BWPrcInfo.EVT_PARAM_ERR_NAME] + ": " + args[BWPrcInfo.EVT_PARAM_ERR_DET]);
+						break;
+				}
+			});
+		}
+		#endregion
+
+		#region BWControllerUIIfc
+		public void setIdle()
+		{
+			ui(delegate { Cursor = Cursors.Default; _stText.Text = "Bereit"; _stProgress.Visible = false; });
+		}
+
+		public void setBusy(string cmnt)
+		{
+			ui(delegate { Cursor = Cursors.WaitCursor; _stText.Text = cmnt; });
+		}
+
+		public void sessionDied()
+		{
+			ui(delegate
+			{
+				if (_exiting) return;
+				clearSession();
+				_stConn.Text = "Sitzung beendet";
+				MessageBox.Show(this, "Die Sitzung wurde vom Server beendet.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				showLogin();
+			});
+		}
+
+		public void setComBusy(bool busy)
+		{
+			ui(delegate { UseWaitCursor = busy; });
+		}
+
+		public void setProcStatus(string status) { ui(delegate { _stText.Text = status; _stText.ForeColor = SystemColors.ControlText; }); }
+
+		public void setProcProgress(int perc)
+		{
+			ui(delegate
+			{
+				_stProgress.Visible = perc >= 0 && perc < 100;
+				_stProgress.Value = Math.Max(0, Math.Min(100, perc));
+			});
+		}
+
+		public void setProcError(string error) { ui(delegate { _stText.Text = error; _stText.ForeColor = Color.Red; }); }
+
+		public void addToolbarItem(ToolStripItem i)
+		{
+			ui(delegate
+			{
+				if (!_toolbar.Items.ContainsKey(i.Name)) _toolbar.Items.Add(i);
+			});
+		}
+
+		private void eachItem(ToolStripItemCollection col, string[] ids, Action<ToolStripItem> a)
+		{
+			foreach (string id in ids)
+				foreach (ToolStripItem i in col.Find(id, true)) a(i);
+		}
+
+		public void setToolbarItemsEnabled(bool enabled, params string[] ids) { ui(delegate { eachItem(_toolbar.Items, ids, i => i.Enabled = enabled); }); }
+
+		public void setToolbarItemsChecked(bool state, params string[] ids)
+		{
+			ui(delegate { eachItem(_toolbar.Items, ids, i => { if (i is ToolStripButton) ((ToolStripButton)i).Checked = state; }); });
+		}
+
+		public void setToolbarItemsProperty(string name, string value, params string[] ids)
+		{
+			ui(delegate { eachItem(_toolbar.Items, ids, i => BWSysUtils.setProperty(name, value, i)); });
+		}
+
+		public void removeToolbarItems(params string[] ids) { ui(delegate { eachItem(_toolbar.Items, ids, i => _toolbar.Items.Remove(i)); }); }
+
+		/// <summary>
+		/// A server menu item goes into the top-level menu named subKey, made when it is missing.
+		/// </summary>
+		public void addMenuItem(BWMenuElement elem, string subKey, BWSession s)
+		{
+			ui(delegate
+			{
+				ToolStripMenuItem sub = _menu.Items[subKey] as ToolStripMenuItem;
+				if (sub == null)
+				{
+					sub = new ToolStripMenuItem(subKey) { Name = subKey };
+					_menu.Items.Add(sub);
+				}
+				elem.Session = s;
+				elem.createItem(sub.DropDownItems, null);
+			});
+		}
+
+		public void setMenuItemsEnabled(bool enabled, params string[] ids) { ui(delegate { eachItem(_menu.Items, ids, i => i.Enabled = enabled); }); }
+
+		public void setMenuItemsChecked(bool enabled, params string[] ids)
+		{
+			ui(delegate { eachItem(_menu.Items, ids, i => { if (i is ToolStripMenuItem) ((ToolStripMenuItem)i).Checked = enabled; }); });
+		}
+
+		public void removeMenuItems(params string[] ids)
+		{
+			ui(delegate { eachItem(_menu.Items, ids, i => { if (i.OwnerItem is ToolStripMenuItem) ((ToolStripMenuItem)i.OwnerItem).DropDownItems.Remove(i); else _menu.Items.Remove(i); }); });
+		}
+
+		public void showStatus(string status) { setProcStatus(status); }
+
+		public void showError(string error)
+		{
+			ui(delegate { MessageBox.Show(this, error, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); });
+		}
+
+		public void setTitle(string title) { ui(delegate { Text = string.IsNullOrEmpty(title) ? "QuadaTec" : "QuadaTec - " + title; }); }
+
+		public void setLogo(Image logo)
+		{
+			ui(delegate
+			{
+				try { Icon = Icon.FromHandle(new Bitmap(logo).GetHicon()); }
+				catch (Exception x) { BWLog.warning("logo not shown", x); }
+			});
+		}
+
+		public void setConnected(string uri) { ui(delegate { _stConn.Text = "Verbunden: " + uri; _stConn.ForeColor = SystemColors.ControlText; }); }
+
+		public void showConnectionInfo(string uri, long sid) { ui(delegate { _stConn.Text = uri + " (Sitzung " + sid + ")"; }); }
+
+		public void showConnectionError(string error) { ui(delegate { _stConn.Text = error; _stConn.ForeColor = Color.Red; }); }
+
+		/// <summary>
+		/// Says why the login failed; the login thread waits until the message is closed.
+		/// </summary>
+		public void handleLoginError(BWError.Code error)
+		{
+			string[] par = new string[] { "Anmeldung fehlgeschlagen", error.ToString() };
+			BWError.getErrorTitleAndText(error.ToString(), ref par);
+			uiSync(delegate
+			{
+				setIdle();
+				showConnectionError(par[0]);
+				MessageBox.Show(this, par[1], par[0], MessageBoxButtons.OK, MessageBoxIcon.Warning);
+			});
+		}
+
+		public bool needsButtonRenderPatch() { return false; }
+
+		/// <summary>
+		/// Keeps the server address and the user for the next start; the password is not kept.
+		/// </summary>
+		public void updateUserData(string passwd, string user, bool auto, bool restart)
+		{
+			BWSession s = _ctrl.MainSession;
+			if (s != null) BWXmlAppSettings.Default.setValue(s.Uri, "login", "url");
+			BWXmlAppSettings.Default.setValue(user, "login", "user");
+			BWXmlAppSettings.Default.save();
+		}
+
+		public void loggedOut()
+		{
+			ui(delegate
+			{
+				clearSession();
+				_stConn.Text = "Abgemeldet";
+				if (!_exiting && Visible) showLogin();
+			});
+		}
+
+		private void clearSession()
+		{
+			foreach (BWExtTab t in _prcTabs.Values) t.Dispose();
+			_prcTabs.Clear();
+			_tabs.Tabs.clear();
+			_mProcesses.DropDownItems.Clear();
+			setConnectedState(false);
+			setTitle(null);
+		}
+
+		/// <summary>
+		/// The inactivity lock: the window is locked until the user's password reactivates the
+		/// session; cancelling logs out.
+		/// </summary>
+		public void setInactive()
+		{
+			ui(delegate
+			{
+				BWSession s = _ctrl.MainSession;
+				if (s == null || Interlocked.Exchange(ref _inactive, 1) == 1) return;
+				_view.Enabled = false;
+				try
+				{
+					while (true)
+					{
+						string pw = LoginDlg.askPassword(this, s.User);
+						if (pw == null)
+						{
+							logout();
+							return;
+						}
+						if (s.reactivate(pw)) return;
+						MessageBox.Show(this, "Das Passwort ist falsch.", "Sperre", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					}
+				}
+				finally
+				{
+					_view.Enabled = true;
+					_inactive = 0;
+				}
+			});
+		}
+		#endregion
+	}
+}
