@@ -527,8 +527,8 @@ namespace BWImageCapture
                                               ImageLockMode.ReadWrite,
                                               img.PixelFormat);
 
-                   // Keeps pixels inside the range and blacks out the rest, so only dark areas
-                   // (each channel 0..50) remain as blobs.
+                   // Blacks out the pixels inside the range (each channel 0..50), so only the
+                   // lighter areas, such as a page on a dark ground, remain as blobs.
                    colorFilter.FillOutsideRange = false;
 
                     // filter for distinct colors
