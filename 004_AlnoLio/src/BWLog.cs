@@ -334,6 +334,22 @@ namespace AlnoLio
 			}
 		}
 
+		/// <summary>
+		/// The debug file log (Subsys debug/pathname) with the levels that debug/loglevel names,
+		/// e.g. "error,warning,bml": it takes the messages, each command sent, and each command
+		/// unit answered with its response and timings (total, client, network, server).
+		/// </summary>
+		public static void initFileLog () {
+			string lvl = BWSubsys.Default.getValue ("", "debug", "loglevel");
+			if (lvl.Length == 0 || string.IsNullOrEmpty (BWSubsys.Default.getValue ("", "debug", "pathname")))
+				return;
+			foreach (string l in lvl.Split (','))
+				changeLogLevel (l.Trim (), true);
+			OnLogEvent += (l, msg) => dbgFileLog (msg);
+			OnCmdBeginLog += (g, cmd, t, args) => dbgFileLog (string.Format ("[CMD {0}] {1}({2})", g, cmd, args == null ? "" : string.Join (",", args)));
+			OnCUEndLog += (cu, res) => dbgFileLog (string.Format ("[RES {0}] {1}\n{2}", cu.Id, cu, res));
+		}
+
 		public static void	sessionChange (BWSession s) {
 			_currentSession = s;
 			if (OnSessionChangeProxy != null)

@@ -261,6 +261,7 @@ namespace AlnoLio
 
 		private void logEntry(LogErrorEntry cc)
 		{
+			BWLog.log(AlnoLio.LogLevel.robot, cc.format());
 		}
 
 

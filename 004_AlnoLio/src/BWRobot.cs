@@ -56,8 +56,22 @@ namespace AlnoLio
 			set{_record = value;}
 		}
 
+		/// <summary>
+		/// Left clicks in the main view, while recording.
+		/// </summary>
+		private FilterBase _mouse;
+
+		/// <summary>
+		/// The sessions' robot log (each command sent, each response received) is handed to
+		/// traceCmd and traceResponse; the session thread and the mouse share the writer one at a
+		/// time.
+		/// </summary>
 		public BWRobot()
-		{ }
+		{
+			BWLog.OnRobotBeginCmdLog += delegate(Guid g, BWCmdEntry cmd) { lock(this) traceCmd(cmd); };
+			BWLog.OnRobotEndCmdLog += delegate(Guid g, string res) { lock(this) traceResponse(res); };
+			BWLog.changeLogLevel(LogLevel.robot, true);
+		}
 
 		public void startRecord(string name)
 		{
@@ -66,6 +80,15 @@ namespace AlnoLio
 				Record = true;
 				_writer = new BWLogWriter(name);
 				BWController._globalDict["RobotMode"] = "record";
+				BWController ctrl = BWSysUtils.getGlobalValue<BWController>("MainController", null);
+				// The filter belongs to the view's (UI) thread.
+				if(ctrl != null)
+					BWSysUtils.uiOp(ctrl.View, delegate()
+					{
+						if(_mouse == null)
+							_mouse = new FilterBase("ROBOT", onMouseDown, 0x0201);
+						_mouse.start(ctrl.View);
+					});
 			}
 		}
 
@@ -73,11 +96,31 @@ namespace AlnoLio
 		{
 			if(_writer != null)
 			{
+				if(_mouse != null)
+					_mouse.stop(null);
 				Record = false;
-				this._writer.close();
-				_writer = null;
+				lock(this)
+				{
+					this._writer.close();
+					_writer = null;
+				}
 				BWController._globalDict.Remove("RobotMode");
 			}
+		}
+
+		/// <summary>
+		/// A click is logged at its place in the view; a click on a widget with server events is
+		/// not, as the command it sends is logged (and played back) as a trigger. The click goes on.
+		/// </summary>
+		private bool onMouseDown(ref Message m)
+		{
+			Control c = Control.FromHandle(m.HWnd);
+			while(c != null && !(c.Tag is BWCtrl))
+				c = c.Parent;
+			BWController ctrl = BWSysUtils.getGlobalValue<BWController>("MainController", null);
+			if(ctrl != null && (c == null || ((BWCtrl)c.Tag)._events == null))
+				lock(this) logMouseEvent(ctrl.View.PointToClient(Control.MousePosition));
+			return false;
 		}
 
 		public void traceCmd(BWCmdEntry cmd)
@@ -119,8 +162,8 @@ namespace AlnoLio
 		}
 
 		/// <summary>
-		/// Writes "method(a,b,c)" plus a line break, which traceCmd trims. Mode 0 is a command and
-		/// any other mode is a trigger.
+		/// Writes "method(a,b,c)" plus a line break, which traceCmd trims. A user's command is a
+		/// trigger (playback posts it again); any other is a command that playback waits for.
 		/// </summary>
 		public static LogEntryType formatCmd(BWCmdEntry cmd, StringBuilder sb)
 		{
@@ -134,7 +177,7 @@ namespace AlnoLio
 					sb.Append(',');
 			}
 			sb.AppendLine(")");
-			return (cmd._cmdMode == 0) ? LogEntryType.command : LogEntryType.trigger;
+			return (cmd._cmdMode == BWCmdEntry.CmdMode.User) ? LogEntryType.trigger : LogEntryType.command;
 		}
 
 		public static LogEntryType formatMouseEvent(Point p, StringBuilder sb)

@@ -1230,6 +1230,8 @@ namespace AlnoLio
             // This must run last: it drops the unit from the pending list and may end the
             // transaction, which re-enables input that filterMessage has been blocking.
             requestReturned(cu);
+            // The robot sees the response once input is free again, so a playback's next click passes.
+            BWLog.endRobotCmdLog(cu.Id, s);
 
             return success;
         }
@@ -1284,6 +1286,8 @@ namespace AlnoLio
 
             addPendingRequest(cu);
 
+            foreach (BWCmdEntry cmd in cmds)
+                BWLog.beginRobotCmdLog(cu.Id, cmd);
             BWLog.beginCULog(cu);
             cu.beginCall();
             try
@@ -1330,6 +1334,7 @@ namespace AlnoLio
             }
             BWLog.endCULog(cu, s);
             requestReturned(cu);
+            BWLog.endRobotCmdLog(cu.Id, s);
 
             return success;
         }

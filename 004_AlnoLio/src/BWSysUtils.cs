@@ -439,8 +439,7 @@ namespace AlnoLio
         }
 
         /// <summary>
-        /// The indexer throws if "RobotMode" was never set in the dictionary, and only an exact
-        /// "play" value counts.
+        /// A missing "RobotMode" reads null; only an exact "play" value counts.
         /// </summary>
         public static bool isAutoClientPlay()
         {

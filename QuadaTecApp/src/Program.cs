@@ -21,9 +21,10 @@ namespace QuadaTecApp
 
 		/// <summary>
 		/// The boot steps up to the main window: the update check (the updater, when it ran,
-		/// restarts the program, so this instance ends), the configs, the type registry, the local
-		/// services, the main window with its controller, the satellite tools, the device scale,
-		/// the accelerator keys and the window's stored bounds. Null when an update ran.
+		/// restarts the program, so this instance ends), the configs, the debug file log, the type
+		/// registry, the local services, the main window with its controller, the satellite tools,
+		/// the device scale, the accelerator keys and the window's stored bounds. Null when an
+		/// update ran.
 		/// </summary>
 		public static MainForm boot()
 		{
@@ -32,6 +33,7 @@ namespace QuadaTecApp
 			if (BWSysUtils.checkForUpdate()) return null;
 			BWConfig.getEncoding();
 			BWSubsys.Default.isValid();
+			BWLog.initFileLog();
 			BWRuntime.init();
 			BWHttpResourceServer.Default.start();
 			BWHotKeyHook.init();

@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
-replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
+dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable,
+timing), replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for
+the next longPollRequest), resources/<relUrl>, data/<id> (process data).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
 import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
 from socketserver import ThreadingMixIn
@@ -174,10 +174,25 @@ def long_poll(s):
     return out
 
 def reply(sid, cmds):
+    t0 = time.time()
     with COND:
-        s = ses(sid)
-        out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
-        return encode("<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT))
+        s, t1, spent = ses(sid), time.time(), [0.0]
+        def run(c, a):
+            t = time.time()
+            out = command(s, c, list(a or []))
+            spent[0] += time.time() - t
+            return out
+        out = "".join(long_poll(s) if c == "longPollRequest" else run(c, a) for c, a in cmds)
+        return encode("<%s%s>%s</%s>" % (REPLY_ROOT, timing(t0, t1, spent[0]), out, REPLY_ROOT))
+
+def timing(t0, t1, spent):
+    """With --timing, the reply root's server times in ms: processingTime (the whole call), chunkExecutionTime
+    (since the session was free, long-poll wait included), cmdExecutionTime (in the commands)."""
+    if not CFG.get("timing"):
+        return ""
+    ms = lambda t: int(t * 1000)
+    now = time.time()
+    return ' processingTime="%d" chunkExecutionTime="%d" cmdExecutionTime="%d"' % (ms(now - t0), ms(now - t1), ms(spent))
 
 @bws("getServerState")
 def get_server_state():
@@ -375,6 +390,7 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--timing", action="store_true", help="replies carry the server's times (processingTime ...)")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -382,6 +398,7 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
+    CFG["timing"] = a.timing or CFG.get("timing", False)
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)

@@ -1,0 +1,75 @@
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using AlnoLio;
+using Xunit;
+
+// The tests that log in share the process-wide log, robot and main controller: one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class RobotTests
+{
+    static BWDialog openCounter(BWController ctrl, string url)
+    {
+        BWSession s = ctrl.login(url, "demo", "demo", 0, null, null);
+        s.startProcess("counter", null);
+        Assert.True(AppServer.waitFor(() => ctrl.DlgContainer.CurrentDialog != null));
+        return ctrl.DlgContainer.CurrentDialog;
+    }
+
+    static void count(BWDialog d, int n)
+    {
+        ((Button)d.lookupElement("btnCount")._ctrl).PerformClick();
+        Control lbl = d.lookupElement("lblCount")._ctrl;
+        Assert.True(AppServer.waitFor(() => lbl.Text == "Pressed " + n + " times."), lbl.Text);
+    }
+
+    static LogErrorEntry[] play(BWController ctrl, string dir)
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml("<robot><record>" + Path.Combine(dir, "rec") + "</record><result>" + Path.Combine(dir, "result")
+            + "</result><realtime>false</realtime><logLevel>Diffs</logLevel></robot>");
+        LogErrorEntry[] res = null;
+        PlaybackReady ready = (cfg, errs) => { res = errs; BWRobot.Default.dumpResult(errs); };
+        BWRobot.Default.OnPlaybackReady += ready;
+        BWRobot.Default.play(null, new BWXmlConfig(doc.DocumentElement), ctrl);
+        Assert.True(AppServer.waitFor(() => res != null));
+        BWRobot.Default.OnPlaybackReady -= ready;
+        return res;
+    }
+
+    /// <summary>
+    /// A click on Count is recorded with the server's reply; played back in a new session (the
+    /// same reply) it compares equal, played back again there (the server counts on) it reports the
+    /// changed reply, in the result file too.
+    /// </summary>
+    [Fact]
+    public void RecordPlayCompare()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "robot-" + System.Guid.NewGuid());
+        Directory.CreateDirectory(dir);
+        using (AppServer srv = new AppServer())
+        {
+            BWController ctrl = new BWController(null, null);
+            BWDialog d = openCounter(ctrl, srv.Url);
+            BWRobot.Default.startRecord(Path.Combine(dir, "rec"));
+            Assert.Equal("record", BWController._globalDict["RobotMode"]);
+            count(d, 1);
+            BWRobot.Default.stopRecord();
+            ctrl.logout(BWSession.LogoutState.UserLogout);
+
+            d = openCounter(ctrl, srv.Url);
+            Assert.Empty(play(ctrl, dir));
+            Assert.True(File.Exists(Path.Combine(dir, "result-0.bpr")));
+
+            LogErrorEntry e = Assert.Single(play(ctrl, dir));
+            Assert.Contains("Pressed 1 times.", e._corg);
+            Assert.Contains("Pressed 2 times.", e._ccur);
+            Assert.Equal("count()", e._triggerCmd);
+            Assert.Equal(e._corg.IndexOf("1 times"), e._pos);
+            Assert.True(File.Exists(Path.Combine(dir, "result-1.bpr")));
+            ctrl.logout(BWSession.LogoutState.UserLogout);
+        }
+        Directory.Delete(dir, true);
+    }
+}
