@@ -5,7 +5,7 @@ dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, min
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
 next longPollRequest), resources/<relUrl>, data/<id> (process data).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
+import argparse, base64, binascii, fnmatch, gzip, struct, json, mimetypes, os, re, threading, time
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
@@ -143,8 +143,29 @@ def finish(s, h):
         out += prc_event(s, "processUpdated", s.cur)
     return out
 
+def image_args(cmd, args):
+    """Arguments holding base64 image data (a widget's submitted photo) are logged with their size and
+    handed on as that size, e.g. "51234 bytes, PNG 400x300"."""
+    out = []
+    for i, a in enumerate(args):
+        data = b""
+        if isinstance(a, str) and len(a) > 64:
+            try:
+                data = base64.b64decode(a, validate=True)
+            except (binascii.Error, ValueError):
+                pass
+        if data.startswith(b"\x89PNG\r\n\x1a\n") and len(data) >= 24:
+            a = "%d bytes, PNG %dx%d" % ((len(data),) + struct.unpack(">II", data[16:24]))
+        elif data.startswith(b"\xff\xd8"):
+            a = "%d bytes, JPEG" % len(data)
+        if data and a is not args[i]:
+            log("  image data in %s arg %d: %s" % (cmd, i, a))
+        out.append(a)
+    return out
+
 def command(s, cmd, args):
     """Reply fragments for one command; the client's fixed process commands act on the session first."""
+    args = image_args(cmd, args)
     s.counts[cmd] = s.counts.get(cmd, 0) + 1
     out, num = "", (int(args[0]) if args and str(args[0]).lstrip("-").isdigit() else s.cur)
     if cmd == "startProcess" and args:
