@@ -337,7 +337,8 @@ namespace AlnoLio
 		/// <summary>
 		/// The debug file log (Subsys debug/pathname) with the levels that debug/loglevel names,
 		/// e.g. "error,warning,bml": it takes the messages, each command sent, and each command
-		/// unit answered with its response and timings (total, client, network, server).
+		/// unit answered with its response and timings (total, client, network, server; then each
+		/// cmd_ method as target,method,lookup ms,run ms).
 		/// </summary>
 		public static void initFileLog () {
 			string lvl = BWSubsys.Default.getValue ("", "debug", "loglevel");
@@ -347,7 +348,8 @@ namespace AlnoLio
 				changeLogLevel (l.Trim (), true);
 			OnLogEvent += (l, msg) => dbgFileLog (msg);
 			OnCmdBeginLog += (g, cmd, t, args) => dbgFileLog (string.Format ("[CMD {0}] {1}({2})", g, cmd, args == null ? "" : string.Join (",", args)));
-			OnCUEndLog += (cu, res) => dbgFileLog (string.Format ("[RES {0}] {1}\n{2}", cu.Id, cu, res));
+			OnCUEndLog += (cu, res) => dbgFileLog (string.Format ("[RES {0}] {1} methods: {2}\n{3}", cu.Id, cu,
+				cu.MthProfiles == null ? "" : string.Join ("#", cu.MthProfiles.ConvertAll (p => p.serializeBIntern ())), res));
 		}
 
 		public static void	sessionChange (BWSession s) {

@@ -208,11 +208,18 @@ namespace AlnoLio
 			this.play((cfg != null) ? cfg.getValue("bwrecord", "record") : name, ctrl);
 		}
 
+		/// <summary>
+		/// The first entries play under the same lock as the sessions' trace, so a response that
+		/// arrives meanwhile waits for them.
+		/// </summary>
 		public void play(string name, BWController ctrl)
 		{
-			if(_reader == null)
-				preparePlay(name);
-			_reader.play(ctrl);
+			lock(this)
+			{
+				if(_reader == null)
+					preparePlay(name);
+				_reader.play(ctrl);
+			}
 		}
 
 		/// <summary>

@@ -31,11 +31,19 @@ class Example {
         return cond();
     }
 
+    // Runs act and waits until the robot has seen a reply holding mark: the client is idle again (input is blocked until then).
+    static void andReply(Action act, string mark) {
+        string res = null;
+        LogRobotEndCmdDelegate seen = (g, r) => res = r;
+        BWLog.OnRobotEndCmdLog += seen;
+        act();
+        waitFor(() => res != null && res.Contains(mark));
+        BWLog.OnRobotEndCmdLog -= seen;
+    }
+
     static BWDialog openCounter(BWController ctrl, string url) {
-        BWDialog old = ctrl.DlgContainer.CurrentDialog;
         BWSession s = ctrl.login(url, "demo", "demo", 0, null, null);
-        s.startProcess("counter", null);
-        waitFor(() => ctrl.DlgContainer.CurrentDialog != old);
+        andReply(() => s.startProcess("counter", null), "dlgCounter");
         return ctrl.DlgContainer.CurrentDialog;
     }
 
@@ -43,38 +51,39 @@ class Example {
         string url = args[0], dir = Path.GetFullPath(args.Length > 1 ? args[1] : "robot"), rec = Path.Combine(dir, "rec");
         Directory.CreateDirectory(dir);
         BWController ctrl = f.Controller;
+        BWRobot robot = BWRobot.Default; // from here on the sessions' commands and responses reach the robot
         BWDialog d = openCounter(ctrl, url);
-        BWRobot.Default.startRecord(rec);
+        robot.startRecord(rec);
         Console.WriteLine("recording to {0}.bra, RobotMode={1}", rec, BWController._globalDict["RobotMode"]);
         if (args.Length > 2) Thread.Sleep(int.Parse(args[2]) * 1000);
         else for (int i = 1; i <= 3; i++) {
-            Control b = d.lookupElement("btnCount")._ctrl, lbl = d.lookupElement("lblCount")._ctrl;
-            f.Invoke((MethodInvoker)(() => Win32.LeftClick(b.PointToScreen(new Point(b.Width / 2, b.Height / 2)))));
-            waitFor(() => lbl.Text == "Pressed " + i + " times.");
+            Control b = d.lookupElement("btnCount")._ctrl;
+            andReply(() => f.Invoke((MethodInvoker)(() => Win32.LeftClick(b.PointToScreen(new Point(b.Width / 2, b.Height / 2))))),
+                "Pressed " + i + " times.");
         }
-        BWRobot.Default.stopRecord();
+        robot.stopRecord();
         using (ZipInputStream z = new ZipInputStream(File.OpenRead(rec + ".bra"))) {
             StreamReader r = new StreamReader(z);
             for (ZipEntry e = z.GetNextEntry(); e != null; e = z.GetNextEntry())
                 Console.WriteLine("  {0}: {1}", e.Name, r.ReadToEnd());
         }
         openCounter(ctrl, url); // a second session: its server count starts anew
-        play(ctrl, dir, "new session");
-        play(ctrl, dir, "same session again");
+        play(robot, ctrl, dir, "new session");
+        play(robot, ctrl, dir, "same session again");
         f.Invoke((MethodInvoker)f.Close);
     }
 
-    static void play(BWController ctrl, string dir, string title) {
+    static void play(BWRobot robot, BWController ctrl, string dir, string title) {
         XmlDocument cfg = new XmlDocument();
         cfg.LoadXml("<robot><record>" + Path.Combine(dir, "rec") + "</record><result>" + Path.Combine(dir, "result")
             + "</result><realtime>true</realtime><logLevel>Diffs</logLevel></robot>");
         LogErrorEntry[] res = null;
-        PlaybackReady ready = (c, errs) => { BWRobot.Default.dumpResult(errs); res = errs; };
-        BWRobot.Default.OnPlaybackReady += ready;
-        BWRobot.Default.play(null, new BWXmlConfig(cfg.DocumentElement), ctrl);
+        PlaybackReady ready = (c, errs) => { robot.dumpResult(errs); res = errs; };
+        robot.OnPlaybackReady += ready;
+        robot.play(null, new BWXmlConfig(cfg.DocumentElement), ctrl);
         Console.WriteLine("playing back ({0}), RobotMode={1}", title, BWController._globalDict["RobotMode"]);
         waitFor(() => res != null);
-        BWRobot.Default.OnPlaybackReady -= ready;
+        robot.OnPlaybackReady -= ready;
         Console.WriteLine(res == null ? "  playback did not end" : res.Length == 0 ? "  all responses equal" : res.Length + " difference(s):");
         foreach (LogErrorEntry e in res ?? new LogErrorEntry[0])
             Console.Write(e.format());

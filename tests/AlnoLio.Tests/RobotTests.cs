@@ -4,24 +4,34 @@ using System.Xml;
 using AlnoLio;
 using Xunit;
 
-// The tests that log in share the process-wide log, robot and main controller: one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+/// <summary>
+/// The robot traces every session of the process: its test runs alone, after the others.
+/// </summary>
+[CollectionDefinition("robot", DisableParallelization = true)]
+public class RobotCollection { }
 
+[Collection("robot")]
 public class RobotTests
 {
+    /// <summary>
+    /// Runs act and waits until the robot has seen the reply holding mark (the client is idle
+    /// again).
+    /// </summary>
+    static void andReply(System.Action act, string mark)
+    {
+        string res = null;
+        LogRobotEndCmdDelegate seen = (g, r) => res = r;
+        BWLog.OnRobotEndCmdLog += seen;
+        act();
+        Assert.True(AppServer.waitFor(() => res != null && res.Contains(mark)), res);
+        BWLog.OnRobotEndCmdLog -= seen;
+    }
+
     static BWDialog openCounter(BWController ctrl, string url)
     {
         BWSession s = ctrl.login(url, "demo", "demo", 0, null, null);
-        s.startProcess("counter", null);
-        Assert.True(AppServer.waitFor(() => ctrl.DlgContainer.CurrentDialog != null));
+        andReply(() => s.startProcess("counter", null), "dlgCounter");
         return ctrl.DlgContainer.CurrentDialog;
-    }
-
-    static void count(BWDialog d, int n)
-    {
-        ((Button)d.lookupElement("btnCount")._ctrl).PerformClick();
-        Control lbl = d.lookupElement("lblCount")._ctrl;
-        Assert.True(AppServer.waitFor(() => lbl.Text == "Pressed " + n + " times."), lbl.Text);
     }
 
     static LogErrorEntry[] play(BWController ctrl, string dir)
@@ -30,7 +40,7 @@ public class RobotTests
         doc.LoadXml("<robot><record>" + Path.Combine(dir, "rec") + "</record><result>" + Path.Combine(dir, "result")
             + "</result><realtime>false</realtime><logLevel>Diffs</logLevel></robot>");
         LogErrorEntry[] res = null;
-        PlaybackReady ready = (cfg, errs) => { res = errs; BWRobot.Default.dumpResult(errs); };
+        PlaybackReady ready = (cfg, errs) => { BWRobot.Default.dumpResult(errs); res = errs; };
         BWRobot.Default.OnPlaybackReady += ready;
         BWRobot.Default.play(null, new BWXmlConfig(doc.DocumentElement), ctrl);
         Assert.True(AppServer.waitFor(() => res != null));
@@ -51,14 +61,15 @@ public class RobotTests
         using (AppServer srv = new AppServer())
         {
             BWController ctrl = new BWController(null, null);
+            BWRobot robot = BWRobot.Default;
             BWDialog d = openCounter(ctrl, srv.Url);
-            BWRobot.Default.startRecord(Path.Combine(dir, "rec"));
+            robot.startRecord(Path.Combine(dir, "rec"));
             Assert.Equal("record", BWController._globalDict["RobotMode"]);
-            count(d, 1);
-            BWRobot.Default.stopRecord();
+            andReply(((Button)d.lookupElement("btnCount")._ctrl).PerformClick, "Pressed 1 times.");
+            robot.stopRecord();
             ctrl.logout(BWSession.LogoutState.UserLogout);
 
-            d = openCounter(ctrl, srv.Url);
+            openCounter(ctrl, srv.Url);
             Assert.Empty(play(ctrl, dir));
             Assert.True(File.Exists(Path.Combine(dir, "result-0.bpr")));
 
