@@ -131,7 +131,8 @@ namespace AlnoLio
 
 		/// <summary>
 		/// The back channel of the kind and compression that the login asked for (BChannelType and
-		/// BChannelCompression of the client arguments).
+		/// BChannelCompression of the client arguments; the first of a repeated one counts). The
+		/// comet stream reads comet/&lt;sid&gt; of the server, the path that the websocket takes too.
 		/// </summary>
 		private void openChannel(BWSession s)
 		{
@@ -140,7 +141,7 @@ namespace AlnoLio
 			Match c = Regex.Match(spec, "[?&]BChannelCompression=([^&]*)");
 			BWChannelType ct = BWSysUtils.parseEnum(t.Success ? t.Groups[1].Value : null, BWChannelType.longpoll);
 			BWCompression.Mode cm = BWSysUtils.parseEnum(c.Success ? c.Groups[1].Value : null, BWCompression.Mode.gzip);
-			s.openCometChannel(s.Uri, ct, cm, -1);
+			s.openCometChannel(ct == BWChannelType.stream ? "comet/" + s.SessionID : s.Uri, ct, cm, -1);
 		}
 
 		/// <summary>

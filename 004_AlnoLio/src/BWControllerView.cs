@@ -107,7 +107,8 @@ namespace AlnoLio
 		/// <summary>
 		/// &lt;cmd name="processEvent" event="processCreated"&gt;&lt;Handle&gt;1&lt;/Handle&gt;...&lt;/cmd&gt;: one of BWPrcInfo's
 		/// process events, its parameters as child elements. The session's process list follows
-		/// it, and the UI controller is told.
+		/// it (commandChanged carries the process's parameters with its CurrentStep), and the UI
+		/// controller is told.
 		/// </summary>
 		public void cmd_processEvent(XmlNode cmd, XmlNodeList cmdParams)
 		{
@@ -127,6 +128,7 @@ namespace AlnoLio
 				case BWPrcInfo.EVT_PROCESS_CREATED:
 				case BWPrcInfo.EVT_PROCESS_STARTED:
 				case BWPrcInfo.EVT_PROCESS_UPDATED:
+				case BWPrcInfo.EVT_COMMAND_CHANGED:
 					if (pi == null && ph > -1)
 					{
 						pi = new BWPrcInfo(args);

@@ -1346,7 +1346,10 @@ namespace AlnoLio
                     },
                     delegate (string res, int ratio, int responseTime)
                     {
-                        BWCmdUnit cu = _cometChannel.getCurrentUnit();
+                        // The comet stream keeps no unit of its own, and a dropped channel is no
+                        // longer held here: such a push gets a unit of its own.
+                        IBWChannel ch = _cometChannel;
+                        BWCmdUnit cu = (ch != null ? ch.getCurrentUnit() : null) ?? new BWCmdUnit(BWCmdEntry.createCmd(this, BWLog.MTH_COMET), Guid.NewGuid());
                         BWLog.beginCULog(cu);
                         cu.beginCall(responseTime);
                         cu._ratio = ratio;

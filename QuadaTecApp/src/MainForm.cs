@@ -226,7 +226,9 @@ namespace QuadaTecApp
 
 		/// <summary>
 		/// Process events: a tab for each process that is a tab item (named and iconed after it), the
-		/// current one selected; a finished process's tab goes.
+		/// current one selected and in the title; a finished process's tab goes. A changed command
+		/// shows the process's current step, an error its name and details, and the server's
+		/// session events the session's start and end in the status bar.
 		/// </summary>
 		public void triggerEvent(string name, Hashtable args)
 		{
@@ -240,6 +242,7 @@ namespace QuadaTecApp
 					case BWPrcInfo.EVT_PROCESS_CREATED:
 					case BWPrcInfo.EVT_PROCESS_STARTED:
 					case BWPrcInfo.EVT_PROCESS_UPDATED:
+					case BWPrcInfo.EVT_COMMAND_CHANGED:
 						BWSession s = _ctrl.getSessionByGlobalID(int.Parse(args["gsid"].ToString()));
 						BWPrcInfo pi = s != null ? s.getProcess(int.Parse(args[BWPrcInfo.EVT_PARAM_PH] as string ?? "-1")) : null;
 						if (pi == null || !pi.isTabItem()) return;
@@ -252,8 +255,10 @@ namespace QuadaTecApp
 						t.CurrentProcess = pi;
 						t.Text = pi.DspName;
 						if (!string.IsNullOrEmpty(pi.IconSrc)) t.BackgroundImage = pi.getImage(s);
-						if (pi.IsCurrent) _tabs.Tabs.select(true, x => x == t);
+						if (!pi.IsCurrent) break;
+						_tabs.Tabs.select(true, x => x == t);
 						setTitle(pi.DspName);
+						if (name == BWPrcInfo.EVT_COMMAND_CHANGED) setProcStatus(pi.DspName + ": " + pi.CurrentStep);
 						break;
 					case BWPrcInfo.EVT_PROCESS_FINISHED:
 						if (t != null)
@@ -262,9 +267,16 @@ namespace QuadaTecApp
 							_tabs.Tabs.removeAll(x => x == t);
 							t.Dispose();
 						}
+						if (_prcTabs.Count == 0) setTitle(null);
 						break;
 					case BWPrcInfo.EVT_ERROR:
 						setProcError(args[BWPrcInfo.EVT_PARAM_ERR_NAME] + ": " + args[BWPrcInfo.EVT_PARAM_ERR_DET]);
+						break;
+					case BWPrcInfo.EVT_SESSION_STARTED:
+						setProcStatus("Sitzung " + args[BWPrcInfo.EVT_PARAM_SID] + " gestartet (" + args[BWPrcInfo.EVT_PARAM_DISP_NAME] + ")");
+						break;
+					case BWPrcInfo.EVT_SESSION_FINISHED:
+						setProcStatus("Sitzung " + args[BWPrcInfo.EVT_PARAM_SID] + " beendet");
 						break;
 				}
 			});

@@ -1,11 +1,15 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
-replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
-Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
+dialog XML and their icon and overlay, updatingSeconds, compression none|raw|gzip, channel
+longpoll|stream|websocket (the back channel that the stand-in offers), longPollHoldSeconds,
+gatewayTimeoutSeconds, logicalCloseSeconds, minClientVersion, closeable), replies/<method>.xml (reply to
+a command or event method), replies/<method>.push.xml (queued for the back channel: the next
+longPollRequest, the comet stream GET /comet/<sid> or the websocket ws://host:port/comet/<sid>, in the
+compression that the session asked for at login), resources/<relUrl>, data/<id> (process data).
+Start: python3 stubs/appserver/appserver.py --port 8090 [--channel websocket] stubs/appserver/scenario"""
+import argparse, base64, fnmatch, gzip, hashlib, json, mimetypes, os, re, struct, threading, time
+from urllib.parse import parse_qs
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
@@ -18,7 +22,10 @@ CLOSE_DIALOG_CMD = "closeDialog"
 PROCESS_EVENT_CMD = "processEvent"
 REPLY_ROOT = "response"
 SUCCESS, LOGIN_FAILED, SESSION_INVALID, SERVER_BUSY_UPDATING = 0, -2, -3, -10
+COMM_LOST = -771                      # fault that closes the client's long-poll channel
 RUNNING = 1
+CHANNELS = ("longpoll", "stream", "websocket")
+WS_GUID, WS_LOGICAL_CLOSE = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11", 4002
 
 COND = threading.Condition()          # guards everything below; long polls wait on it
 SESSIONS, METHODS, _tl = {}, {}, threading.local()
@@ -62,6 +69,12 @@ class Session:
     def __init__(self, user, spec):
         self.user, self.spec, self.procs, self.cur = user, spec, {}, -1
         self.queue, self.data, self.uploads, self.counts, self.alive = [], {}, {}, {}, True
+        q = parse_qs((spec or "").split("?", 1)[-1])   # the first of a repeated client arg counts
+        self.channel = (q.get("BChannelType") or ["longpoll"])[0]
+        self.ccomp = (q.get("BChannelCompression") or ["gzip"])[0]
+        if self.ccomp not in ("none", "gzip", "impl"):
+            log("  channel compression %s not served, raw instead" % self.ccomp)
+            self.ccomp = "none"
 
 def ses(sid):
     s = SESSIONS.get(sid)
@@ -114,23 +127,59 @@ def start(s, cid):
         return -1
     _next["hPrc"] += 1
     h = _next["hPrc"]
-    s.procs[h] = {"handle": h, "classId": cid, "name": p.get("name", cid), "state": RUNNING, "started": time.time()}
+    s.procs[h] = {"handle": h, "classId": cid, "name": p.get("name", cid), "state": RUNNING, "started": time.time(),
+                  "steps": []}
     s.cur = h
     return h
 
 def prc_event(s, name, h, **extra):
-    """A process event of BWPrcInfo with the process's parameters as child elements."""
+    """A process event of BWPrcInfo with the process's parameters (icon and overlay from the scenario) as
+    child elements."""
     p = s.procs.get(h, {"handle": h, "classId": "", "name": ""})
+    c = classes().get(p["classId"], {})
     params = {"Handle": h, "ID": p["classId"], "DisplayName": p["name"], "Level": 0, "State": p.get("state", 0),
               "StartTime": int(p.get("started", time.time()) * 1000), "Current": str(h == s.cur).lower(),
-              "VisualizationHints": "stateful"}
+              "VisualizationHints": "stateful", "IconSrc": c.get("icon"), "OverlaySrc": c.get("overlay")}
     params.update(extra)
-    body = "".join("<%s>%s</%s>" % (k, escape(str(v)), k) for k, v in params.items())
+    body = "".join("<%s>%s</%s>" % (k, escape(str(v)), k) for k, v in params.items() if v is not None)
     return '<cmd name="%s" event="%s" ph="%d">%s</cmd>' % (PROCESS_EVENT_CMD, name, h, body)
 
+def session_event(s, sid, name):
+    """sessionStarted / sessionFinished: a process event without a process."""
+    return prc_event(s, name, -1, ID="", DisplayName=s.user, SessionID=sid, Current="false", State=RUNNING)
+
 def dialog(s, h):
+    """The process's current step, or its class's first dialog."""
     p = s.procs.get(h)
+    if p and p["steps"]:
+        return p["steps"][-1][1]
     return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
+
+def steps(s, out):
+    """A root dialog (no owner, not modal) that a reply opens for a process is the process's next step: kept
+    for B_PRV and told by commandChanged (CurrentStep = the dialog's id)."""
+    extra = ""
+    for c in minidom.parseString(("<r>%s</r>" % out).encode("utf-8")).getElementsByTagName("cmd"):
+        d = next((n for n in c.childNodes if n.nodeType == n.ELEMENT_NODE), None)
+        h = int(c.getAttribute("ph") or -1)
+        if c.getAttribute("name") != OPEN_DIALOG_CMD or c.hasAttribute("owner") or d is None \
+                or d.getAttribute("modal") == "true" or h not in s.procs:
+            continue
+        s.procs[h]["steps"].append((d.getAttribute("id"), d.toxml()))
+        extra += prc_event(s, "commandChanged", h, CurrentStep=d.getAttribute("id"))
+    return out + extra
+
+def back(s, h):
+    """B_PRV: the process's previous step opens again; at the first step an error event says so."""
+    p = s.procs.get(h)
+    if p is None:
+        return ""
+    if len(p["steps"]) < 2:
+        return prc_event(s, "error", h, ErrorCode=-1, ErrorName="Back", ErrorDetails="There is no previous step.")
+    p["steps"].pop()
+    sid, xml = p["steps"][-1]
+    return '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, h, xml) + \
+        prc_event(s, "commandChanged", h, CurrentStep=sid)
 
 def finish(s, h):
     if h not in s.procs:
@@ -138,12 +187,13 @@ def finish(s, h):
     out = '<cmd name="%s" ph="%d"/>' % (CLOSE_DIALOG_CMD, h) + prc_event(s, "processFinished", h)
     s.procs.pop(h)
     s.data.pop(h, None)
-    s.cur = max(s.procs) if s.procs else -1
-    if s.cur > -1:
-        out += prc_event(s, "processUpdated", s.cur)
+    if s.cur == h:      # the last started of the others becomes current
+        s.cur = max(s.procs) if s.procs else -1
+        if s.cur > -1:
+            out += prc_event(s, "processUpdated", s.cur)
     return out
 
-def command(s, cmd, args):
+def command(s, cmd, args, sid):
     """Reply fragments for one command; the client's fixed process commands act on the session first."""
     s.counts[cmd] = s.counts.get(cmd, 0) + 1
     out, num = "", (int(args[0]) if args and str(args[0]).lstrip("-").isdigit() else s.cur)
@@ -155,29 +205,171 @@ def command(s, cmd, args):
         out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
         out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
-        s.cur = num
-        out = prc_event(s, "processUpdated", num)
+        old, s.cur = s.cur, num
+        out = (prc_event(s, "processUpdated", old) if old in s.procs and old != num else "") + \
+            prc_event(s, "processUpdated", num)
     elif cmd in ("cancelProcess", "B_CAN"):
         out = finish(s, num if cmd == "cancelProcess" else s.cur)
+    elif cmd == "requestLogout":
+        out = session_event(s, sid, "sessionFinished")
     out += frags(s, cmd, args)
+    out = back(s, s.cur) if cmd == "B_PRV" else steps(s, out)
     if not out:
         log("  (no reply for %s)" % cmd)
     push(s, frags(s, cmd + ".push", args))
     return out
 
-def long_poll(s):
-    end = time.time() + float(CFG.get("longPollHoldSeconds", 3))
+def chan_data(s, text):
+    """A back-channel message in the compression that the session asked for (BChannelCompression): the
+    text's bytes, gzip, or impl (the mode byte 0x66, then gzip)."""
+    data = text.encode("utf-8")
+    if s.ccomp == "gzip":
+        return gzip.compress(data)
+    return b"\x66" + gzip.compress(data) if s.ccomp == "impl" else data
+
+def take_push(s, seconds):
+    """Waits (COND held) until something is queued, the session ends or the time passes; the queued
+    fragments as one reply, or None."""
+    end = time.time() + seconds
     while not s.queue and s.alive and time.time() < end:
         COND.wait(end - time.time())
+    if not s.queue:
+        return None
     out = "".join(s.queue)
     s.queue.clear()
-    return out
+    return "<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT)
+
+def long_poll(s):
+    """longPollRequest: held until something is queued or the hold time passes; a proxy's gateway timeout
+    shorter than that answers HTTP 504 instead of the empty reply."""
+    if CFG["channel"] != "longpoll":
+        raise Fault(COMM_LOST, "communication lost: the stand-in offers the %s channel" % CFG["channel"])
+    hold, gate = float(CFG.get("longPollHoldSeconds", 3)), float(CFG.get("gatewayTimeoutSeconds", 0))
+    out = take_push(s, min(hold, gate) if gate > 0 else hold)
+    if out is None and 0 < gate < hold:
+        _tl.status = 504
+        log("  -> HTTP 504 (gateway timeout after %gs)" % gate)
+    text = out or "<%s></%s>" % (REPLY_ROOT, REPLY_ROOT)
+    return text if s.ccomp == "none" else Binary(chan_data(s, text))
 
 def reply(sid, cmds):
     with COND:
+        if sid not in SESSIONS and [c for c, a in cmds] == ["longPollRequest"]:
+            raise Fault(COMM_LOST, "communication lost: no session %s" % sid)
         s = ses(sid)
-        out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
+        if [c for c, a in cmds] == ["longPollRequest"]:
+            return long_poll(s)
+        out = "".join(command(s, c, list(a or []), sid) for c, a in cmds if c != "longPollRequest")
         return encode("<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT))
+
+def ws_frame(opcode, data):
+    n = len(data)
+    head = struct.pack("!BB", 0x80 | opcode, n) if n < 126 else \
+        struct.pack("!BBH", 0x80 | opcode, 126, n) if n < 65536 else struct.pack("!BBQ", 0x80 | opcode, 127, n)
+    return head + data
+
+def ws_read(f):
+    """One frame from the client (masked): (opcode, payload), or None when the connection ends."""
+    h = f.read(2)
+    if len(h) < 2:
+        return None
+    n = h[1] & 0x7f
+    if n >= 126:
+        n = struct.unpack("!H" if n == 126 else "!Q", f.read(2 if n == 126 else 8))[0]
+    mask = f.read(4) if h[1] & 0x80 else b"\0\0\0\0"
+    data = f.read(n)
+    return h[0] & 0x0f, bytes(b ^ mask[i % 4] for i, b in enumerate(data))
+
+def serve_stream(h, sid, s):
+    """The comet stream: an endless GET answer; raw zero-separated messages, or frames of an Int32
+    (little-endian) length and the compressed message; a length of -1 ends it."""
+    h.send_response(200)
+    h.send_header("Content-Type", "application/octet-stream")
+    h.send_header("Cache-Control", "no-cache")
+    h.end_headers()
+    log("comet stream of session %s opened (%s)" % (sid, s.ccomp))
+    while True:
+        with COND:
+            out = take_push(s, 1)
+            if out is None and not s.alive:
+                break
+        if out:
+            data = chan_data(s, out)
+            log("comet stream %s <- %d bytes" % (sid, len(data)))
+            h.wfile.write(data + b"\0" if s.ccomp == "none" else struct.pack("<i", len(data)) + data)
+            h.wfile.flush()
+    if s.ccomp != "none":
+        h.wfile.write(struct.pack("<i", -1))
+    log("comet stream of session %s closed" % sid)
+
+def serve_websocket(h, sid, s):
+    """The websocket: each queued reply is one binary frame; the session's end closes it normally, an idle
+    time of logicalCloseSeconds with the logical close (4002)."""
+    key = h.headers.get("Sec-WebSocket-Key", "")
+    h.protocol_version = "HTTP/1.1"
+    h.send_response(101, "Switching Protocols")
+    h.send_header("Upgrade", "websocket")
+    h.send_header("Connection", "Upgrade")
+    h.send_header("Sec-WebSocket-Accept", base64.b64encode(hashlib.sha1((key + WS_GUID).encode()).digest()).decode())
+    h.end_headers()
+    lock, gone = threading.Lock(), threading.Event()
+
+    def send(opcode, data):
+        with lock:
+            h.wfile.write(ws_frame(opcode, data))
+            h.wfile.flush()
+
+    def reader():
+        while not gone.is_set():
+            fr = ws_read(h.rfile)
+            if fr is None or fr[0] == 8:
+                log("websocket of session %s closed by the client" % sid)
+                break
+            if fr[0] == 9:
+                send(10, fr[1])
+        gone.set()
+        with COND:
+            COND.notify_all()
+
+    threading.Thread(target=reader, daemon=True).start()
+    log("websocket of session %s opened (%s)" % (sid, s.ccomp))
+    idle, code, why = float(CFG.get("logicalCloseSeconds", 0)), 1000, b"session ended"
+    last = time.time()
+    try:
+        while not gone.is_set():
+            with COND:
+                out = take_push(s, 1)
+                if out is None and not s.alive:
+                    break
+            if out:
+                data = chan_data(s, out)
+                log("websocket %s <- binary frame of %d bytes" % (sid, len(data)))
+                send(2, data)
+                last = time.time()
+            elif idle > 0 and time.time() - last >= idle:
+                code, why = WS_LOGICAL_CLOSE, b"logical close"
+                break
+        if not gone.is_set():
+            log("websocket of session %s: close %d %s" % (sid, code, why.decode()))
+            send(8, struct.pack("!H", code) + why)
+            gone.wait(2)
+    except OSError as x:
+        log("websocket of session %s broken: %s" % (sid, x))
+
+def serve_channel(h):
+    """GET /comet/<sid>: the comet stream, or with an Upgrade header the websocket, when the stand-in
+    offers that channel."""
+    m = re.fullmatch(r"/comet/(-?\d+)", h.path.split("?")[0])
+    ws = h.headers.get("Upgrade", "").lower() == "websocket"
+    kind = "websocket" if ws else "stream"
+    with COND:
+        s = SESSIONS.get(int(m.group(1))) if m else None
+    if s is None or CFG["channel"] != kind:
+        log("GET %s refused (%s)" % (h.path, "no session" if s is None else "the stand-in offers the %s channel" % CFG["channel"]))
+        h.send_error(404)
+        return
+    h.close_connection = True
+    (serve_websocket if ws else serve_stream)(h, int(m.group(1)), s)
 
 @bws("getServerState")
 def get_server_state():
@@ -192,6 +384,9 @@ def new_session(user, spec):
     with COND:
         _next["sid"] += 1
         s = SESSIONS[_next["sid"]] = Session(user, spec)
+        if s.channel != CFG["channel"]:
+            log("  client asks for the %s channel, the stand-in offers %s" % (s.channel, CFG["channel"]))
+        push(s, session_event(s, _next["sid"], "sessionStarted"))
         push(s, frags(s, "login.push", [user]))
         return _next["sid"]
 
@@ -357,8 +552,16 @@ class Handler(SimpleXMLRPCRequestHandler):
     rpc_paths = ()  # any path of the server URL
 
     def do_POST(self):
-        _tl.headers = self.headers
+        _tl.headers, _tl.status = self.headers, None
         super().do_POST()
+
+    def send_response(self, code, message=None):
+        """A long poll cut off by the stand-in's gateway timeout answers 504."""
+        super().send_response(getattr(_tl, "status", None) or code, message)
+
+    def do_GET(self):
+        _tl.status = None
+        serve_channel(self)
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
@@ -375,6 +578,8 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--channel", choices=CHANNELS, help="back channel offered (overrides the scenario)")
+    ap.add_argument("--gateway-timeout", type=float, help="seconds after which a held long poll gets HTTP 504")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -382,11 +587,14 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
+    CFG["channel"] = a.channel or CFG.get("channel", "longpoll")
+    if a.gateway_timeout is not None:
+        CFG["gatewayTimeoutSeconds"] = a.gateway_timeout
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)
     STARTED = time.time()
-    log("appserver stand-in on http://127.0.0.1:%d/ scenario %s" % (a.port, os.path.abspath(DIR)))
+    log("appserver stand-in on http://127.0.0.1:%d/ scenario %s, back channel %s" % (a.port, os.path.abspath(DIR), CFG["channel"]))
     SERVER.serve_forever()
 
 if __name__ == "__main__":
