@@ -104,7 +104,7 @@ namespace AlnoLio {
             StringBuilder contDat = new StringBuilder();
             do {
                 DateTime tStart = DateTime.Now;	
-                // Read blocks until data arrives and returns 0 at end of stream.
+                // Read blocks until data arrives and returns 0 at end of stream, which ends the loop.
                 len = _responseStream.Read(_rData, 0, _rData.Length);		// blocking in client read channel
                 if (len > 0) {
                     /* parse and notify incoming events */
@@ -150,7 +150,7 @@ namespace AlnoLio {
                         contDat.Append(cs);
                     }
                 }
-            } while (len > -1);
+            } while (len > 0);
         }
 
         private int readLen(BinaryReader b) {

@@ -112,12 +112,12 @@ namespace AlnoLio {
 					}
 				} catch (XmlRpcFaultException ex) {
 					BWLog.error("LongPoll exception", ex);
-					// Only -771 closes the channel; other fault codes are logged and polling
-					// continues with _resStat unchanged.
+					// Only -771 closes the channel and ends the polling; other fault codes are logged
+					// and polling continues with _resStat unchanged.
 					switch (ex.FaultCode) {
 						case -771:          //Communication Lost Shuting down client application
 							notifyClosed(ex.FaultCode);
-							break;
+							return;
 					}
 				} catch (XmlRpcException ex) {
 					BWLog.error("LongPoll exception", ex);

@@ -51,7 +51,14 @@ namespace AlnoLio
 
             _client.DisconnectionHappened.Subscribe(info =>
             {
-                Console.WriteLine($"Disconnected: {info}");
+                Console.WriteLine($"Disconnected: {info.Type} {info.CloseStatus} {info.CloseStatusDescription}");
+                // The server's close status is the channel's close reason for the session, which
+                // waits after a kick or a logical close before the socket reconnects; any other
+                // close by the server ends the channel.
+                if (info.Type != DisconnectionType.ByServer || info.CloseStatus == null) return;
+                int r = (int)info.CloseStatus.Value;
+                info.CancelReconnection = r != (int)BWWebChannelShutdownReason.KickedBeforeTimeout && r != (int)BWWebChannelShutdownReason.LogicalClose;
+                notifyClosed(r);
             });
 
             await _client.Start();

@@ -1,12 +1,12 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML and their icon and overlay, updatingSeconds, compression none|raw|gzip, channel
-longpoll|stream|websocket (the back channel that the stand-in offers), longPollHoldSeconds,
-gatewayTimeoutSeconds, logicalCloseSeconds, minClientVersion, closeable), replies/<method>.xml (reply to
-a command or event method), replies/<method>.push.xml (queued for the back channel: the next
-longPollRequest, the comet stream GET /comet/<sid> or the websocket ws://host:port/comet/<sid>, in the
-compression that the session asked for at login), resources/<relUrl>, data/<id> (process data).
+dialog XML, icon and overlay, updatingSeconds, compression none|raw|gzip, channel longpoll|stream|websocket
+(the back channel that the stand-in offers), longPollHoldSeconds, pushDelaySeconds, gatewayTimeoutSeconds,
+logicalCloseSeconds, minClientVersion, closeable), replies/<method>.xml (reply to a command or event
+method), replies/<method>.push.xml (queued for the back channel: the next longPollRequest, the comet
+stream GET /comet/<sid> or the websocket ws://host:port/comet/<sid>, in the compression that the session
+asked for at login), resources/<relUrl>, data/<id> (process data).
 Start: python3 stubs/appserver/appserver.py --port 8090 [--channel websocket] stubs/appserver/scenario"""
 import argparse, base64, fnmatch, gzip, hashlib, json, mimetypes, os, re, struct, threading, time
 from urllib.parse import parse_qs
@@ -216,8 +216,16 @@ def command(s, cmd, args, sid):
     out = back(s, s.cur) if cmd == "B_PRV" else steps(s, out)
     if not out:
         log("  (no reply for %s)" % cmd)
-    push(s, frags(s, cmd + ".push", args))
+    later(s, frags(s, cmd + ".push", args))
     return out
+
+def later(s, text):
+    """Queues a push after pushDelaySeconds, as work that the server finishes after its reply."""
+    def go():
+        with COND:
+            push(s, text)
+    if text:
+        threading.Timer(float(CFG.get("pushDelaySeconds", 0.5)), go).start()
 
 def chan_data(s, text):
     """A back-channel message in the compression that the session asked for (BChannelCompression): the
@@ -320,13 +328,16 @@ def serve_websocket(h, sid, s):
             h.wfile.flush()
 
     def reader():
-        while not gone.is_set():
-            fr = ws_read(h.rfile)
-            if fr is None or fr[0] == 8:
-                log("websocket of session %s closed by the client" % sid)
-                break
-            if fr[0] == 9:
-                send(10, fr[1])
+        try:
+            while not gone.is_set():
+                fr = ws_read(h.rfile)
+                if fr is None or fr[0] == 8:
+                    log("websocket of session %s closed by the client" % sid)
+                    break
+                if fr[0] == 9:
+                    send(10, fr[1])
+        except (OSError, ValueError):
+            pass        # the connection went with the handler
         gone.set()
         with COND:
             COND.notify_all()
@@ -580,6 +591,7 @@ def main():
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
     ap.add_argument("--channel", choices=CHANNELS, help="back channel offered (overrides the scenario)")
     ap.add_argument("--gateway-timeout", type=float, help="seconds after which a held long poll gets HTTP 504")
+    ap.add_argument("--logical-close", type=float, help="idle seconds after which a websocket is closed with 4002")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -590,6 +602,8 @@ def main():
     CFG["channel"] = a.channel or CFG.get("channel", "longpoll")
     if a.gateway_timeout is not None:
         CFG["gatewayTimeoutSeconds"] = a.gateway_timeout
+    if a.logical_close is not None:
+        CFG["logicalCloseSeconds"] = a.logical_close
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)
