@@ -875,12 +875,11 @@ namespace AlnoLio
 
         public void cmd_setFocus(XmlNode cmd, XmlNodeList cmdArgs)
         {
+            // The focus goes to the compound's first focusable control, or to the one its ifocus
+            // names.
             if (string.IsNullOrEmpty(_ifocus))
-            {
-                // The next control is looked up but not used, so no focus changes.
-                Control c = _ctrl.GetNextControl(null ,true);
-                
-            }
+                _ctrl.SelectNextControl(null, true, true, true, false);
+            else applyIFocus();
         }
         public void cmd_applyExtState(XmlNode cmd, XmlNodeList cmdParams)
         {

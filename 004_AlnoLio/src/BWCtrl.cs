@@ -317,6 +317,8 @@ namespace AlnoLio
 		public virtual Control createControl(CreateContext ctx)
 		{
 			Control c = (Control)Activator.CreateInstance(getCtrlType(ClientMode.desktop));
+			// Notebook pages and split panes are made here directly, not through createInContext.
+			if (_session == null) _session = ctx._ses;
 			_ctrl = c;
 			c.Tag = this;
 			if (Id != null) c.Name = Id;

@@ -101,7 +101,8 @@ namespace AlnoLio
 		public BWElement lookupElement(string id)
 		{
 			if (string.IsNullOrEmpty(id)) return null;
-			string[] path = new string[] { id };
+			// A dotted id is a path below the dialog ("toolbar.item"), as the path-id hotkey copies it.
+			string[] path = id.IndexOf('.') < 0 ? new string[] { id } : (Id + "." + id).Split('.');
 			BWElement e = getElementByPath(path, 0);
 			if (e == null && _portal != null)
 			{

@@ -37,6 +37,9 @@ namespace AlnoLio
             string[] words = _text.Split( new char[] { '<', '>', '\n','\t',' ' }, StringSplitOptions.RemoveEmptyEntries );
 			foreach( string word in words )
 			{
+				// The tags of markup in the dialog's namespace carry its declaration, which is no word.
+				if( word.StartsWith( "xmlns=" ) )
+					continue;
 				if( word.Equals( "b" ) )
 				{
 					// Each style change makes a new font from the current one, so nested tags

@@ -216,8 +216,9 @@ namespace AlnoLio
             // second ColumnClick subscription.
             if (_colSorter == null)
             {
+                // The comparer becomes the list's sorter only once a column is chosen, so the items
+                // keep the server's order until then.
                 _colSorter = new ListItemComparer();
-                getCtrl().ListViewItemSorter = _colSorter;
                 getCtrl().ColumnClick += new ColumnClickEventHandler(lst_ColumnClick);
             }
         }
@@ -326,6 +327,7 @@ namespace AlnoLio
                 _colSorter.CSpec = cspec;
                 _colSorter.Ascend = true;
             }
+            getCtrl().ListViewItemSorter = _colSorter;
             getCtrl().Sort();
             BWEvent evt = (_events != null) ? _events.getEvent("colsort") : null;
             if (evt != null)
@@ -390,6 +392,7 @@ namespace AlnoLio
                 BWColSpec cspec = getCtrl().Columns[idx].Tag as BWColSpec;
                 _colSorter.CSpec = cspec;
                 _colSorter.Ascend = ascend;
+                getCtrl().ListViewItemSorter = _colSorter;
                 getCtrl().Sort();
             }
             catch (Exception ) {};
@@ -508,6 +511,9 @@ namespace AlnoLio
                 {
                     ListViewItem[] itms = loadDataItems(new List<ListViewItem>(),nItems);
                     lviGrp.Items.AddRange(itms);
+                    // A group's items show only as items of the list, with the groups shown.
+                    getCtrl().Items.AddRange(itms);
+                    getCtrl().ShowGroups = true;
                 }
             }
         }

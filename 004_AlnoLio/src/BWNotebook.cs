@@ -570,6 +570,9 @@ namespace AlnoLio
     /// </summary>
     [XmlType(Namespace = BWXmlNamespace.EXTENDED_HTML,
              TypeName = "bookpage")]
+    // The root name for a page that a command sends alone (insertPage, setPageContent); Mono's
+    // serializer takes it from here only, not from the type name.
+    [XmlRoot("bookpage", Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWNotebookPage : BWCompound
     {
         /// <summary>
