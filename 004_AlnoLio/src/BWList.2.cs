@@ -649,6 +649,8 @@ namespace AlnoLio
             {
                 _colLayout.clear();
                 lview.Columns.Clear();
+                // A sort column chosen before is gone with the old header.
+                lview.ListViewItemSorter = null;
                 // A header switches the list to Details view only while automatic view mode is on.
                 if (_autoViewMode) ViewMode = View.Details;
                 // The columns must exist before the items are loaded, because loadItems falls back
