@@ -558,9 +558,11 @@ namespace AlnoLio
         {
             Control pc = getContainer();
             if (pc == null) return;
-            if (e.AffectedControl != null && pc != e.AffectedControl)
+            // Mono names the child only as the affected component; its AffectedControl stays null.
+            Control ac = e.AffectedComponent as Control;
+            if (ac != null && pc != ac)
             { // ignore intermediate layouts
-                BWCtrl bc = e.AffectedControl.Tag as BWCtrl;
+                BWCtrl bc = ac.Tag as BWCtrl;
                 // Returns early unless the child carries a BWCtrl whose Layout is null; a relayout
                 // happens only for such a child, or when the container itself or no control is
                 // affected.

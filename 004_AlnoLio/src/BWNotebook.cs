@@ -184,6 +184,8 @@ namespace AlnoLio
                 list.Images.Add(Resources.Close2High);
                 tab.ImageList = list;
             }
+            // Tab images (booktab img, setTabImg) are keys of the session's image list.
+            else tab.ImageList = Session.ImageMap.imgLst;
             if (_tabWidth > -1)
             {
                 // The tab height is 1.5 times the font height, so a font 12 px high gives 18 px.
@@ -603,8 +605,11 @@ namespace AlnoLio
         /// </summary>
         internal void createTo(BWNotebookPage pg)
         {
-            CreateContext ctx = new CreateContext(pg, pg._ctrl, true, Session);
+            // The new page was only read from the command; the shown page has the session. Its
+            // children join the page's control when the batch is applied.
+            CreateContext ctx = new CreateContext(pg, pg._ctrl, true, pg.Session);
             createChildren(ctx);
+            ctx.applyControls();
             pg._ctrl.Tag = this;
             ctx.dispose();
         }

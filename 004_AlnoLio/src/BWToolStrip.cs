@@ -106,6 +106,10 @@ namespace AlnoLio
 				_menu._session = btn.Session;
 				_menu.createElements(dd);
 			}
+			// The drop-down is the target of the menu's events (getEventTarget), so they are hooked
+			// once it exists; they are sent through the button's session.
+			_session = btn.Session;
+			BWEvent.initEvents(this);
 			return dd;
 		}
 

@@ -356,7 +356,12 @@ namespace AlnoLio
 
         public void cmd_setItemsImage(XmlNode cmd, XmlNodeList cmdParams)
         {
-            setNodesImage(cmd, collectItems(cmd, cmdParams));
+            TreeNode[] nodes = collectItems(cmd, cmdParams);
+            setNodesImage(cmd, nodes);
+            // The images show only once they are in the tree's image list and on the nodes.
+            reArrangeImages();
+            foreach (TreeNode n in nodes)
+                if (n is BWTreeNode) ((BWTreeNode)n).combineApplyImages(Session.ImageMap.imgLst);
         }
 
         public void cmd_setItemsStyle(XmlNode cmd, XmlNodeList cmdParams)

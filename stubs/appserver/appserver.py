@@ -374,12 +374,33 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
+def serve_resource(handler):
+    """GET <server URL><relUrl>: a file of resources/ over plain HTTP, as the client's data loader reads
+    images (list, tree, notebook and toolbar icons) that it asks for without a session."""
+    base = os.path.realpath(os.path.join(DIR, "resources"))
+    path = os.path.realpath(os.path.join(base, handler.path.split("?")[0].lstrip("/")))
+    if not path.startswith(base + os.sep) or not os.path.isfile(path):
+        log("GET %s -> not found" % handler.path)
+        handler.send_error(404)
+        return
+    with open(path, "rb") as f:
+        data = f.read()
+    log("GET %s -> %d bytes" % (handler.path, len(data)))
+    handler.send_response(200)
+    handler.send_header("Content-Type", mimetypes.guess_type(path)[0] or "application/octet-stream")
+    handler.send_header("Content-Length", str(len(data)))
+    handler.end_headers()
+    handler.wfile.write(data)
+
 class Handler(SimpleXMLRPCRequestHandler):
     rpc_paths = ()  # any path of the server URL
 
     def do_POST(self):
         _tl.headers = self.headers
         super().do_POST()
+
+    def do_GET(self):
+        serve_resource(self)
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
