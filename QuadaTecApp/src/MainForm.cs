@@ -162,6 +162,7 @@ namespace QuadaTecApp
 				}
 				updateUserData(passwd, user, false, false);
 				setConnectedState(true);
+				s.OnPrcBusy += setPrcBusy;
 				fillProcessMenu(s);
 			});
 		}
@@ -216,6 +217,15 @@ namespace QuadaTecApp
 			pi.select(_ctrl);
 			pi.activate(_ctrl);
 			return true;
+		}
+
+		/// <summary>
+		/// A process that is busy (a command of it pending at the server, or busy inside) shows the
+		/// wait mark on its tab.
+		/// </summary>
+		private void setPrcBusy(BWPrcInfo pi, bool state, TabBusyLevel level)
+		{
+			ui(delegate { if (pi != null) _tabs.Tabs.setBusy(state, level, t => t != null && t.CurrentProcess == pi); });
 		}
 
 		private bool closeTab(BWExtTab t)

@@ -194,7 +194,17 @@ def long_poll(s):
     s.queue.clear()
     return out
 
+def slow_down(cmds):
+    """Waits the longest of the scenario's replyDelays (seconds by method) of these commands, as a busy
+    server would, so that the client's queue holds what the user does meanwhile."""
+    delays = CFG.get("replyDelays", {})
+    wait = max([float(delays.get(c, 0)) for c, a in cmds] + [0])
+    if wait:
+        log("  (answering %s after %g s)" % (", ".join(c for c, a in cmds), wait))
+        time.sleep(wait)
+
 def reply(sid, cmds):
+    slow_down(cmds)
     with COND:
         s = ses(sid)
         out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
