@@ -10,15 +10,15 @@ namespace AlnoLio
 
 		public BWCertInstallDlg()
 		{
-			Text = "Install certificate";
+			Text = "Zertifikat installieren";
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			StartPosition = FormStartPosition.CenterParent;
 			MinimizeBox = MaximizeBox = false;
 			ClientSize = new Size(300, 75);
-			Controls.Add(new Label { Text = "Password", Location = new Point(10, 13), AutoSize = true });
+			Controls.Add(new Label { Text = "Passwort", Location = new Point(10, 13), AutoSize = true });
 			Controls.Add(_tfPasswd);
 			Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(130, 42, 75, 25) };
-			Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(215, 42, 75, 25) };
+			Button cancel = new Button { Text = "Abbrechen", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(215, 42, 75, 25) };
 			Controls.Add(ok);
 			Controls.Add(cancel);
 			AcceptButton = ok;

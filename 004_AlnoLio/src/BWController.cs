@@ -64,9 +64,18 @@ namespace AlnoLio
 			lock (_sessions) return _sessions.Find(s => s.Connected && string.Equals(s.Uri, uri, StringComparison.OrdinalIgnoreCase));
 		}
 
+		/// <summary>
+		/// A session that dies (the server ended it or no longer knows it) is finalized, so that
+		/// logout passes it by.
+		/// </summary>
 		public void addSession(BWSession s)
 		{
-			lock (_sessions) if (!_sessions.Contains(s)) _sessions.Add(s);
+			lock (_sessions)
+			{
+				if (_sessions.Contains(s)) return;
+				_sessions.Add(s);
+			}
+			s.OnSessionDied += delegate { s.finalize(0); };
 		}
 
 		public bool selectSession(BWSession s)
@@ -79,8 +88,11 @@ namespace AlnoLio
 
 		/// <summary>
 		/// Logs in: the session is made (BWSession.create) and the UI told of the connection, or of
-		/// the error; then the back channel that the session asked for opens and the inactivity
-		/// watchdog starts. Null when the login failed.
+		/// the error; a proxy that asks for credentials gets the stored ones or those of the proxy
+		/// dialog (BWAuth), and the login is tried again. Then the back channel that the session
+		/// asked for opens and the inactivity watchdog starts, with the idle time of the Subsys
+		/// setting system/inactivity (seconds; 0 keeps the watchdog's own). Null when the login
+		/// failed.
 		/// </summary>
 		public BWSession login(string uri, string user, string passwd, int lang, string clientSpec, string token)
 		{
@@ -88,8 +100,9 @@ namespace AlnoLio
 			BWSession s = null;
 			try
 			{
-				s = BWSession.create(this, uri, user, passwd, token, lang, clientSpec ?? string.Empty, null,
+				do s = BWSession.create(this, uri, user, passwd, token, lang, clientSpec ?? string.Empty, null,
 					null, null, ref err, 0, -1, null);
+				while (s == null && err == BWError.Code.AUTH_CANCEL && BWAuth.handleProxyAuthXcpt(null));
 			}
 			catch (UriFormatException)
 			{
@@ -107,7 +120,7 @@ namespace AlnoLio
 			UIController.setConnected(s.Uri);
 			UIController.showConnectionInfo(s.Uri, s.SessionID);
 			openChannel(s);
-			BWActivityWatchdog.Default.start(this, 0);
+			BWActivityWatchdog.Default.start(this, BWSubsys.Default.getValue<int>(0, "system", "inactivity"));
 			return s;
 		}
 
@@ -131,7 +144,8 @@ namespace AlnoLio
 
 		/// <summary>
 		/// The back channel of the kind and compression that the login asked for (BChannelType and
-		/// BChannelCompression of the client arguments).
+		/// BChannelCompression of the client arguments). When the server closes it because it has
+		/// ended the session (COMM_LOST), the channel stops and the session dies.
 		/// </summary>
 		private void openChannel(BWSession s)
 		{
@@ -141,7 +155,19 @@ namespace AlnoLio
 			BWChannelType ct = BWSysUtils.parseEnum(t.Success ? t.Groups[1].Value : null, BWChannelType.longpoll);
 			BWCompression.Mode cm = BWSysUtils.parseEnum(c.Success ? c.Groups[1].Value : null, BWCompression.Mode.gzip);
 			s.openCometChannel(s.Uri, ct, cm, -1);
+			IBWChannel ch = s.CometChannel;
+			if (ch != null) ch.setCallbacks(null, null, reason =>
+			{
+				if (reason != COMM_LOST || !s.Connected || s.RequestLogout != BWSession.LogoutState.Unknown) return;
+				ch.cancel();
+				s.propagateDeath();
+			});
 		}
+
+		/// <summary>
+		/// The fault with which the server answers the back channel of a session it has ended.
+		/// </summary>
+		public const int COMM_LOST = -771;
 
 		/// <summary>
 		/// Logs every session out: requestLogout with the reason, then bws.logout once the request

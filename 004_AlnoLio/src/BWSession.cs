@@ -1050,6 +1050,11 @@ namespace AlnoLio
                     if (BWAuth.handleProxyAuthXcpt(null))
                         return false;
                     break;
+                case BWCom1Exception.Code.SESSION_INVALID:
+                    // The server no longer knows the session: no retry can help, so the command
+                    // is dropped and the session's death told.
+                    propagateDeath();
+                    return true;
             }
             string title, msg, details;
             string uri = _uriServer;

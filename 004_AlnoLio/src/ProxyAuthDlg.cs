@@ -9,18 +9,18 @@ namespace AlnoLio
 	{
 		public ProxyAuthDlg(NetworkCredential c)
 		{
-			Text = "Proxy authentication";
+			Text = "Proxy-Anmeldung";
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			StartPosition = FormStartPosition.CenterScreen;
 			MinimizeBox = MaximizeBox = false;
 			ClientSize = new Size(300, 135);
-			Controls.Add(new Label { Text = "User", Location = new Point(10, 13), AutoSize = true });
+			Controls.Add(new Label { Text = "Benutzer", Location = new Point(10, 13), AutoSize = true });
 			Controls.Add(new TextBox { Name = "tfUser", Text = c != null ? c.UserName : "", Bounds = new Rectangle(90, 10, 200, 20) });
-			Controls.Add(new Label { Text = "Password", Location = new Point(10, 43), AutoSize = true });
+			Controls.Add(new Label { Text = "Passwort", Location = new Point(10, 43), AutoSize = true });
 			Controls.Add(new TextBox { Name = "tfPasswd", UseSystemPasswordChar = true, Bounds = new Rectangle(90, 40, 200, 20) });
-			Controls.Add(new CheckBox { Name = "cbStore", Text = "Store credentials", Bounds = new Rectangle(90, 68, 200, 20) });
+			Controls.Add(new CheckBox { Name = "cbStore", Text = "Anmeldedaten speichern", Bounds = new Rectangle(90, 68, 200, 20) });
 			Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(130, 100, 75, 25) };
-			Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(215, 100, 75, 25) };
+			Button cancel = new Button { Text = "Abbrechen", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(215, 100, 75, 25) };
 			Controls.Add(ok);
 			Controls.Add(cancel);
 			AcceptButton = ok;

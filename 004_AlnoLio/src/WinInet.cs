@@ -531,7 +531,10 @@ namespace AlnoLio
 
         public static bool CheckInternetConnection()
         {
-            return InternetGetConnectedState(0, 0);
+            try { return InternetGetConnectedState(0, 0); }
+            // Without wininet (Mono on Linux) the network is up when an interface other than
+            // loopback is.
+            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
         }
 
 

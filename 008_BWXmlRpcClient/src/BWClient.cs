@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -44,6 +45,12 @@ namespace BWXmlRpcClient {
 
         [DllImport("WININET", CharSet = CharSet.Auto)]
         private static extern bool InternetGetConnectedState(int lpdwFlags, int dwReserved);
+
+        // Without wininet (Mono on Linux) the network is up when an interface other than loopback is.
+        private static bool isConnected() {
+            try { return InternetGetConnectedState(0, 0); }
+            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
+        }
 
         private bool _checkIConnect = false;
         private Object _rpcProxy = new BWRpcProxy();
@@ -143,7 +150,7 @@ namespace BWXmlRpcClient {
         {
             // Fails fast with NETWORK_ERROR when Windows reports no connection, before any request
             // is built.
-            if (_checkIConnect && !InternetGetConnectedState(0, 0))
+            if (_checkIConnect && !isConnected())
                 throw new BWCom1Exception(method, BWCom1Exception.Code.NETWORK_ERROR, new WebException(method, WebExceptionStatus.ConnectFailure));
             return doThrowInvokeNoIconnCheck<T>(method, args);
         }
@@ -177,7 +184,7 @@ namespace BWXmlRpcClient {
         private T doCallbackInvoke<T>(string method, T def, params object[] args)
         {
             BWCom1Exception bwse = null;
-            if (_checkIConnect && !InternetGetConnectedState(0, 0)) {
+            if (_checkIConnect && !isConnected()) {
                 bwse = new BWCom1Exception(method, BWCom1Exception.Code.NETWORK_ERROR, new WebException(method, WebExceptionStatus.ConnectFailure));
             }
             else {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using AlnoLio;
@@ -20,6 +21,7 @@ namespace QuadaTecApp
 		private readonly ToolStripMenuItem _mFile = new ToolStripMenuItem("&Datei");
 		private readonly ToolStripMenuItem _mProcesses = new ToolStripMenuItem("&Prozesse");
 		private readonly ToolStripMenuItem _mLogout = new ToolStripMenuItem("&Abmelden");
+		private readonly ToolStripMenuItem _mCert = new ToolStripMenuItem("&Zertifikat installieren...");
 		private readonly ToolStripMenuItem _mExit = new ToolStripMenuItem("&Beenden");
 		private readonly ToolStrip _toolbar = new ToolStrip();
 		private readonly ToolStripButton _tbBack = new ToolStripButton("Zurück");
@@ -43,7 +45,8 @@ namespace QuadaTecApp
 			ClientSize = new Size(900, 600);
 			_mLogout.Click += (o, e) => logout();
 			_mExit.Click += (o, e) => exit();
-			_mFile.DropDownItems.AddRange(new ToolStripItem[] { _mProcesses, new ToolStripSeparator(), _mLogout, _mExit });
+			_mCert.Click += (o, e) => installCertificate();
+			_mFile.DropDownItems.AddRange(new ToolStripItem[] { _mProcesses, new ToolStripSeparator(), _mLogout, _mCert, _mExit });
 			_menu.Items.Add(_mFile);
 			_tbBack.Name = "back";
 			_tbCancel.Name = "cancel";
@@ -191,8 +194,20 @@ namespace QuadaTecApp
 		private void exit()
 		{
 			_exiting = true;
-			Close();
-			BWSysUtils.exitSystem();
+			_ctrl.exit();
+		}
+
+		/// <summary>
+		/// Installs a certificate file (PKCS#12; BWCertInstallDlg asks for its password) in the
+		/// user's store, where BWCert's validation of the server's certificate finds it.
+		/// </summary>
+		private void installCertificate()
+		{
+			using (OpenFileDialog d = new OpenFileDialog { Title = "Zertifikat installieren", Filter = "Zertifikate (*.pfx;*.p12)|*.pfx;*.p12|Alle Dateien (*.*)|*.*" })
+			{
+				if (d.ShowDialog(this) != DialogResult.OK) return;
+				BWCert.userInstall(this, File.ReadAllBytes(d.FileName), ok => showStatus(ok ? "Zertifikat installiert" : "Zertifikat nicht installiert"));
+			}
 		}
 		#endregion
 
@@ -282,15 +297,20 @@ namespace QuadaTecApp
 			ui(delegate { Cursor = Cursors.WaitCursor; _stText.Text = cmnt; });
 		}
 
+		/// <summary>
+		/// The server ended the session or no longer knows it: the window says so, then the logout
+		/// of what is left brings the login back. Deferred, so that the controller has finalized the
+		/// session first.
+		/// </summary>
 		public void sessionDied()
 		{
-			ui(delegate
+			if (IsDisposed) return;
+			BeginInvoke((MethodInvoker)delegate
 			{
 				if (_exiting) return;
-				clearSession();
 				_stConn.Text = "Sitzung beendet";
-				MessageBox.Show(this, "Die Sitzung wurde vom Server beendet.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-				showLogin();
+				MessageBox.Show(this, "Die Sitzung wurde vom Server beendet oder ist ihm nicht mehr bekannt.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				logout();
 			});
 		}
 

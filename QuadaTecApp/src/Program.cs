@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Windows.Forms;
 using AlnoLio;
 using BWXmlRpcClient;
@@ -22,8 +23,10 @@ namespace QuadaTecApp
 		/// <summary>
 		/// The boot steps up to the main window: the update check (the updater, when it ran,
 		/// restarts the program, so this instance ends), the configs, the type registry, the local
-		/// services, the main window with its controller, the satellite tools, the device scale,
-		/// the accelerator keys and the window's stored bounds. Null when an update ran.
+		/// services, the check of server certificates by BWCert when the Subsys setting
+		/// system/usercerts allows certificate errors, the main window with its controller, the
+		/// satellite tools, the device scale, the accelerator keys and the window's stored bounds.
+		/// Null when an update ran.
 		/// </summary>
 		public static MainForm boot()
 		{
@@ -38,6 +41,7 @@ namespace QuadaTecApp
 			SkyBound.init();
 			BWAppServiceProxy.Default.start();
 			BWClient.setAllowUnsafeHeaderParsing();
+			if (BWCert.handleUserCerts()) ServicePointManager.ServerCertificateValidationCallback = BWCert.validate;
 			MainForm f = new MainForm();
 			BWSysUtils.startSatelliteTools(f.Controller);
 			BWSubsys.initDeviceScale(f);

@@ -4,12 +4,16 @@ scenario folder and logs each call. Scenario: scenario.json (users, trustedToken
 dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
 next longPollRequest), resources/<relUrl>, data/<id> (process data).
+Session edges (options below, or the same keys in scenario.json): fail (commands that fail N times),
+failWith (fault or an HTTP status), proxyAuth (user:password: 407 until a request carries them),
+https (self-signed certificate made at start), sessionSeconds (the server ends each session).
+SIGUSR1 closes the port (the server is down, sessions kept), SIGUSR2 opens it again.
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
+import argparse, base64, fnmatch, gzip, io, json, mimetypes, os, re, signal, ssl, subprocess, tempfile, threading, time
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
-from xmlrpc.client import Binary, Fault
+from xmlrpc.client import Binary, Fault, dumps, loads
 from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
 
 # Wire names of the id-less cmds (the client's view runs cmd_<name>).
@@ -18,11 +22,13 @@ CLOSE_DIALOG_CMD = "closeDialog"
 PROCESS_EVENT_CMD = "processEvent"
 REPLY_ROOT = "response"
 SUCCESS, LOGIN_FAILED, SESSION_INVALID, SERVER_BUSY_UPDATING = 0, -2, -3, -10
+COMM_LOST = -771                      # a long poll's answer for a session that the server ended or doesn't know
 RUNNING = 1
 
 COND = threading.Condition()          # guards everything below; long polls wait on it
 SESSIONS, METHODS, _tl = {}, {}, threading.local()
 CFG, DIR, STARTED, SERVER = {}, ".", time.time(), None
+FAILS, PAUSED = {}, threading.Event()    # commands still to fail; set while the port is closed
 _next = {"sid": 100, "hPrc": 0}
 
 def log(msg):
@@ -61,7 +67,7 @@ def bws(name, secret=()):
 class Session:
     def __init__(self, user, spec):
         self.user, self.spec, self.procs, self.cur = user, spec, {}, -1
-        self.queue, self.data, self.uploads, self.counts, self.alive = [], {}, {}, {}, True
+        self.queue, self.data, self.uploads, self.counts, self.alive, self.ended = [], {}, {}, {}, True, False
 
 def ses(sid):
     s = SESSIONS.get(sid)
@@ -169,12 +175,16 @@ def long_poll(s):
     end = time.time() + float(CFG.get("longPollHoldSeconds", 3))
     while not s.queue and s.alive and time.time() < end:
         COND.wait(end - time.time())
+    if s.ended:
+        raise Fault(COMM_LOST, "session ended by the server")
     out = "".join(s.queue)
     s.queue.clear()
     return out
 
 def reply(sid, cmds):
     with COND:
+        if sid not in SESSIONS and any(c == "longPollRequest" for c, a in cmds):
+            raise Fault(COMM_LOST, "no session %s (ended by the server, or unknown)" % sid)
         s = ses(sid)
         out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
         return encode("<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT))
@@ -193,6 +203,8 @@ def new_session(user, spec):
         _next["sid"] += 1
         s = SESSIONS[_next["sid"]] = Session(user, spec)
         push(s, frags(s, "login.push", [user]))
+        if CFG.get("sessionSeconds"):
+            threading.Timer(float(CFG["sessionSeconds"]), end_session, [_next["sid"]]).start()
         return _next["sid"]
 
 @bws("login", secret=(1,))
@@ -353,12 +365,85 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
+def end_session(sid):
+    """The server ends a session: its calls get SESSION_INVALID, its long poll COMM_LOST."""
+    with COND:
+        s = SESSIONS.pop(sid, None)
+        if s is not None:
+            log("session %d ended by the server" % sid)
+            s.alive, s.ended = False, True
+            COND.notify_all()
+
+def proxy_granted(h):
+    """With proxyAuth set the stand-in is also the client's HTTP proxy; 407 until the request carries it."""
+    want = CFG.get("proxyAuth")
+    if not want or h.headers.get("Proxy-Authorization") == "Basic " + base64.b64encode(want.encode()).decode():
+        return True
+    log("407 for %s (%s)" % (h.path, "wrong credentials" if h.headers.get("Proxy-Authorization") else "no credentials"))
+    h.send_response(407)
+    h.send_header("Proxy-Authenticate", 'Basic realm="appserver stand-in"')
+    h.send_header("Content-Length", "0")
+    h.end_headers()
+    return False
+
+def failed(h, data):
+    """A command named in fail fails while its count lasts: a fault, or the HTTP status of failWith."""
+    try:
+        params, method = loads(data, use_builtin_types=True)
+        cmd = params[{"bws.execCmd": 1, "bws.execStateCmd": 2}[method]]
+    except Exception:
+        return False
+    with COND:
+        if FAILS.get(cmd, 0) <= 0:
+            return False
+        FAILS[cmd] -= 1
+    how = str(CFG.get("failWith", "fault"))
+    log("%s(%s) fails (%s; %d more)" % (method, cmd, how, FAILS[cmd]))
+    if how.isdigit():
+        h.send_error(int(how))
+        return True
+    body = dumps(Fault(-1, "stand-in fault for %s" % cmd), methodresponse=True).encode()
+    h.send_response(200)
+    h.send_header("Content-Type", "text/xml")
+    h.send_header("Content-Length", str(len(body)))
+    h.end_headers()
+    h.wfile.write(body)
+    return True
+
+def make_cert(folder, password):
+    """Self-signed certificate for 127.0.0.1, made with the openssl command (Python's ssl module can only
+    load one): cert.pem/key.pem for the server, server.cer (DER) and server.pfx (PKCS#12 with password,
+    SHA1/3DES so that Mono reads it) for the client."""
+    os.makedirs(folder, exist_ok=True)
+    run = lambda *a: subprocess.run(["openssl"] + list(a), check=True, capture_output=True)
+    pem, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
+    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", pem, "-days", "7",
+        "-subj", "/CN=127.0.0.1", "-addext", "subjectAltName=IP:127.0.0.1,DNS:localhost")
+    run("x509", "-in", pem, "-outform", "der", "-out", os.path.join(folder, "server.cer"))
+    run("pkcs12", "-export", "-in", pem, "-inkey", key, "-out", os.path.join(folder, "server.pfx"),
+        "-passout", "pass:" + password, "-keypbe", "PBE-SHA1-3DES", "-certpbe", "PBE-SHA1-3DES", "-macalg", "sha1")
+    log("certificate in %s: server.cer, server.pfx (password %s)" % (folder, password))
+    return pem, key
+
+def pause(sig, frame):
+    """SIGUSR1: the port closes (connections are refused); sessions stay."""
+    PAUSED.set()
+    threading.Thread(target=SERVER.shutdown).start()
+
+def resume(sig, frame):
+    PAUSED.clear()
+
 class Handler(SimpleXMLRPCRequestHandler):
-    rpc_paths = ()  # any path of the server URL
+    rpc_paths = ()  # any path of the server URL (or the absolute URL of a proxied request)
 
     def do_POST(self):
         _tl.headers = self.headers
-        super().do_POST()
+        if not proxy_granted(self):
+            return
+        data = self.rfile.read(int(self.headers.get("content-length", 0)))
+        self.rfile = io.BytesIO(data)
+        if not failed(self, data):
+            super().do_POST()
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
@@ -375,6 +460,13 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--fail", action="append", metavar="CMD[:N]", help="the command CMD fails N (1) times")
+    ap.add_argument("--fail-with", help="fault (default) or an HTTP status such as 500")
+    ap.add_argument("--proxy-auth", metavar="USER:PASSWORD", help="answer 407 until a request carries these proxy credentials")
+    ap.add_argument("--https", action="store_true", help="TLS with a self-signed certificate made at start")
+    ap.add_argument("--cert-dir", help="folder for the certificate files (default: a new temporary folder)")
+    ap.add_argument("--cert-password", default="demo", help="password of server.pfx")
+    ap.add_argument("--session-seconds", type=float, help="the server ends each session this long after its login")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -382,12 +474,35 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
-    SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
-    for name, f in METHODS.items():
-        SERVER.register_function(f, name)
+    for k, v in (("failWith", a.fail_with), ("proxyAuth", a.proxy_auth), ("https", a.https or None),
+                 ("sessionSeconds", a.session_seconds)):
+        if v is not None:
+            CFG[k] = v
+    for f in a.fail or []:
+        cmd, _, n = f.partition(":")
+        CFG.setdefault("fail", {})[cmd] = int(n or 1)
+    FAILS.update(CFG.get("fail", {}))
+    tls = None
+    if CFG.get("https"):
+        tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        tls.load_cert_chain(*make_cert(a.cert_dir or tempfile.mkdtemp(prefix="appserver-cert-"), a.cert_password))
+    signal.signal(signal.SIGUSR1, pause)
+    signal.signal(signal.SIGUSR2, resume)
     STARTED = time.time()
-    log("appserver stand-in on http://127.0.0.1:%d/ scenario %s" % (a.port, os.path.abspath(DIR)))
-    SERVER.serve_forever()
+    while True:
+        SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
+        if tls:
+            SERVER.socket = tls.wrap_socket(SERVER.socket, server_side=True)
+        for name, f in METHODS.items():
+            SERVER.register_function(f, name)
+        log("appserver stand-in on %s://127.0.0.1:%d/ scenario %s" % ("https" if tls else "http", a.port, os.path.abspath(DIR)))
+        SERVER.serve_forever()
+        SERVER.server_close()
+        if not PAUSED.is_set():
+            break
+        log("stopped: port closed (SIGUSR2 opens it again)")
+        while PAUSED.is_set():
+            time.sleep(0.2)
 
 if __name__ == "__main__":
     main()
