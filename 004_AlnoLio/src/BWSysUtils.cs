@@ -2135,7 +2135,9 @@ namespace AlnoLio
             try
             {
                 IAsyncResult r = c.BeginInvoke(d);
-                // se must consume the handle, whether results are needed or not
+                // se must consume the handle, whether results are needed or not; but only once d
+                // has completed, since completing sets the handle (a closed one throws on the UI
+                // thread)
                 bool b = r.AsyncWaitHandle.WaitOne(timeout);
                 if (b)
                 {
@@ -2144,8 +2146,8 @@ namespace AlnoLio
                         c.EndInvoke(r);
                     }
                     catch (Exception x) { }
+                    r.AsyncWaitHandle.Close();
                 }
-                r.AsyncWaitHandle.Close();
                 return true;
             }
             catch (Exception x)
