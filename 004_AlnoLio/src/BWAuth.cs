@@ -70,6 +70,11 @@ namespace AlnoLio
 
         public static bool handleProxyAuthXcpt(NetworkCredential userCredential)
         {
+            // Runs on the main view's UI thread, where the dialog below can be shown (Mono's
+            // WinForms breaks on a dialog of a second UI thread).
+            BWController c = BWController._globalDict["MainController"] as BWController;
+            if (c != null && c.View.InvokeRequired)
+                return (bool)c.View.Invoke(new Func<bool>(() => handleProxyAuthXcpt(userCredential)));
             NetworkCredential credential = null;
             // Throws NullReferenceException when no default proxy is set.
             ICredentials x = WebRequest.DefaultWebProxy.Credentials;
@@ -93,8 +98,7 @@ namespace AlnoLio
                 WebRequest.DefaultWebProxy.Credentials = credential;
                 return true;
             }
-            // This dialog runs on the calling thread and depends on the control names tfUser,
-            // tfPasswd and cbStore.
+            // This dialog depends on the control names tfUser, tfPasswd and cbStore.
             ProxyAuthDlg dlg = new ProxyAuthDlg(ProxyCredential);
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {

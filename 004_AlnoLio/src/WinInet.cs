@@ -533,8 +533,8 @@ namespace AlnoLio
         {
             try { return InternetGetConnectedState(0, 0); }
             // Without wininet (Mono on Linux) the network is up when an interface other than
-            // loopback is.
-            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
+            // loopback is not down.
+            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus != OperationalStatus.Down && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
         }
 
 

@@ -46,10 +46,10 @@ namespace BWXmlRpcClient {
         [DllImport("WININET", CharSet = CharSet.Auto)]
         private static extern bool InternetGetConnectedState(int lpdwFlags, int dwReserved);
 
-        // Without wininet (Mono on Linux) the network is up when an interface other than loopback is.
+        // Without wininet (Mono on Linux) the network is up when an interface other than loopback is not down.
         private static bool isConnected() {
             try { return InternetGetConnectedState(0, 0); }
-            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
+            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus != OperationalStatus.Down && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
         }
 
         private bool _checkIConnect = false;

@@ -1,12 +1,14 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using AlnoLio;
 
 namespace QuadaTecApp
 {
 	/// <summary>
-	/// The login: server address, user, password and language.
+	/// The login: server address, user, password and language; and the install of a certificate
+	/// that the server's certificate is checked against.
 	/// </summary>
 	public class LoginDlg : Form
 	{
@@ -38,11 +40,28 @@ namespace QuadaTecApp
 			row(3, "Sprache:", _lang);
 			Button ok = new Button { Text = "Anmelden", DialogResult = DialogResult.OK, Bounds = new Rectangle(180, 135, 85, 25) };
 			Button cancel = new Button { Text = "Abbrechen", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(270, 135, 80, 25) };
+			Button cert = new Button { Text = "Zertifikat...", Bounds = new Rectangle(10, 135, 90, 25) };
+			cert.Click += (o, e) => installCertificate();
 			Controls.Add(ok);
 			Controls.Add(cancel);
+			Controls.Add(cert);
 			AcceptButton = ok;
 			CancelButton = cancel;
 			Shown += (o, e) => (string.IsNullOrEmpty(user) ? _user : _pw).Focus();
+		}
+
+		/// <summary>
+		/// Installs a certificate file (PKCS#12; BWCertInstallDlg asks for its password) in the
+		/// user's store, where BWCert's validation of the server's certificate finds it.
+		/// </summary>
+		private void installCertificate()
+		{
+			using (OpenFileDialog d = new OpenFileDialog { Title = "Zertifikat installieren", Filter = "Zertifikate (*.pfx;*.p12)|*.pfx;*.p12|Alle Dateien (*.*)|*.*" })
+			{
+				if (d.ShowDialog(this) != DialogResult.OK) return;
+				BWCert.userInstall(this, File.ReadAllBytes(d.FileName), ok => MessageBox.Show(this,
+					ok ? "Das Zertifikat ist installiert." : "Das Zertifikat wurde nicht installiert.", Text));
+			}
 		}
 
 		private void row(int i, string label, Control c)

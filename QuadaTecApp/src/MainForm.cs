@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using AlnoLio;
@@ -21,7 +20,6 @@ namespace QuadaTecApp
 		private readonly ToolStripMenuItem _mFile = new ToolStripMenuItem("&Datei");
 		private readonly ToolStripMenuItem _mProcesses = new ToolStripMenuItem("&Prozesse");
 		private readonly ToolStripMenuItem _mLogout = new ToolStripMenuItem("&Abmelden");
-		private readonly ToolStripMenuItem _mCert = new ToolStripMenuItem("&Zertifikat installieren...");
 		private readonly ToolStripMenuItem _mExit = new ToolStripMenuItem("&Beenden");
 		private readonly ToolStrip _toolbar = new ToolStrip();
 		private readonly ToolStripButton _tbBack = new ToolStripButton("Zurück");
@@ -45,8 +43,7 @@ namespace QuadaTecApp
 			ClientSize = new Size(900, 600);
 			_mLogout.Click += (o, e) => logout();
 			_mExit.Click += (o, e) => exit();
-			_mCert.Click += (o, e) => installCertificate();
-			_mFile.DropDownItems.AddRange(new ToolStripItem[] { _mProcesses, new ToolStripSeparator(), _mLogout, _mCert, _mExit });
+			_mFile.DropDownItems.AddRange(new ToolStripItem[] { _mProcesses, new ToolStripSeparator(), _mLogout, _mExit });
 			_menu.Items.Add(_mFile);
 			_tbBack.Name = "back";
 			_tbCancel.Name = "cancel";
@@ -195,19 +192,6 @@ namespace QuadaTecApp
 		{
 			_exiting = true;
 			_ctrl.exit();
-		}
-
-		/// <summary>
-		/// Installs a certificate file (PKCS#12; BWCertInstallDlg asks for its password) in the
-		/// user's store, where BWCert's validation of the server's certificate finds it.
-		/// </summary>
-		private void installCertificate()
-		{
-			using (OpenFileDialog d = new OpenFileDialog { Title = "Zertifikat installieren", Filter = "Zertifikate (*.pfx;*.p12)|*.pfx;*.p12|Alle Dateien (*.*)|*.*" })
-			{
-				if (d.ShowDialog(this) != DialogResult.OK) return;
-				BWCert.userInstall(this, File.ReadAllBytes(d.FileName), ok => showStatus(ok ? "Zertifikat installiert" : "Zertifikat nicht installiert"));
-			}
 		}
 		#endregion
 
