@@ -78,9 +78,10 @@ namespace AlnoLio
 		}
 
 		/// <summary>
-		/// Logs in: the session is made (BWSession.create) and the UI told of the connection, or of
-		/// the error; then the back channel that the session asked for opens and the inactivity
-		/// watchdog starts. Null when the login failed.
+		/// Logs in: after the connection set-up (connect: the real server and the session cookie)
+		/// the session is made (BWSession.create) with the token that its trusted sessions log in
+		/// with, and the UI told of the connection, or of the error; then the back channel that the
+		/// session asked for opens and the inactivity watchdog starts. Null when the login failed.
 		/// </summary>
 		public BWSession login(string uri, string user, string passwd, int lang, string clientSpec, string token)
 		{
@@ -88,8 +89,10 @@ namespace AlnoLio
 			BWSession s = null;
 			try
 			{
+				string cookie;
+				uri = connect(uri, out cookie);
 				s = BWSession.create(this, uri, user, passwd, token, lang, clientSpec ?? string.Empty, null,
-					null, null, ref err, 0, -1, null);
+					null, null, ref err, 0, -1, cookie);
 			}
 			catch (UriFormatException)
 			{
@@ -112,18 +115,69 @@ namespace AlnoLio
 		}
 
 		/// <summary>
-		/// A second session beside the main one, logged in with the main session's security token.
+		/// The connection set-up before a login. A load balancer at the address names the real
+		/// server (WinInet.getRealServer), which the login goes to; the client announces itself
+		/// there with its tag and version (getConnectionInfo). The session cookie is the Com
+		/// config's xmlrpc/sessioncookie; else, with xmlrpc/cookieinit balancer or appserver, the
+		/// one that the balancer or the server puts into the browser's cookie store; else the one
+		/// that the server set in its answer to the announcement, which then goes into that store
+		/// for the browser too.
 		/// </summary>
-		public BWSession loginTrusted(string uri)
+		private string connect(string uri, out string cookie)
 		{
-			if (MainSession == null) return null;
+			string real = WinInet.getRealServer(uri);
+			string target = string.IsNullOrEmpty(real) ? uri : real;
+			Dictionary<string, string> info = WinInet.getConnectionInfo(target.TrimEnd('/'), BWSubsys.CustomID, BWRuntime.AppVersion);
+			cookie = BWConfig.Com.getValue(string.Empty, "xmlrpc", "sessioncookie");
+			string init = BWConfig.Com.getValue(string.Empty, "xmlrpc", "cookieinit");
+			if (cookie.Length == 0 && (init == "balancer" || init == "appserver")) cookie = browserCookie(init == "balancer" ? uri : target, init == "balancer");
+			if (string.IsNullOrEmpty(cookie) && info.TryGetValue("Set-Cookie", out cookie))
+			{
+				try { WinInet.initSessionCookieFromBalancer(target, cookie); }
+				catch (Exception x) { BWLog.warning("session cookie not put into the browser's cookie store", x); }
+			}
+			return target;
+		}
+
+		/// <summary>
+		/// The session cookie that the balancer (on init?getRealServer=true) or the app server (on
+		/// init?requestSessionCookie=true) puts into the browser's cookie store, read once the
+		/// hidden browser has loaded that page; null when it has not within 10 s.
+		/// </summary>
+		private string browserCookie(string uri, bool balancer)
+		{
+			string cookie = null;
+			ManualResetEvent got = new ManualResetEvent(false);
+			CookieInvoker ci = c => { cookie = c; got.Set(); };
+			BWSysUtils.uiOp(View, delegate
+			{
+				try
+				{
+					if (balancer) WinInet.initSessionCookieByBalancer(uri, ci);
+					else WinInet.initSessionCookieByAppServer(uri, ci);
+				}
+				catch (Exception x) { BWLog.warning("session cookie not asked for", x); }
+			}, 5000);
+			if (!got.WaitOne(10000)) BWLog.warning("no session cookie from the browser's cookie store");
+			return cookie;
+		}
+
+		/// <summary>
+		/// A trusted session beside the given one (the main session when none is given): logged in
+		/// to the address with that session's security token; its back channel opens.
+		/// </summary>
+		public BWSession loginTrusted(string uri, BWSession master = null)
+		{
+			master = master ?? MainSession;
+			if (master == null) return null;
 			BWError.Code err = BWError.Code.Success;
-			BWSession s = MainSession.createTrusted(this, uri, MainSession.getResourceParam("clispec", string.Empty), null, null, null, ref err, 0, -1);
+			BWSession s = master.createTrusted(this, uri, master.getResourceParam("clispec", string.Empty), null, null, null, ref err, 0, -1);
 			if (s == null)
 			{
 				UIController.handleLoginError(err);
 				return null;
 			}
+			s._securityToken = master._securityToken;
 			addSession(s);
 			openChannel(s);
 			return s;

@@ -86,7 +86,7 @@ namespace AlnoLio
 
 		/// <summary>
 		/// &lt;cmd name="closeDialog" ph="hPrc" [dlg="dialog id"]/&gt;: closes that dialog, or every dialog of
-		/// the process.
+		/// the process of the command's session (another session's process may have the same handle).
 		/// </summary>
 		public void cmd_closeDialog(XmlNode cmd, XmlNodeList cmdParams)
 		{
@@ -98,9 +98,10 @@ namespace AlnoLio
 				return;
 			}
 			int ph = XMLUtils.getAttrNum(cmd, "ph", -1);
+			BWSession s = sessionOf(cmd);
 			foreach (BWDialog d in dc.Dialogs.ToArray())
 			{
-				if (d._hPrc == ph) d.close();
+				if (d._hPrc == ph && d.Session == s) d.close();
 			}
 		}
 

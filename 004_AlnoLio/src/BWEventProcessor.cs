@@ -72,11 +72,9 @@ namespace AlnoLio
 			BWSession slave = ctrl.getSessionByUri(uri);
 			if (slave == null)
 			{
-				BWError.Code err = BWError.Code.Success;
-				slave = s.createTrusted(ctrl, uri, s.getResourceParam("clispec", string.Empty), null, null, null, ref err, 0, -1);
+				slave = ctrl.loginTrusted(uri, s);
 				if (slave == null) return false;
 				slave._masterSession = s;
-				ctrl.addSession(slave);
 			}
 			BWCmdQueue.post(slave, BWCmdEntry.createUserCmd(null, method, args), true);
 			return true;

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using CookComputing.XmlRpc;
 
 using System.Deployment.Application;
+using System.Runtime.CompilerServices;
 
 namespace AlnoLio
 {
@@ -180,13 +181,27 @@ namespace AlnoLio
 			return Win32.GetModuleHandle(dll) != IntPtr.Zero;
 		}
 
+		/// <summary>
+		/// Mono's System.Deployment has no ApplicationDeployment: the methods that name it do not
+		/// compile there, so only the three below name it, and there nothing is network deployed.
+		/// </summary>
 		public static bool IsNetworkDeployed
 		{
 			get
 			{
-				return ApplicationDeployment.IsNetworkDeployed;
+				try { return networkDeployed(); }
+				catch (TypeLoadException) { return false; }
 			}
 		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static bool networkDeployed() { return ApplicationDeployment.IsNetworkDeployed; }
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static Version deployedVersion() { return ApplicationDeployment.CurrentDeployment.CurrentVersion; }
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static Uri activationUri() { return ApplicationDeployment.CurrentDeployment.ActivationUri; }
 		
 		public static string AppVersion
 		{
@@ -194,7 +209,7 @@ namespace AlnoLio
 			{
 				if(IsNetworkDeployed)
 				{
-				var ver = ApplicationDeployment.CurrentDeployment.CurrentVersion;
+				var ver = deployedVersion();
 				// The order printed is Major.Minor.Revision.Build, so Build and Revision appear
 				// swapped compared with Version.ToString().
 				return string.Format("{0}.{1}.{2}.{3} (Web Edition)", ver.Major, ver.Minor, ver.Revision, ver.Build);
@@ -209,7 +224,7 @@ namespace AlnoLio
 			get
 			{
 				if(IsNetworkDeployed)
-					return ApplicationDeployment.CurrentDeployment.CurrentVersion.Build.ToString();
+					return deployedVersion().Build.ToString();
 				else
 					return BWVersionServiceProxy.Default.getBuild();
 			}
@@ -229,9 +244,9 @@ namespace AlnoLio
 		{
 			if(IsNetworkDeployed)
 			{
-				if(ApplicationDeployment.CurrentDeployment.ActivationUri != null)
+				if(activationUri() != null)
 				{
-					string q = ApplicationDeployment.CurrentDeployment.ActivationUri.Query;
+					string q = activationUri().Query;
 					if(!String.IsNullOrEmpty(q) && q.StartsWith("?"))
 					{
 						string[] pairs = q.Substring(1).Split(new char[]{'&'});

@@ -34,6 +34,7 @@ namespace QuadaTecApp
 		private readonly BWController _ctrl;
 		private bool _exiting;
 		private int _inactive;
+		private string _loginUrl;
 
 		public BWController Controller { get { return _ctrl; } }
 
@@ -149,9 +150,15 @@ namespace QuadaTecApp
 			}
 		}
 
+		/// <summary>
+		/// The security token of the start's -token= argument goes with the login; the trusted and
+		/// slave sessions log in with it.
+		/// </summary>
 		private void login(string url, string user, string passwd, BWLang.Code lang)
 		{
-			BWSession s = _ctrl.login(url, user, passwd, (int)lang, null, null);
+			string token;
+			BWRuntime.getArgDict().TryGetValue("-token", out token);
+			BWSession s = _ctrl.login(url, user, passwd, (int)lang, null, token);
 			ui(delegate
 			{
 				setIdle();
@@ -160,6 +167,7 @@ namespace QuadaTecApp
 					showLogin();
 					return;
 				}
+				_loginUrl = url;
 				updateUserData(passwd, user, false, false);
 				setConnectedState(true);
 				fillProcessMenu(s);
@@ -412,12 +420,13 @@ namespace QuadaTecApp
 		public bool needsButtonRenderPatch() { return false; }
 
 		/// <summary>
-		/// Keeps the server address and the user for the next start; the password is not kept.
+		/// Keeps the server address as given (a load balancer's, not the real server's) and the user
+		/// for the next start; the password is not kept.
 		/// </summary>
 		public void updateUserData(string passwd, string user, bool auto, bool restart)
 		{
 			BWSession s = _ctrl.MainSession;
-			if (s != null) BWXmlAppSettings.Default.setValue(s.Uri, "login", "url");
+			if (s != null) BWXmlAppSettings.Default.setValue(_loginUrl ?? s.Uri, "login", "url");
 			BWXmlAppSettings.Default.setValue(user, "login", "user");
 			BWXmlAppSettings.Default.save();
 		}

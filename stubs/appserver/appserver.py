@@ -1,14 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
+dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable,
+realServer, sessionCookie, slaveHost),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
 next longPollRequest), resources/<relUrl>, data/<id> (process data).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
+import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time, uuid
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
+from urllib.parse import parse_qs, urlsplit
 from xmlrpc.client import Binary, Fault
 from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
 
@@ -45,7 +47,7 @@ def bws(name, secret=()):
     def deco(f):
         def call(*args):
             h = getattr(_tl, "headers", None) or {}
-            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status") if h.get(k))
+            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status", "Cookie") if h.get(k))
             log("bws.%s(%s)%s" % (name, ", ".join("***" if i in secret else show(a) for i, a in enumerate(args)), extra))
             try:
                 r = f(*args)
@@ -130,7 +132,8 @@ def prc_event(s, name, h, **extra):
 
 def dialog(s, h):
     p = s.procs.get(h)
-    return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
+    text = read(classes()[p["classId"]]["dialog"]).replace("{slaveHost}", CFG.get("slaveHost", "")) if p else ""
+    return minidom.parseString(text.encode("utf-8")).documentElement.toxml() if p else ""
 
 def finish(s, h):
     if h not in s.procs:
@@ -353,12 +356,46 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
+def connection_headers(method, path, headers):
+    """Headers of the answer to the client's set-up requests (HEAD or GET): init?getRealServer=true (the load
+    balancer names the real server), init?requestSessionCookie=true and initClientConnection?tag=&version=
+    (the server sets the session cookie); None for another path."""
+    url = urlsplit(path)
+    q = parse_qs(url.query)
+    if url.path.rstrip("/").endswith("/initClientConnection"):
+        out = {"ClientTag": q.get("tag", [""])[0], "ClientVersion": q.get("version", [""])[0]}
+    elif url.path.rstrip("/").endswith("/init"):
+        out = {"RealServer": CFG["realServer"]} if q.get("getRealServer") == ["true"] and CFG.get("realServer") else {}
+    else:
+        return None
+    if CFG.get("sessionCookie"):
+        out["Set-Cookie"] = "%s=%s; Path=/; HttpOnly; SameSite=Lax" % (CFG["sessionCookie"], uuid.uuid4().hex[:16])
+    log("%s %s conmode=%s Cookie=%s -> %s" % (method, path, headers.get("conmode"), headers.get("Cookie"), show(out)))
+    return out
+
 class Handler(SimpleXMLRPCRequestHandler):
     rpc_paths = ()  # any path of the server URL
 
     def do_POST(self):
         _tl.headers = self.headers
         super().do_POST()
+
+    def do_HEAD(self, body=False):
+        out = connection_headers("GET" if body else "HEAD", self.path, self.headers)
+        if out is None:
+            self.send_error(404)
+            return
+        self.send_response(200)
+        for k, v in out.items():
+            self.send_header(k, v)
+        self.send_header("Content-Type", "text/html")
+        self.send_header("Content-Length", "13" if body else "0")
+        self.end_headers()
+        if body:
+            self.wfile.write(b"<html></html>")
+
+    def do_GET(self):
+        self.do_HEAD(True)
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
@@ -375,6 +412,8 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--real-server", help="as load balancer: the real server's URL that init?getRealServer=true names")
+    ap.add_argument("--slave-host", help="host:port of the slave server that dialogs name as {slaveHost}")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -382,6 +421,10 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
+    if a.real_server:
+        CFG["realServer"] = a.real_server
+    if a.slave_host:
+        CFG["slaveHost"] = a.slave_host
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)
