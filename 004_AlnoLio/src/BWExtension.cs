@@ -48,7 +48,8 @@ namespace AlnoLio
 				t = a.GetType(name, false);
 				if (t != null) return t;
 			}
-			string dir = BWCtrlTypeRegistry.getCallingPath(BWCtrlTypeRegistry.PLG_EXT);
+			// The configured path has Windows separators; this folder must be found elsewhere too.
+			string dir = BWCtrlTypeRegistry.getCallingPath(BWCtrlTypeRegistry.PLG_EXT).Replace('\\', Path.DirectorySeparatorChar);
 			if (!Directory.Exists(dir)) return null;
 			foreach (string f in Directory.GetFiles(dir, "*.dll", SearchOption.AllDirectories))
 			{
