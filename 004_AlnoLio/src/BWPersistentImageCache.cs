@@ -14,7 +14,9 @@ namespace AlnoLio
         /// </summary>
         static BWPersistentImageCache()
         {
-            _userDir = BWRuntime.CacheDir + "\\ImageCache";
+            // Built with the system's separator: GDI+ reads and writes the image files by the path as
+            // given, which no backslash mapping reaches.
+            _userDir = Path.Combine(BWRuntime.CacheDir, "ImageCache");
             if (!Directory.Exists(_userDir)) Directory.CreateDirectory(_userDir);
         }
 
@@ -42,8 +44,8 @@ namespace AlnoLio
         public static void useHostVersion(Uri u, string version)
         {
             // The host folder is named from the authority, so "host:8080" becomes "host_8080".
-            string dir = _userDir + @"\" + u.Authority.Replace(':', '_');
-            string vpath = dir + @"\version";
+            string dir = Path.Combine(_userDir, u.Authority.Replace(':', '_'));
+            string vpath = Path.Combine(dir, "version");
 
             if (File.Exists(vpath))
             {
@@ -63,7 +65,7 @@ namespace AlnoLio
                     }
                     // The new version is written even when clearing failed, so the clear is not
                     // retried.
-                    File.WriteAllText(dir + @"\version", version);
+                    File.WriteAllText(vpath, version);
                     // Also drops WinInet cache entries whose URL starts with this address.
                     WinInet.ClearUrlCacheEntries(string.Format("{0}*", u.AbsoluteUri));
                 }
@@ -73,14 +75,14 @@ namespace AlnoLio
                 // On a host's first visit the folder is kept, but the WinInet entries are still
                 // cleared.
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(dir + @"\version", version);
+                File.WriteAllText(vpath, version);
                 WinInet.ClearUrlCacheEntries(string.Format("{0}*", u.AbsoluteUri));
             }
         }
 
         private static string pathNameFromUri(Uri u)
         {
-            return _userDir + @"\" + u.Authority.Replace(':', '_') + u.AbsolutePath.Replace('/', '\\');
+            return Path.Combine(_userDir, u.Authority.Replace(':', '_')) + u.AbsolutePath.Replace('/', Path.DirectorySeparatorChar);
         }
 
         public static bool getImage(Uri u, ref Image img)

@@ -511,6 +511,9 @@ namespace AlnoLio
                 if (ui != null)
                     ui.Invoke(new MethodInvoker(() => { ui.setProcStatus(string.Empty); ui.setProcProgress(100); ui.setIdle(); }));
             }
+            // The server names its version: the disk image cache of this host is dropped when it changed.
+            if (!string.IsNullOrEmpty(state.Version))
+                BWPersistentImageCache.useHostVersion(new Uri(uri), state.Version);
             // Any state other than Success is handed back to the caller as the login error.
             err = (BWError.Code)state.State;
             return err == BWError.Code.Success;

@@ -717,7 +717,10 @@ namespace AlnoLio
 
         public static void ClearUrlCacheEntries(string urlPattern) 
         { 
-            System.Collections.ArrayList arrayEntries = FindUrlCacheEntries(urlPattern); 
+            System.Collections.ArrayList arrayEntries;
+            // Without wininet (off Windows) there is no URL cache to clear.
+            try { arrayEntries = FindUrlCacheEntries(urlPattern); }
+            catch (DllNotFoundException) { return; }
             
             // The first entry whose deletion throws stops the loop, and later entries stay in the
             // cache.

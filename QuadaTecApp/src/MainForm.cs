@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using AlnoLio;
@@ -226,7 +228,8 @@ namespace QuadaTecApp
 
 		/// <summary>
 		/// Process events: a tab for each process that is a tab item (named and iconed after it), the
-		/// current one selected; a finished process's tab goes.
+		/// current one selected; a finished process's tab goes. The process's data: dataAvailable
+		/// offers it to save as a file, requestData asks for a file to send.
 		/// </summary>
 		public void triggerEvent(string name, Hashtable args)
 		{
@@ -266,8 +269,115 @@ namespace QuadaTecApp
 					case BWPrcInfo.EVT_ERROR:
 						setProcError(args[BWPrcInfo.EVT_PARAM_ERR_NAME] + ": " + args[BWPrcInfo.EVT_PARAM_ERR_DET]);
 						break;
+					case BWPrcInfo.EVT_DATA_AVAILABLE:
+						offerProcessData(new BWPrcInfo(args));
+						break;
+					case BWPrcInfo.EVT_REQUEST_DATA:
+						requestProcessData(new BWPrcInfo(args));
+						break;
 				}
 			});
+		}
+		#endregion
+
+		#region process data
+		/// <summary>
+		/// A file up to this size goes to the server in one setProcessData, a larger one in chunks of
+		/// this size with sendFileChunk.
+		/// </summary>
+		public const int CHUNK_SIZE = 256 * 1024;
+
+		private static string fileFilter(int dataFmt)
+		{
+			string all = "Alle Dateien (*.*)|*.*";
+			if (dataFmt == (int)BWProcData.Code.PDF) return "PDF-Dateien (*.pdf)|*.pdf|" + all;
+			return dataFmt >= (int)BWProcData.Code.XML_USER && dataFmt <= (int)BWProcData.Code.XML_PRODUCTSTATE ? "XML-Dateien (*.xml)|*.xml|" + all : all;
+		}
+
+		/// <summary>
+		/// dataAvailable: the event's Data names the data (its id); it is fetched with getProcessData
+		/// and offered to save as a file.
+		/// </summary>
+		private void offerProcessData(BWPrcInfo pi)
+		{
+			BWSession s = _ctrl.getSessionByGlobalID(pi.GSID);
+			if (s == null) return;
+			string id = Encoding.UTF8.GetString(pi.Data);
+			DataStruct d = s.getProcessData(pi.ProcessHandle, pi.DataFmt, string.Empty, id);
+			if (d == null || d.Data == null)
+			{
+				setProcError("Keine Daten vom Server: " + id);
+				return;
+			}
+			using (SaveFileDialog dlg = new SaveFileDialog())
+			{
+				dlg.Title = "Daten speichern";
+				dlg.Filter = fileFilter(pi.DataFmt);
+				dlg.FileName = string.IsNullOrEmpty(d.ID) ? id : d.ID;
+				if (dlg.ShowDialog(this) != DialogResult.OK) return;
+				try
+				{
+					File.WriteAllBytes(dlg.FileName, d.Data);
+					setProcStatus(string.Format("Gespeichert: {0} ({1} Bytes)", dlg.FileName, d.Data.Length));
+				}
+				catch (Exception x)
+				{
+					setProcError("Nicht gespeichert: " + x.Message);
+				}
+			}
+		}
+
+		/// <summary>
+		/// requestData: the user picks a file, which is sent to the process on a worker thread.
+		/// </summary>
+		private void requestProcessData(BWPrcInfo pi)
+		{
+			BWSession s = _ctrl.getSessionByGlobalID(pi.GSID);
+			if (s == null) return;
+			using (OpenFileDialog dlg = new OpenFileDialog())
+			{
+				dlg.Title = "Datei senden";
+				dlg.Filter = fileFilter(pi.DataFmt);
+				if (dlg.ShowDialog(this) != DialogResult.OK) return;
+				string path = dlg.FileName;
+				int ph = pi.ProcessHandle, fmt = pi.DataFmt;
+				setBusy("Senden: " + path);
+				new Thread(() =>
+				{
+					bool ok;
+					try { ok = sendProcessFile(s, ph, path, fmt, setProcProgress); }
+					catch (Exception x) { BWLog.warning("File not sent: " + path, x); ok = false; }
+					setIdle();
+					if (ok) setProcStatus(string.Format("Gesendet: {0} ({1} Bytes)", path, new FileInfo(path).Length));
+					else setProcError("Nicht gesendet: " + path);
+				}) { IsBackground = true }.Start();
+			}
+		}
+
+		/// <summary>
+		/// Sends a file to the process: up to CHUNK_SIZE in one setProcessData, a larger one in
+		/// chunks with sendFileChunk (one file handle, each chunk's offset and length, the last one
+		/// marked ready). progress gets the percentage sent. False when the server refused a part.
+		/// </summary>
+		public static bool sendProcessFile(BWSession s, int hPrc, string path, int dataFmt, Action<int> progress)
+		{
+			long total = new FileInfo(path).Length;
+			if (total <= CHUNK_SIZE) return s.setProcessData(hPrc, File.ReadAllBytes(path), dataFmt) >= 0;
+			string hFile = Guid.NewGuid().ToString("N");
+			byte[] buf = new byte[CHUNK_SIZE];
+			using (FileStream fs = File.OpenRead(path))
+			{
+				int offset = 0, n;
+				while ((n = fs.Read(buf, 0, buf.Length)) > 0)
+				{
+					byte[] chunk = buf;
+					if (n < buf.Length) Array.Resize(ref chunk, n);
+					if (s.sendFileChunk(hPrc, hFile, path, offset, n, total.ToString(), offset + n >= total, chunk) < 0) return false;
+					offset += n;
+					if (progress != null) progress((int)(100L * offset / total));
+				}
+			}
+			return true;
 		}
 		#endregion
 

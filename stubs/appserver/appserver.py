@@ -3,7 +3,8 @@
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
 dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
+next longPollRequest), resources/<relUrl>, data/<id> (process data; what the client sends is kept there as
+data/in-*), serverVersion (named by getServerState; the client keeps its disk image cache per host and version).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
 import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
 from socketserver import ThreadingMixIn
@@ -183,8 +184,9 @@ def reply(sid, cmds):
 def get_server_state():
     p = updating()
     if p is None:
-        return {"state": SUCCESS, "statusText": "ready", "progress": 100}
-    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p}
+        return {"state": SUCCESS, "statusText": "ready", "progress": 100, "version": CFG.get("serverVersion", "1.0")}
+    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p,
+            "version": CFG.get("serverVersion", "1.0")}
 
 def new_session(user, spec):
     if updating() is not None:
@@ -298,12 +300,20 @@ def get_process_data(sid, hPrc, dataFormat, subtype, id):
             data = f.read()
     return {"format": fmt, "subtype": subtype or "", "id": id or "", "data": Binary(bytes(data))}
 
+def keep(name, data):
+    """What the client sent, kept as data/in-<name>."""
+    path = os.path.join(DIR, "data", "in-" + os.path.basename(str(name).replace("\\", "/")))
+    with open(path, "wb") as f:
+        f.write(data)
+    log("  kept %s: %d bytes" % (path, len(data)))
+
 @bws("setProcessData")
 def set_process_data(sid, hPrc, data, dataFormat):
     with COND:
         if sid not in SESSIONS:
             return SESSION_INVALID
         SESSIONS[sid].data[hPrc] = (dataFormat, bytes(data))
+        keep("process-%s.dat" % hPrc, bytes(data))
         return SUCCESS
 
 @bws("sendFileChunk")
@@ -317,6 +327,7 @@ def send_file_chunk(sid, hPrc, filHndl, path, offset, bytesRead, totalLength, re
         if ready:
             s.data[hPrc] = (0, bytes(s.uploads.pop((hPrc, filHndl))))
             log("  upload of %s complete: %d bytes (client said %s)" % (path, len(s.data[hPrc][1]), totalLength))
+            keep(path, s.data[hPrc][1])
         return SUCCESS
 
 @bws("getResource")
@@ -325,7 +336,9 @@ def get_resource(sid, relUrl):
     base = os.path.realpath(os.path.join(DIR, "resources"))
     path = os.path.realpath(os.path.join(base, str(relUrl).split("?")[0].lstrip("/")))
     if not path.startswith(base + os.sep) or not os.path.isfile(path):
-        raise Fault(-1, "resource not found: %s" % relUrl)
+        # A resource that is not there comes back without data (a fault would be a communication error).
+        log("  resource not found: %s" % relUrl)
+        return {"url": relUrl, "mimeType": "", "data": Binary(b"")}
     with open(path, "rb") as f:
         data = f.read()
     return {"url": relUrl, "mimeType": mimetypes.guess_type(path)[0] or "application/octet-stream", "data": Binary(data)}
@@ -375,6 +388,7 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--version", help="server version that getServerState names (overrides the scenario)")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -382,6 +396,8 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
+    if a.version:
+        CFG["serverVersion"] = a.version
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)
