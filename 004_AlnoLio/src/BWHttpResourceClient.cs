@@ -34,7 +34,11 @@ namespace AlnoLio
     }
     public T getResource<T>(string resName)
     {
-      Stream s = _client.OpenRead(_resBase + "res?name=" + resName);
+      // The answer is read whole, so that its connection goes back to the pool (left open, the
+      // next requests wait for a free connection); an image keeps reading from the copy.
+      MemoryStream s = new MemoryStream();
+      using (Stream rs = _client.OpenRead(_resBase + "res?name=" + resName)) rs.CopyTo(s);
+      s.Position = 0;
       string ct = _client.ResponseHeaders["content-type"];
       try
       {

@@ -18,6 +18,7 @@ namespace AlnoLio
 
 		public static T getResource<T>(string name)
 		{
+			if (string.IsNullOrEmpty(name)) return default(T);
 			int i = name.IndexOf('.');
 			if (i > 0 && loadAssembly(name.Substring(0, i)) != null)
 				return getResource<T>(name.Substring(0, i), name.Substring(i + 1));

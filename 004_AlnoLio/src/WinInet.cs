@@ -167,7 +167,11 @@ namespace AlnoLio
 
             int flags = INTERNET_COOKIE_HTTPONLY; // INTERNET_COOKIE_HTTPONLY  
 
-            if (InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero))
+            bool ok;
+            // Without wininet (off Windows) there is no cookie store to read.
+            try { ok = InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero); }
+            catch (DllNotFoundException) { return null; }
+            if (ok)
                 return sb.ToString();
             else
             {
