@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml;
@@ -31,13 +32,35 @@ namespace AlnoLio
 		[XmlIgnore] internal BWDialog _owner;
 		[XmlIgnore] internal DialogContainer _container;
 
+		/// <summary>
+		/// With a portal, the dialog's portlets go to the portal's panes (their target), which the
+		/// portal builds in the dialog's control; the other children are the dialog's own.
+		/// </summary>
 		public override Control createControl(CreateContext ctx)
 		{
+			List<BWPortlet> portlets = new List<BWPortlet>();
+			if (_portal != null && _extElem != null)
+			{
+				_extElem = Array.FindAll(_extElem, n =>
+				{
+					BWElemSpec spec = BWCtrlTypeRegistry.Instance.byXmlName(n.LocalName);
+					Type t = spec != null ? spec.getElemType() : null;
+					if (t == null || !typeof(BWPortlet).IsAssignableFrom(t)) return true;
+					BWPortlet p = BWSysUtils.deserialize<BWPortlet>(t, n.OuterXml);
+					if (p != null) portlets.Add(p);
+					return false;
+				});
+			}
 			Control c = base.createControl(ctx);
 			if (_portal != null)
 			{
+				// The panes are split against the dialog's own size (its pos), not the new control's.
+				if (_layout != null && ctx._pc != null) c.Size = _layout.getBounds(ctx._pc.ClientSize).Size;
 				_portal.create(this);
+				_portal.addPortlets(portlets);
 				_portal.restoreLayout(this);
+				// Split sizes that did not fit the control's first size are set once it has its own.
+				c.Resize += (o, e) => { if (_portal != null) _portal.restoreLayout(this); };
 			}
 			return c;
 		}

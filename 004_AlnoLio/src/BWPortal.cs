@@ -60,6 +60,48 @@ namespace AlnoLio
 			}
 		}
 
+		/// <summary>
+		/// Keeps the layout that the user left in the user's settings, under the dialog's and the
+		/// pane's or portlet's id: the sizes of the panes and the view states of the portlets. The
+		/// next create and addPortlets take them from there; BWXmlAppSettings.save writes them.
+		/// </summary>
+		public void storeLayout()
+		{
+			foreach (BWPortletPane p in panesOf(topPane != null ? new BWPortletPane[] { topPane } : conts))
+			{
+				if (p.dx != null && layoutPath(p.id, "dx") != null) BWXmlAppSettings.Default.setValue(p.dx, layoutPath(p.id, "dx"));
+				if (p.dy != null && layoutPath(p.id, "dy") != null) BWXmlAppSettings.Default.setValue(p.dy, layoutPath(p.id, "dy"));
+			}
+			foreach (BWPortlet p in getAllPortlets())
+			{
+				if (layoutPath(p.Id, "vstate") != null) BWXmlAppSettings.Default.setValue(p.VState, layoutPath(p.Id, "vstate"));
+			}
+		}
+
+		private string[] layoutPath(string id, string key)
+		{
+			if (_dialog == null || string.IsNullOrEmpty(_dialog.Id) || string.IsNullOrEmpty(id)) return null;
+			return new string[] { "portal", _dialog.Id, id, key };
+		}
+
+		private T storedValue<T>(T def, string id, string key)
+		{
+			string[] path = layoutPath(id, key);
+			return path != null ? BWXmlAppSettings.Default.getValue(def, path) : def;
+		}
+
+		// the given panes and all below them, each before its own
+		private static IEnumerable<BWPortletPane> panesOf(IEnumerable<BWPortletPane> ps)
+		{
+			if (ps == null) yield break;
+			foreach (BWPortletPane p in ps)
+			{
+				yield return p;
+				BWPortletContainer c = p as BWPortletContainer;
+				if (c != null) foreach (BWPortletPane cp in panesOf(c.panes)) yield return cp;
+			}
+		}
+
 		// triggered by splitter changes
 		public void invalidateLayout()
 		{
@@ -80,6 +122,11 @@ namespace AlnoLio
 			this._dialog = dlg;
 
 			_tpCtrls = new List<Control>();
+			foreach (BWPortletPane p in panesOf(topPane != null ? new BWPortletPane[] { topPane } : conts))
+			{
+				p.dx = storedValue(p.dx, p.id, "dx");
+				p.dy = storedValue(p.dy, p.id, "dy");
+			}
 			BWPortletDeco pdec = dlg.Session._portletDeco;
 			if (pdec == null)
 				pdec = new BWPortletDeco();
@@ -390,6 +437,7 @@ namespace AlnoLio
 
 			foreach (BWPortlet p in pp)
 			{
+				p.VState = storedValue(p.VState, p.Id, "vstate");
 				BWPortletPane pc = getPortletTarget(p, true);
 				
 				if( pc != null )

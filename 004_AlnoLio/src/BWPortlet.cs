@@ -174,6 +174,10 @@ namespace AlnoLio
 			set
 			{
 				this.viewState = value;
+				// The title bar's size button and the kept layout follow every change of state.
+				BWPortletFrame f = this._ctrl as BWPortletFrame;
+				if (f != null && f._toolbar != null) f._toolbar.syncSizeButton();
+				if (this.portal != null) this.portal.storeLayout();
 			}
 		}
 		
@@ -526,8 +530,16 @@ namespace AlnoLio
             this.dispose(true);
         }
 
+		/// <summary>
+		/// &lt;cmd name="setBarMenu"&gt;&lt;toolstrip&gt;...&lt;/toolstrip&gt;&lt;/cmd&gt;: the title bar is built again
+		/// from the new toolstrip (system buttons, perspectives menu, user items).
+		/// </summary>
 		public void cmd_setBarMenu(XmlNode cmd, XmlNodeList cmdArgs)
 		{
+			XmlNode ts = XMLUtils.selectNode(cmd, "toolstrip");
+			if (ts == null || this.portal == null) return;
+			this.toolstrip = ts;
+			this.onConfigChanged(this.portal.portletDeco);
 		}
 
         #endregion
@@ -792,7 +804,7 @@ namespace AlnoLio
         /// <summary>
         /// A portlet toolstrip instance.
         /// </summary>
-        private BWPtlTBar _toolbar;
+        internal BWPtlTBar _toolbar;
 
         /// <summary>
         /// Applies additional text to the portlet caption.

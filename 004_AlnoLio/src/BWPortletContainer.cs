@@ -168,6 +168,18 @@ namespace AlnoLio
             sc = new SplitContainer();
             sc.Dock = DockStyle.Fill;
             sc.Paint +=new PaintEventHandler(sc_Paint);
+            // Only a move of the user's (Moving comes first) changes the pane's size, which the
+            // portal keeps; set positions move the splitter too.
+            bool userMove = false;
+            sc.SplitterMoving += (o, e) => userMove = true;
+            sc.SplitterMoved += (o, e) =>
+            {
+                if (!userMove) return;
+                userMove = false;
+                keepSplit();
+                rc.invalidateLayout();
+                rc.storeLayout();
+            };
             // Any value other than "H" gives a vertical splitter; a null split value throws here.
             sc.Orientation = _split.Equals("H") ? Orientation.Horizontal : Orientation.Vertical;
             _ctrl = sc;
@@ -370,6 +382,25 @@ namespace AlnoLio
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// Takes the splitter position into the size of the pane that decides it (the fixed second
+        /// one, else the first), in the unit that the pane's size had.
+        /// </summary>
+        private void keepSplit()
+        {
+            if (panes == null || panes.Length < 2) return;
+            bool second = sc.FixedPanel == FixedPanel.Panel2;
+            bool horz = sc.Orientation == Orientation.Horizontal;
+            BWPortletPane p = panes[second ? 1 : 0];
+            int total = horz ? sc.Height : sc.Width;
+            int px = second ? total - sc.SplitterDistance : sc.SplitterDistance;
+            string old = horz ? p.dy : p.dx;
+            string val;
+            if (old != null && old.EndsWith("%")) val = (px * 100 / total) + "%";
+            else val = (int)(px / BWSubsys.LayoutScale) + (old != null && old.EndsWith("px") ? "px" : "");
+            if (horz) p.dy = val; else p.dx = val;
         }
 
         public Control register(BWPortletPane p)

@@ -209,8 +209,8 @@ namespace AlnoLio
                 int PsMinHeight = p.getMinimumHeight(deco);
 
                 // Portlets that take up remaining space divide the leftover height evenly, but
-                // each keeps at least its minimum height.
-                if(NoPsne>0 && p.bSz.hasRemainingHeight())
+                // each keeps at least its minimum height; minimized or maximized ones keep theirs.
+                if(NoPsne>0 && p.VState == BWPortlet.ViewState.normal && p.bSz.hasRemainingHeight())
                     ph = Math.Max(PsMinHeight,NoRes/NoPsne)  ; 
                 else
                      ph = p.getPreferredHeight(Res+PsMinHeight,MaxHeight,deco);

@@ -98,7 +98,7 @@ namespace AlnoLio
                     ToolStripSeparator lastSep = new ToolStripSeparator();
                     lastSep.Alignment = ToolStripItemAlignment.Right;
                     Items.Add(lastSep);
-                    List<ToolStripItem> itemList = BWToolbar.createItems(displayNode, null);
+                    List<ToolStripItem> itemList = BWToolbar.createItems(displayNode, _frame.portlet.portal._dialog.Session);
                     foreach (ToolStripItem itm in itemList)
                     {
                         itm.Alignment = ToolStripItemAlignment.Right;
@@ -199,9 +199,9 @@ namespace AlnoLio
                             _frame.restoreView();
                             BWToolTip.setStripItemTip(item, "Minimiert das Portlet");
                             // The text is also the command posted by btn_Click, which runs before
-                            // this handler because it was attached first, so the command reflects
-                            // the state before the click.
-                            item.Text = "maximizePortlet";
+                            // this handler because it was attached first, so the text set here is
+                            // the command of the next click.
+                            item.Text = "minimizePortlet";
                             item.Image = pcfg.ISysIcons[2];
                             // The hover image rides in the image Tag, where the renderer looks for
                             // it.
@@ -214,7 +214,7 @@ namespace AlnoLio
                         {
                             _frame.minimizeView();
                             BWToolTip.setStripItemTip(item, "Restauriert das Portlet");
-                            item.Text = "minimizePortlet";
+                            item.Text = "maximizePortlet";
                             item.Image = pcfg.ISysIcons[1];
                             item.Image.Tag = pcfg.IOverSysIcons[1];
                         }
@@ -224,6 +224,24 @@ namespace AlnoLio
             });
             BWToolTip.setStripItemTip(btn, "Minimiert das Portlet");
             Items.Add(btn);
+            _sizeBtn = btn;
+            syncSizeButton();
+        }
+        private ToolStripButton _sizeBtn;
+        /// <summary>
+        /// The minimize button shows, and sends, what its next click does: restore a minimized
+        /// portlet, else minimize it; also when the state changed otherwise (server, maximize of
+        /// another portlet, the kept layout).
+        /// </summary>
+        internal void syncSizeButton()
+        {
+            if (_sizeBtn == null || _frame.portlet.portal == null) return;
+            BWPortletDeco pcfg = _frame.portlet.portal.portletDeco;
+            int i = _frame.portlet.VState == BWPortlet.ViewState.min ? 1 : 2;
+            BWToolTip.setStripItemTip(_sizeBtn, i == 1 ? "Restauriert das Portlet" : "Minimiert das Portlet");
+            _sizeBtn.Text = i == 1 ? "maximizePortlet" : "minimizePortlet";
+            _sizeBtn.Image = pcfg.ISysIcons[i];
+            _sizeBtn.Image.Tag = pcfg.IOverSysIcons[i];
         }
         /// <summary>
         /// Erzeugt einen Button mit implizitem Min/Max-Funktion.

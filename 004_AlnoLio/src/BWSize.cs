@@ -2,7 +2,8 @@ using System.Drawing;
 
 namespace AlnoLio
 {
-	// Portlet size spec: each side is pixels ("200"), a percentage ("30%"), or empty / "*" for the remaining space.
+	// Portlet size spec: each side is pixels ("200"), a percentage ("30%"), or empty / "*" for the remaining space
+	// (no preferred height: the pane shares what the others leave among such portlets).
 	public class BWSize
 	{
 		public string width;
@@ -28,7 +29,7 @@ namespace AlnoLio
 		public void setSize(Size s) { width = s.Width.ToString(); height = s.Height.ToString(); }
 		public void setWidth(string w) { width = w; }
 		public void setHeight(string h) { height = h; }
-		public int getHeight(int max) { return resolve(height, max, max); }
+		public int getHeight(int max) { return resolve(height, max, 0); }
 		public bool hasFixedSize() { return isFixed(width) && isFixed(height); }
 		public bool hasFixedHeight() { return isFixed(height); }
 		public bool hasRemainingHeight() { return string.IsNullOrEmpty(height) || height == "*"; }

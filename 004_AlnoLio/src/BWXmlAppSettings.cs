@@ -30,6 +30,9 @@ namespace AlnoLio
         public BWXmlAppSettings()
             : base("QuadaTecApp_Settings")
         {
+            // Menu items bound to "QuadaTecApp.Settings@path" (BWCheckMenuItem) read and write this
+            // document, so their values are saved with the rest.
+            BWXmlConfig.AllConfigs["QuadaTecApp_Settings"] = new BWXmlConfig(DocElement);
         }
         #endregion
 

@@ -3,7 +3,7 @@
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
 dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
+next longPollRequest), replies/<process id>.start.xml (sent with the dialog of a starting process), resources/<relUrl>, data/<id> (process data).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
 import argparse, fnmatch, gzip, json, mimetypes, os, re, threading, time
 from socketserver import ThreadingMixIn
@@ -132,6 +132,10 @@ def dialog(s, h):
     p = s.procs.get(h)
     return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
 
+def class_start(s, h):
+    """replies/<process id>.start.xml: further commands that come with the dialog when a process of that id starts."""
+    return frags(s, s.procs[h]["classId"] + ".start", [h])
+
 def finish(s, h):
     if h not in s.procs:
         return ""
@@ -153,7 +157,7 @@ def command(s, cmd, args):
     if cmd == "initProcess" and num in s.procs:
         s.cur = num
         out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
-        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num)) + class_start(s, num)
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
         s.cur = num
         out = prc_event(s, "processUpdated", num)
