@@ -4,7 +4,8 @@ scenario folder and logs each call. Scenario: scenario.json (users, trustedToken
 dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable,
 realServer, sessionCookie, slaveHost),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data; what the client sends is kept there as
+next longPollRequest), replies/<process id>.start.xml (sent with the dialog of a starting process),
+resources/<relUrl>, data/<id> (process data; what the client sends is kept there as
 data/in-*), serverVersion (named by getServerState; the client keeps its disk image cache per host and version).
 Session edges (options below, or the same keys in scenario.json): fail (commands that fail N times),
 failWith (fault or an HTTP status), proxyAuth (user:password: 407 until a request carries them),
@@ -142,6 +143,10 @@ def dialog(s, h):
     text = read(classes()[p["classId"]]["dialog"]).replace("{slaveHost}", CFG.get("slaveHost", "")) if p else ""
     return minidom.parseString(text.encode("utf-8")).documentElement.toxml() if p else ""
 
+def class_start(s, h):
+    """replies/<process id>.start.xml: further commands that come with the dialog when a process of that id starts."""
+    return frags(s, s.procs[h]["classId"] + ".start", [h])
+
 def finish(s, h):
     if h not in s.procs:
         return ""
@@ -184,7 +189,7 @@ def command(s, cmd, args):
     if cmd == "initProcess" and num in s.procs:
         s.cur = num
         out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
-        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num)) + class_start(s, num)
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
         s.cur = num
         out = prc_event(s, "processUpdated", num)
