@@ -12,7 +12,7 @@ namespace AlnoLio
 	[XmlTypeAttribute( Namespace=BWXmlNamespace.EXTENDED_HTML, TypeName="ccscript")]
 	public class BWCScriptWrapper {
 
-		private CodeDomProvider _cdp = CodeDomProvider.CreateProvider( "js" );
+		private CodeDomProvider _cdp = BWScriptWrapper.createProvider( "js" );
 		private CompilerParameters _cp = new CompilerParameters();
 		private StringBuilder _codeBuffer = new StringBuilder();
 		private CompilerResults _cres = null;
@@ -25,7 +25,7 @@ namespace AlnoLio
 		public string copts;
 
 		public void init( BWElement owner ) {
-			if( _content != null ) {
+			if( _content != null && _cdp != null ) {
 				if( !compile() ) {
 					StringBuilder sb = new StringBuilder( "[JScript:" );
 					foreach( CompilerError err in _cres.Errors ) {

@@ -22,6 +22,7 @@ namespace AlnoLio
 		[XmlElement("portal", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWPortal _portal;
 		[XmlElement("script", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWScriptWrapper[] _scripts;
 		[XmlElement("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWJScriptWrapper[] _jscripts;
+		[XmlElement("ccscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWCScriptWrapper[] _cscripts;
 
 		/// <summary>
 		/// The handle of the process whose dialog this is (the "ph" of the command that opened it).
@@ -47,6 +48,7 @@ namespace AlnoLio
 			base.postInitialize(ctx);
 			if (_scripts != null) foreach (BWScriptWrapper s in _scripts) s.init(this, _session);
 			if (_jscripts != null) foreach (BWJScriptWrapper s in _jscripts) s.init(this, _session);
+			if (_cscripts != null) foreach (BWCScriptWrapper s in _cscripts) s.init(this);
 		}
 
 		/// <summary>
@@ -64,6 +66,11 @@ namespace AlnoLio
 			{
 				BWJScriptWrapper s = Array.Find(_jscripts, w => w.hasMethodDef(name));
 				if (s != null) { r = s.callMethodBySender(sender ?? this, name, args); return true; }
+			}
+			if (_cscripts != null)
+			{
+				BWCScriptWrapper s = Array.Find(_cscripts, w => w.hasMethodDef(name));
+				if (s != null) { r = s.callMethod(name, args); return true; }
 			}
 			return false;
 		}

@@ -30,7 +30,7 @@ namespace AlnoLio
 			}
 			BWCtrl c = sender as BWCtrl;
 			if (c == null && m.Type != EventType.help) return processScriptFunc(null, m.Name, margs);
-			return h.process(c, m, args);
+			return h.process(c, m, margs);
 		}
 
 		/// <summary>

@@ -17,7 +17,7 @@ namespace AlnoLio
     [XmlTypeAttribute("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML)]
     public class BWJScriptWrapper : IDisposable
     {
-        private CodeDomProvider _cdp = CodeDomProvider.CreateProvider("js");
+        private CodeDomProvider _cdp = BWScriptWrapper.createProvider("js");
         /// <summary>
         /// In-memory compilation, with temp files kept under a fixed folder in the temp path and
         /// deleted after compiling.
@@ -47,7 +47,7 @@ namespace AlnoLio
         public bool init(BWElement owner, BWSession s)
         {
             _session = s;
-            if (_content != null)
+            if (_content != null && _cdp != null)
             {
                 // Any of comma, semicolon, colon or space separates entries; empty entries are not
                 // removed.

@@ -71,11 +71,11 @@ namespace AlnoLio
             _eLang          = BWSysUtils.parseEnum<Lang>(lang, _eLang);
             // The provider is picked by the enum name ("cs" or "js"). An unknown lang attribute
             // keeps the current language.
-            _cdp            = CodeDomProvider.CreateProvider(_eLang.ToString());
+            _cdp            = createProvider(_eLang.ToString());
             _session        = s;
 
 
-            if (_content != null)
+            if (_content != null && _cdp != null)
             {
                 if (import != null)
                     _addImports   = import.Split( ',', ';', ':', ' ' );
@@ -98,6 +98,24 @@ namespace AlnoLio
             
         }
 
+
+        /// <summary>
+        /// The compiler of a script language, or null (logged) where the runtime has none: Mono has
+        /// no JScript provider, so "js" scripts are not compiled there and their functions are not
+        /// found.
+        /// </summary>
+        internal static CodeDomProvider createProvider(string lang)
+        {
+            try
+            {
+                return CodeDomProvider.CreateProvider(lang);
+            }
+            catch (Exception e)
+            {
+                BWLog.error("No script compiler for language " + lang, e);
+                return null;
+            }
+        }
 
         /// <summary>
         /// Clears the generated source. This is needed before building again, because getScriptCode
