@@ -112,6 +112,8 @@ namespace AlnoLio
             // -1 means no timeout was given here.
             _timeout = -1;
             _dispatchCtxID = BWResponseContext.CurrentID;
+            // A sender that watches its commands (BWBrowser) may change their mode.
+            if (sender is BWCmdEntrySniffer) ((BWCmdEntrySniffer)sender).watchCmdEntry(this);
         }
 
         public BWCmdEntry(BWSession s, 
@@ -134,6 +136,7 @@ namespace AlnoLio
             // The key and method name come from the event, which must not be null.
             _timeout = evt.Timeout;
             _dispatchCtxID = BWResponseContext.CurrentID;
+            if (sender is BWCmdEntrySniffer) ((BWCmdEntrySniffer)sender).watchCmdEntry(this);
         }
 
         public override string ToString()

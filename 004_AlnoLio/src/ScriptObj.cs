@@ -70,8 +70,9 @@ namespace AlnoLio
 
 			//called by browser scripts
 			WebBrowser webb = _browser._ctrl as WebBrowser;
-			var el = webb.Document.ActiveElement;
-			// With no focused element, the parsed method receives null as its element argument.
+			var el = webb.Document != null ? webb.Document.ActiveElement : null;
+			// With no focused element (or no document, where the browser has no engine), the
+			// parsed method receives null as its element argument.
 			var myEl = el != null ? el.DomElement : null;
 
 			var args = new object[] { myEl, webb, _browser };

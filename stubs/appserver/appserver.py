@@ -86,7 +86,8 @@ def class_info(p):
     return {"id": p["id"], "name": p.get("name", p["id"]), "description": p.get("description", "")}
 
 def frags(s, name, args):
-    """Children of replies/<name>.xml as XML text, with {argN}, {n} (calls so far) and {ph} filled in."""
+    """Children of replies/<name>.xml as XML text, with {argN}, {n} (calls so far), {ph} and {server} (this
+    stand-in's URL) filled in."""
     if not re.fullmatch(r"\w[\w.-]*", name or "") or not os.path.isfile(os.path.join(DIR, "replies", name + ".xml")):
         return ""
     text = read("replies", name + ".xml")
@@ -94,6 +95,7 @@ def frags(s, name, args):
         text = text.replace("{arg%d}" % i, escape(str(a)))
     text = re.sub(r"\{arg\d+\}", "", text)
     text = text.replace("{n}", str(s.counts.get(name.split(".")[0], 0))).replace("{ph}", str(s.cur))
+    text = text.replace("{server}", "http://127.0.0.1:%d/" % SERVER.server_address[1])
     return "".join(c.toxml() for c in minidom.parseString(text.encode("utf-8")).documentElement.childNodes)
 
 def encode(text):
