@@ -82,6 +82,9 @@ namespace AlnoLio
 		public void activate()
 		{
 			if (_ctrl == null) return;
+			// A client process's browser empties the view (BWClientProcess.activate); a root dialog goes back in.
+			if (_form == null && _ctrl.Parent == null && _session != null && _session.Controller != null)
+				_session.Controller.View.Controls.Add(_ctrl);
 			if (_form != null)
 			{
 				_form.Activate();

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows.Forms;
 
 namespace AlnoLio
@@ -34,6 +35,26 @@ namespace AlnoLio
 		public event EventHandler<BeforeNavigate2EventArgs> BeforeNavigate2;
 		public event EventHandler<DocumentCompleteEventArgs> DocumentComplete;
 		public event EventHandler<NavigateComplete2EventArgs> NavigateComplete2;
+
+		/// <summary>
+		/// A window that the page opens becomes a client process (BWClientProcess.spawn) with a
+		/// browser of its own in a process tab. The engine would open the window in the automation
+		/// object that spawn gives; the managed event names no address and takes no such object, so
+		/// the status text (the link being followed) stands for the address: where spawn gives the
+		/// client's browser itself, the engine's window is cancelled and that browser goes there,
+		/// which registers the process. Mono's WebBrowser has no engine and never raises this.
+		/// </summary>
+		protected override void OnNewWindow(CancelEventArgs e)
+		{
+			WebBrowser b = BWClientProcess.spawn(this, StatusText) as WebBrowser;
+			Uri u;
+			if (b != null && Uri.TryCreate(StatusText, UriKind.Absolute, out u))
+			{
+				e.Cancel = true;
+				b.Navigate(u);
+			}
+			base.OnNewWindow(e);
+		}
 
 		protected override void OnNavigating(WebBrowserNavigatingEventArgs e)
 		{

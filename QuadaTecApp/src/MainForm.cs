@@ -241,7 +241,9 @@ namespace QuadaTecApp
 					case BWPrcInfo.EVT_PROCESS_STARTED:
 					case BWPrcInfo.EVT_PROCESS_UPDATED:
 						BWSession s = _ctrl.getSessionByGlobalID(int.Parse(args["gsid"].ToString()));
-						BWPrcInfo pi = s != null ? s.getProcess(int.Parse(args[BWPrcInfo.EVT_PARAM_PH] as string ?? "-1")) : null;
+						// A client process (BWClientProcess) hands itself on; the server's are the session's.
+						BWPrcInfo pi = args["Instance"] as BWPrcInfo;
+						if (pi == null && s != null) pi = s.getProcess(int.Parse(args[BWPrcInfo.EVT_PARAM_PH] as string ?? "-1"));
 						if (pi == null || !pi.isTabItem()) return;
 						if (t == null)
 						{
