@@ -167,7 +167,11 @@ namespace AlnoLio
 
             int flags = INTERNET_COOKIE_HTTPONLY; // INTERNET_COOKIE_HTTPONLY  
 
-            if (InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero))
+            bool ok;
+            // Without wininet (off Windows) there is no cookie store to read.
+            try { ok = InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero); }
+            catch (DllNotFoundException) { return null; }
+            if (ok)
                 return sb.ToString();
             else
             {
@@ -717,7 +721,10 @@ namespace AlnoLio
 
         public static void ClearUrlCacheEntries(string urlPattern) 
         { 
-            System.Collections.ArrayList arrayEntries = FindUrlCacheEntries(urlPattern); 
+            System.Collections.ArrayList arrayEntries;
+            // Without wininet (off Windows) there is no URL cache to clear.
+            try { arrayEntries = FindUrlCacheEntries(urlPattern); }
+            catch (DllNotFoundException) { return; }
             
             // The first entry whose deletion throws stops the loop, and later entries stay in the
             // cache.

@@ -1,14 +1,18 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
+dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable,
+realServer, sessionCookie, slaveHost),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
+next longPollRequest), replies/<process id>.start.xml (sent with the dialog of a starting process),
+resources/<relUrl>, data/<id> (process data; what the client sends is kept there as
+data/in-*), serverVersion (named by getServerState; the client keeps its disk image cache per host and version).
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, base64, binascii, fnmatch, gzip, struct, json, mimetypes, os, re, threading, time
+import argparse, base64, binascii, fnmatch, gzip, struct, json, mimetypes, os, re, threading, time, uuid
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
+from urllib.parse import parse_qs, urlsplit
 from xmlrpc.client import Binary, Fault
 from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
 
@@ -45,7 +49,7 @@ def bws(name, secret=()):
     def deco(f):
         def call(*args):
             h = getattr(_tl, "headers", None) or {}
-            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status") if h.get(k))
+            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status", "Cookie") if h.get(k))
             log("bws.%s(%s)%s" % (name, ", ".join("***" if i in secret else show(a) for i, a in enumerate(args)), extra))
             try:
                 r = f(*args)
@@ -132,7 +136,12 @@ def prc_event(s, name, h, **extra):
 
 def dialog(s, h):
     p = s.procs.get(h)
-    return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
+    text = read(classes()[p["classId"]]["dialog"]).replace("{slaveHost}", CFG.get("slaveHost", "")) if p else ""
+    return minidom.parseString(text.encode("utf-8")).documentElement.toxml() if p else ""
+
+def class_start(s, h):
+    """replies/<process id>.start.xml: further commands that come with the dialog when a process of that id starts."""
+    return frags(s, s.procs[h]["classId"] + ".start", [h])
 
 def finish(s, h):
     if h not in s.procs:
@@ -176,7 +185,7 @@ def command(s, cmd, args):
     if cmd == "initProcess" and num in s.procs:
         s.cur = num
         out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
-        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num)) + class_start(s, num)
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
         s.cur = num
         out = prc_event(s, "processUpdated", num)
@@ -206,8 +215,9 @@ def reply(sid, cmds):
 def get_server_state():
     p = updating()
     if p is None:
-        return {"state": SUCCESS, "statusText": "ready", "progress": 100}
-    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p}
+        return {"state": SUCCESS, "statusText": "ready", "progress": 100, "version": CFG.get("serverVersion", "1.0")}
+    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p,
+            "version": CFG.get("serverVersion", "1.0")}
 
 def new_session(user, spec):
     if updating() is not None:
@@ -321,12 +331,20 @@ def get_process_data(sid, hPrc, dataFormat, subtype, id):
             data = f.read()
     return {"format": fmt, "subtype": subtype or "", "id": id or "", "data": Binary(bytes(data))}
 
+def keep(name, data):
+    """What the client sent, kept as data/in-<name>."""
+    path = os.path.join(DIR, "data", "in-" + os.path.basename(str(name).replace("\\", "/")))
+    with open(path, "wb") as f:
+        f.write(data)
+    log("  kept %s: %d bytes" % (path, len(data)))
+
 @bws("setProcessData")
 def set_process_data(sid, hPrc, data, dataFormat):
     with COND:
         if sid not in SESSIONS:
             return SESSION_INVALID
         SESSIONS[sid].data[hPrc] = (dataFormat, bytes(data))
+        keep("process-%s.dat" % hPrc, bytes(data))
         return SUCCESS
 
 @bws("sendFileChunk")
@@ -340,6 +358,7 @@ def send_file_chunk(sid, hPrc, filHndl, path, offset, bytesRead, totalLength, re
         if ready:
             s.data[hPrc] = (0, bytes(s.uploads.pop((hPrc, filHndl))))
             log("  upload of %s complete: %d bytes (client said %s)" % (path, len(s.data[hPrc][1]), totalLength))
+            keep(path, s.data[hPrc][1])
         return SUCCESS
 
 @bws("getResource")
@@ -348,7 +367,9 @@ def get_resource(sid, relUrl):
     base = os.path.realpath(os.path.join(DIR, "resources"))
     path = os.path.realpath(os.path.join(base, str(relUrl).split("?")[0].lstrip("/")))
     if not path.startswith(base + os.sep) or not os.path.isfile(path):
-        raise Fault(-1, "resource not found: %s" % relUrl)
+        # A resource that is not there comes back without data (a fault would be a communication error).
+        log("  resource not found: %s" % relUrl)
+        return {"url": relUrl, "mimeType": "", "data": Binary(b"")}
     with open(path, "rb") as f:
         data = f.read()
     return {"url": relUrl, "mimeType": mimetypes.guess_type(path)[0] or "application/octet-stream", "data": Binary(data)}
@@ -376,12 +397,46 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
+def connection_headers(method, path, headers):
+    """Headers of the answer to the client's set-up requests (HEAD or GET): init?getRealServer=true (the load
+    balancer names the real server), init?requestSessionCookie=true and initClientConnection?tag=&version=
+    (the server sets the session cookie); None for another path."""
+    url = urlsplit(path)
+    q = parse_qs(url.query)
+    if url.path.rstrip("/").endswith("/initClientConnection"):
+        out = {"ClientTag": q.get("tag", [""])[0], "ClientVersion": q.get("version", [""])[0]}
+    elif url.path.rstrip("/").endswith("/init"):
+        out = {"RealServer": CFG["realServer"]} if q.get("getRealServer") == ["true"] and CFG.get("realServer") else {}
+    else:
+        return None
+    if CFG.get("sessionCookie"):
+        out["Set-Cookie"] = "%s=%s; Path=/; HttpOnly; SameSite=Lax" % (CFG["sessionCookie"], uuid.uuid4().hex[:16])
+    log("%s %s conmode=%s Cookie=%s -> %s" % (method, path, headers.get("conmode"), headers.get("Cookie"), show(out)))
+    return out
+
 class Handler(SimpleXMLRPCRequestHandler):
     rpc_paths = ()  # any path of the server URL
 
     def do_POST(self):
         _tl.headers = self.headers
         super().do_POST()
+
+    def do_HEAD(self, body=False):
+        out = connection_headers("GET" if body else "HEAD", self.path, self.headers)
+        if out is None:
+            self.send_error(404)
+            return
+        self.send_response(200)
+        for k, v in out.items():
+            self.send_header(k, v)
+        self.send_header("Content-Type", "text/html")
+        self.send_header("Content-Length", "13" if body else "0")
+        self.end_headers()
+        if body:
+            self.wfile.write(b"<html></html>")
+
+    def do_GET(self):
+        self.do_HEAD(True)
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
@@ -398,6 +453,9 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--real-server", help="as load balancer: the real server's URL that init?getRealServer=true names")
+    ap.add_argument("--slave-host", help="host:port of the slave server that dialogs name as {slaveHost}")
+    ap.add_argument("--version", help="server version that getServerState names (overrides the scenario)")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -405,6 +463,12 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
+    if a.real_server:
+        CFG["realServer"] = a.real_server
+    if a.slave_host:
+        CFG["slaveHost"] = a.slave_host
+    if a.version:
+        CFG["serverVersion"] = a.version
     SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
     for name, f in METHODS.items():
         SERVER.register_function(f, name)
