@@ -215,7 +215,7 @@ namespace AlnoLio
                     _cp.ReferencedAssemblies.Add(filePath);
                 }
                 else
-                    _cp.ReferencedAssemblies.Add( string.Format("{0}\\{1}.dll", resolvedPath[0], resolvedPath[1]));
+                    _cp.ReferencedAssemblies.Add( System.IO.Path.Combine(resolvedPath[0], resolvedPath[1] + ".dll"));
                 
                 // resolvedPath[0] is the directory and resolvedPath[1] the assembly name, which is
                 // also used as the namespace to import.
