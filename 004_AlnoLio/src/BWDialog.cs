@@ -23,6 +23,7 @@ namespace AlnoLio
 		[XmlElement("portal", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWPortal _portal;
 		[XmlElement("script", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWScriptWrapper[] _scripts;
 		[XmlElement("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWJScriptWrapper[] _jscripts;
+		[XmlElement("ccscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWCScriptWrapper[] _cscripts;
 
 		/// <summary>
 		/// The handle of the process whose dialog this is (the "ph" of the command that opened it).
@@ -70,6 +71,7 @@ namespace AlnoLio
 			base.postInitialize(ctx);
 			if (_scripts != null) foreach (BWScriptWrapper s in _scripts) s.init(this, _session);
 			if (_jscripts != null) foreach (BWJScriptWrapper s in _jscripts) s.init(this, _session);
+			if (_cscripts != null) foreach (BWCScriptWrapper s in _cscripts) s.init(this);
 		}
 
 		/// <summary>
@@ -88,6 +90,11 @@ namespace AlnoLio
 				BWJScriptWrapper s = Array.Find(_jscripts, w => w.hasMethodDef(name));
 				if (s != null) { r = s.callMethodBySender(sender ?? this, name, args); return true; }
 			}
+			if (_cscripts != null)
+			{
+				BWCScriptWrapper s = Array.Find(_cscripts, w => w.hasMethodDef(name));
+				if (s != null) { r = s.callMethod(name, args); return true; }
+			}
 			return false;
 		}
 
@@ -98,6 +105,9 @@ namespace AlnoLio
 		public void activate()
 		{
 			if (_ctrl == null) return;
+			// A client process's browser empties the view (BWClientProcess.activate); a root dialog goes back in.
+			if (_form == null && _ctrl.Parent == null && _session != null && _session.Controller != null)
+				_session.Controller.View.Controls.Add(_ctrl);
 			if (_form != null)
 			{
 				_form.Activate();
