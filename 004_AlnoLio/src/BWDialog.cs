@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml;
@@ -22,6 +23,7 @@ namespace AlnoLio
 		[XmlElement("portal", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWPortal _portal;
 		[XmlElement("script", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWScriptWrapper[] _scripts;
 		[XmlElement("cjscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWJScriptWrapper[] _jscripts;
+		[XmlElement("ccscript", Namespace = BWXmlNamespace.EXTENDED_HTML)] public BWCScriptWrapper[] _cscripts;
 
 		/// <summary>
 		/// The handle of the process whose dialog this is (the "ph" of the command that opened it).
@@ -31,13 +33,35 @@ namespace AlnoLio
 		[XmlIgnore] internal BWDialog _owner;
 		[XmlIgnore] internal DialogContainer _container;
 
+		/// <summary>
+		/// With a portal, the dialog's portlets go to the portal's panes (their target), which the
+		/// portal builds in the dialog's control; the other children are the dialog's own.
+		/// </summary>
 		public override Control createControl(CreateContext ctx)
 		{
+			List<BWPortlet> portlets = new List<BWPortlet>();
+			if (_portal != null && _extElem != null)
+			{
+				_extElem = Array.FindAll(_extElem, n =>
+				{
+					BWElemSpec spec = BWCtrlTypeRegistry.Instance.byXmlName(n.LocalName);
+					Type t = spec != null ? spec.getElemType() : null;
+					if (t == null || !typeof(BWPortlet).IsAssignableFrom(t)) return true;
+					BWPortlet p = BWSysUtils.deserialize<BWPortlet>(t, n.OuterXml);
+					if (p != null) portlets.Add(p);
+					return false;
+				});
+			}
 			Control c = base.createControl(ctx);
 			if (_portal != null)
 			{
+				// The panes are split against the dialog's own size (its pos), not the new control's.
+				if (_layout != null && ctx._pc != null) c.Size = _layout.getBounds(ctx._pc.ClientSize).Size;
 				_portal.create(this);
+				_portal.addPortlets(portlets);
 				_portal.restoreLayout(this);
+				// Split sizes that did not fit the control's first size are set once it has its own.
+				c.Resize += (o, e) => { if (_portal != null) _portal.restoreLayout(this); };
 			}
 			return c;
 		}
@@ -47,6 +71,7 @@ namespace AlnoLio
 			base.postInitialize(ctx);
 			if (_scripts != null) foreach (BWScriptWrapper s in _scripts) s.init(this, _session);
 			if (_jscripts != null) foreach (BWJScriptWrapper s in _jscripts) s.init(this, _session);
+			if (_cscripts != null) foreach (BWCScriptWrapper s in _cscripts) s.init(this);
 		}
 
 		/// <summary>
@@ -65,6 +90,11 @@ namespace AlnoLio
 				BWJScriptWrapper s = Array.Find(_jscripts, w => w.hasMethodDef(name));
 				if (s != null) { r = s.callMethodBySender(sender ?? this, name, args); return true; }
 			}
+			if (_cscripts != null)
+			{
+				BWCScriptWrapper s = Array.Find(_cscripts, w => w.hasMethodDef(name));
+				if (s != null) { r = s.callMethod(name, args); return true; }
+			}
 			return false;
 		}
 
@@ -75,6 +105,9 @@ namespace AlnoLio
 		public void activate()
 		{
 			if (_ctrl == null) return;
+			// A client process's browser empties the view (BWClientProcess.activate); a root dialog goes back in.
+			if (_form == null && _ctrl.Parent == null && _session != null && _session.Controller != null)
+				_session.Controller.View.Controls.Add(_ctrl);
 			if (_form != null)
 			{
 				_form.Activate();

@@ -30,7 +30,7 @@ namespace AlnoLio
 			}
 			BWCtrl c = sender as BWCtrl;
 			if (c == null && m.Type != EventType.help) return processScriptFunc(null, m.Name, margs);
-			return h.process(c, m, args);
+			return h.process(c, m, margs);
 		}
 
 		/// <summary>
@@ -72,11 +72,9 @@ namespace AlnoLio
 			BWSession slave = ctrl.getSessionByUri(uri);
 			if (slave == null)
 			{
-				BWError.Code err = BWError.Code.Success;
-				slave = s.createTrusted(ctrl, uri, s.getResourceParam("clispec", string.Empty), null, null, null, ref err, 0, -1);
+				slave = ctrl.loginTrusted(uri, s);
 				if (slave == null) return false;
 				slave._masterSession = s;
-				ctrl.addSession(slave);
 			}
 			BWCmdQueue.post(slave, BWCmdEntry.createUserCmd(null, method, args), true);
 			return true;

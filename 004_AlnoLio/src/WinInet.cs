@@ -167,7 +167,11 @@ namespace AlnoLio
 
             int flags = INTERNET_COOKIE_HTTPONLY; // INTERNET_COOKIE_HTTPONLY  
 
-            if (InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero))
+            bool ok;
+            // Without wininet (off Windows) there is no cookie store to read.
+            try { ok = InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero); }
+            catch (DllNotFoundException) { return null; }
+            if (ok)
                 return sb.ToString();
             else
             {
@@ -531,7 +535,10 @@ namespace AlnoLio
 
         public static bool CheckInternetConnection()
         {
-            return InternetGetConnectedState(0, 0);
+            try { return InternetGetConnectedState(0, 0); }
+            // Without wininet (Mono on Linux) the network is up when an interface other than
+            // loopback is not down.
+            catch (DllNotFoundException) { return Array.Exists(NetworkInterface.GetAllNetworkInterfaces(), n => n.OperationalStatus != OperationalStatus.Down && n.NetworkInterfaceType != NetworkInterfaceType.Loopback); }
         }
 
 
@@ -717,7 +724,10 @@ namespace AlnoLio
 
         public static void ClearUrlCacheEntries(string urlPattern) 
         { 
-            System.Collections.ArrayList arrayEntries = FindUrlCacheEntries(urlPattern); 
+            System.Collections.ArrayList arrayEntries;
+            // Without wininet (off Windows) there is no URL cache to clear.
+            try { arrayEntries = FindUrlCacheEntries(urlPattern); }
+            catch (DllNotFoundException) { return; }
             
             // The first entry whose deletion throws stops the loop, and later entries stay in the
             // cache.

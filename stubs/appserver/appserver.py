@@ -1,15 +1,23 @@
 #!/usr/bin/env python3
 """Stand-in for the application server: answers the client's bws.* XML-RPC calls on 127.0.0.1 from a
 scenario folder and logs each call. Scenario: scenario.json (users, trustedTokens, processes with their
-dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable),
+dialog XML, updatingSeconds, compression none|raw|gzip, longPollHoldSeconds, minClientVersion, closeable,
+realServer, sessionCookie, slaveHost),
 replies/<method>.xml (reply to a command or event method), replies/<method>.push.xml (queued for the
-next longPollRequest), resources/<relUrl>, data/<id> (process data).
+next longPollRequest), replies/<process id>.start.xml (sent with the dialog of a starting process),
+resources/<relUrl>, data/<id> (process data; what the client sends is kept there as
+data/in-*), serverVersion (named by getServerState; the client keeps its disk image cache per host and version).
+Session edges (options below, or the same keys in scenario.json): fail (commands that fail N times),
+failWith (fault or an HTTP status), proxyAuth (user:password: 407 until a request carries them),
+https (self-signed certificate made at start), sessionSeconds (the server ends each session).
+SIGUSR1 closes the port (the server is down, sessions kept), SIGUSR2 opens it again.
 Start: python3 stubs/appserver/appserver.py --port 8090 stubs/appserver/scenario"""
-import argparse, base64, binascii, fnmatch, gzip, struct, json, mimetypes, os, re, threading, time
+import argparse, base64, binascii, fnmatch, gzip, io, json, mimetypes, os, re, signal, ssl, struct, subprocess, tempfile, threading, time, uuid
 from socketserver import ThreadingMixIn
 from xml.dom import minidom
 from xml.sax.saxutils import escape
-from xmlrpc.client import Binary, Fault
+from urllib.parse import parse_qs, urlsplit
+from xmlrpc.client import Binary, Fault, dumps, loads
 from xmlrpc.server import SimpleXMLRPCRequestHandler, SimpleXMLRPCServer
 
 # Wire names of the id-less cmds (the client's view runs cmd_<name>).
@@ -18,11 +26,13 @@ CLOSE_DIALOG_CMD = "closeDialog"
 PROCESS_EVENT_CMD = "processEvent"
 REPLY_ROOT = "response"
 SUCCESS, LOGIN_FAILED, SESSION_INVALID, SERVER_BUSY_UPDATING = 0, -2, -3, -10
+COMM_LOST = -771                      # a long poll's answer for a session that the server ended or doesn't know
 RUNNING = 1
 
 COND = threading.Condition()          # guards everything below; long polls wait on it
 SESSIONS, METHODS, _tl = {}, {}, threading.local()
 CFG, DIR, STARTED, SERVER = {}, ".", time.time(), None
+FAILS, PAUSED = {}, threading.Event()    # commands still to fail; set while the port is closed
 _next = {"sid": 100, "hPrc": 0}
 
 def log(msg):
@@ -45,7 +55,7 @@ def bws(name, secret=()):
     def deco(f):
         def call(*args):
             h = getattr(_tl, "headers", None) or {}
-            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status") if h.get(k))
+            extra = "".join(" %s=%s" % (k, h[k]) for k in ("Request-ID", "prev-response-status", "Cookie") if h.get(k))
             log("bws.%s(%s)%s" % (name, ", ".join("***" if i in secret else show(a) for i, a in enumerate(args)), extra))
             try:
                 r = f(*args)
@@ -61,7 +71,7 @@ def bws(name, secret=()):
 class Session:
     def __init__(self, user, spec):
         self.user, self.spec, self.procs, self.cur = user, spec, {}, -1
-        self.queue, self.data, self.uploads, self.counts, self.alive = [], {}, {}, {}, True
+        self.queue, self.data, self.uploads, self.counts, self.alive, self.ended = [], {}, {}, {}, True, False
 
 def ses(sid):
     s = SESSIONS.get(sid)
@@ -86,7 +96,8 @@ def class_info(p):
     return {"id": p["id"], "name": p.get("name", p["id"]), "description": p.get("description", "")}
 
 def frags(s, name, args):
-    """Children of replies/<name>.xml as XML text, with {argN}, {n} (calls so far) and {ph} filled in."""
+    """Children of replies/<name>.xml as XML text, with {argN}, {n} (calls so far), {ph} and {server} (this
+    stand-in's URL) filled in."""
     if not re.fullmatch(r"\w[\w.-]*", name or "") or not os.path.isfile(os.path.join(DIR, "replies", name + ".xml")):
         return ""
     text = read("replies", name + ".xml")
@@ -94,6 +105,7 @@ def frags(s, name, args):
         text = text.replace("{arg%d}" % i, escape(str(a)))
     text = re.sub(r"\{arg\d+\}", "", text)
     text = text.replace("{n}", str(s.counts.get(name.split(".")[0], 0))).replace("{ph}", str(s.cur))
+    text = text.replace("{server}", "http://127.0.0.1:%d/" % SERVER.server_address[1])
     return "".join(c.toxml() for c in minidom.parseString(text.encode("utf-8")).documentElement.childNodes)
 
 def encode(text):
@@ -130,7 +142,12 @@ def prc_event(s, name, h, **extra):
 
 def dialog(s, h):
     p = s.procs.get(h)
-    return minidom.parseString(read(classes()[p["classId"]]["dialog"]).encode("utf-8")).documentElement.toxml() if p else ""
+    text = read(classes()[p["classId"]]["dialog"]).replace("{slaveHost}", CFG.get("slaveHost", "")) if p else ""
+    return minidom.parseString(text.encode("utf-8")).documentElement.toxml() if p else ""
+
+def class_start(s, h):
+    """replies/<process id>.start.xml: further commands that come with the dialog when a process of that id starts."""
+    return frags(s, s.procs[h]["classId"] + ".start", [h])
 
 def finish(s, h):
     if h not in s.procs:
@@ -174,7 +191,7 @@ def command(s, cmd, args):
     if cmd == "initProcess" and num in s.procs:
         s.cur = num
         out = prc_event(s, "processCreated", num) + prc_event(s, "processStarted", num)
-        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num))
+        out += '<cmd name="%s" ph="%d">%s</cmd>' % (OPEN_DIALOG_CMD, num, dialog(s, num)) + class_start(s, num)
     elif cmd in ("selectProcess", "continueProcess") and num in s.procs:
         s.cur = num
         out = prc_event(s, "processUpdated", num)
@@ -190,6 +207,8 @@ def long_poll(s):
     end = time.time() + float(CFG.get("longPollHoldSeconds", 3))
     while not s.queue and s.alive and time.time() < end:
         COND.wait(end - time.time())
+    if s.ended:
+        raise Fault(COMM_LOST, "session ended by the server")
     out = "".join(s.queue)
     s.queue.clear()
     return out
@@ -206,6 +225,8 @@ def slow_down(cmds):
 def reply(sid, cmds):
     slow_down(cmds)
     with COND:
+        if sid not in SESSIONS and any(c == "longPollRequest" for c, a in cmds):
+            raise Fault(COMM_LOST, "no session %s (ended by the server, or unknown)" % sid)
         s = ses(sid)
         out = "".join(long_poll(s) if c == "longPollRequest" else command(s, c, list(a or [])) for c, a in cmds)
         return encode("<%s>%s</%s>" % (REPLY_ROOT, out, REPLY_ROOT))
@@ -214,8 +235,9 @@ def reply(sid, cmds):
 def get_server_state():
     p = updating()
     if p is None:
-        return {"state": SUCCESS, "statusText": "ready", "progress": 100}
-    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p}
+        return {"state": SUCCESS, "statusText": "ready", "progress": 100, "version": CFG.get("serverVersion", "1.0")}
+    return {"state": SERVER_BUSY_UPDATING, "statusText": CFG.get("updateText", "Server update"), "progress": p,
+            "version": CFG.get("serverVersion", "1.0")}
 
 def new_session(user, spec):
     if updating() is not None:
@@ -224,6 +246,8 @@ def new_session(user, spec):
         _next["sid"] += 1
         s = SESSIONS[_next["sid"]] = Session(user, spec)
         push(s, frags(s, "login.push", [user]))
+        if CFG.get("sessionSeconds"):
+            threading.Timer(float(CFG["sessionSeconds"]), end_session, [_next["sid"]]).start()
         return _next["sid"]
 
 @bws("login", secret=(1,))
@@ -329,12 +353,20 @@ def get_process_data(sid, hPrc, dataFormat, subtype, id):
             data = f.read()
     return {"format": fmt, "subtype": subtype or "", "id": id or "", "data": Binary(bytes(data))}
 
+def keep(name, data):
+    """What the client sent, kept as data/in-<name>."""
+    path = os.path.join(DIR, "data", "in-" + os.path.basename(str(name).replace("\\", "/")))
+    with open(path, "wb") as f:
+        f.write(data)
+    log("  kept %s: %d bytes" % (path, len(data)))
+
 @bws("setProcessData")
 def set_process_data(sid, hPrc, data, dataFormat):
     with COND:
         if sid not in SESSIONS:
             return SESSION_INVALID
         SESSIONS[sid].data[hPrc] = (dataFormat, bytes(data))
+        keep("process-%s.dat" % hPrc, bytes(data))
         return SUCCESS
 
 @bws("sendFileChunk")
@@ -348,6 +380,7 @@ def send_file_chunk(sid, hPrc, filHndl, path, offset, bytesRead, totalLength, re
         if ready:
             s.data[hPrc] = (0, bytes(s.uploads.pop((hPrc, filHndl))))
             log("  upload of %s complete: %d bytes (client said %s)" % (path, len(s.data[hPrc][1]), totalLength))
+            keep(path, s.data[hPrc][1])
         return SUCCESS
 
 @bws("getResource")
@@ -356,7 +389,9 @@ def get_resource(sid, relUrl):
     base = os.path.realpath(os.path.join(DIR, "resources"))
     path = os.path.realpath(os.path.join(base, str(relUrl).split("?")[0].lstrip("/")))
     if not path.startswith(base + os.sep) or not os.path.isfile(path):
-        raise Fault(-1, "resource not found: %s" % relUrl)
+        # A resource that is not there comes back without data (a fault would be a communication error).
+        log("  resource not found: %s" % relUrl)
+        return {"url": relUrl, "mimeType": "", "data": Binary(b"")}
     with open(path, "rb") as f:
         data = f.read()
     return {"url": relUrl, "mimeType": mimetypes.guess_type(path)[0] or "application/octet-stream", "data": Binary(data)}
@@ -384,6 +419,7 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
+<<<<<<< HEAD
 def serve_resource(handler):
     """GET <server URL><relUrl>: a file of resources/ over plain HTTP, as the client's data loader reads
     images (list, tree, notebook and toolbar icons) that it asks for without a session."""
@@ -401,13 +437,123 @@ def serve_resource(handler):
     handler.send_header("Content-Length", str(len(data)))
     handler.end_headers()
     handler.wfile.write(data)
+=======
+def end_session(sid):
+    """The server ends a session: its calls get SESSION_INVALID, its long poll COMM_LOST."""
+    with COND:
+        s = SESSIONS.pop(sid, None)
+        if s is not None:
+            log("session %d ended by the server" % sid)
+            s.alive, s.ended = False, True
+            COND.notify_all()
+
+def proxy_granted(h):
+    """With proxyAuth set the stand-in is also the client's HTTP proxy; 407 until the request carries it."""
+    want = CFG.get("proxyAuth")
+    if not want or h.headers.get("Proxy-Authorization") == "Basic " + base64.b64encode(want.encode()).decode():
+        return True
+    log("407 for %s (%s)" % (h.path, "wrong credentials" if h.headers.get("Proxy-Authorization") else "no credentials"))
+    h.send_response(407)
+    h.send_header("Proxy-Authenticate", 'Basic realm="appserver stand-in"')
+    h.send_header("Content-Length", "0")
+    h.end_headers()
+    return False
+
+def failed(h, data):
+    """A command named in fail fails while its count lasts: a fault, or the HTTP status of failWith."""
+    try:
+        params, method = loads(data, use_builtin_types=True)
+        cmd = params[{"bws.execCmd": 1, "bws.execStateCmd": 2}[method]]
+    except Exception:
+        return False
+    with COND:
+        if FAILS.get(cmd, 0) <= 0:
+            return False
+        FAILS[cmd] -= 1
+    how = str(CFG.get("failWith", "fault"))
+    log("%s(%s) fails (%s; %d more)" % (method, cmd, how, FAILS[cmd]))
+    if how.isdigit():
+        h.send_error(int(how))
+        return True
+    body = dumps(Fault(-1, "stand-in fault for %s" % cmd), methodresponse=True).encode()
+    h.send_response(200)
+    h.send_header("Content-Type", "text/xml")
+    h.send_header("Content-Length", str(len(body)))
+    h.end_headers()
+    h.wfile.write(body)
+    return True
+
+def make_cert(folder, password):
+    """Self-signed certificate for 127.0.0.1, made with the openssl command (Python's ssl module can only
+    load one): cert.pem/key.pem for the server, server.cer (DER) and server.pfx (PKCS#12 with password,
+    SHA1/3DES so that Mono reads it) for the client."""
+    os.makedirs(folder, exist_ok=True)
+    run = lambda *a: subprocess.run(["openssl"] + list(a), check=True, capture_output=True)
+    pem, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
+    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", pem, "-days", "7",
+        "-subj", "/CN=127.0.0.1", "-addext", "subjectAltName=IP:127.0.0.1,DNS:localhost")
+    run("x509", "-in", pem, "-outform", "der", "-out", os.path.join(folder, "server.cer"))
+    run("pkcs12", "-export", "-in", pem, "-inkey", key, "-out", os.path.join(folder, "server.pfx"),
+        "-passout", "pass:" + password, "-keypbe", "PBE-SHA1-3DES", "-certpbe", "PBE-SHA1-3DES", "-macalg", "sha1")
+    log("certificate in %s: server.cer, server.pfx (password %s)" % (folder, password))
+    return pem, key
+
+def pause(sig, frame):
+    """SIGUSR1: the port closes (connections are refused); sessions stay."""
+    PAUSED.set()
+    threading.Thread(target=SERVER.shutdown).start()
+
+def resume(sig, frame):
+    PAUSED.clear()
+
+def connection_headers(method, path, headers):
+    """Headers of the answer to the client's set-up requests (HEAD or GET): init?getRealServer=true (the load
+    balancer names the real server), init?requestSessionCookie=true and initClientConnection?tag=&version=
+    (the server sets the session cookie); None for another path."""
+    url = urlsplit(path)
+    q = parse_qs(url.query)
+    if url.path.rstrip("/").endswith("/initClientConnection"):
+        out = {"ClientTag": q.get("tag", [""])[0], "ClientVersion": q.get("version", [""])[0]}
+    elif url.path.rstrip("/").endswith("/init"):
+        out = {"RealServer": CFG["realServer"]} if q.get("getRealServer") == ["true"] and CFG.get("realServer") else {}
+    else:
+        return None
+    if CFG.get("sessionCookie"):
+        out["Set-Cookie"] = "%s=%s; Path=/; HttpOnly; SameSite=Lax" % (CFG["sessionCookie"], uuid.uuid4().hex[:16])
+    log("%s %s conmode=%s Cookie=%s -> %s" % (method, path, headers.get("conmode"), headers.get("Cookie"), show(out)))
+    return out
+>>>>>>> main
 
 class Handler(SimpleXMLRPCRequestHandler):
-    rpc_paths = ()  # any path of the server URL
+    rpc_paths = ()  # any path of the server URL (or the absolute URL of a proxied request)
 
     def do_POST(self):
         _tl.headers = self.headers
-        super().do_POST()
+        if not proxy_granted(self):
+            return
+        data = self.rfile.read(int(self.headers.get("content-length", 0)))
+        self.rfile = io.BytesIO(data)
+        if not failed(self, data):
+            super().do_POST()
+
+    def do_HEAD(self, body=False):
+        if not proxy_granted(self):
+            return
+        out = connection_headers("GET" if body else "HEAD", self.path, self.headers)
+        if out is None:
+            self.send_error(404)
+            return
+        self.send_response(200)
+        for k, v in out.items():
+            self.send_header(k, v)
+        self.send_header("Content-Type", "text/html")
+        self.send_header("Content-Length", "13" if body else "0")
+        self.end_headers()
+        if body:
+            self.wfile.write(b"<html></html>")
+
+    def do_GET(self):
+        self.do_HEAD(True)
 
     def do_GET(self):
         serve_resource(self)
@@ -427,6 +573,16 @@ def main():
     ap.add_argument("--port", type=int, default=8090)
     ap.add_argument("--updating", type=float, help="seconds to report SERVER_BUSY_UPDATING (overrides the scenario)")
     ap.add_argument("--compression", choices=["none", "raw", "gzip"], help="reply encoding (overrides the scenario)")
+    ap.add_argument("--fail", action="append", metavar="CMD[:N]", help="the command CMD fails N (1) times")
+    ap.add_argument("--fail-with", help="fault (default) or an HTTP status such as 500")
+    ap.add_argument("--proxy-auth", metavar="USER:PASSWORD", help="answer 407 until a request carries these proxy credentials")
+    ap.add_argument("--https", action="store_true", help="TLS with a self-signed certificate made at start")
+    ap.add_argument("--cert-dir", help="folder for the certificate files (default: a new temporary folder)")
+    ap.add_argument("--cert-password", default="demo", help="password of server.pfx")
+    ap.add_argument("--session-seconds", type=float, help="the server ends each session this long after its login")
+    ap.add_argument("--real-server", help="as load balancer: the real server's URL that init?getRealServer=true names")
+    ap.add_argument("--slave-host", help="host:port of the slave server that dialogs name as {slaveHost}")
+    ap.add_argument("--version", help="server version that getServerState names (overrides the scenario)")
     a = ap.parse_args()
     DIR = a.scenario
     CFG = json.loads(read("scenario.json"))
@@ -434,12 +590,41 @@ def main():
         CFG["updatingSeconds"] = a.updating
     if a.compression:
         CFG["compression"] = a.compression
-    SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
-    for name, f in METHODS.items():
-        SERVER.register_function(f, name)
+    if a.real_server:
+        CFG["realServer"] = a.real_server
+    if a.slave_host:
+        CFG["slaveHost"] = a.slave_host
+    if a.version:
+        CFG["serverVersion"] = a.version
+    for k, v in (("failWith", a.fail_with), ("proxyAuth", a.proxy_auth), ("https", a.https or None),
+                 ("sessionSeconds", a.session_seconds)):
+        if v is not None:
+            CFG[k] = v
+    for f in a.fail or []:
+        cmd, _, n = f.partition(":")
+        CFG.setdefault("fail", {})[cmd] = int(n or 1)
+    FAILS.update(CFG.get("fail", {}))
+    tls = None
+    if CFG.get("https"):
+        tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        tls.load_cert_chain(*make_cert(a.cert_dir or tempfile.mkdtemp(prefix="appserver-cert-"), a.cert_password))
+    signal.signal(signal.SIGUSR1, pause)
+    signal.signal(signal.SIGUSR2, resume)
     STARTED = time.time()
-    log("appserver stand-in on http://127.0.0.1:%d/ scenario %s" % (a.port, os.path.abspath(DIR)))
-    SERVER.serve_forever()
+    while True:
+        SERVER = Server(("127.0.0.1", a.port), requestHandler=Handler, logRequests=False, use_builtin_types=True)
+        if tls:
+            SERVER.socket = tls.wrap_socket(SERVER.socket, server_side=True)
+        for name, f in METHODS.items():
+            SERVER.register_function(f, name)
+        log("appserver stand-in on %s://127.0.0.1:%d/ scenario %s" % ("https" if tls else "http", a.port, os.path.abspath(DIR)))
+        SERVER.serve_forever()
+        SERVER.server_close()
+        if not PAUSED.is_set():
+            break
+        log("stopped: port closed (SIGUSR2 opens it again)")
+        while PAUSED.is_set():
+            time.sleep(0.2)
 
 if __name__ == "__main__":
     main()
