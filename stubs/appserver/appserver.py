@@ -419,12 +419,11 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
-<<<<<<< HEAD
 def serve_resource(handler):
     """GET <server URL><relUrl>: a file of resources/ over plain HTTP, as the client's data loader reads
     images (list, tree, notebook and toolbar icons) that it asks for without a session."""
     base = os.path.realpath(os.path.join(DIR, "resources"))
-    path = os.path.realpath(os.path.join(base, handler.path.split("?")[0].lstrip("/")))
+    path = os.path.realpath(os.path.join(base, urlsplit(handler.path).path.lstrip("/")))
     if not path.startswith(base + os.sep) or not os.path.isfile(path):
         log("GET %s -> not found" % handler.path)
         handler.send_error(404)
@@ -437,7 +436,7 @@ def serve_resource(handler):
     handler.send_header("Content-Length", str(len(data)))
     handler.end_headers()
     handler.wfile.write(data)
-=======
+
 def end_session(sid):
     """The server ends a session: its calls get SESSION_INVALID, its long poll COMM_LOST."""
     with COND:
@@ -522,7 +521,6 @@ def connection_headers(method, path, headers):
         out["Set-Cookie"] = "%s=%s; Path=/; HttpOnly; SameSite=Lax" % (CFG["sessionCookie"], uuid.uuid4().hex[:16])
     log("%s %s conmode=%s Cookie=%s -> %s" % (method, path, headers.get("conmode"), headers.get("Cookie"), show(out)))
     return out
->>>>>>> main
 
 class Handler(SimpleXMLRPCRequestHandler):
     rpc_paths = ()  # any path of the server URL (or the absolute URL of a proxied request)
@@ -541,7 +539,7 @@ class Handler(SimpleXMLRPCRequestHandler):
             return
         out = connection_headers("GET" if body else "HEAD", self.path, self.headers)
         if out is None:
-            self.send_error(404)
+            serve_resource(self) if body else self.send_error(404)
             return
         self.send_response(200)
         for k, v in out.items():
@@ -554,9 +552,6 @@ class Handler(SimpleXMLRPCRequestHandler):
 
     def do_GET(self):
         self.do_HEAD(True)
-
-    def do_GET(self):
-        serve_resource(self)
 
 class Server(ThreadingMixIn, SimpleXMLRPCServer):
     daemon_threads = True
