@@ -13,13 +13,20 @@ namespace AlnoLio
 	public class BWData
 	{
 		protected string _baseUri;
+		protected BWSession _session;
 
 		public BWData(string uri) { _baseUri = uri; }
 
+		/// <summary>
+		/// The loader of that session: images asked for without a session (the image maps of lists,
+		/// trees, notebooks) come from it too.
+		/// </summary>
+		public BWData(string uri, BWSession s) : this(uri) { _session = s; }
+
 		public Uri getBaseUri() { return new Uri(_baseUri); }
 		public Uri resolveUri(string u) { return new Uri(getBaseUri(), u); }
-		public Image getImage(string src) { return getImage(src, null, null); }
-		public Image getImage(string src, Image def) { return getImage(src, def, null); }
+		public Image getImage(string src) { return getImage(src, null, _session); }
+		public Image getImage(string src, Image def) { return getImage(src, def, _session); }
 
 		/// <summary>
 		/// A relative src is a resource of the session's server, asked for by bws.getResource when

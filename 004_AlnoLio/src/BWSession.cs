@@ -231,7 +231,7 @@ namespace AlnoLio
             get
             {
                 if (_dataLoader == null)
-                    _dataLoader = new BWData(_uriServer);
+                    _dataLoader = new BWData(_uriServer, this);
                 return _dataLoader;
             }
         }

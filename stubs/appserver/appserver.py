@@ -419,24 +419,6 @@ def shutdown():
     threading.Timer(0.5, SERVER.shutdown).start()
     return SUCCESS
 
-def serve_resource(handler):
-    """GET <server URL><relUrl>: a file of resources/ over plain HTTP, as the client's data loader reads
-    images (list, tree, notebook and toolbar icons) that it asks for without a session."""
-    base = os.path.realpath(os.path.join(DIR, "resources"))
-    path = os.path.realpath(os.path.join(base, urlsplit(handler.path).path.lstrip("/")))
-    if not path.startswith(base + os.sep) or not os.path.isfile(path):
-        log("GET %s -> not found" % handler.path)
-        handler.send_error(404)
-        return
-    with open(path, "rb") as f:
-        data = f.read()
-    log("GET %s -> %d bytes" % (handler.path, len(data)))
-    handler.send_response(200)
-    handler.send_header("Content-Type", mimetypes.guess_type(path)[0] or "application/octet-stream")
-    handler.send_header("Content-Length", str(len(data)))
-    handler.end_headers()
-    handler.wfile.write(data)
-
 def end_session(sid):
     """The server ends a session: its calls get SESSION_INVALID, its long poll COMM_LOST."""
     with COND:
@@ -539,7 +521,7 @@ class Handler(SimpleXMLRPCRequestHandler):
             return
         out = connection_headers("GET" if body else "HEAD", self.path, self.headers)
         if out is None:
-            serve_resource(self) if body else self.send_error(404)
+            self.send_error(404)
             return
         self.send_response(200)
         for k, v in out.items():
