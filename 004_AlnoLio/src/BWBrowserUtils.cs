@@ -170,6 +170,8 @@ namespace AlnoLio
 		public static void clearTempFiles()
 		{
 			string tempDir = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+			// Mono names no internet cache folder (empty path): there is nothing to clear.
+			if (tempDir.Length == 0) return;
 			clearFiles(new DirectoryInfo(tempDir));
 		}
 

@@ -74,8 +74,10 @@ namespace AlnoLio
             webBrowser1.Navigate(BWHelpManager.BaseUrl);            
         }
 
+        // Mono's WebBrowser (no engine) throws NotImplementedException for the print dialogs.
         private void tbPrint_Click(object sender, EventArgs e) {
-            webBrowser1.ShowPrintDialog();
+            try { webBrowser1.ShowPrintDialog(); }
+            catch (NotImplementedException x) { BWLog.warning("help print", x); }
         }
 
         private void tbHdFore_Click(object sender, EventArgs e) {
@@ -87,7 +89,8 @@ namespace AlnoLio
         }
 
         private void tbPrintSet_Click(object sender, EventArgs e) {
-            webBrowser1.ShowPageSetupDialog();
+            try { webBrowser1.ShowPageSetupDialog(); }
+            catch (NotImplementedException x) { BWLog.warning("help page setup", x); }
         }
 
         private void toolStripMenuItem1_Click(object sender, EventArgs e) {

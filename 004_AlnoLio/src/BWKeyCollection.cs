@@ -14,11 +14,12 @@ namespace AlnoLio
         public BWKey[] keys;
 
         /// <summary>
-        /// Handles key-up on this control only; the form-wide key-down path goes through BWKeyHook.
+        /// Handles key-down on this control only; the form-wide key-down path (BWKeyHook) runs first
+        /// and a key it handles does not reach the control.
         /// </summary>
         public void applyTo(Control cc)
         {
-            cc.KeyUp += new KeyEventHandler(cc_Key);
+            cc.KeyDown += new KeyEventHandler(cc_Key);
         }
 
         private void cc_Key(object sender, KeyEventArgs e)

@@ -201,7 +201,8 @@ namespace AlnoLio
 			SendMessage(c.Handle, 0x0202, IntPtr.Zero, l);
 		}
 
-		// A window "DC" is the window handle itself; BitBlt draws that control into the target DC.
+		// A window "DC" is the window handle itself; BitBlt copies that window's area of the screen into the
+		// target DC (Mono's DrawToBitmap paints no child controls).
 		public static IntPtr GetWindowDC(IntPtr h)
 		{
 			return h;
@@ -211,12 +212,9 @@ namespace AlnoLio
 		{
 			Control c = Control.FromHandle(src);
 			if (c == null || w <= 0 || h <= 0) return false;
-			using (Bitmap bmp = new Bitmap(c.Width, c.Height))
+			Point o = c.Parent == null ? c.Location : c.Parent.PointToScreen(c.Location);
 			using (Graphics g = Graphics.FromHdc(hdc))
-			{
-				c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
-				g.DrawImage(bmp, new Rectangle(x, y, w, h), new Rectangle(sx, sy, w, h), GraphicsUnit.Pixel);
-			}
+				g.CopyFromScreen(o.X + sx, o.Y + sy, x, y, new Size(w, h));
 			return true;
 		}
 
