@@ -558,9 +558,11 @@ namespace AlnoLio
         {
             Control pc = getContainer();
             if (pc == null) return;
-            if (e.AffectedControl != null && pc != e.AffectedControl)
+            // Mono names the child only as the affected component; its AffectedControl stays null.
+            Control ac = e.AffectedComponent as Control;
+            if (ac != null && pc != ac)
             { // ignore intermediate layouts
-                BWCtrl bc = e.AffectedControl.Tag as BWCtrl;
+                BWCtrl bc = ac.Tag as BWCtrl;
                 // Returns early unless the child carries a BWCtrl whose Layout is null; a relayout
                 // happens only for such a child, or when the container itself or no control is
                 // affected.
@@ -875,12 +877,11 @@ namespace AlnoLio
 
         public void cmd_setFocus(XmlNode cmd, XmlNodeList cmdArgs)
         {
+            // The focus goes to the compound's first focusable control, or to the one its ifocus
+            // names.
             if (string.IsNullOrEmpty(_ifocus))
-            {
-                // The next control is looked up but not used, so no focus changes.
-                Control c = _ctrl.GetNextControl(null ,true);
-                
-            }
+                _ctrl.SelectNextControl(null, true, true, true, false);
+            else applyIFocus();
         }
         public void cmd_applyExtState(XmlNode cmd, XmlNodeList cmdParams)
         {
