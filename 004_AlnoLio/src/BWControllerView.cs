@@ -86,7 +86,7 @@ namespace AlnoLio
 
 		/// <summary>
 		/// &lt;cmd name="closeDialog" ph="hPrc" [dlg="dialog id"]/&gt;: closes that dialog, or every dialog of
-		/// the process.
+		/// the process of the command's session (another session's process may have the same handle).
 		/// </summary>
 		public void cmd_closeDialog(XmlNode cmd, XmlNodeList cmdParams)
 		{
@@ -98,16 +98,18 @@ namespace AlnoLio
 				return;
 			}
 			int ph = XMLUtils.getAttrNum(cmd, "ph", -1);
+			BWSession s = sessionOf(cmd);
 			foreach (BWDialog d in dc.Dialogs.ToArray())
 			{
-				if (d._hPrc == ph) d.close();
+				if (d._hPrc == ph && d.Session == s) d.close();
 			}
 		}
 
 		/// <summary>
 		/// &lt;cmd name="processEvent" event="processCreated"&gt;&lt;Handle&gt;1&lt;/Handle&gt;...&lt;/cmd&gt;: one of BWPrcInfo's
 		/// process events, its parameters as child elements. The session's process list follows
-		/// it, and the UI controller is told.
+		/// it (commandChanged carries the process's parameters with its CurrentStep), and the UI
+		/// controller is told.
 		/// </summary>
 		public void cmd_processEvent(XmlNode cmd, XmlNodeList cmdParams)
 		{
@@ -127,6 +129,7 @@ namespace AlnoLio
 				case BWPrcInfo.EVT_PROCESS_CREATED:
 				case BWPrcInfo.EVT_PROCESS_STARTED:
 				case BWPrcInfo.EVT_PROCESS_UPDATED:
+				case BWPrcInfo.EVT_COMMAND_CHANGED:
 					if (pi == null && ph > -1)
 					{
 						pi = new BWPrcInfo(args);

@@ -231,7 +231,7 @@ namespace AlnoLio
             get
             {
                 if (_dataLoader == null)
-                    _dataLoader = new BWData(_uriServer);
+                    _dataLoader = new BWData(_uriServer, this);
                 return _dataLoader;
             }
         }
@@ -511,6 +511,9 @@ namespace AlnoLio
                 if (ui != null)
                     ui.Invoke(new MethodInvoker(() => { ui.setProcStatus(string.Empty); ui.setProcProgress(100); ui.setIdle(); }));
             }
+            // The server names its version: the disk image cache of this host is dropped when it changed.
+            if (!string.IsNullOrEmpty(state.Version))
+                BWPersistentImageCache.useHostVersion(new Uri(uri), state.Version);
             // Any state other than Success is handed back to the caller as the login error.
             err = (BWError.Code)state.State;
             return err == BWError.Code.Success;
@@ -1050,6 +1053,11 @@ namespace AlnoLio
                     if (BWAuth.handleProxyAuthXcpt(null))
                         return false;
                     break;
+                case BWCom1Exception.Code.SESSION_INVALID:
+                    // The server no longer knows the session: no retry can help, so the command
+                    // is dropped and the session's death told.
+                    propagateDeath();
+                    return true;
             }
             string title, msg, details;
             string uri = _uriServer;
@@ -1351,7 +1359,10 @@ namespace AlnoLio
                     },
                     delegate (string res, int ratio, int responseTime)
                     {
-                        BWCmdUnit cu = _cometChannel.getCurrentUnit();
+                        // The comet stream keeps no unit of its own, and a dropped channel is no
+                        // longer held here: such a push gets a unit of its own.
+                        IBWChannel ch = _cometChannel;
+                        BWCmdUnit cu = (ch != null ? ch.getCurrentUnit() : null) ?? new BWCmdUnit(BWCmdEntry.createCmd(this, BWLog.MTH_COMET), Guid.NewGuid());
                         BWLog.beginCULog(cu);
                         cu.beginCall(responseTime);
                         cu._ratio = ratio;
