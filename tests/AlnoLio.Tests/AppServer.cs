@@ -49,6 +49,16 @@ public sealed class AppServer : IDisposable
         return cond();
     }
 
+    /// <summary>
+    /// No session of the main controller waits for the answer to a user command, so a click is
+    /// not dropped as one made while the previous one still runs.
+    /// </summary>
+    public static bool idle()
+    {
+        AlnoLio.BWController c = AlnoLio.BWController._globalDict["MainController"] as AlnoLio.BWController;
+        return c == null || c.Sessions.TrueForAll(x => !x.IsInTransaction);
+    }
+
     public void Dispose()
     {
         if (!_p.HasExited) _p.Kill();

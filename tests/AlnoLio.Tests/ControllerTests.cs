@@ -35,6 +35,7 @@ public class ControllerTests
             Assert.Same(d, s.Procs[0].Dialog);
 
             d.lookupElement("edName")._ctrl.Text = "Anna";
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((Button)d.lookupElement("btnHello")._ctrl).PerformClick();
             Control lbl = d.lookupElement("lblGreeting")._ctrl;
             Assert.True(AppServer.waitFor(() => lbl.Text == "Hello, Anna!"), lbl.Text);

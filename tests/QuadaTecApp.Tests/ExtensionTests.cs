@@ -22,10 +22,12 @@ public class ExtensionTests
             Assert.True(AppServer.waitFor(() => ctrl.DlgContainer.CurrentDialog != null));
             BWDialog d = ctrl.DlgContainer.CurrentDialog;
 
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((Button)d.lookupElement("btnPlugin")._ctrl).PerformClick();
             Control lbl = d.lookupElement("lblPlugin")._ctrl;
             Assert.True(AppServer.waitFor(() => lbl.Text.StartsWith("Plug-in: QuadaTec on " + Environment.MachineName + ", version ")), lbl.Text);
 
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((Button)d.lookupElement("btnVersion")._ctrl).PerformClick();
             Control ver = d.lookupElement("lblVersion")._ctrl;
             Assert.True(AppServer.waitFor(() => ver.Text == "Version number received: ''"), ver.Text);

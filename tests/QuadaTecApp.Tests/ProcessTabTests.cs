@@ -13,7 +13,7 @@ public class ProcessTabTests
 {
 	private static bool waitFor(Func<bool> cond)
 	{
-		return AppServer.waitFor(() => { Application.DoEvents(); return cond(); });
+		return AppServer.waitFor(() => { Application.DoEvents(); return cond() && AppServer.idle(); });
 	}
 
 	private static void click(BWExtTab t, int x)
