@@ -26,9 +26,10 @@ public class BWChannelTests
 			Assert.True(AppServer.waitFor(() => ctrl.DlgContainer.CurrentDialog != null));
 			BWDialog d = ctrl.DlgContainer.CurrentDialog;
 			d.lookupElement("edNote")._ctrl.Text = channel + " " + compression;
+			Assert.True(AppServer.waitFor(AppServer.idle));
 			((Button)d.lookupElement("btnSave")._ctrl).PerformClick();
 			Control lbl = d.lookupElement("lblStatus")._ctrl;
-			Assert.True(AppServer.waitFor(() => lbl.Text == "Saved on the server: " + channel + " " + compression), lbl.Text);
+			Assert.True(AppServer.waitFor(() => lbl.Text == "Saved on the server: " + channel + " " + compression, 30000), lbl.Text);
 			ctrl.logout(BWSession.LogoutState.UserLogout);
 		}
 	}

@@ -21,6 +21,7 @@ public class BrowserTests
             BWDialog d = ctrl.DlgContainer.CurrentDialog;
             Control lbl = d.lookupElement("lblBrowser")._ctrl;
 
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((Button)d.lookupElement("btnNav")._ctrl).PerformClick();
             Assert.True(AppServer.waitFor(() => lbl.Text == "Kein Verlauf: vor (2)"), lbl.Text);
 

@@ -128,6 +128,7 @@ public class PortalTests
             Assert.Equal("minimizePortlet", min.Text);
 
             BWPortlet log = (BWPortlet)d.lookupElement("pLog");
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((ToolStripItem)titleBar(log).Items["btnLock"]).PerformClick();
             Assert.True(waitFor(() => info.VState == BWPortlet.ViewState.max), info.VState.ToString());
             Assert.False(main.getCtrlElements()[0]._ctrl.Enabled);

@@ -22,6 +22,7 @@ public class ScriptTests
             Assert.True(d._scripts[0].isValid());
 
             d.lookupElement("edText")._ctrl.Text = "Anna";
+            Assert.True(AppServer.waitFor(AppServer.idle));
             ((Button)d.lookupElement("btnCs")._ctrl).PerformClick();
             Assert.Equal("C#: Anna", d.lookupElement("lblCopy")._ctrl.Text);
             Control lbl = d.lookupElement("lblServer")._ctrl;

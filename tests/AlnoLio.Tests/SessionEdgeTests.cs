@@ -57,6 +57,7 @@ public class SessionEdgeTests
 	static void sayHello(BWDialog d, string name)
 	{
 		d.lookupElement("edName")._ctrl.Text = name;
+		Assert.True(AppServer.waitFor(AppServer.idle));
 		((Button)d.lookupElement("btnHello")._ctrl).PerformClick();
 	}
 
