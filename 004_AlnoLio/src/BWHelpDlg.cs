@@ -74,10 +74,10 @@ namespace AlnoLio
             webBrowser1.Navigate(BWHelpManager.BaseUrl);            
         }
 
-        // Mono's WebBrowser (no engine) throws NotImplementedException for the print dialogs.
+        // Mono's WebBrowser (no engine) has no print dialogs and throws for them.
         private void tbPrint_Click(object sender, EventArgs e) {
             try { webBrowser1.ShowPrintDialog(); }
-            catch (NotImplementedException x) { BWLog.warning("help print", x); }
+            catch (SystemException x) { BWLog.warning("help print", x); }
         }
 
         private void tbHdFore_Click(object sender, EventArgs e) {
@@ -90,7 +90,7 @@ namespace AlnoLio
 
         private void tbPrintSet_Click(object sender, EventArgs e) {
             try { webBrowser1.ShowPageSetupDialog(); }
-            catch (NotImplementedException x) { BWLog.warning("help page setup", x); }
+            catch (SystemException x) { BWLog.warning("help page setup", x); }
         }
 
         private void toolStripMenuItem1_Click(object sender, EventArgs e) {

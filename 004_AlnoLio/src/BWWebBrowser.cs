@@ -38,7 +38,7 @@ namespace AlnoLio
 			{
 				a();
 			}
-			catch (NotImplementedException e)
+			catch (SystemException e)
 			{
 				BWLog.warning("The browser engine has no " + a.Method.Name, e);
 			}
