@@ -104,7 +104,7 @@ public class PrineLiaTests
       Assert.True(File.Exists(listener.GetPath()));
       object no = false, missing = Missing.Value;
       ((_Document)word).Close(ref no, ref missing, ref missing);
-      Assert.True(SpinWait.SpinUntil(() => listener.Events.Any(e => e.EventName == "OnUnload"), 5000));
+      Assert.True(SpinWait.SpinUntil(() => { lock (listener.Events) return listener.Events.Any(e => e.EventName == "OnUnload"); }, 5000));
       obj.RemoveDocEventListener(Info, listener);
       Assert.False(File.Exists(listener.GetPath()));
    }
@@ -116,12 +116,12 @@ public class PrineLiaTests
       long _id;
       int _type, _special;
       bool _busy;
-      public void Created(DocEvent e) => Events.Add(e);
-      public void Disposed(DocEvent e) => Events.Add(e);
-      public void Printed(DocEvent e) => Events.Add(e);
-      public void SaveDone(DocEvent e) => Events.Add(e);
-      public void Saved(DocEvent e) => Events.Add(e);
-      public void Unhandled(DocEvent e) => Events.Add(e);
+      public void Created(DocEvent e) { lock (Events) Events.Add(e); }
+      public void Disposed(DocEvent e) { lock (Events) Events.Add(e); }
+      public void Printed(DocEvent e) { lock (Events) Events.Add(e); }
+      public void SaveDone(DocEvent e) { lock (Events) Events.Add(e); }
+      public void Saved(DocEvent e) { lock (Events) Events.Add(e); }
+      public void Unhandled(DocEvent e) { lock (Events) Events.Add(e); }
       public int GetOfficeType() => _type;
       public void SetOfficeType(int officeType) => _type = officeType;
       public string GetPath() => _path;
