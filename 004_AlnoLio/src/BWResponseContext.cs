@@ -7,31 +7,41 @@ namespace AlnoLio
 {
 	/// <summary>
 	/// The context of one dispatched reply: the controls and elements that its commands changed are
-	/// collected and invalidated once at the end, and commands that widgets post while the reply is
-	/// applied wait until it has been dispatched.
+	/// collected and invalidated once at the end, and commands that are made on the dispatching
+	/// thread while the reply is applied wait until it has been dispatched.
 	/// </summary>
 	public class BWResponseContext
 	{
 		private static readonly object LOCK = new object();
-		private static readonly Stack<BWResponseContext> _stack = new Stack<BWResponseContext>();
-		private static readonly HashSet<long> _undispatched = new HashSet<long>();
+		private static readonly List<BWResponseContext> _active = new List<BWResponseContext>();
 		private static long _nextID = 0;
 		private static readonly BWResponseContext NONE = new BWResponseContext();
 
+		/// <summary>
+		/// The contexts that this thread began and has not ended; a thread applies one reply at a
+		/// time, so a new one ends those that a failed dispatch left behind.
+		/// </summary>
+		[ThreadStatic] private static Stack<BWResponseContext> _mine;
+
+		/// <summary>
+		/// The context of the reply that this thread dispatches; on another thread (a command method
+		/// that the UI thread runs) one that invalidates at once.
+		/// </summary>
 		public static BWResponseContext Current
 		{
-			get { lock (LOCK) { return _stack.Count > 0 ? _stack.Peek() : NONE; } }
+			get { return _mine != null && _mine.Count > 0 ? _mine.Peek() : NONE; }
 		}
 
 		/// <summary>
-		/// The id of the reply being dispatched, or 0 outside of a dispatch.
+		/// The id of the reply that this thread is dispatching, or 0.
 		/// </summary>
 		internal static long CurrentID
 		{
-			get { lock (LOCK) { return _stack.Count > 0 && _undispatched.Contains(_stack.Peek()._id) ? _stack.Peek()._id : 0; } }
+			get { return _mine != null && _mine.Count > 0 && !_mine.Peek()._dispatched ? _mine.Peek()._id : 0; }
 		}
 
 		private long _id;
+		private bool _dispatched;
 		private BWController _controller;
 		private readonly List<Control> _invalid = new List<Control>();
 
@@ -39,12 +49,14 @@ namespace AlnoLio
 		{
 			BWResponseContext ctx = new BWResponseContext();
 			ctx._controller = c;
+			ctx._id = Interlocked.Increment(ref _nextID);
+			if (_mine == null) _mine = new Stack<BWResponseContext>();
 			lock (LOCK)
 			{
-				ctx._id = Interlocked.Increment(ref _nextID);
-				_stack.Push(ctx);
-				_undispatched.Add(ctx._id);
+				while (_mine.Count > 0) _active.Remove(_mine.Pop());
+				_active.Add(ctx);
 			}
+			_mine.Push(ctx);
 			return ctx;
 		}
 
@@ -53,10 +65,7 @@ namespace AlnoLio
 		/// </summary>
 		public static void dispatched()
 		{
-			lock (LOCK)
-			{
-				if (_stack.Count > 0) _undispatched.Remove(_stack.Peek()._id);
-			}
+			if (_mine != null && _mine.Count > 0) _mine.Peek()._dispatched = true;
 		}
 
 		/// <summary>
@@ -64,13 +73,10 @@ namespace AlnoLio
 		/// </summary>
 		public static void end()
 		{
-			BWResponseContext ctx;
-			lock (LOCK)
-			{
-				if (_stack.Count == 0) return;
-				ctx = _stack.Pop();
-				_undispatched.Remove(ctx._id);
-			}
+			if (_mine == null || _mine.Count == 0) return;
+			BWResponseContext ctx = _mine.Pop();
+			ctx._dispatched = true;
+			lock (LOCK) _active.Remove(ctx);
 			foreach (Control c in ctx._invalid) invalidate(c);
 		}
 
@@ -79,7 +85,8 @@ namespace AlnoLio
 		/// </summary>
 		public static bool requiresDispatched(BWCmdEntry cmd)
 		{
-			lock (LOCK) { return cmd._dispatchCtxID != 0 && _undispatched.Contains(cmd._dispatchCtxID); }
+			if (cmd._dispatchCtxID == 0) return false;
+			lock (LOCK) return _active.Exists(c => c._id == cmd._dispatchCtxID && !c._dispatched);
 		}
 
 		public void pushInvalidate(Control c)

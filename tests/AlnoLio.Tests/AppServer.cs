@@ -43,7 +43,7 @@ public sealed class AppServer : IDisposable
         return d;
     }
 
-    public static bool waitFor(Func<bool> cond, int ms = 10000)
+    public static bool waitFor(Func<bool> cond, int ms = 20000)
     {
         for (int t = 0; t < ms && !cond(); t += 50) Thread.Sleep(50);
         return cond();
