@@ -102,7 +102,7 @@ namespace AlnoLio
           // Depends on the main controller being registered under "MainController".
           BWController ctr = (BWController)BWController._globalDict["MainController"];
           BWPrcInfo prc = ctr.MainSession.CurrentProc;
-          if (prc != null)
+          if (prc != null && !prc.isModalPopup())
           {
             prc.closeRequest(ctr);
           }

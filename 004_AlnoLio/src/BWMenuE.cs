@@ -80,8 +80,10 @@ namespace AlnoLio
         // create all items
         getCtrl().Items.Clear();
 				menu = BWSysUtils.deserialize <BWMenu>(nMenu.OuterXml);
-        if (menu != null)
+        if (menu != null) {
+          menu._session = _session;
           menu.createElements(getCtrl());
+        }
       }
 		}
 

@@ -50,8 +50,8 @@ namespace QuadaTecApp
 			_menu.Items.Add(_mFile);
 			_tbBack.Name = "back";
 			_tbCancel.Name = "cancel";
-			_tbBack.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null) pi.back(_ctrl); };
-			_tbCancel.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null) pi.cancel(_ctrl); };
+			_tbBack.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null && !pi.isModalPopup()) pi.back(_ctrl); };
+			_tbCancel.Click += (o, e) => { BWPrcInfo pi = currentProcess(); if (pi != null && !pi.isModalPopup()) pi.cancel(_ctrl); };
 			_toolbar.Items.AddRange(new ToolStripItem[] { _tbBack, _tbCancel, new ToolStripSeparator() });
 			_tabs.Tabs.OnSelectRequest += selectTab;
 			_tabs.Tabs.OnCloseRequest += closeTab;
@@ -60,6 +60,8 @@ namespace QuadaTecApp
 			_stProgress.Visible = false;
 			_status.Items.AddRange(new ToolStripItem[] { _stText, _stProgress, _stConn });
 			_view.Dock = DockStyle.Fill;
+			// A closed dialog that held the focus leaves none under Mono: the window takes it, so its keys keep working.
+			_view.ControlRemoved += (o, e) => BeginInvoke((MethodInvoker)delegate { if (!ContainsFocus) Focus(); });
 			Controls.Add(_view);
 			Controls.Add(_tabs);
 			Controls.Add(_toolbar);
@@ -239,7 +241,7 @@ namespace QuadaTecApp
 
 		private bool closeTab(BWExtTab t)
 		{
-			if (t.CurrentProcess != null) t.CurrentProcess.closeRequest(_ctrl);
+			if (t.CurrentProcess != null && !t.CurrentProcess.isModalPopup()) t.CurrentProcess.closeRequest(_ctrl);
 			return false;
 		}
 
@@ -280,7 +282,7 @@ namespace QuadaTecApp
 						if (!pi.IsCurrent) break;
 						_tabs.Tabs.select(true, x => x == t);
 						setTitle(pi.DspName);
-						if (name == BWPrcInfo.EVT_COMMAND_CHANGED) setProcStatus(pi.DspName + ": " + pi.CurrentStep);
+						showStep(pi);
 						break;
 					case BWPrcInfo.EVT_PROCESS_FINISHED:
 						if (t != null)
@@ -290,6 +292,7 @@ namespace QuadaTecApp
 							t.Dispose();
 						}
 						if (_prcTabs.Count == 0) setTitle(null);
+						showStep(currentProcess());
 						break;
 					case BWPrcInfo.EVT_ERROR:
 						setProcError(args[BWPrcInfo.EVT_PARAM_ERR_NAME] + ": " + args[BWPrcInfo.EVT_PARAM_ERR_DET]);
@@ -308,6 +311,14 @@ namespace QuadaTecApp
 						break;
 				}
 			});
+		}
+
+		/// <summary>
+		/// The status bar shows the selected process's current step, nothing for none.
+		/// </summary>
+		private void showStep(BWPrcInfo pi)
+		{
+			setProcStatus(pi != null && pi.CurrentStep.Length > 0 ? pi.DspName + ": " + pi.CurrentStep : string.Empty);
 		}
 		#endregion
 
@@ -466,10 +477,16 @@ namespace QuadaTecApp
 			});
 		}
 
+		/// <summary>
+		/// The items of these ids at every level (Mono's Find(id, true) doesn't search drop-downs).
+		/// </summary>
 		private void eachItem(ToolStripItemCollection col, string[] ids, Action<ToolStripItem> a)
 		{
-			foreach (string id in ids)
-				foreach (ToolStripItem i in col.Find(id, true)) a(i);
+			foreach (ToolStripItem i in new ArrayList(col))
+			{
+				if (Array.IndexOf(ids, i.Name) >= 0) a(i);
+				if (i is ToolStripDropDownItem) eachItem(((ToolStripDropDownItem)i).DropDownItems, ids, a);
+			}
 		}
 
 		public void setToolbarItemsEnabled(bool enabled, params string[] ids) { ui(delegate { eachItem(_toolbar.Items, ids, i => i.Enabled = enabled); }); }

@@ -143,13 +143,14 @@ def start(s, cid):
     return h
 
 def prc_event(s, name, h, **extra):
-    """A process event of BWPrcInfo with the process's parameters (icon and overlay from the scenario) as
-    child elements."""
+    """A process event of BWPrcInfo with the process's parameters (icon and overlay from the scenario, the
+    current step) as child elements."""
     p = s.procs.get(h, {"handle": h, "classId": "", "name": ""})
     c = classes().get(p["classId"], {})
     params = {"Handle": h, "ID": p["classId"], "DisplayName": p["name"], "Level": 0, "State": p.get("state", 0),
               "StartTime": int(p.get("started", time.time()) * 1000), "Current": str(h == s.cur).lower(),
-              "VisualizationHints": "stateful", "IconSrc": c.get("icon"), "OverlaySrc": c.get("overlay")}
+              "VisualizationHints": "stateful", "IconSrc": c.get("icon"), "OverlaySrc": c.get("overlay"),
+              "CurrentStep": p["steps"][-1][0] if p.get("steps") else None}
     params.update(extra)
     body = "".join("<%s>%s</%s>" % (k, escape(str(v)), k) for k, v in params.items() if v is not None)
     return '<cmd name="%s" event="%s" ph="%d">%s</cmd>' % (PROCESS_EVENT_CMD, name, h, body)
