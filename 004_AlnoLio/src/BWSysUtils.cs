@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using System.IO;
@@ -36,8 +37,9 @@ namespace AlnoLio
         {
           // While a message loop is running, Application.Exit is posted to the active form's
           // thread, with up to 1000 ms of waiting. Without a message loop the process ends
-          // immediately with exit code 1.
-          if (Application.MessageLoop)
+          // immediately with exit code 1. Mono clears MessageLoop when a nested (modal) loop ends, so
+          // an open form of this thread also tells that its loop runs.
+          if (Application.MessageLoop || Application.OpenForms.Cast<Form>().Any(f => f.IsHandleCreated && !f.InvokeRequired))
             uiOp(Form.ActiveForm,() => {
               Application.Exit();
             },1000);

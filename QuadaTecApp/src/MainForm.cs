@@ -133,13 +133,14 @@ namespace QuadaTecApp
 		#region login
 		/// <summary>
 		/// Asks for server, user, password and language and logs in on a worker thread, so that the
-		/// window shows the server's update progress meanwhile; a failed login asks again.
+		/// window shows the server's update progress meanwhile; a failed login asks again with the
+		/// server and user that were typed.
 		/// </summary>
-		public void showLogin()
+		public void showLogin(string url = null, string user = null)
 		{
 			if (_exiting || IsDisposed) return;
-			string url = BWXmlAppSettings.Default.getValue(BWConfig.Com.getValue("http://127.0.0.1:8090/", "xmlrpc", "server"), "login", "url");
-			string user = BWXmlAppSettings.Default.getValue(string.Empty, "login", "user");
+			url = url ?? BWXmlAppSettings.Default.getValue(BWConfig.Com.getValue("http://127.0.0.1:8090/", "xmlrpc", "server"), "login", "url");
+			user = user ?? BWXmlAppSettings.Default.getValue(string.Empty, "login", "user");
 			using (LoginDlg d = new LoginDlg(url, user))
 			{
 				if (d.ShowDialog(this) != DialogResult.OK)
@@ -168,7 +169,7 @@ namespace QuadaTecApp
 				setIdle();
 				if (s == null)
 				{
-					showLogin();
+					showLogin(url, user);
 					return;
 				}
 				_loginUrl = url;
