@@ -450,9 +450,19 @@ namespace AlnoLio
         public void cmd_setItemsEnabled(XmlNode cmd, XmlNodeList cmdParams)
         { 
             bool state        = XMLUtils.getBoolValue(XMLUtils.findNode(cmdParams,"enabled"),true);
+            BWStateStyles.State st;
             List<ListViewItem.ListViewSubItem> lstSub = null;
             foreach (ListViewItem lvi in collectItems(cmd, cmdParams, out lstSub))
             {
+                // A disabled item is marked in its Tag, so BWListCtrl refuses the user's checks and
+                // selections of it; each cell keeps its own look in its Tag while it shows disabled.
+                lvi.Tag = state ? null : (object)BWStateStyles.State.disabled;
+                foreach (ListViewItem.ListViewSubItem lvis in lvi.SubItems)
+                {
+                    if (!state && lvis.Tag == null) lvis.Tag = BWStyle.create(null, lvis);
+                    BWStateStyles.applyDefStyle(state ? "initial" : "disabled", lvis, null, lvis.Tag as BWStyle, out st);
+                    if (state) lvis.Tag = null;
+                }
             }
         }
 

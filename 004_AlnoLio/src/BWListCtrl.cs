@@ -39,6 +39,30 @@ namespace AlnoLio
 				base.WndProc(ref m);
 		}
 
+		/// <summary>
+		/// A disabled item (BWList.cmd_setItemsEnabled) takes no check of the user's; changes the
+		/// server makes run in the event filter and pass.
+		/// </summary>
+		protected override void OnItemCheck(ItemCheckEventArgs e) {
+			if (isRefused(Items[e.Index])) e.NewValue = e.CurrentValue;
+			else base.OnItemCheck(e);
+		}
+
+		/// <summary>
+		/// Mono changes the check even so: it is put back in the filter, and no event is sent.
+		/// </summary>
+		protected override void OnItemChecked(ItemCheckedEventArgs e) {
+			if (isRefused(e.Item)) BWSysEvtFilter.filter(true, (BWCtrl)Tag, delegate() { e.Item.Checked = !e.Item.Checked; }, "*");
+			else base.OnItemChecked(e);
+		}
+
+		protected override void OnItemSelectionChanged(ListViewItemSelectionChangedEventArgs e) {
+			if (e.IsSelected && isRefused(e.Item)) BWSysEvtFilter.filter(true, (BWCtrl)Tag, delegate() { e.Item.Selected = false; }, "*");
+			else base.OnItemSelectionChanged(e);
+		}
+
+		bool isRefused(ListViewItem lvi) { return lvi.Tag != null && Tag is BWCtrl && !((BWCtrl)Tag)._inEvtFilter; }
+
 		protected override void Dispose(bool disposing) {
 			// Events is disposed before the base call, so handlers are detached before the control
 			// itself is torn down.
