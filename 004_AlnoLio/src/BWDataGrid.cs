@@ -53,7 +53,7 @@ namespace AlnoLio
 		public void handleValidate(Point p)
 		{
 			DataGridView v = _ctrl as DataGridView;
-			if (v != null && v.IsCurrentCellDirty) v.CommitEdit(DataGridViewDataErrorContexts.Commit);
+			if (v != null) v.CommitEdit(DataGridViewDataErrorContexts.Commit);
 			BWEvent evt = getEventByName(BWEvent.VALIDATE);
 			if (evt != null) processEvent(evt, p);
 		}

@@ -22,6 +22,9 @@ namespace AlnoLio {
 
     public BWDataGridCtrl() {
       this.Font = DEF_FONT;
+      // Under Mono a combo cell's first edit makes the form create its binding context, and the
+      // grid ends that edit at once (blanking the cell); a context of its own keeps the chosen item.
+      BindingContext = new BindingContext();
       StandardTab = true;
       StandardEnter = true;
     }
@@ -75,9 +78,10 @@ namespace AlnoLio {
       base.OnEditingControlShowing(e);
       Control ctrl = e.Control;
       if (ctrl is DataGridViewComboBoxEditingControl) {
-        // The grid reuses one combo box editing control for every dropdown cell, so the handler is
-        // attached only once to avoid repeated validation per selection.
-        if (_cbc == null) {
+        // .NET reuses one combo box editing control for every dropdown cell, so the handler is
+        // attached only once to avoid repeated validation per selection; Mono makes a new one for
+        // each edit, which gets the handler anew.
+        if (_cbc != ctrl) {
           _cbc = ctrl as DataGridViewComboBoxEditingControl;
           _cbc.SelectedIndexChanged += new EventHandler(dynamicInvoke);// Workaround for immediate update when selection of datagridviewcombobox is changing
         }
@@ -136,10 +140,10 @@ namespace AlnoLio {
       BWTask.process(()  => { return this; },
                      (o) => {
                        DataGridView dv = ((DataGridViewComboBoxEditingControl)sender).EditingControlDataGridView;
-                       // Runs only while the cell is edited and changed, and validates only when
-                       // the chosen item differs from the shown value, so reselecting the same
-                       // item does nothing.
-                       if (dv.IsCurrentCellInEditMode && dv.IsCurrentCellDirty) {
+                       // Runs only while the cell is edited and has a chosen item (Mono never marks
+                       // the cell dirty), and validates only when the chosen item differs from the
+                       // shown value, so reselecting the same item does nothing.
+                       if (dv.IsCurrentCellInEditMode && ((DataGridViewComboBoxEditingControl)sender).SelectedItem != null) {
                          String selItem = ((DataGridViewComboBoxEditingControl)sender).SelectedItem.ToString();
                          BWDataGrid bdg = (BWDataGrid)dv.Tag;
                          Point p        = dv.CurrentCellAddress;
