@@ -131,4 +131,64 @@ public class WidgetCommandTests
             Assert.Same(comp.Controls["w3CEd"], comp.FindForm().ActiveControl);
         }
     }
+
+    /// <summary>
+    /// A list item the server disables shows disabled and takes none of the user's checks and
+    /// selections (no event is raised for them); enabled again it looks as before and takes them.
+    /// </summary>
+    [Fact]
+    public void DisabledListItemRefusesTheUsersCheckAndSelection()
+    {
+        using (Client c = new Client())
+        {
+            c.open("widgets_lists.xml", 1);
+            ListView lv = c.ctl<ListView>("w2List");
+            ListViewItem carla = lv.Items["p3"];
+            int fore = carla.SubItems[1].ForeColor.ToArgb(), raised = 0;
+            // Counted as the list's own handlers see them: its event filter keeps them from put-backs.
+            lv.ItemChecked += (o, e) => raised += ((BWCtrl)lv.Tag)._inEvtFilter ? 0 : 1;
+            lv.ItemSelectionChanged += (o, e) => raised += ((BWCtrl)lv.Tag)._inEvtFilter ? 0 : 1;
+            string cmd = "<cmd id='w2List' name='setItemsEnabled'><items><id>p3</id></items><enabled>{0}</enabled></cmd>";
+            c.reply(string.Format(cmd, "false"));
+            Assert.Equal(System.Drawing.SystemColors.GrayText.ToArgb(), carla.SubItems[1].ForeColor.ToArgb());
+            carla.Checked = true;
+            carla.Selected = true;
+            Assert.False(carla.Checked || carla.Selected || raised > 0);
+
+            c.reply(string.Format(cmd, "true"));
+            Assert.Equal(fore, carla.SubItems[1].ForeColor.ToArgb());
+            carla.Checked = true;
+            Assert.True(carla.Checked && raised == 1);
+        }
+    }
+
+    /// <summary>
+    /// Against the stand-in: an item chosen in a combo cell of the data grid stays in the cell,
+    /// and the grid's validate event sends it.
+    /// </summary>
+    [Fact]
+    public void GridComboChoiceStaysAndIsValidated()
+    {
+        using (AppServer srv = new AppServer())
+        using (Form f = new Form { ClientSize = new System.Drawing.Size(900, 500) })
+        {
+            BWController ctrl = new BWController(null, null);
+            f.Controls.Add(ctrl.View);
+            f.Show();
+            BWSession s = ctrl.login(srv.Url, "demo", "demo", 0, null, null);
+            s.startProcess("helpers", null);
+            // The replies are applied on this thread (the controls have handles), so it pumps.
+            System.Func<System.Func<bool>, bool> waitFor = cond => AppServer.waitFor(() => { Application.DoEvents(); return cond(); });
+            Assert.True(waitFor(() => ctrl.DlgContainer.CurrentDialog != null && AppServer.idle()));
+            BWDialog d = ctrl.DlgContainer.CurrentDialog;
+            DataGridView g = (DataGridView)d.lookupElement("hpGrid")._ctrl;
+            g.CurrentCell = g[1, 0];
+            Assert.True(g.BeginEdit(false));
+            ((ComboBox)g.EditingControl).SelectedItem = "mittel";
+            Control lbl = d.lookupElement("hpStatus")._ctrl;
+            Assert.True(waitFor(() => lbl.Text == "Grid cell row 0, column 1: mittel"), lbl.Text);
+            Assert.Equal("mittel", g[1, 0].Value);
+            ctrl.logout(BWSession.LogoutState.UserLogout);
+        }
+    }
 }
