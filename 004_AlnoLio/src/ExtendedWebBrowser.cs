@@ -38,11 +38,11 @@ namespace AlnoLio
 
 		/// <summary>
 		/// A window that the page opens becomes a client process (BWClientProcess.spawn) with a
-		/// browser of its own in a process tab. The engine would open the window in the automation
-		/// object that spawn gives; the managed event names no address and takes no such object, so
-		/// the status text (the link being followed) stands for the address: where spawn gives the
-		/// client's browser itself, the engine's window is cancelled and that browser goes there,
-		/// which registers the process. Mono's WebBrowser has no engine and never raises this.
+		/// browser of its own in a process tab. The managed event names no address and takes no
+		/// automation object to open the window in, so the status text (the link being followed)
+		/// stands for the address: the engine's window is cancelled and the client process's browser,
+		/// which spawn gives, goes there, which registers the process. Mono's WebBrowser has no
+		/// engine and never raises this.
 		/// </summary>
 		protected override void OnNewWindow(CancelEventArgs e)
 		{
