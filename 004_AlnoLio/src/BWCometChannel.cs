@@ -69,7 +69,9 @@ namespace AlnoLio {
                     // small pause until inline data channels for write are realized
                     Thread.Sleep(100);	
                 }
+                BWLog.logHttpRequest(_request);
                 _response = _request.GetResponse();		// Blocking
+                BWLog.logHttpResponse(_response);
                 _responseStream = _response.GetResponseStream();
                 Encoding enc = DEF_ENC;
                 if (_response is HttpWebResponse) {

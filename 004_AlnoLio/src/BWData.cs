@@ -68,11 +68,13 @@ namespace AlnoLio
 		{
 			WebRequest req = WebRequest.Create(u);
 			if (!BWNetUtils.applyCookies(req, s)) BWNetUtils.applyCookies(req);
+			BWLog.logHttpRequest(req);
 			using (WebResponse resp = req.GetResponse())
 			using (Stream st = resp.GetResponseStream())
 			using (MemoryStream ms = new MemoryStream())
 			{
 				st.CopyTo(ms);
+				BWLog.logHttpResponse(resp);
 				return ms.ToArray();
 			}
 		}

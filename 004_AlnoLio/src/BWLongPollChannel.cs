@@ -56,7 +56,9 @@ namespace AlnoLio {
 					// Taken before the blocking call, so the reported duration covers the whole
 					// server wait.
 					_reqTime = DateTime.Now;
+					BWLog.logHttpRequest(_req);
 					using (WebResponse webRes = _req.GetResponse()) {
+						BWLog.logHttpResponse(webRes);
 						// Check header status code. Especially HTTP code: 502 = Proxy Error, 504 = Time out 
 						if (webRes is HttpWebResponse) {
 							HttpStatusCode code = ((HttpWebResponse)webRes).StatusCode;

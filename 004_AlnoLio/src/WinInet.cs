@@ -328,8 +328,10 @@ namespace AlnoLio
                 // HEAD is used with a 10-second timeout; only the response headers are read.
                 req.Timeout = 10000;
 
+                BWLog.logHttpRequest(req);
                 using (WebResponse respone = req.GetResponse())
                 {
+                    BWLog.logHttpResponse(respone);
                     WebHeaderCollection headers = respone.Headers;
 
                     foreach (string k in headers.AllKeys)
@@ -394,8 +396,10 @@ namespace AlnoLio
 
                 // The connection mode travels to the server as a "conmode" request header.
                 req.Headers.Add("conmode" , serverCon);
+                BWLog.logHttpRequest(req);
                 using (WebResponse respone = req.GetResponse())
                 {
+                    BWLog.logHttpResponse(respone);
                     WebHeaderCollection headers = respone.Headers;
 
                     BWLog.dbg("Show all header items...");
