@@ -23,18 +23,18 @@ public class ImageCacheTests
             string hostDir = Path.Combine(BWRuntime.CacheDir, "ImageCache", u.Host + "_" + u.Port);
             Assert.Equal("1.0", File.ReadAllText(Path.Combine(hostDir, "version")));
 
-            Assert.Equal(96, s.ImageCache.get("images/j8_photo.png").Width);
-            Assert.True(File.Exists(Path.Combine(hostDir, "images", "j8_photo.png")));
-            Assert.Same(BWImageMap.UnknownImage, s.ImageCache.get("images/j8_missing.png"));
+            Assert.Equal(96, s.ImageCache.get("images/photo.png").Width);
+            Assert.True(File.Exists(Path.Combine(hostDir, "images", "photo.png")));
+            Assert.Same(BWImageMap.UnknownImage, s.ImageCache.get("images/missing.png"));
 
-            Assert.Equal(96, new BWData(srv.Url).getImage("images/j8_photo.png").Width);
-            Assert.Null(new BWData("http://localhost:" + u.Port + "/").getImage("images/j8_photo.png"));
+            Assert.Equal(96, new BWData(srv.Url).getImage("images/photo.png").Width);
+            Assert.Null(new BWData("http://localhost:" + u.Port + "/").getImage("images/photo.png"));
 
             ctrl.logout(BWSession.LogoutState.UserLogout);
             File.WriteAllText(Path.Combine(hostDir, "version"), "0.9");
             s = ctrl.login(srv.Url, "demo", "demo", 0, null, null);
             Assert.NotNull(s);
-            Assert.Null(new BWData(srv.Url).getImage("images/j8_photo.png"));
+            Assert.Null(new BWData(srv.Url).getImage("images/photo.png"));
             Assert.Equal("1.0", File.ReadAllText(Path.Combine(hostDir, "version")));
             ctrl.logout(BWSession.LogoutState.UserLogout);
         }

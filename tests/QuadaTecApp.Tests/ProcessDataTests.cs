@@ -18,13 +18,13 @@ public class ProcessDataTests
         {
             BWController ctrl = new BWController(new UIAdapter(), null);
             BWSession s = ctrl.login(srv.Url, "demo", "demo", 0, null, null);
-            s.startProcess("j8data", null);
+            s.startProcess("data", null);
             Assert.True(AppServer.waitFor(() => s.Procs.Count == 1));
             int ph = s.Procs[0].ProcessHandle;
 
             byte[] data = new byte[2 * MainForm.CHUNK_SIZE + 1234];
             new Random(8).NextBytes(data);
-            string path = Path.Combine(Path.GetTempPath(), "j8-upload.bin");
+            string path = Path.Combine(Path.GetTempPath(), "upload.bin");
             File.WriteAllBytes(path, data);
             List<int> progress = new List<int>();
             Assert.True(MainForm.sendProcessFile(s, ph, path, (int)BWProcData.Code.ARBITRARY, progress.Add));
