@@ -75,7 +75,7 @@ namespace AlnoLio
                 {
                     var _item = item_pt;
                     string tmpPath = Path.IsPathRooted(_item) ? _item
-                       : string.Format("{0}\\{1}", BASE_PATH, _item);
+                       : string.Format("{0}\\{1}", BASE_PATH, _item).Replace('\\', Path.DirectorySeparatorChar);
                     if (Directory.Exists(tmpPath))
                     {
                         addPath(tmpPath);
@@ -106,6 +106,7 @@ namespace AlnoLio
 			{
                 var tmpPath = Path.IsPathRooted(path) ? string.Format("{0}\\{1}.dll", path, asmName.Name)
                     : string.Format("{0}\\{1}\\{2}.dll", BASE_PATH, path, asmName.Name);
+                tmpPath = tmpPath.Replace('\\', Path.DirectorySeparatorChar);
 
                 if (File.Exists(tmpPath))
 				{

@@ -23,7 +23,7 @@ namespace AlnoLio {
         /// </summary>
         static BWCert() {
             ExtCerts = new Dictionary<string, X509Certificate>();
-            string p = BWSubsys.Default.getValue("extensions\\certs", new string[] { "system", "extensions", "certs" });
+            string p = BWCtrlTypeRegistry.getCallingPath(BWSubsys.Default.getValue("extensions\\certs", new string[] { "system", "extensions", "certs" }));
             if (Directory.Exists(p) == true) {
                 // One try covers the whole loop, so an unreadable file or a duplicate hash stops
                 // loading every file after it; the ones already added stay in ExtCerts.

@@ -26,7 +26,7 @@ namespace AlnoLio {
 			if(Path.IsPathRooted(path)) return path;
 			string s = BWRuntime.CallingPath;
 			if(!String.IsNullOrEmpty(path)) s = s + "\\" + path;
-			return s;
+			return s.Replace('\\', Path.DirectorySeparatorChar);
 		} 
 
 		static BWCtrlTypeRegistry _inst = null;

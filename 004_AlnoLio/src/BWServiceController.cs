@@ -15,7 +15,7 @@ namespace AlnoLio
 			try
 			{
 				// load update plugin...
-				string pluginPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\extensions\\plugins\\update";
+				string pluginPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\extensions\\plugins\\update".Replace('\\', Path.DirectorySeparatorChar);
 				if (Directory.Exists(pluginPath))
 				{
 					AppDomain.CurrentDomain.AppendPrivatePath(pluginPath);

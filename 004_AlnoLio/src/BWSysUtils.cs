@@ -394,10 +394,10 @@ namespace AlnoLio
         /// </summary>
         public static void startSatelliteTools(BWController c)
         {
-            string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\extensions\\satellites";
+            string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\extensions\\satellites".Replace('\\', Path.DirectorySeparatorChar);
             if (!Directory.Exists(dir))
                 dir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-                    + "\\IxsaLix\\SmartClient\\extensions\\satellites";
+                    + "\\IxsaLix\\SmartClient\\extensions\\satellites".Replace('\\', Path.DirectorySeparatorChar);
             if (!Directory.Exists(dir))
                 return;
 
