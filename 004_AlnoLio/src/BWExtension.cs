@@ -49,7 +49,7 @@ namespace AlnoLio
 				if (t != null) return t;
 			}
 			// The configured path has Windows separators; this folder must be found elsewhere too.
-			string dir = BWCtrlTypeRegistry.getCallingPath(BWCtrlTypeRegistry.PLG_EXT).Replace('\\', Path.DirectorySeparatorChar);
+			string dir = BWCtrlTypeRegistry.getCallingPath(BWCtrlTypeRegistry.PLG_EXT);
 			if (!Directory.Exists(dir)) return null;
 			foreach (string f in Directory.GetFiles(dir, "*.dll", SearchOption.AllDirectories))
 			{
