@@ -174,7 +174,13 @@ namespace AlnoLio
 				if (c.Parent != null) c.Parent.Controls.Remove(c);
 				c.Dispose();
 			}
-			if (f != null && !f.IsDisposed) f.Close();
+			if (f != null && !f.IsDisposed)
+			{
+				// Under Mono no window is activated after an owned window closes: the owner takes the focus.
+				Form o = f.Owner;
+				f.Close();
+				if (o != null) o.Focus();
+			}
 		}
 	}
 }

@@ -13,6 +13,8 @@ public sealed class AppServer : IDisposable
 {
     public static readonly string Root = findRoot();
     public readonly string Url;
+    /// <summary>The stand-in's log of the calls it got.</summary>
+    public readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
     private readonly Process _p;
 
     public AppServer(params string[] args)
@@ -26,6 +28,7 @@ public sealed class AppServer : IDisposable
         _p = Process.Start(new ProcessStartInfo("python3",
             $"\"{Path.Combine(dir, "appserver.py")}\" --port {port} {string.Join(" ", args)} \"{Path.Combine(dir, "scenario")}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        _p.OutputDataReceived += (o, e) => { lock (Log) Log.AppendLine(e.Data); };
         _p.BeginOutputReadLine();
         _p.BeginErrorReadLine();
         for (int i = 0; i < 100; i++)

@@ -25,9 +25,10 @@ public class ProcessTabTests
 	/// <summary>
 	/// The main window's process tabs follow the stand-in's process events: each started process
 	/// gets a tab with its name and icon, the newest selected; a modal popup disables its owner
-	/// until it closes; Next and Back (B_PRV) change the step; a tab click selects its process
-	/// (selectProcess); Ctrl+Shift+P, Cancel (B_CAN) and a tab's close button (cancelProcess) end
-	/// processes, and each tab goes with its dialog.
+	/// until it closes, and then the main window has the keys again (F7 gives handleFuncKey); Next
+	/// and Back (B_PRV) change the step; a tab click selects its process (selectProcess);
+	/// Ctrl+Shift+P, Cancel (B_CAN) and a tab's close button (cancelProcess) end processes, and each
+	/// tab goes with its dialog.
 	/// </summary>
 	[Fact]
 	public void TabsFollowTheProcessLifeCycle()
@@ -60,6 +61,11 @@ public class ProcessTabTests
 			Assert.False(wiz._ctrl.Enabled);
 			((Button)c.DlgContainer.CurrentDialog.lookupElement("btnClose")._ctrl).PerformClick();
 			Assert.True(waitFor(() => wiz._ctrl.Enabled && c.DlgContainer.getDialog("dlgDetails") == null), "step 3 " + dlg());
+			Control focus = null;
+			BWSysUtils.getFocusedControl(f, ref focus);
+			Message k = Message.Create(IntPtr.Zero, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.F7, IntPtr.Zero);
+			Assert.True(focus != null && focus.PreProcessMessage(ref k), "F7 after the popup");
+			Assert.True(waitFor(() => { lock (srv.Log) return srv.Log.ToString().Contains("'handleFuncKey', ['F7'"); }), "F7 sent");
 
 			((Button)wiz.lookupElement("btnNext")._ctrl).PerformClick();
 			Assert.True(waitFor(() => dlg() == "dlgWizard2"), "step 4 " + dlg());
