@@ -50,11 +50,35 @@ namespace AlnoLio {
         base.WndProc(ref m);
     }
 
+    private bool _listKey = false;
+
+    /// <summary>
+    /// Under Mono the grid keeps the focus while a combo cell's list is open: it hands each key to
+    /// the editing control, whose list takes it (Return and Escape close it), and then handles the
+    /// key itself. A key that came while the list was open stays with the list, as on Windows.
+    /// </summary>
+    protected override bool ProcessKeyEventArgs(ref Message m) {
+      _listKey = _cbc != null && _cbc == EditingControl && _cbc.DroppedDown;
+      try {
+        return base.ProcessKeyEventArgs(ref m);
+      } finally {
+        _listKey = false;
+      }
+    }
+
     /// <summary>
     /// Enter is only redirected when no cell is being edited, so Enter still commits an edit in
     /// progress.
     /// </summary>
     protected override bool ProcessDataGridViewKey(KeyEventArgs e) {
+      if (_listKey)
+        return true;
+      // When the combo box has the focus, Mono brings Return and Escape of its open list here
+      // first: they only close the list.
+      if (_cbc != null && _cbc == EditingControl && _cbc.DroppedDown) {
+        _cbc.DroppedDown = false;
+        return true;
+      }
       switch (e.KeyCode) {
         case Keys.Return: {
             if (StandardEnter && !IsCurrentCellInEditMode) {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using AlnoLio;
@@ -163,8 +164,8 @@ public class WidgetCommandTests
     }
 
     /// <summary>
-    /// Against the stand-in: an item chosen in a combo cell of the data grid stays in the cell,
-    /// and the grid's validate event sends it.
+    /// Against the stand-in: an item chosen in a combo cell of the data grid, with the mouse or with
+    /// the keys of its open list, stays in the cell, and the grid's validate event sends it.
     /// </summary>
     [Fact]
     public void GridComboChoiceStaysAndIsValidated()
@@ -188,6 +189,21 @@ public class WidgetCommandTests
             Control lbl = d.lookupElement("hpStatus")._ctrl;
             Assert.True(waitFor(() => lbl.Text == "Grid cell row 0, column 1: mittel"), lbl.Text);
             Assert.Equal("mittel", g[1, 0].Value);
+
+            // By keyboard: Up and Return, as the window system gives them to the grid while the list is open.
+            Assert.True(g.IsCurrentCellInEditMode, "edit");
+            ((ComboBox)g.EditingControl).DroppedDown = true;
+            foreach (Keys k in new[] { Keys.Up, Keys.Return })
+                typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(g, new object[] { Message.Create(g.Handle, 0x100 /* WM_KEYDOWN */, (System.IntPtr)k, System.IntPtr.Zero) });
+            Assert.True(waitFor(() => lbl.Text == "Grid cell row 0, column 1: klein"), lbl.Text);
+            Assert.Equal(new System.Drawing.Point(1, 0), g.CurrentCellAddress);
+            // Return on the focused combo box with its list open only closes the list.
+            ComboBox cb = (ComboBox)g.EditingControl;
+            cb.DroppedDown = true;
+            Message r = Message.Create(cb.Handle, 0x100 /* WM_KEYDOWN */, (System.IntPtr)Keys.Return, System.IntPtr.Zero);
+            Assert.True(cb.PreProcessMessage(ref r));
+            Assert.True(!cb.DroppedDown && g.IsCurrentCellInEditMode && g.CurrentCellAddress.Y == 0);
             ctrl.logout(BWSession.LogoutState.UserLogout);
         }
     }
