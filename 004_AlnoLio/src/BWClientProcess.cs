@@ -54,10 +54,9 @@ namespace AlnoLio {
 		//
 		// Injection point of client process.
 		public static object spawn( ExtendedWebBrowser master, string url) {
-			// Returns the client process's browser for the script window to go to, or null when
-			// script windows are not caught. Its Application is the engine's automation object, no
-			// WebBrowser, so the browser itself is given.
-			return (BWSubsys.CatchScriptWindows) ? new BWClientProcess( master, url)._brw : null;
+			// Returns the browser's Application object for the script window to use, or null when
+			// script windows are not caught.
+			return (BWSubsys.CatchScriptWindows) ? new BWClientProcess( master, url).Application : null;
 		}
 
 		public bool isLazyMan = false;

@@ -1,5 +1,5 @@
 using System;
-using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace AlnoLio
@@ -36,24 +36,48 @@ namespace AlnoLio
 		public event EventHandler<DocumentCompleteEventArgs> DocumentComplete;
 		public event EventHandler<NavigateComplete2EventArgs> NavigateComplete2;
 
+		private AxHost.ConnectionPointCookie _cookie;
+
 		/// <summary>
-		/// A window that the page opens becomes a client process (BWClientProcess.spawn) with a
-		/// browser of its own in a process tab. The managed event names no address and takes no
-		/// automation object to open the window in, so the status text (the link being followed)
-		/// stands for the address: the engine's window is cancelled and the client process's browser,
-		/// which spawn gives, goes there, which registers the process. Mono's WebBrowser has no
-		/// engine and never raises this.
+		/// Takes the engine's DWebBrowserEvents2, for its new window. Mono's WebBrowser has no engine
+		/// and never calls this.
 		/// </summary>
-		protected override void OnNewWindow(CancelEventArgs e)
+		protected override void CreateSink()
 		{
-			WebBrowser b = BWClientProcess.spawn(this, StatusText) as WebBrowser;
-			Uri u;
-			if (b != null && Uri.TryCreate(StatusText, UriKind.Absolute, out u))
+			base.CreateSink();
+			_cookie = new AxHost.ConnectionPointCookie(ActiveXInstance, new WebBrowserEvents(this), typeof(DWebBrowserEvents2));
+		}
+
+		protected override void DetachSink()
+		{
+			if (_cookie != null)
 			{
-				e.Cancel = true;
-				b.Navigate(u);
+				_cookie.Disconnect();
+				_cookie = null;
 			}
-			base.OnNewWindow(e);
+			base.DetachSink();
+		}
+
+		/// <summary>
+		/// The sink of the engine's events: a window that the page opens (NewWindow3) becomes a client
+		/// process (BWClientProcess.spawn) with a browser of its own in a process tab; the engine
+		/// opens the window in that browser's automation object. Where spawn gives none, the engine
+		/// opens its own window.
+		/// </summary>
+		public class WebBrowserEvents : StandardOleMarshalObject, DWebBrowserEvents2
+		{
+			private readonly ExtendedWebBrowser _brw;
+
+			public WebBrowserEvents(ExtendedWebBrowser brw)
+			{
+				_brw = brw;
+			}
+
+			public void NewWindow3(ref object ppDisp, ref bool Cancel, uint dwFlags, string bstrUrlContext, string bstrUrl)
+			{
+				object app = BWClientProcess.spawn(_brw, bstrUrl);
+				if (app != null) ppDisp = app;
+			}
 		}
 
 		protected override void OnNavigating(WebBrowserNavigatingEventArgs e)

@@ -12,7 +12,8 @@ public class ClientProcessTests
     /// A window that a page of the scenario's browser opens becomes a client process: once its
     /// browser has navigated, it has a process tab in the main window and the server is told
     /// clientProcessCreated; its tab shows its browser, the server process's tab its dialog again.
-    /// Mono's browser has no engine, so the test raises the engine's navigation events.
+    /// Mono's browser has no engine, so the test plays its part: it calls the sink's NewWindow3 and
+    /// navigates the automation object that it gets (under Mono the browser itself) there.
     /// </summary>
     [Fact]
     public void ScriptWindowBecomesClientProcessWithTab()
@@ -25,8 +26,12 @@ public class ClientProcessTests
             Assert.True(AppServer.waitFor(() => f.Controller.DlgContainer.CurrentDialog != null && !s.IsInTransaction));
             BWDialog d = f.Controller.DlgContainer.CurrentDialog;
 
-            WebBrowser b = (WebBrowser)BWClientProcess.spawn((ExtendedWebBrowser)d.lookupElement("web")._ctrl, null);
             Uri u = new Uri(srv.Url + "popup.html");
+            object disp = null;
+            bool cancel = false;
+            DWebBrowserEvents2 sink = new ExtendedWebBrowser.WebBrowserEvents((ExtendedWebBrowser)d.lookupElement("web")._ctrl);
+            sink.NewWindow3(ref disp, ref cancel, 0, srv.Url, u.ToString());
+            WebBrowser b = (WebBrowser)disp;
             call(b, typeof(WebBrowser), "OnNavigating", new WebBrowserNavigatingEventArgs(u, ""));
             call(b, typeof(WebBrowser), "OnNavigated", new WebBrowserNavigatedEventArgs(u));
             Control lbl = d.lookupElement("lblBrowser")._ctrl;
