@@ -320,6 +320,10 @@ namespace BWImageCapture
             if (DocCropper != null)
             {
                rslt = DocCropper.setCurrentImage(img2, false);
+               if (rslt != img2)
+               {
+                   img2.Dispose();
+               }
 
             } else { 
             rslt = mirrorImage(img2);
@@ -546,6 +550,7 @@ namespace BWImageCapture
 
                     // unlock image
                     img.UnlockBits(bitmapData);
+                    Bitmap source = img;
 
                     // check objects' type and highlight distinct quadrilaterals
                     using (Graphics g = Graphics.FromImage(img))
@@ -583,7 +588,12 @@ namespace BWImageCapture
                                         transformFilter.NewHeight = 300;
                                         // apply transformation filter
 
-                                        img = transformFilter.Apply(img);
+                                        Bitmap warped = transformFilter.Apply(source);
+                                        if (img != source)
+                                        {
+                                            img.Dispose();
+                                        }
+                                        img = warped;
                                         contrastFilter.ApplyInPlace(img);
 
 
@@ -601,6 +611,10 @@ namespace BWImageCapture
 
                     // Replaces the stored image only on success; on an exception the input image
                     // stays current and false is returned.
+                    if (img != source)
+                    {
+                        source.Dispose();
+                    }
                     currentImage = img;
                     return true;
                 }

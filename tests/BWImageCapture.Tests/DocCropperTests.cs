@@ -39,6 +39,13 @@ public class DocCropperTests {
         }
         Color mark = doc.GetPixel(40, 37);
         Assert.True(mark.B > mark.R + 80, "mark " + mark);
+
+        // with a second page in the frame, the page kept is straightened from the frame as well
+        doc = crop(frame(g => g.FillPolygon(new SolidBrush(Color.FromArgb(235, 232, 225)),
+            new[] { new Point(525, 120), new Point(630, 125), new Point(628, 440), new Point(522, 436) })), true);
+        foreach (Point p in new[] { new Point(10, 10), new Point(390, 290), new Point(200, 150) }) {
+            Assert.True(light(doc.GetPixel(p.X, p.Y)), "second page at " + p);
+        }
     }
 
     [Fact]
