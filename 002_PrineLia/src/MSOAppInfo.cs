@@ -1448,7 +1448,7 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       if (docInfo.DocumentType != DocumentInfo.DOCTYPE_MSO_EXCEL &&
           docInfo.DocumentType != DocumentInfo.DOCTYPE_EXCEL)
          if (templInfo != null && templInfo.DocumentType == OfficeInfo.DOCTYPE_WORD &&
-             templInfo.Binary.Length > 0)
+             templInfo.Binary != null && templInfo.Binary.Length > 0)
          {
             Log("MSOAppInfo.CreateDocument returns with exception...");
             throw new OfficeUnsupportedFormatException(
@@ -1458,7 +1458,7 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       var fullsizeLocalCopyPath = GetLocalCopyPath(docInfo, templInfo);
       // Excel without a template binary falls through to a new empty workbook, not to the stored
       // empty-workbook copy.
-      if (templInfo == null || templInfo.Binary.Length == 0)
+      if (templInfo == null || templInfo.Binary == null || templInfo.Binary.Length == 0)
          if (docInfo.DocumentType == OfficeInfo.DOCTYPE_EXCEL ||
              docInfo.DocumentType ==
              DocumentInfo.DOCTYPE_MSO_EXCEL)
