@@ -74,8 +74,11 @@ namespace PrineLia
 				return;
 
 			DocumentType = 4; 
+			Microsoft.Office.Interop.Word.Document oDoc = null;
+			int nOpen = 0;
 			try{
 				Microsoft.Office.Interop.Word.Documents objDoc = MSOOfficeInfo.WordApp.Documents;
+				nOpen = objDoc.Count;
 
 				object oOpenObjURL = _strURL;
 				object oOpenObjFalse = false;
@@ -84,7 +87,7 @@ namespace PrineLia
 
 				// The positional flags follow the Word Documents.Open parameter order.
 				// Missing.Value leaves an argument at Word's default.
-				Microsoft.Office.Interop.Word.Document oDoc = objDoc.Open(
+				oDoc = objDoc.Open(
 					ref oOpenObjURL,
 					ref oOpenObjFalse,
 					ref oOpenObjFalse,
@@ -136,7 +139,7 @@ namespace PrineLia
 					Binary = File.ReadAllBytes((string) _strURL);
 
 				// The Word document is assigned only after every property read has succeeded. If a
-				// read fails, the opened document is never stored.
+				// read fails, a document that this call opened is closed again.
 				_oNativeObject = oDoc; 
 			}
 			catch (Exception ex)
@@ -144,6 +147,19 @@ namespace PrineLia
 				// Failures are logged and swallowed, so the caller may receive a partly filled
 				// instance.
 				Office.LogError("MSODocumentInfo.Ctr", ex);
+				if (oDoc != null && MSOOfficeInfo.WordApp.Documents.Count > nOpen)
+				{
+					try
+					{
+						object oSaveChanges = false;
+						object oMissingClose = Missing.Value;
+						oDoc.Close(ref oSaveChanges, ref oMissingClose, ref oMissingClose);
+					}
+					catch (Exception exClose)
+					{
+						Office.LogError("MSODocumentInfo.Ctr", exClose);
+					}
+				}
 			}
 		}
 
