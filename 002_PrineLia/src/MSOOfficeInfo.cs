@@ -403,9 +403,8 @@ namespace PrineLia
 					if (key != null)
 					{
 						_specialTplInfoPath = (string)key.GetValue(_regServiceURL);
-						// The cut index is taken from _installPath's length, not from the
-						// ServiceURL string itself.
-						_specialTplInfoPath = _specialTplInfoPath.Substring(0, _installPath.LastIndexOf("\\"));
+						// The cut index is taken from the ServiceURL string itself.
+						_specialTplInfoPath = _specialTplInfoPath.Substring(0, _specialTplInfoPath.LastIndexOf("\\"));
 					}
 					else
 					{
@@ -420,7 +419,7 @@ namespace PrineLia
 						if (key != null)
 						{
 							_specialTplInfoPath = (string)key.GetValue(_regServiceURL);
-							_specialTplInfoPath = _specialTplInfoPath.Substring(0, _installPath.LastIndexOf("\\"));
+							_specialTplInfoPath = _specialTplInfoPath.Substring(0, _specialTplInfoPath.LastIndexOf("\\"));
 						}
 						else
 						{
@@ -435,7 +434,7 @@ namespace PrineLia
 							if (key != null)
 							{
 								_specialTplInfoPath = (string)key.GetValue(_regServiceURL);
-								_specialTplInfoPath = _specialTplInfoPath.Substring(0, _installPath.LastIndexOf("\\"));
+								_specialTplInfoPath = _specialTplInfoPath.Substring(0, _specialTplInfoPath.LastIndexOf("\\"));
 							}
 						}
 					}
