@@ -282,7 +282,15 @@ namespace PrineLia
 				return;
 			}
 
-			DocumentInfo docInfo = UpdateDocumentInfo();
+			DocumentInfo docInfo = null;
+			try
+			{
+				docInfo = UpdateDocumentInfo();
+			}
+			catch (Exception ex)
+			{
+				Office.Log("Error updating document info: " + ex.Message);
+			}
 			if (docInfo != null)
 				_del.SaveDone(new DocEvent(docInfo, "SaveDone"));
 			
