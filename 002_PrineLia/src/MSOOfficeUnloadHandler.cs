@@ -80,6 +80,23 @@ namespace PrineLia
                  */
                 return true;
             }
+            catch (System.UnauthorizedAccessException)
+            {
+                // A read-only file cannot be opened for writing, so probe it with read access.
+                try
+                {
+                    System.IO.File.Open(filePath, System.IO.FileMode.Open,
+                        System.IO.FileAccess.Read, System.IO.FileShare.None).Close();
+                }
+                catch (System.IO.IOException)
+                {
+                    return true;
+                }
+                catch (System.UnauthorizedAccessException)
+                {
+                    return true;
+                }
+            }
             // Only a file that opened exclusively counts as released. A missing file also reads as
             // locked, because FileNotFoundException derives from IOException.
             return false;
