@@ -24,7 +24,7 @@ namespace GarneZo {
         public uint GetCRC32(string filePath) {
             int nBlockSize = 4096;
             byte[] pBuf;
-            FileStream fs = new FileStream(filePath, FileMode.Open);
+            FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             long fileSize = fs.Length;
             long dwCrc32 = 0xFFFFFFFF;
             while (fileSize > 0) {
