@@ -145,7 +145,7 @@ namespace GarneZo
                             UpdateRegistry.GetInstance(_userCtx).UpdateProjectSet.UpdateProjects = UpdateRegistry.GetInstance(_userCtx).UpdateProjectSet.Remove(updateProject.ProductUpgradeCode);
                             _updateLogger.Log("Product '" + updateProject.ProductUpgradeCode + "' not installed anymore. Removed from registry.");
                             String configDir = (_updateLogger.Dir + "/" + updateProject.ProductUpgradeCode).Replace('/', Path.DirectorySeparatorChar);
-                            if (IsPathSegment(updateProject.ProductUpgradeCode) && Directory.Exists(configDir))
+                            if (!string.IsNullOrEmpty(updateProject.ProductUpgradeCode) && IsPathSegment(updateProject.ProductUpgradeCode) && Directory.Exists(configDir))
                             {
                                 Directory.Delete(configDir, true);
                                 _updateLogger.Log("Directory '" + configDir + "' removed from system.");
@@ -240,7 +240,7 @@ namespace GarneZo
             _updateLogger.Log("Writing msi file, chunk " + chunkNo + "...");
             bool written = false;
             UpdateProject updateProject = updateProjectXmlText == null ? _currentUpdateProject : UpdateProject.FromXmlText(updateProjectXmlText);
-            if (updateProject != null && (!IsPathSegment(updateProject.ProductUpgradeCode) || !IsPathSegment(updateProject.ProductCode)))
+            if (updateProject == null || !IsPathSegment(updateProject.ProductUpgradeCode) || !IsPathSegment(updateProject.ProductCode))
             {
                 _updateLogger.Log("Invalid product code, msi file not written.");
                 return false;
