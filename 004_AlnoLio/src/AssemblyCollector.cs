@@ -11,8 +11,8 @@ namespace AlnoLio {
 	/// </summary>
 	public class AssemblyCollector {
 		/// <summary>
-		/// Returns one path per file name across all subfolders: a later DLL whose name ends like
-		/// an earlier entry is skipped, and names starting with a configured prefix are excluded
+		/// Returns one path per file name across all subfolders: a later DLL with the same file name
+		/// as an earlier entry is skipped, and names starting with a configured prefix are excluded
 		/// case-insensitively.
 		/// </summary>
 		public static List<string> getAssemblies(bool extensionsOnly) {
@@ -23,9 +23,9 @@ namespace AlnoLio {
 			if(Directory.Exists(pn)) {
 				foreach(string f in Directory.EnumerateFiles(pn, "*.dll", SearchOption.AllDirectories)) {
 					string fn = Path.GetFileName(f);
-					// Duplicate check by file-name suffix, so the first match in enumeration order
+					// Duplicate check by file name, so the first match in enumeration order
 					// wins.
-					string p = files.Find(existing => existing.EndsWith(fn));
+					string p = files.Find(existing => Path.GetFileName(existing) == fn);
 					if(string.IsNullOrEmpty(p)) {
 						string[] exclasmblies = BWSubsys.Default.getValue("DevExpress.,Microsoft.,AForge.,Skybound.", new string[] { "system", "extfilter" }).Split(new char[] { ',' });
 						string exClass = Array.Find(exclasmblies, es => fn.StartsWith(es, CBWSystem.StringComparison.InvariantCultureIgnoreCase));
