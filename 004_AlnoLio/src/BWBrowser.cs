@@ -140,6 +140,7 @@ namespace AlnoLio {
         [XmlAttribute]
         public string src = null;
         private bool _syncJS = false;
+        private bool _inNextDOM = false;
         private bool _useCtxMenu = false;
 
         protected int _scrollPosX = 0;
@@ -313,7 +314,9 @@ namespace AlnoLio {
                 XmlNode n = _deferredCmds[0];
                 String name = XMLUtils.getAttrVal(n, "name", null);
                 MethodInfo mi = GetType().GetMethod("cmd_" + name);
+                _inNextDOM = true;
                 invokeDeferredCmd(this, mi, n);
+                _inNextDOM = false;
                 _deferredCmds.RemoveAt(0);
             }
             return true;
@@ -440,7 +443,11 @@ namespace AlnoLio {
                 // switch by type
                 switch (el.TagName.ToLower()) {
                     case "input":
-                        el.SetAttribute("value", val);
+                        string itype = el.GetAttribute("type").ToLower();
+                        if (itype == "checkbox" || itype == "radio")
+                            el.SetAttribute("checked", val);
+                        else
+                            el.SetAttribute("value", val);
                         break;
                     case "button":
                     case "a":
@@ -480,8 +487,8 @@ namespace AlnoLio {
         public void cmd_setDOM(XmlNode cmd, XmlNodeList cmdParams) {
             logDom("setDOM entered, id: " + _id + " synced: " + _syncJS);
             // In synchronised mode the command is only queued and waits for nextDOM or
-            // performDeferredCmds.
-            if (_syncJS) {
+            // performDeferredCmds; run by nextDOM, it is not queued again.
+            if (_syncJS && !_inNextDOM) {
                 _deferredCmds.Add(cmd);
             } else {
                 XmlNode dom = XMLUtils.findNode(cmdParams, "dom");
@@ -640,9 +647,9 @@ namespace AlnoLio {
                         if ( filterProtocolEvent(e.Url))
                             return;
                         // Navigations aimed at a named frame are recorded, not reported.
-                        // Dictionary.Add throws if the same Url is already pending.
+                        // A Url that is already pending keeps a single entry.
                         if (!String.IsNullOrEmpty(e.TargetFrameName)) {
-                            _excl.Add(e.Url, e.Url);
+                            _excl[e.Url] = e.Url;
                         } else {
                             processEvent(evt, e.Url);
                         }
@@ -806,6 +813,8 @@ namespace AlnoLio {
                 if (hnode > 1) {
                     int gt = cnt.IndexOf(">", hnode + 5);
                     int he = cnt.IndexOf("</head>", gt);
+                    if (he == -1)
+                        he = cnt.Length;
                     int bn = cnt.IndexOf("<base", hnode + 5, he - hnode - 5);
                     if (bn == -1) {
                         _hbase = createBaseElement(data, out useFile);
@@ -962,15 +971,15 @@ namespace AlnoLio {
                 string sf = String.Format("zoom: {0}%", (int)(scale * 100f));
                 Console.WriteLine(sf);
                 if (!String.IsNullOrEmpty(doc.Body.Style)) {
-                    string[] bs = doc.Body.Style.Split(',');
+                    string[] bs = doc.Body.Style.Split(';');
                     for ( int i = 0; i < bs.Length; i++) {
                         if (bs[i].StartsWith("zoom:")) {
                             bs[i] = sf;
-                            doc.Body.Style = String.Join(",", bs);
+                            doc.Body.Style = String.Join(";", bs);
                             return true;
                         }
                     }
-                    doc.Body.Style = doc.Body.Style + "," + sf;
+                    doc.Body.Style = doc.Body.Style + ";" + sf;
                 }
                 else {
                     doc.Body.Style = sf;
