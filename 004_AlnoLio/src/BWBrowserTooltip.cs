@@ -143,14 +143,14 @@ namespace AlnoLio
 										enumerator.MoveNext();
 										HtmlElement child = (HtmlElement)enumerator.Current;
 
-										// Current size is the fallback; TryParse sets the out
-										// value to 0 when the attribute is missing or not a
-										// number.
+										// Current size is the fallback when the attribute is
+										// missing or not a number.
 										int detailW = _ttForm.Width;
 										int detailH = _ttForm.Height;
 
-										Int32.TryParse(child.GetAttribute("width"), out detailW);
-										Int32.TryParse(child.GetAttribute("height"), out detailH);
+										int parsed;
+										if (Int32.TryParse(child.GetAttribute("width"), out parsed)) detailW = parsed;
+										if (Int32.TryParse(child.GetAttribute("height"), out parsed)) detailH = parsed;
 
 										_ttForm.setDetailMode(child.InnerText, detailW, detailH);
                                     }
