@@ -107,13 +107,13 @@ namespace AlnoLio
 			while (true)
 			{
 				// When the delete succeeds the same group id is deleted again; the next group is
-				// fetched only when the delete reports file not found.
+				// fetched only when the delete fails.
 				returnValue = DeleteUrlCacheGroup(groupId, 2 /*CACHEGROUP_FLAG_FLUSHURL_ONDELETE*/, IntPtr.Zero);
-				if (!returnValue && ERROR_FILE_NOT_FOUND == Marshal.GetLastWin32Error())
+				if (!returnValue)
 				{
 					returnValue = FindNextUrlCacheGroup(enumHandle, ref groupId, IntPtr.Zero);
 				}
-				if (!returnValue && (259 == Marshal.GetLastWin32Error() || ERROR_FILE_NOT_FOUND == Marshal.GetLastWin32Error()))
+				if (!returnValue)
 				{
 					break;
 				}
@@ -121,7 +121,7 @@ namespace AlnoLio
 
 			// A first call with no buffer only returns the size the buffer needs.
 			enumHandle = FindFirstUrlCacheEntry(null, IntPtr.Zero, ref cacheEntryInfoBuffSizeInitial);
-			if (enumHandle != IntPtr.Zero && 259 == Marshal.GetLastWin32Error())
+			if (enumHandle == IntPtr.Zero && 259 == Marshal.GetLastWin32Error())
 			{
 				// no entries
 				return;
