@@ -47,9 +47,11 @@ namespace AlnoLio
 		}
 
 		public string getJSCode() {
-			_codeBuffer.Append( _content );
+			_codeBuffer.Length = 0;
 			_codeBuffer.AppendLine( "internal class IWrapper {" );
 			_codeBuffer.AppendLine( "var self = null;" );
+			_codeBuffer.AppendLine( _content );
+			_codeBuffer.AppendLine( "}" );
 			return _codeBuffer.ToString();
 		}
 
@@ -67,7 +69,7 @@ namespace AlnoLio
 
 		public object callMethod( string method, params object[] args ) {
 			if( isValid() ) {
-				Type elemType = _cres.CompiledAssembly.GetType();
+				Type elemType = _cres.CompiledAssembly.GetType( "IWrapper" );
 				if( _instance == null )
 					_instance = Activator.CreateInstance( elemType );
 				MethodInfo mi = elemType.GetMethod( method );
@@ -83,7 +85,7 @@ namespace AlnoLio
 
 		private MethodInfo getMethodInfo( string method ) {
 			if( isValid() ) {
-				Type elemType = _cres.CompiledAssembly.GetType();
+				Type elemType = _cres.CompiledAssembly.GetType( "IWrapper" );
 				return elemType.GetMethod( method );
 			}
 			else
