@@ -102,8 +102,10 @@ namespace AlnoLio {
         {
             X509ChainStatusFlags policy = getUserCertsPolicy();
 
-            // Only the exact value RemoteCertificateChainErrors takes this path; a name mismatch
-            // or a combination of flags falls through to validateChain.
+            // A name mismatch is always rejected.
+            if ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0) return false;
+            // Only the exact value RemoteCertificateChainErrors takes this path; any other
+            // combination of flags falls through to validateChain.
             if (errors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 // Only the first chain status is compared, so a second chain problem in later
