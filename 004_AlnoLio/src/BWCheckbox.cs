@@ -32,7 +32,7 @@ namespace AlnoLio
 		public string	ICheckState {
 			// Unchecked serializes as null so the attribute is omitted; reading it back falls to
 			// the default Unchecked.
-			get		{ return _checkstate == CheckState.Unchecked ? null : TCheckState.ToString (); }
+			get		{ return TCheckState == CheckState.Unchecked ? null : TCheckState.ToString (); }
 			set
 			{
 				// An unparsable value keeps the current state rather than throwing.
@@ -275,7 +275,7 @@ namespace AlnoLio
 			if (Enabled) {
 				// Group members only go Unchecked to Checked on click; Indeterminate and Checked
 				// stay as they are.
-				if (CheckOnly){
+				if (CheckOnly && AutoCheck){
 					CheckState state = CheckState;
 					switch (state) {
 						case CheckState.Indeterminate:
