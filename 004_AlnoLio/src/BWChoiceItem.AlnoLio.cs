@@ -149,9 +149,9 @@ namespace AlnoLio
             { brush = SystemBrushes.GrayText; }
             else
             { 
-                // Recolours the item's own solid brush in place, so the caller's colour sticks to
-                // that brush for later draws.
-                if(brush is SolidBrush) ((SolidBrush)brush).Color = cf;
+                // A solid brush is replaced by a fresh brush in the caller's colour, leaving the
+                // item's own brush untouched.
+                if(brush is SolidBrush) brush = new SolidBrush(cf);
             }
 
             String s = this._item.ToString();
@@ -165,9 +165,8 @@ namespace AlnoLio
                     if (_img != null)
                     {
                         x -= (_img.Width + _padding);
-                        // The image y ignores r.Y, so it is centred against the height of the
-                        // rectangle only, not its position.
-                        g.DrawImageUnscaled(_img, x, (r.Height - _img.Height) / 2);
+                        // The image is centred vertically within the rectangle.
+                        g.DrawImageUnscaled(_img, x, r.Y + (r.Height - _img.Height) / 2);
                     }
 
                     break;
@@ -177,14 +176,14 @@ namespace AlnoLio
                     if (_img != null)
                     {
                         x -= (_img.Width + _padding);
-                        g.DrawImageUnscaled(_img, x, (r.Height - _img.Height) / 2);
+                        g.DrawImageUnscaled(_img, x, r.Y + (r.Height - _img.Height) / 2);
                     }
 
                     break;
                 default:
                     if (_img != null)
                     {
-                        g.DrawImageUnscaled(_img, x, (r.Height - _img.Height) / 2);
+                        g.DrawImageUnscaled(_img, x, r.Y + (r.Height - _img.Height) / 2);
                         x += _img.Width + _padding;
                     }
 
