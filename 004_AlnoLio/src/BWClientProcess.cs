@@ -147,11 +147,11 @@ namespace AlnoLio {
 			// Set on every navigation and cleared in _brw_DocumentCompleted once all frames have
 			// loaded.
 			isLazyMan = true;
-			// Only the first navigation decides reuse; later navigations keep the stored path.
+			// Only the first navigation decides reuse; later navigations keep the stored address.
 			if (string.IsNullOrEmpty(_uri)) {
-				_uri = e.Url.AbsolutePath;
+				_uri = e.Url.AbsoluteUri;
 				BWClientProcess proc;
-				// A window for an already open path is cancelled and the existing task is selected
+				// A window for an already open address is cancelled and the existing task is selected
 				// instead of opening a second one.
 				if (PrcDict.TryGetValue(_uri, out proc)) {
 					_brw.Navigating -= _brw_Navigating;
@@ -160,7 +160,7 @@ namespace AlnoLio {
 					proc.select(proc._brw.Master.Session.Controller);
 				} 
 				else {
-					// Handlers are attached only for a new path, so a reused window never
+					// Handlers are attached only for a new address, so a reused window never
 					// registers itself.
 					_brw.Navigated += _brw_Navigated;
 					_brw.DocumentCompleted += _brw_DocumentCompleted;
@@ -219,7 +219,7 @@ namespace AlnoLio {
 
 		private void _brw_NavigateComplete2(object sender, NavigateComplete2EventArgs e) {
 			if (BWSysUtils.equalsIgnoreCase(e.Url, _uri)) {
-				// Registration and the created event happen once per path even if the page is
+				// Registration and the created event happen once per address even if the page is
 				// navigated again.
 				if (!PrcDict.ContainsKey(_uri)) {
 					PrcDict.Add(_uri, this);
@@ -232,7 +232,7 @@ namespace AlnoLio {
 		}
 
 		private void _brw_Navigated(object sender, WebBrowserNavigatedEventArgs e) {
-			if ( BWSysUtils.equalsIgnoreCase(e.Url.AbsolutePath, _uri)) {
+			if ( BWSysUtils.equalsIgnoreCase(e.Url.AbsoluteUri, _uri)) {
 				if (!PrcDict.ContainsKey(_uri)) {
 					PrcDict.Add(_uri, this);
 					initInstance();
@@ -251,7 +251,7 @@ namespace AlnoLio {
 				isLazyMan = false;
 			}
 			bool hasChanged = false;
-			if ( BWSysUtils.equalsIgnoreCase(e.Url.AbsolutePath, _uri)) {
+			if ( BWSysUtils.equalsIgnoreCase(e.Url.AbsoluteUri, _uri)) {
 				if (!string.IsNullOrEmpty(_brw.DocumentTitle)) {
 					if (!_args.ContainsKey(EVT_PARAM_DISP_NAME) || !_args[EVT_PARAM_DISP_NAME].Equals(_brw.DocumentTitle)) {
 						_args[EVT_PARAM_DISP_NAME] = _brw.DocumentTitle;
@@ -289,7 +289,7 @@ namespace AlnoLio {
 		}
 		
 		override public void finished( BWController c ) {
-			// Frees the path so a later window with the same path creates a new process.
+			// Frees the address so a later window with the same address creates a new process.
 			PrcDict.Remove( _uri);
 		}
 	}
