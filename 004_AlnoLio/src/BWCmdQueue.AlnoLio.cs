@@ -220,9 +220,14 @@ namespace AlnoLio
                     // Reset then wait only when the queue is empty; add sets the event while
                     // holding the queue lock, so a command added after the count check still wakes
                     // the worker.
-                    if(sync_queue.Count == 0)
+                    bool empty;
+                    lock(this.sync_queue.SyncRoot)
+                    {
+                        empty = sync_queue.Count == 0;
+                        if(empty) this.waitForCmd.Reset();
+                    }
+                    if(empty)
 		            {
-                        this.waitForCmd.Reset();
                         this.waitForCmd.WaitOne();  //wait for at least one command
 		            }
                 }
