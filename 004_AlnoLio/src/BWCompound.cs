@@ -563,10 +563,10 @@ namespace AlnoLio
             if (ac != null && pc != ac)
             { // ignore intermediate layouts
                 BWCtrl bc = ac.Tag as BWCtrl;
-                // Returns early unless the child carries a BWCtrl whose Layout is null; a relayout
-                // happens only for such a child, or when the container itself or no control is
-                // affected.
-                if (!(bc != null && bc.Layout == null) || bc.Layout.ASMode == BWLayout.ASizeMode.none)
+                // Returns early unless the child carries a BWCtrl whose Layout is set and not of
+                // mode none; a relayout happens only for such a child, or when the container itself
+                // or no control is affected.
+                if (!(bc != null && bc.Layout != null) || bc.Layout.ASMode == BWLayout.ASizeMode.none)
                     return; // avoid layouting of child ctrl with relative dim
             }
             // Only changes to bounds, visibility or parent trigger a relayout; other properties
@@ -787,13 +787,14 @@ namespace AlnoLio
                         CreateContext cc = new CreateContext(this, _ctrl, true, _session);
                         _ctrl.SuspendLayout();
                         // The window is disabled while the children are swapped; it must be
-                        // enabled again further down, and an exception in between skips the call
-                        // that enables it.
+                        // enabled again further down, and the catch block also enables it after
+                        // an exception in between.
                         Win32.EnableWindow(_ctrl.Handle, false);        // lock redraw but keep the DIB-section
                         _ctrl.Controls.Clear();
                         compound.createChildren(cc);
-                        // The old elements are cleared but not disposed here; their controls were
+                        // The old elements are disposed and cleared here; their controls were
                         // already removed from the container above.
+                        foreach (BWElement e in _allElems) e.dispose(true);
                         _allElems.Clear();
                         _allElems.AddRange(compound._allElems);
                         cc.applyControls();
@@ -810,6 +811,11 @@ namespace AlnoLio
                 catch (Exception ex)
                 {
                     BWLog.error("UpdateContent failed", ex);
+                    if (_ctrl != null)
+                    {
+                        Win32.EnableWindow(_ctrl.Handle, true);
+                        _ctrl.ResumeLayout(false);
+                    }
                 }
             } else
             {
@@ -817,8 +823,8 @@ namespace AlnoLio
                 foreach (XmlNode nd in XMLUtils.selectNodes(n, "*"))
                 {
                     BWElemSpec elSpec = BWCtrlTypeRegistry.Instance.byXmlName(nd.LocalName);
-                    // An unknown tag makes elSpec null, and this call then throws.
-                    Type t = elSpec.getElemType();
+                    // An unknown tag makes elSpec null, and the node is then skipped.
+                    Type t = elSpec != null ? elSpec.getElemType() : null;
                     if (t != null)
                     {
                         BWElement el = BWSysUtils.deserialize<BWElement>(t, nd.OuterXml);
@@ -857,6 +863,7 @@ namespace AlnoLio
                     if (t != null)
                     {
                         bel.Add(addElement(BWSysUtils.deserialize<BWCtrl>(t, nd.OuterXml), cc, pos));
+                        if (pos > -1) pos++;
                     }
                 }
             }
