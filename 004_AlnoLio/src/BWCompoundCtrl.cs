@@ -28,10 +28,10 @@ namespace AlnoLio
 		/// </summary>
 		public override Color BackColor
 		{
-			// Returns the cached colour, which is either the class default or the first parent
-			// colour with nonzero alpha found by applyParentBackground.
+			// Returns the cached colour, which is the opaque host colour, the class default or the
+			// first parent colour with nonzero alpha found by applyParentBackground.
 			get { return _cbSet; }
-			set { _cbSet = value;	}
+			set { _cbSet = value; _cbOwn = value;	}
 		}
 		
 		protected override Size DefaultSize
@@ -58,6 +58,7 @@ namespace AlnoLio
 		internal int _scrollPol = 0;
 		private int _syMargin = 0;
 		private Color _cbSet = BWSubsys.CompoundBackgroundColor;
+		private Color _cbOwn = Color.Empty;
 
 		/// <summary>
 		/// Maps the policy to _scrollPol: horizontal 1, vertical 2, both 3. The value "none" and
@@ -196,6 +197,10 @@ namespace AlnoLio
 				}
 			}
 			
+			// An opaque colour set by the host is kept as is.
+			if (_cbOwn.A == 255)
+				return;
+
 			start = DateTime.Now;
 			// Walks outward and takes the first ancestor colour with any alpha. If every ancestor
 			// is fully transparent, _cbSet keeps its previous value.
