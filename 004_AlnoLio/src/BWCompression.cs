@@ -34,7 +34,9 @@ namespace AlnoLio
 					os = new ICSharpCode.SharpZipLib.GZip.GZipOutputStream(ms);
 					break;
 				case Mode.zip:
-					os = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(ms);
+					ICSharpCode.SharpZipLib.Zip.ZipOutputStream zos = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(ms);
+					zos.PutNextEntry(new ZipEntry("data"));
+					os = zos;
 					break;
 				default:
 					return data;
@@ -112,7 +114,9 @@ namespace AlnoLio
 					ds = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(ms);
 					break;
 				case Mode.zip:
-					ds = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(ms);
+					ICSharpCode.SharpZipLib.Zip.ZipInputStream zis = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(ms);
+					zis.GetNextEntry();
+					ds = zis;
 					break;
 				default:
 					return ms.ToArray();
