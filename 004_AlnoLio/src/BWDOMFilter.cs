@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Xml;
 using System.IO;
+using System.Linq;
 
 namespace AlnoLio
 {
@@ -39,7 +40,7 @@ namespace AlnoLio
 			{
 				string filterX = "//bw:"+tag;
 				XmlNodeList nl = _doc.DocumentElement.SelectNodes(filterX, XMLUtils.BWNSManager);
-				foreach(XmlNode n in nl)
+				foreach(XmlNode n in nl.Cast<XmlNode>().ToList())
 				{
 					n.ParentNode.RemoveChild(n);
 				}
