@@ -224,7 +224,7 @@ namespace AlnoLio {
         sRaw = sRaw.Replace(Environment.NewLine,"\n");
         sRaw = sRaw.Replace("\n",Environment.NewLine);
         // rtf content
-        if(sRaw.StartsWith(@"{\rtf")) ((RichTextBox) _ctrl).Rtf = sRaw;
+        if(sRaw.StartsWith(@"{\rtf") && _ctrl is RichTextBox) ((RichTextBox) _ctrl).Rtf = sRaw;
         // plain text content
         else _ctrl.Text = sRaw;
       }
