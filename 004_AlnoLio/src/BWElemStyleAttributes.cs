@@ -278,8 +278,8 @@ namespace AlnoLio
                 Padding p = new Padding();
                 String s = value.ToString();
                 // Any of comma, semicolon, colon or space separates, so "1,2,3,4" and "1 2 3 4"
-                // both work. Doubled separators make empty parts, and Int32.Parse then throws.
-                String[] sp = s.Split(new Char[] { ',', ';', ':', ' ' });
+                // both work. Empty parts from doubled separators, such as ", ", are dropped.
+                String[] sp = s.Split(new Char[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // A count other than 1 or 4, for example "1,2", silently gives zero padding on
                 // every side.
                 if (sp.Length == 1)
@@ -315,7 +315,7 @@ namespace AlnoLio
                 // Same parsing as ConvertFrom, so both conversion paths must be changed together.
                 Padding p = new Padding();
                 String s = value.ToString();
-                string[] sp = s.Split(new Char[] { ',', ';', ':', ' ' });
+                string[] sp = s.Split(new Char[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (sp.Length == 1)
                 {
                     p.All = Int32.Parse(sp[0]);
