@@ -35,11 +35,12 @@ namespace AlnoLio
         /// </summary>
         public override void setRange(string min, string max)
         {
-            if (min != null)
-                Double.TryParse(min, out _minVal);
+            double _val;
+            if (min != null && Double.TryParse(min, out _val))
+                _minVal = _val;
 
-            if (max != null)
-                Double.TryParse(max, out _maxVal);
+            if (max != null && Double.TryParse(max, out _val))
+                _maxVal = _val;
         }
 
         public override object getValue(string s)
@@ -61,17 +62,17 @@ namespace AlnoLio
             return _header + _trailer;
         }
 
-        // number of characters after the last ',' of the value
+        // number of characters after the last decimal separator of the value
         private static int getPrecision(string s)
         {
             int idx = 0;
             int precision = 0;
             char[] _chars = s.ToCharArray();
-            // Scans from the end, so only the last ',' counts; with no ',' the precision stays 0,
-            // e.g. "12,345" gives 3.
+            // Scans from the end, so only the last separator counts; with none the precision stays 0,
+            // e.g. "12,345" gives 3 when the separator is ','.
             for (int i = s.Length - 1; i > -1; i--)
             {
-                if (_chars[i] == ',')
+                if (_chars[i] == CDS)
                 {
                     precision = idx;
                     break;

@@ -87,5 +87,8 @@ public class BWEntryFormatTests
         s = "99.5";
         Assert.True(f.updateContent(ref s, ref i0, s.Length));
         Assert.Equal("99.5", s);
+        s = "1.50";                                     // typed trailing zeros stay
+        Assert.True(f.updateContent(ref s, ref i0, s.Length));
+        Assert.Equal("1.50", s);
     }
 }
