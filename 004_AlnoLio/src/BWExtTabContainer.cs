@@ -274,7 +274,7 @@ namespace AlnoLio
                BWPrcInfo i = (c as BWExtTab).CurrentProcess;
 
                // Tabs without a group neither start nor end a group run, so they are passed over.
-               if (!string.IsNullOrEmpty(i.GroupID))
+               if (!string.IsNullOrEmpty(i?.GroupID))
                {
                       if (!passedSelection)
                       {
