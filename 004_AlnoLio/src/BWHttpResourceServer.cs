@@ -107,7 +107,21 @@ namespace AlnoLio
       {
         // GetContext blocks until a request arrives, so _running is only rechecked after each
         // response.
-        HttpListenerContext hContext = _hListener.GetContext();
+        HttpListenerContext hContext;
+        try
+        {
+          hContext = _hListener.GetContext();
+        }
+        catch (HttpListenerException)
+        {
+          if (!_running)
+            break;
+          continue;
+        }
+        catch (ObjectDisposedException)
+        {
+          break;
+        }
         byte[] buffer = null;
         string resName = hContext.Request.QueryString["name"];
         string ext = Path.GetExtension(resName);
@@ -155,14 +169,25 @@ namespace AlnoLio
           // them.
           buffer = (byte[])resObj;
         }
-        if (buffer != null)
+        try
         {
-          hContext.Response.ContentLength64 = buffer.Length;
-          hContext.Response.OutputStream.Write(buffer, 0, buffer.Length);
+          if (buffer != null)
+          {
+            hContext.Response.ContentLength64 = buffer.Length;
+            hContext.Response.OutputStream.Write(buffer, 0, buffer.Length);
+          }
+          // Closing the output stream completes every response; a name that matches nothing gets an
+          // empty body.
+          hContext.Response.OutputStream.Close();
         }
-        // Closing the output stream completes every response; a name that matches nothing gets an
-        // empty body.
-        hContext.Response.OutputStream.Close();
+        catch (HttpListenerException)
+        {
+          hContext.Response.Abort();
+        }
+        catch (IOException)
+        {
+          hContext.Response.Abort();
+        }
       }
       while (_running);
       _running = false;
