@@ -128,7 +128,8 @@ namespace AlnoLio
     }
     private void updateTimer()
     {
-      int timeout = getDelay(_currentFrame);
+      // The frame just shown is the one before _currentFrame, which has already been advanced.
+      int timeout = getDelay((_currentFrame + _frames - 1) % _frames);
       // A zero delay keeps the previous interval.
       if (timeout > 0)
       {
