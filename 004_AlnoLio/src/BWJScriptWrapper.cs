@@ -49,10 +49,10 @@ namespace AlnoLio
             _session = s;
             if (_content != null && _cdp != null)
             {
-                // Any of comma, semicolon, colon or space separates entries; empty entries are not
+                // Any of comma, semicolon, colon or space separates entries; empty entries are
                 // removed.
                 if (import != null)
-                    _addImports = import.Split(new char[] { ',', ';', ':', ' ' });
+                    _addImports = import.Split(new char[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 initRefs(_stdImports, _addImports);
                 addFuncDefs(_content);
                 if (!compile())
