@@ -426,8 +426,9 @@ namespace AlnoLio
 
                         if (xnr.LocalName.Equals(colLink))
                         {
+                            string cmdAttr = xnr.GetAttribute(colCmd);
                             s = XMLUtils.renormalizeXMLText(xnr.ReadString());
-                            LinkLabel.Link link = new LinkLabel.Link(sb.Length, s.Length, xnr.GetAttribute(colCmd));
+                            LinkLabel.Link link = new LinkLabel.Link(sb.Length, s.Length, cmdAttr);
                             ll.Add(link);
                             sb.Append(s);
                         }
