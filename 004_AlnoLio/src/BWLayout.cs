@@ -509,12 +509,13 @@ namespace AlnoLio {
 
         public Rectangle setOriginAnchor(Size parentSize, Point p)
         {
+            Point o=new Point(parentSize.Width*aox/1000+u2P(eox), parentSize.Height*aoy/1000+u2P(eoy));
             aox=p.X;
             aoy=p.Y;
             updateAnchor(PPos.ORG);
-            // Here the point is both the new anchor and the pixel origin passed to setOrigin, so
-            // the offset is re-derived against the changed anchor.
-            setOrigin(parentSize, p);
+            // The current pixel origin is passed to setOrigin, so the offset is re-derived
+            // against the changed anchor.
+            setOrigin(parentSize, o);
             return getBounds(parentSize);
         }
 
@@ -528,10 +529,11 @@ namespace AlnoLio {
 
         public Rectangle setCornerAnchor(Size parentSize, Point p)
         {
+            Point c=new Point(parentSize.Width*acx/1000+u2P(ecx), parentSize.Height*acy/1000+u2P(ecy));
             acx=p.X;
             acy=p.Y;
             updateAnchor(PPos.COR);
-            setCorner(parentSize, p);
+            setCorner(parentSize, c);
             return getBounds(parentSize);
         }
 
@@ -545,18 +547,27 @@ namespace AlnoLio {
 
         public void setOrigin(Size parentSize, Point p)
         {
-            // This is the inverse of getBounds without u2P, so the offset is stored in raw pixels.
-            // Example: x=410, a width of 800 and aox=500 give eox=10.
-            eox=p.X-parentSize.Width*aox/1000;
-            eoy=p.Y-parentSize.Height*aoy/1000;
+            // This is the inverse of getBounds, so the offset is stored in layout units.
+            // Example: x=410, a width of 800, aox=500 and scale 1 give eox=10.
+            eox=p2U(p.X-parentSize.Width*aox/1000);
+            eoy=p2U(p.Y-parentSize.Height*aoy/1000);
             updateOffset(PPos.ORG);
         }
 
         public void setCorner(Size parentSize, Point p)
         {
-            ecx=p.X-parentSize.Width*acx/1000;
-            ecy=p.Y-parentSize.Height*acy/1000;
+            ecx=p2U(p.X-parentSize.Width*acx/1000);
+            ecy=p2U(p.Y-parentSize.Height*acy/1000);
             updateOffset(PPos.COR);
+        }
+        private int p2U(int val)
+        {
+            switch(_unit)
+            {
+                case Unit.sysfont:
+                    return (int) Math.Round(val/(Fu2P*_scale));
+            }
+            return (int) Math.Round(val/_scale);
         }
         private void applyFlow()
         {
