@@ -205,9 +205,10 @@ namespace AlnoLio
             // The handler is created before Virtual is set, because the setter subscribes this
             // delegate when virtual mode is on.
             _rvHandler = new RetrieveVirtualItemEventHandler(lst_doRetrieveVirtualItem);
-            // Virtual is reapplied through its setter so the ListView gets VirtualMode and the
+            // The stored Virtual value is applied directly so the ListView gets VirtualMode and the
             // retrieve handler together.
-            Virtual = _virtualDataMode;
+            lv.VirtualMode = _virtualDataMode;
+            if (_virtualDataMode) lv.RetrieveVirtualItem += _rvHandler;
         }
 
         void applyColSorter() 
@@ -677,6 +678,7 @@ namespace AlnoLio
                 ListViewItem[] itms = loadDataItems(new List<ListViewItem>(), nLBody);
                 if (XMLUtils.getAttrBool(nCont,"virtual",false))
                 {
+                    Virtual = true;
                     lview.VirtualMode = true;
                     // VirtualListSize is the total row count; the buffer holds only the rows
                     // starting at offset. For example size 1000, offset 200 with 50 items covers
@@ -976,7 +978,7 @@ namespace AlnoLio
                             // Without its own style, a cell takes the style of the column at the
                             // same index; if there are more cells than columns, a warning is
                             // logged and the cell stays unstyled.
-                            if (lview.Columns.Count > i) style = ((BWColSpec)lview.Columns[i].Tag)._style;
+                            if (lview.Columns.Count > i) { BWColSpec cs = lview.Columns[i].Tag as BWColSpec; if (cs != null) style = cs._style; }
                             else BWLog.warning("Invalid list-column index: " + i + " has: " + lview.Columns.Count);
                         }
                         if (style != null)
