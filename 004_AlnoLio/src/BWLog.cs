@@ -90,8 +90,7 @@ namespace AlnoLio
 
 		// disable cmd log for better performance
 		public static bool hasCmdLogLevel (LogLevel l) {
-			// True if any cmd subscriber exists, yet callers invoke OnCmdBeginLog directly, so it
-			// must be subscribed when this passes.
+			// True if any cmd subscriber exists, so callers check each event before invoking it.
 			return (OnCmdLogEvent != null || OnCmdBeginLog != null || OnCUBeginLog != null) && (_logLevel & l) == l;
 		}
 
@@ -136,7 +135,8 @@ namespace AlnoLio
 				// A supplied guid links this entry to an earlier one; otherwise a fresh one is
 				// made.
 				Guid g = gRef != Guid.Empty ? gRef : Guid.NewGuid ();
-				OnCmdBeginLog (g, cmd, tSent, args);
+				if (OnCmdBeginLog != null)
+					OnCmdBeginLog (g, cmd, tSent, args);
 				return g;
 			}
 			return Guid.Empty;
@@ -167,8 +167,9 @@ namespace AlnoLio
 				beginResponse ();
 				Guid g = gRef != Guid.Empty ? gRef : Guid.NewGuid ();
 				int i = 0;
-				foreach (CmdStruct c in cmds)
-					OnCmdBeginLog (g, string.Format("Bundle[{0}] - ", i++) +  c.Method, tSent, c.Args);
+				if (OnCmdBeginLog != null)
+					foreach (CmdStruct c in cmds)
+						OnCmdBeginLog (g, string.Format("Bundle[{0}] - ", i++) +  c.Method, tSent, c.Args);
 				return g;
 			}
 			return Guid.Empty;
@@ -177,7 +178,8 @@ namespace AlnoLio
 		public static bool	endCmdLog(Guid g, string response, int ratio, DateTime tArrived, DateTime tDecoded) {
 			if (hasCmdLogLevel (LogLevel.bml)) {
 				DateTime tEnd = DateTime.Now;		// at this point
-				OnCmdEndLog (Guid.Empty, g, response, tArrived, tDecoded, tEnd, ratio);
+				if (OnCmdEndLog != null)
+					OnCmdEndLog (Guid.Empty, g, response, tArrived, tDecoded, tEnd, ratio);
 				endResponse ();
 				return true;
 			}
@@ -230,7 +232,8 @@ namespace AlnoLio
 			if (hasCmdLogLevel (LogLevel.comet)) {
 				beginResponse ();
 				Guid g = Guid.NewGuid ();
-				OnCmdBeginLog (g, "<-COMET", tArrived);
+				if (OnCmdBeginLog != null)
+					OnCmdBeginLog (g, "<-COMET", tArrived);
 				return g;
 			}
 			return Guid.Empty;
@@ -242,7 +245,8 @@ namespace AlnoLio
 				try {
 					// Arrival time is passed for both arrival and decode, so decode duration shows
 					// as zero.
-					OnCmdEndLog (gRef, g, response, tArrived, tArrived, tEnd, ratio);
+					if (OnCmdEndLog != null)
+						OnCmdEndLog (gRef, g, response, tArrived, tArrived, tEnd, ratio);
 					endResponse ();
 					return true;
 				}
@@ -261,7 +265,8 @@ namespace AlnoLio
 				DateTime t4 = DateTime.Now; // at this point
 				string pp = XMLUtils.prettyPrint (response);
 				// Durations: t2-t1, t3-t2, and t4-t3 where t4 is now.
-				OnCmdLogEvent (LogLevel.bml, t1, response.Length, ratio, t2-t1, t3-t2, t4-t3, cmd, args, pp);
+				if (OnCmdLogEvent != null)
+					OnCmdLogEvent (LogLevel.bml, t1, response.Length, ratio, t2-t1, t3-t2, t4-t3, cmd, args, pp);
 				return true;
 			}
 			return false;
