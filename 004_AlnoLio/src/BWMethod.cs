@@ -273,8 +273,8 @@ namespace AlnoLio
             {
                 // A quoted arg loses its first and last character, so "'a,b'" becomes "a,b"; a
                 // lone "'" would throw.
-                if (varsRaw[j].StartsWith("'"))
-                    varsRaw[j] = varsRaw[j].Substring(1, varsRaw[j].Length-2);
+                if (varsRaw[j].Trim().StartsWith("'"))
+                    varsRaw[j] = varsRaw[j].Trim().Substring(1, varsRaw[j].Trim().Length-2);
             }
             return varsRaw;
 		}
