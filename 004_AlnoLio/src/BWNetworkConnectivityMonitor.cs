@@ -44,6 +44,7 @@ namespace AlnoLio
             if (!_prompting)
             {
                 _prompting = true;
+                _monitor.Reset();
 
                 // The dialog is shown on the view's UI thread. If this method runs on that same
                 // thread, WaitOne below blocks the thread the dialog needs.
@@ -63,13 +64,14 @@ namespace AlnoLio
                         }
 
                         _prompting = false;
-                        // AutoResetEvent releases only one waiter per Set, so if several callers
-                        // are blocked, the others keep waiting.
+                        // AutoResetEvent releases only one waiter per Set; each released waiter
+                        // sets it again so the others are released in turn.
                         _monitor.Set();
                 }, 1000);             
             }
 
             _monitor.WaitOne();
+            _monitor.Set();
             return false;
         }
 
@@ -79,10 +81,12 @@ namespace AlnoLio
             // start a prompt thread.
             if (_tMsg == null)
             {
+                _monitor.Reset();
                 _tMsg = new Thread(new ThreadStart(inform));
                 _tMsg.Start();
             }
             _monitor.WaitOne();
+            _monitor.Set();
             return false;
         }
 
