@@ -262,7 +262,10 @@ namespace AlnoLio
             }
 
             if (_tabdel || _ltabdel)
+            {
+                getCtrl().MouseClick -= BWNotebook_MouseClick;
                 getCtrl().MouseClick += BWNotebook_MouseClick;
+            }
         }
 
         /// <summary>
