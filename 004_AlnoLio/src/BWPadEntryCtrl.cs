@@ -28,7 +28,7 @@ namespace AlnoLio {
 		public override System.Drawing.Color BackColor { get { return base.BackColor; } 
 			set { 
 				base.BackColor = value; _tBox.BackColor = value; 
-				Console.WriteLine( this.Name + " " + value + " " + ((BWCtrl)this.Tag).State ); } }
+				Console.WriteLine( this.Name + " " + value + " " + ( this.Tag is BWCtrl ? ((BWCtrl)this.Tag).State : null ) ); } }
 		public override System.Drawing.Color ForeColor { get { return base.ForeColor; } 
 			set { base.ForeColor = value; _tBox.ForeColor = value; } }
        /// <summary>
