@@ -224,10 +224,8 @@ namespace AlnoLio
                 // This image bypasses updateImage, so no disabled copy or key is made and an
                 // enable change restores the previous standard image.
                 byte[] imgDataBytes = Convert.FromBase64String(imgNode.InnerText.Trim());
-                using (var ms = new System.IO.MemoryStream(imgDataBytes))
-                {
-                    getCtrl().Image = System.Drawing.Image.FromStream(ms);
-                }
+                // The stream stays open with the image, which GDI+ reads from it later.
+                getCtrl().Image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(imgDataBytes));
             }
         }
 
