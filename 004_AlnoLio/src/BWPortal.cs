@@ -335,6 +335,9 @@ namespace AlnoLio
 				// clear all
 				if (nsc == 0)
 				{
+					if (ck != null)
+						foreach (Control c in ck)
+							BWCtrl.disposeCtrl(c);
 					p._ctrl.Controls.Clear();
 					BWResponseContext.Current.pushInvalidate(p._ctrl);
 				}
@@ -496,7 +499,8 @@ namespace AlnoLio
 
 					foreach (BWPortlet p in lst)
 					{
-						p._ctrl.Visible = true;
+						if (p._ctrl != null)
+							p._ctrl.Visible = true;
 					}
 					
 					pc._ctrl.Update();
