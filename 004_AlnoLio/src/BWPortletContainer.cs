@@ -77,7 +77,17 @@ namespace AlnoLio
         {
             // Layout is only recomputed when marked dirty, and a successful splitter update clears
             // the flag.
-            if (!_isLayoutDirty) return;
+            if (!_isLayoutDirty)
+            {
+                // A clean container still reports to its parent so the parent's pane counter
+                // stays in step.
+                if (parent is SplitContainer)
+                {
+                    BWPortletContainer ppc = (BWPortletContainer)parent.Tag;
+                    if (ppc != null) ppc.restoreLayout(this);
+                }
+                return;
+            }
 
             // Resets the pane counter so the parent's restoreLayout(pane) sees panes in the same
             // order as during register.
@@ -323,7 +333,7 @@ namespace AlnoLio
             {
                 return true;
             }
-            else if (val > max )//positio greater than max
+            else if (val > max || (sc != null && val > max - sc.SplitterWidth - sc.Panel2MinSize))//positio greater than max
             {
                 return true;
             }
