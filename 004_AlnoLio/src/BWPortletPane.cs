@@ -218,7 +218,7 @@ namespace AlnoLio
                 ph -= deco.DEF_PORTLET_SPACE;
                 // The height is capped at what is left, so the last portlets cannot overflow the
                 // client area.
-                if(Res<ph-pd)
+                if(Res+PsMinHeight-pd<ph)
                     ph = Res+PsMinHeight-pd;
 
                 r.Height = ph;
