@@ -183,7 +183,7 @@ namespace AlnoLio
 
         public VisualizationHint VisualizationHints
         {
-            get { return BWSysUtils.parseEnum<VisualizationHint>(lookup(EVT_PARAM_VISUALIZATION_HINTS, null), VisualizationHint.none); }
+            get { VisualizationHint h; return Enum.TryParse(lookup(EVT_PARAM_VISUALIZATION_HINTS, null), true, out h) ? h : VisualizationHint.none; }
             set { _args[EVT_PARAM_VISUALIZATION_HINTS] = value; }
         }
 
@@ -211,13 +211,14 @@ namespace AlnoLio
         /// <summary>
         /// Tested as bit flags with &amp; against each member.
         /// </summary>
+        [Flags]
         public enum VisualizationHint
         {
-            none,
-            hide,
-            stateful,
-            container,
-            skipHistory
+            none = 0,
+            hide = 1,
+            stateful = 2,
+            container = 4,
+            skipHistory = 8
         };
 
         public object Clone()
@@ -275,6 +276,7 @@ namespace AlnoLio
 
         public bool hasState(VisualizationHint state)
         {
+            if (state == VisualizationHint.none) return VisualizationHints == VisualizationHint.none;
             return (VisualizationHints & state) == state;
         }
 
