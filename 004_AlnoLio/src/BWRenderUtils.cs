@@ -136,7 +136,7 @@ namespace AlnoLio {
 					if(owner != null) {
 						bool isClientOnly = BWSubsys.Default.getValue(false, "system", "popupblending", "clientonly");
 						if(!isClientOnly) {
-							Rectangle r = (owner is Form) ? owner.Bounds : owner.RectangleToScreen(owner.Bounds);
+							Rectangle r = (owner is Form || owner.Parent == null) ? owner.Bounds : owner.Parent.RectangleToScreen(owner.Bounds);
 
 							f.Bounds = r;
 						}
@@ -145,17 +145,17 @@ namespace AlnoLio {
 							// caption height this puts the backdrop over the client area only.
 							int bw = (owner.Width - owner.ClientSize.Width) / 2;
 							int tbh = SystemInformation.CaptionHeight;
-							Point p0 = (owner is Form) ? owner.Location : owner.PointToScreen(owner.Location);
+							Point p0 = (owner is Form || owner.Parent == null) ? owner.Location : owner.Parent.PointToScreen(owner.Location);
 
 							f.Bounds = new Rectangle(p0.X + bw, p0.Y + bw + tbh, owner.ClientSize.Width, owner.ClientSize.Height);
 							// Keeps the client-only backdrop aligned when the owner moves or
 							// resizes.
 							owner.Move += (o, e) => {
-								p0 = (owner is Form) ? owner.Location : owner.PointToScreen(owner.Location);
+								p0 = (owner is Form || owner.Parent == null) ? owner.Location : owner.Parent.PointToScreen(owner.Location);
 								f.Location = new Point(p0.X + bw, p0.Y + bw + tbh);
 							};
 							owner.SizeChanged += (o, e) => {
-								p0 = (owner is Form) ? owner.Location : owner.PointToScreen(owner.Location);
+								p0 = (owner is Form || owner.Parent == null) ? owner.Location : owner.Parent.PointToScreen(owner.Location);
 								f.Bounds = new Rectangle(p0.X + bw, p0.Y + bw + tbh, owner.ClientSize.Width, owner.ClientSize.Height);
 							};
 						}
@@ -198,7 +198,7 @@ namespace AlnoLio {
 		}
 
 		public static void invoke(Control c, Delegate d) {
-			c.Invoke((MethodInvoker)d);
+			c.Invoke(d);
 		}
 
         #region Bitmap conversions
