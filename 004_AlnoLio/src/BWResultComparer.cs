@@ -16,6 +16,8 @@ namespace AlnoLio
 			ds2.ReadXml(new StringReader(e._ccur));
             ds1.Merge(ds2);
 			var chg = ds1.GetChanges();
+			if (chg == null)
+				return;
 			string chgXML = chg.GetXml();
 		}
 
