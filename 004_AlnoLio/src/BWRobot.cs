@@ -264,7 +264,8 @@ namespace AlnoLio
 			}
 			else if(BWSysUtils.equalsIgnoreCase(prefix, "@index"))
 			{
-				var files = Directory.GetFiles("*-"+name);
+				var files = Directory.GetFiles(".", "*-"+name+"*");
+				name = String.Format("{0}-{1}", files.Length, name);
 			}
 			else
 			{
