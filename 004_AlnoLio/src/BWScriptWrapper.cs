@@ -78,7 +78,7 @@ namespace AlnoLio
             if (_content != null && _cdp != null)
             {
                 if (import != null)
-                    _addImports   = import.Split( ',', ';', ':', ' ' );
+                    _addImports   = import.Split( new char[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries );
                 initRefs(_stdImports, _addImports);
                 addFuncDefs(_content);
                 
