@@ -22,7 +22,7 @@ namespace AlnoLio
 		public virtual ScrollDir Direction
 		{
 			get { return _sDir; }
-			set { if (_ctrl != null) _sDir = value; }
+			set { if (_ctrl == null) _sDir = value; }
 		}
 
 		protected int _min = 0;
