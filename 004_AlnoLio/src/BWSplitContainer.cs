@@ -208,7 +208,7 @@ namespace AlnoLio
 			if(!string.IsNullOrEmpty(_distance))
 			{
 				// Distance is applied on resize rather than once here, so a percentage follows the
-				// container width.
+				// container size.
 				sc.SizeChanged+=new EventHandler(sc_SizeChanged);
 				sc.SplitterMoving+=new SplitterCancelEventHandler(sc_SplitterMoving);
 			}
@@ -290,9 +290,9 @@ namespace AlnoLio
 			}
 			else if (_distance.EndsWith("%"))
 			{
-				// The percentage is taken of the container width even for a horizontal split; for
-				// example "30%" on a 500 px wide control gives 150.
-				sc.SplitterDistance = int.Parse(_distance.Substring(0, _distance.Length - 1)) * sc.Size.Width / 100;
+				// The percentage is taken of the container width, or of its height for a horizontal
+				// split; for example "30%" on a 500 px wide vertical split gives 150.
+				sc.SplitterDistance = int.Parse(_distance.Substring(0, _distance.Length - 1)) * (sc.Orientation == Orientation.Horizontal ? sc.Size.Height : sc.Size.Width) / 100;
 			}
 		}
 
