@@ -275,7 +275,18 @@ namespace AlnoLio
         private void endBuffer(Panel p, System.Collections.ArrayList childs)
         {
             BWUpdateLock.Default.lockUpdate(p);
+            Control[] old = new Control[p.Controls.Count];
+            p.Controls.CopyTo(old, 0);
             p.Controls.Clear();
+            foreach (Control c in old)
+            {
+                PictureBox pb = c as PictureBox;
+                if (pb != null && !childs.Contains(pb))
+                {
+                    if (pb.Image != null) pb.Image.Dispose();
+                    pb.Dispose();
+                }
+            }
             // Puts back the controls saved by beginBuffer and empties the list so it can be
             // reused.
             p.Controls.AddRange((Control[])childs.ToArray(typeof(Control)));
@@ -285,7 +296,7 @@ namespace AlnoLio
         
         private void container_MouseClick(object sender, MouseEventArgs e)
         {
-            if (getActionBounds().Contains(e.Location))
+            if (!_animating && getActionBounds().Contains(e.Location))
             {
                     if(_container.SplitterDistance>0)
                     {
@@ -391,7 +402,7 @@ namespace AlnoLio
 
             // With no fixed height the area spans the label, drawn vertically from y 40, plus 40
             // px.
-            if (_actionHeight <= 0 && _hasEntered)
+            if (_actionHeight <= 0)
             {
                 if (_container.SplitterDistance > 0)
                     height = TextRenderer.MeasureText(this._lblHide, SystemFonts.MenuFont).Width + 40;
