@@ -77,8 +77,8 @@ namespace AlnoLio {
 
 		public static bool applyDefStyle(string state, Object target, BWStyle def,  BWStyle initStyle, out State refState) {
 			BWStyle curStyle = def;
-			// Looked up with the name as given, so "readOnly" misses the lowercased key here.
-			if (curStyle == null || !BWSysUtils.equalsIgnoreCase(state, curStyle.id)) Styles.TryGetValue(state, out curStyle);
+			// Looked up with the name lowercased, matching the stored keys.
+			if (curStyle == null || !BWSysUtils.equalsIgnoreCase(state, curStyle.id)) Styles.TryGetValue(state.ToLower(), out curStyle);
 			refState = (State) Enum.Parse(typeof(State),state,true);
 			if (initStyle != null) curStyle = initStyle.mergeWith(curStyle, true);
  			if (curStyle != null) {
