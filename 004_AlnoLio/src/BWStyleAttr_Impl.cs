@@ -19,6 +19,7 @@ namespace AlnoLio {
 			get { return _val; }
 			set {
 				_val = value;
+				_obj = null;
 			}
 		}
 
