@@ -20,8 +20,7 @@ namespace AlnoLio
 
 		/// <summary>
 		/// With active false the delegate runs unfiltered; otherwise system events are held until
-		/// it returns. If it throws, dispose is skipped, so events stay deferred and the flag stays
-		/// set.
+		/// it returns. If it throws, dispose still runs, so events resume and the flag is cleared.
 		/// </summary>
 		public static void filter(bool active, BWCtrl bc, MethodInvoker d, params string[] sysEvtNames)
 		{
@@ -32,8 +31,14 @@ namespace AlnoLio
 			}
 
 			BWSysEvtFilter f = new BWSysEvtFilter(bc._events, bc, sysEvtNames);
-			d.DynamicInvoke();
-			f.dispose();
+			try
+			{
+				d.DynamicInvoke();
+			}
+			finally
+			{
+				f.dispose();
+			}
 		}
 
 		public BWSysEvtFilter(BWEventCollection col, BWCtrl bc, params string[] sysEvtNames)
