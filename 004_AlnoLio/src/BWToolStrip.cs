@@ -290,14 +290,15 @@ namespace AlnoLio
 				// The plain image from the base button serves as the unchecked image; if that
 				// button had no image, no swapping happens.
 				_iUncheck = btn.Image;
-				_iCheck = _session.ImageCache.get(_imgCheck);
+				_iCheck = (_session != null) ? _session.ImageCache.get(_imgCheck) : null;
 			}
 			// The handler is needed only to swap images or to keep radio groups exclusive; plain
 			// check buttons get none.
 			if (_iCheck != null || _radioGroup != null) btn.CheckedChanged += new EventHandler(btn_CheckedChanged);
 
-			// Checked is set after the handler is attached, so an initially checked radio button
-			// already unchecks earlier group members in the same strip.
+			// Checked is set after the handler is attached, so an initially checked button
+			// already shows its checked image; it sits in no strip yet, so no group member is
+			// unchecked.
 			btn.CheckOnClick = true;
 			btn.Checked = aChecked;
 
@@ -308,11 +309,12 @@ namespace AlnoLio
 		{
 			ToolStripButton btn = sender as ToolStripButton;
 			if (_iCheck != null && _iUncheck != null) btn.Image = btn.Checked ? _iCheck : _iUncheck;
-			if (btn.Checked && _radioGroup != null) 
+			ToolStrip parent = btn.GetCurrentParent();
+			if (btn.Checked && _radioGroup != null && parent != null) 
 			{
 				// Walks only the items of the strip that directly holds this button, so radio
 				// partners in another strip or drop-down are never unchecked.
-				foreach (ToolStripItem it in btn.GetCurrentParent().Items)
+				foreach (ToolStripItem it in parent.Items)
 				{
 					BWToolbarCheckButton btn2 = it.Tag as BWToolbarCheckButton;
 					// Items are matched through their Tag, so only check buttons whose item
