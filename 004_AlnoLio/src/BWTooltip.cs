@@ -90,6 +90,7 @@ namespace AlnoLio
 				Controls.Add(_vScroll);
 			}
 
+			Application.RemoveMessageFilter(this);
 			Application.AddMessageFilter(this);
 		}
 
