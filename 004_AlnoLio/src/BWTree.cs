@@ -621,8 +621,9 @@ namespace AlnoLio
                 // notifying.
                 BWSysEvtFilter.filter(sel, this, () => {
                     // np is null for top-level nodes.
-                    np.Nodes.Remove(nOld);
-                    np.Nodes.Insert(idx, nNew);
+                    TreeNodeCollection tnc = (np != null) ? np.Nodes : getCtrl().Nodes;
+                    tnc.Remove(nOld);
+                    tnc.Insert(idx, nNew);
                 }, "*");
                 if (sel)
                     selectNode(nNew, false);
@@ -1057,9 +1058,9 @@ namespace AlnoLio
                 case EventsSpec.checkrequest:
                     return evt.addHandler(this, evt._sysName, new TreeViewCancelEventHandler((o, e) =>
                     {
-                        // BeforeCheck fires while Checked still holds the old value, so true here
-                        // means an uncheck is pending, not a check.
-                        if (e.Node.Checked)
+                        // BeforeCheck fires while Checked still holds the old value, so false here
+                        // means a check is pending.
+                        if (!e.Node.Checked)
                         {
                             if (!false.Equals(processEvent(evt, e.Node)))
                                 e.Cancel = true;
@@ -1078,7 +1079,7 @@ namespace AlnoLio
                 case EventsSpec.uncheckrequest:
                     return evt.addHandler(this, evt._sysName, new TreeViewCancelEventHandler((o, e) =>
                     {
-                        if (!e.Node.Checked)
+                        if (e.Node.Checked)
                         {
                             if (!false.Equals(processEvent(evt, e.Node)))
                                 e.Cancel = true;
@@ -1151,9 +1152,9 @@ namespace AlnoLio
                             dic.Add("@data", Convert.ToBase64String(data));
                             // nDst is the node under the drop point; dropping raw data onto empty
                             // space makes it null.
-                            dic.Add("@nid", nDst.Name);
-                            dic.Add("@level", Convert.ToString(nDst.Level));
-                            dic.Add("@idx", Convert.ToString(nDst.Index));
+                            dic.Add("@nid", nDst != null ? nDst.Name : null);
+                            dic.Add("@level", nDst != null ? Convert.ToString(nDst.Level) : null);
+                            dic.Add("@idx", nDst != null ? Convert.ToString(nDst.Index) : null);
                             processEvent(evt, dic);
                         }
                         else if (e.Data.GetDataPresent("System.Windows.Forms.TreeNode", false))

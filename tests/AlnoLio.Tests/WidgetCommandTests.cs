@@ -99,6 +99,8 @@ public class WidgetCommandTests
             Assert.Equal(new[] { "leek", "bean" }, tv.Nodes["veg"].Nodes.Cast<TreeNode>().Select(n => n.Name).ToArray());
             c.reply("<cmd id='w2Tree' name='setItemsImage'><items><id>fruit</id></items><img src='images/widgets_dot.png'/></cmd>");
             Assert.False(string.IsNullOrEmpty(tv.Nodes["fruit"].ImageKey));
+            c.reply("<cmd id='w2Tree' name='replaceItems'><items><ti id='veg'>Veg</ti><tdata><ti id='kale'>Kale</ti></tdata></items></cmd>");
+            Assert.Equal(new[] { "kale" }, tv.Nodes["veg"].Nodes.Cast<TreeNode>().Select(n => n.Name).ToArray());
         }
     }
 
