@@ -31,9 +31,9 @@ namespace AlnoLio
             _uri = u;
             _cprMode = cp;
             _ses = s;
-            // The socket uses plain ws on the HTTP host and port, and the session id forms the
-            // last path segment.
-            UriBuilder b = new UriBuilder("ws", u.Host, u.Port, "comet/" + s.SessionID);
+            // The socket uses wss for an https base address and ws otherwise, on the same host and
+            // port, and the session id forms the last path segment.
+            UriBuilder b = new UriBuilder(u.Scheme == Uri.UriSchemeHttps ? "wss" : "ws", u.Host, u.Port, "comet/" + s.SessionID);
             _client = new WebsocketClient(b.Uri);
             // A null timeout turns off the reconnect that fires when no messages arrive, so a
             // quiet server does not cause reconnects.
