@@ -427,7 +427,10 @@ namespace AlnoLio
         }
         string pathName = path + name + ".bca";
         if (this.configFileExists(pathName))
-          return this.unarchive(PWD_ARC, File.OpenRead(pathName));
+        {
+          using (FileStream arcStream = File.OpenRead(pathName))
+            return this.unarchive(PWD_ARC, arcStream);
+        }
       }
       return (XmlDocument) null;
     }
