@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
 namespace AlnoLio
@@ -580,11 +581,11 @@ namespace AlnoLio
         public static string getMACAddress()
         {
             // A DNS failure here happens outside the try block and propagates to the caller. Only
-            // the first host address is used.
+            // the first IPv4 host address is used.
             IPHostEntry host = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
             try
             {
-                return requestMACAddress(host.AddressList[0]);
+                return requestMACAddress(Array.Find(host.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork));
             }
             catch (Exception)
             {
@@ -602,9 +603,10 @@ namespace AlnoLio
             byte[] mac = new byte[6];
             int len = mac.Length;
 
-            // Address is valid only for IPv4, so for IPv6 it throws, and getMACAddress then
-            // returns an empty string. len is updated to the real hardware address length.
-            WinInet.SendARP((int)addr.Address, 0, mac, ref len);
+            // Address is valid only for IPv4, so for IPv6 it throws. len is updated to the real
+            // hardware address length.
+            if (WinInet.SendARP((int)addr.Address, 0, mac, ref len) != 0)
+                return string.Empty;
             // The result has the form "AA-BB-CC-DD-EE-FF".
             string result = BitConverter.ToString(mac, 0, len);
 
@@ -617,7 +619,7 @@ namespace AlnoLio
             IntPtr pEntry = IntPtr.Zero;
             uint size = 0;
             // The first call, with no buffer, only reports the size needed. The call that follows
-            // passes urlPattern, and results are also filtered by regex below.
+            // also passes no pattern, and results are filtered by regex below.
             IntPtr hEnum = FindFirstUrlCacheEntry(null, pEntry, out size); 
 
             try
@@ -632,7 +634,7 @@ namespace AlnoLio
                     if (errCode == ERROR_INSUFFICIENT_BUFFER)
                     {
                         pEntry = Marshal.AllocHGlobal((int)size); 
-                        hEnum = FindFirstUrlCacheEntry(urlPattern, pEntry, out size);
+                        hEnum = FindFirstUrlCacheEntry(null, pEntry, out size);
                     } 
                     else if (errCode == 259) // No more items
                         return arrayEntries; // return empty 
@@ -673,7 +675,7 @@ namespace AlnoLio
                     long success = FindNextUrlCacheEntry(hEnum, pEntry, out size); 
 
                     // Handle failure scenarios. 
-                    if (!(success == 1)) 
+                    if ((int)success == 0) 
                     { 
                         int errCode = Marshal.GetLastWin32Error(); 
                         if (errCode == ERROR_INSUFFICIENT_BUFFER) 
@@ -746,7 +748,7 @@ namespace AlnoLio
             long success = DeleteUrlCacheEntry(url); 
 
             // A nonzero result means success.
-            if (success != 0) 
+            if ((int)success != 0) 
                 return; 
 
             int errCode = Marshal.GetLastWin32Error(); 
