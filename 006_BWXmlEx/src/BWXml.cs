@@ -31,8 +31,7 @@ namespace BWXmlEx
         public static Encoding ENCODING_ISO_8859_1 = Encoding.GetEncoding("iso-8859-1");
 
         /// <summary>
-        /// New writers take this encoding; ToXml() then maps each output byte to one char, which
-        /// reads back correctly only for single-byte encodings such as ISO-8859-1.
+        /// New writers take this encoding.
         /// </summary>
         public static Encoding DEFAULT_ENCODING = ENCODING_ISO_8859_1;
 

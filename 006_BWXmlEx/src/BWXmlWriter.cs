@@ -324,18 +324,16 @@ namespace BWXmlEx
 
         public string ToXml()
         {
-            // Each byte becomes one char, so multibyte encodings such as UTF-8 come out garbled
-            // for characters beyond ASCII.
+            // The bytes are decoded with the configured encoding, and a leading byte-order mark
+            // is dropped.
             MemoryStream outS = new MemoryStream();
             ToXml(outS, false);
             byte[] ba = outS.ToArray();
-            char[] ca = new char[ba.Length];
-            for (int i = 0; i < ba.Length; ++i)
-            {
-                ca[i] = (char)ba[i];
-            }
             outS.Close();
-            return new string(ca);
+            using (StreamReader reader = new StreamReader(new MemoryStream(ba), _encoding, true))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public void ToXml(Stream outStream, bool bCloseOutput)
