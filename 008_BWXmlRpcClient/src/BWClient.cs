@@ -129,10 +129,7 @@ namespace BWXmlRpcClient {
 
         protected override WebResponse GetWebResponse(WebRequest request)
         {
-            // A per-call timeout set by the exec methods lasts for this one request; it is put
-            // back to the constructor value as soon as a response arrives.
             WebResponse response = base.GetWebResponse(request);
-            Timeout = DefaultTimeout;
             if (response is HttpWebResponse)
             {
                 HttpStatusCode statusCode = (response as HttpWebResponse).StatusCode;
@@ -173,6 +170,12 @@ namespace BWXmlRpcClient {
             catch (Exception e)
             {
                 throw new BWCom1Exception(method, e);
+            }
+            finally
+            {
+                // A per-call timeout set by the exec methods lasts for this one request; it is put
+                // back to the default value whether the request succeeds or fails.
+                Timeout = DefaultTimeout;
             }
         }
 
@@ -341,6 +344,7 @@ namespace BWXmlRpcClient {
 
         public void setTimeout(int timeout) {
             Timeout = timeout;
+            DefaultTimeout = timeout;
         }
 
         public T getProperty<T>(string key, T def) {

@@ -124,7 +124,11 @@ public class BWClientTests
             Assert.Equal("SESSION_INVALID startProcess, SESSION_INVALID isCloseable", string.Join(", ", errors.ConvertAll(e => e._code + " " + e._cmd)));
         }
         using (IBWClient down = BWClientFactory.create("http://127.0.0.1:" + Server.FreePort() + "/", false, 5000, string.Empty))
+        {
             Assert.Equal(BWError.Code.NETWORK_ERROR, Assert.Throws<BWCom1Exception>(() => down.getServerState())._code);
+            Assert.Throws<BWCom1Exception>(() => down.execCmd(Guid.NewGuid(), 100, 9, "refresh"));
+            Assert.Equal(5000, ((BWClient)down).Timeout); // the exec call's timeout ends with its failed request
+        }
     }
 
     [Fact]
