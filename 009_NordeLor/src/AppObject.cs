@@ -37,9 +37,10 @@ namespace NordeLor
         //------------------------------------------------------------
         public AppObject(Object oNativeObject, int nAppType)
         {
-            // The nAppType argument is not stored, so GetAppType still returns 100 after this
+            // The nAppType argument is stored, so GetAppType returns it after this
             // constructor.
             this._nativeObject = oNativeObject;
+            this._nAppType = nAppType;
         }
 
         //------------------------------------------------------------
