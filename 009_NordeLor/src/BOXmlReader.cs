@@ -336,6 +336,7 @@ namespace NordeLor
             this.Xml.Load(inDoc);
             if (bValidate)
             {
+                this.Xml.Schemas.Add(XmlSchema.Read(inSchema, ValidationError));
                 this.Xml.Validate(ValidationError);
             }
             return this.Xml;
@@ -366,6 +367,7 @@ namespace NordeLor
             this.Xml.LoadXml(xmlString);
             if (bValidate)
             {
+                this.Xml.Schemas.Add(XmlSchema.Read(inSchema, ValidationError));
                 this.Xml.Validate(ValidationError);
             }
             return this.Xml;
