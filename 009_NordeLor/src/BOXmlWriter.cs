@@ -400,16 +400,14 @@ namespace NordeLor
             MemoryStream outBytes = new MemoryStream();
             ToXml(outBytes, false);
 
-            // Each byte becomes one char, which is correct only for single-byte encodings such as
-            // the ISO-8859-1 default; UTF-8 bytes beyond ASCII come out garbled.
-            byte[] bytes = outBytes.ToArray();
-            char[] chars = new char[bytes.Length];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                chars[i] = (char)bytes[i];
-            }
+            // The bytes are decoded with the writer's encoding, and a leading byte-order mark is
+            // skipped.
+            outBytes.Position = 0;
+            StreamReader reader = new StreamReader(outBytes, this.m_Encoding, true);
+            string strXml = reader.ReadToEnd();
+            reader.Close();
             outBytes.Close();
-            return new String(chars);
+            return strXml;
         }
 
 
