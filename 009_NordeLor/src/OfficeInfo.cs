@@ -208,7 +208,7 @@ namespace NordeLor
                     {
                         String strName = (selVariables == null ? columns[i].GetName() : selVariables[i].GetName());
                         // Quotes in the header are doubled for CSV, and dots are removed, likely
-                        // for merge-field naming. Data values below are not escaped this way.
+                        // for merge-field naming. Data values below have their quotes doubled too.
                         strName = strName.Replace("\"", "\"\"");
                         strName = strName.Replace(".", "");
                         bytes = enc.GetBytes("\"" + strName + "\"");
@@ -258,9 +258,9 @@ namespace NordeLor
                     ValueDescr[] values = rd.GetValues();
                     for (int j = 0; j < values.Length; j++)
                     {
-                        // A value containing '"' or ';' is written as is and can shift the columns
-                        // for the mail-merge reader.
-                        bytes = enc.GetBytes("\"" + values[j].GetVal() + "\"");
+                        // Quotes inside a value are doubled so that '"' or ';' keep the columns
+                        // intact for the mail-merge reader.
+                        bytes = enc.GetBytes("\"" + ("" + values[j].GetVal()).Replace("\"", "\"\"") + "\"");
                         f.Write(bytes, 0, bytes.Length);
                         if (j < values.Length - 1)
                         {
@@ -284,7 +284,7 @@ namespace NordeLor
                         int nUserVariables = userVariables.Length;
                         for (int i = 0; i < nUserVariables; i++)
                         {
-                            bytes = enc.GetBytes("\"" + userVariables[i].GetValue() + "\"");
+                            bytes = enc.GetBytes("\"" + ("" + userVariables[i].GetValue()).Replace("\"", "\"\"") + "\"");
                             f.Write(bytes, 0, bytes.Length);
                             if (i < nUserVariables - 1)
                             {
@@ -391,9 +391,13 @@ namespace NordeLor
         {
             if (docEventListener != null)
             {
-                // The tick count is the key. Two listeners added within the same tick make
-                // Hashtable.Add throw ArgumentException.
+                // The tick count is the key. A key already in use is moved on to the next free
+                // value.
                 long currentTicks = DateTime.Now.Ticks;
+                while (_docEventListeners.ContainsKey(currentTicks))
+                {
+                    currentTicks++;
+                }
                 docEventListener.SetID(currentTicks);
                 _docEventListeners.Add(currentTicks, docEventListener);
             }

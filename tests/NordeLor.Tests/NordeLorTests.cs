@@ -18,8 +18,8 @@ public class NordeLorTests
 
     const string Table =
         "<table searchid='42'><meta name='m'><column name='Name' coltype='1'/><column name='City' coltype='1'/></meta>" +
-        "<content><row><value val='Ann'/><value val='Oslo'/></row><row><value val='Bob'/><value val='Rome'/></row></content>" +
-        "<user-variable name='Sender' value='Eve'/></table>";
+        "<content><row><value val='Ann &quot;A&quot;'/><value val='Oslo'/></row><row><value val='Bob'/><value val='Rome'/></row></content>" +
+        "<user-variable name='Sender' value='Eve &quot;E&quot;'/></table>";
 
     [Fact]
     public void DocumentAndTemplateInfoRoundTrip()
@@ -50,7 +50,7 @@ public class NordeLorTests
         var office = new OfficeInfo();
         Assert.True(office.PrepareDataSource(table));
         string csv = File.ReadAllText(OfficeInfo.CreateTextDSFilename(42));
-        Assert.Equal("\"Name\";\"City\";\"Sender\"\r\n\"Ann\";\"Oslo\";\"Eve\"\r\n\"Bob\";\"Rome\";\"Eve\"\r\n", csv);
+        Assert.Equal("\"Name\";\"City\";\"Sender\"\r\n\"Ann \"\"A\"\"\";\"Oslo\";\"Eve \"\"E\"\"\"\r\n\"Bob\";\"Rome\";\"Eve \"\"E\"\"\"\r\n", csv);
         Assert.True(office.RemoveDataSource(42));
         Assert.False(File.Exists(OfficeInfo.CreateTextDSFilename(42)));
 
