@@ -206,14 +206,14 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
          return false;
       try
       {
-         var numberformat = (string)null;
+         string numberformat = null;
          // A position may carry a number format after a '!', such as "B3!#,##0.00". When present,
          // the format is split off from the cell address and used only by the currency branch.
-         var poss1 = pos.Split('!');
-         if (poss1.Length > 1)
+         var posParts = pos.Split('!');
+         if (posParts.Length > 1)
          {
-            numberformat = poss1[1];
-            pos = poss1[0];
+            numberformat = posParts[1];
+            pos = posParts[0];
          }
          var range = worksheet.get_Range(pos, pos);
          switch (nColType)
@@ -553,13 +553,13 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
     * 2. If docInfo.title ist != null and docInfo.binary is null then a new and empty document will be built from template => write template to temp copy
     * 3. If docInfo.title is null and docInfo.binary is null then it is short for a new, empty document => take template binary to write empty document to local temp copy
     * 4. If docInfo.title is null and docInfo.binary is not null then the selected document will be opened from the template. That case is treated in step 1. (You can say that this is a kind of legacy case)
-    * @param docInfo1
-    * @param docInfo2
+    * @param docInfo
+    * @param templInfo
     * @return path to temp copy of template
     */
-   protected string GetLocalCopyPath(DocumentInfo docInfo1, DocumentInfo docInfo2)
+   protected string GetLocalCopyPath(DocumentInfo docInfo, DocumentInfo templInfo)
    {
-      return GetLocalCopyPath(docInfo1, docInfo2, false);
+      return GetLocalCopyPath(docInfo, templInfo, false);
    }
 
    /**
@@ -569,12 +569,12 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
     * 2. If docInfo.title ist != null and docInfo.binary is null then a new and empty document will be built from template => write template to temp copy
     * 3. If docInfo.title is null and docInfo.binary is null then it is short for a new, empty document => take template binary to write empty document to local temp copy
     * 4. If docInfo.title is null and docInfo.binary is not null then the selected document will be opened from the template. That case is treated in step 1. (You can say that this is a kind of legacy case)
-    * @param docInfo1
-    * @param docInfo2
+    * @param docInfo
+    * @param templInfo
     * @param isTemplate
     * @return path to temp copy of template
     */
-   protected string GetLocalCopyPath(DocumentInfo docInfo1, DocumentInfo docInfo2, bool isTemplate)
+   protected string GetLocalCopyPath(DocumentInfo docInfo, DocumentInfo templInfo, bool isTemplate)
    {
       // Makes sure the temp directory ends with a separator before file and folder names are
       // appended to it.
@@ -587,27 +587,27 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
 
       string localTmpCopyPath = null;
       string filename = null;
-      var name = docInfo1 is TemplateInfo ? "templ" : "doc";
-      // This if has no braces, so the else below belongs to the inner if about docInfo1.Binary.
-      // The else-if on docInfo2.Binary pairs with the outer condition and runs only when docInfo2
+      var name = docInfo is TemplateInfo ? "templ" : "doc";
+      // This if has no braces, so the else below belongs to the inner if about docInfo.Binary.
+      // The else-if on templInfo.Binary pairs with the outer condition and runs only when templInfo
       // has a title.
-      if (docInfo2 == null || docInfo2.Title == null)
-         if (docInfo1.Binary != null && docInfo1.Binary.Length > 0)
+      if (templInfo == null || templInfo.Title == null)
+         if (docInfo.Binary != null && docInfo.Binary.Length > 0)
          {
             // Each copy gets its own folder named from "templ" or "doc" plus the current time in
             // milliseconds. The file can then keep its normalized title as its name. Two calls in
             // the same millisecond share one folder.
             var directory = (dir + name + DateTime.Now.Ticks / 10000).Replace('/', Path.DirectorySeparatorChar);
             Directory.CreateDirectory(directory);
-            filename = docInfo1.Title == null ? "Unknown" : docInfo1.Title;
+            filename = docInfo.Title == null ? "Unknown" : docInfo.Title;
             filename = OfficeInfo.FilenameNormalizeWithoutUmlauts(filename);
-            localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(docInfo1.DocumentType, isTemplate)).Replace(
+            localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(docInfo.DocumentType, isTemplate)).Replace(
                '/',
                Path.DirectorySeparatorChar);
-            File.WriteAllBytes(localTmpCopyPath, docInfo1.Binary);
+            File.WriteAllBytes(localTmpCopyPath, docInfo.Binary);
             // A PDF is handed to the shell's default viewer and null is returned. Callers treat
             // null as "nothing to open in Office".
-            if (docInfo1.DocumentType == OfficeInfo.DOCTYPE_PDF)
+            if (docInfo.DocumentType == OfficeInfo.DOCTYPE_PDF)
             {
                System.Diagnostics.Process.Start(localTmpCopyPath);
                return null;
@@ -617,32 +617,32 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
          {
             var directory = (dir + name + DateTime.Now.Ticks / 10000).Replace('/', Path.DirectorySeparatorChar);
             Directory.CreateDirectory(directory);
-            filename = docInfo1.Title == null
-               ? docInfo2 == null || docInfo2.Title == null ? "Unknown" : docInfo2.Title
-               : docInfo1.Title;
+            filename = docInfo.Title == null
+               ? templInfo == null || templInfo.Title == null ? "Unknown" : templInfo.Title
+               : docInfo.Title;
             filename = OfficeInfo.FilenameNormalizeWithoutUmlauts(filename);
-            localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(docInfo1.DocumentType, isTemplate)).Replace('/', Path.DirectorySeparatorChar);
+            localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(docInfo.DocumentType, isTemplate)).Replace('/', Path.DirectorySeparatorChar);
             // Word types get the stored empty document and Excel types the stored empty workbook.
             // The MSO Excel case tests _baEmptyDoc, not _baEmptyXls. If neither condition holds,
             // no file is written, but the path is still returned.
-            if (docInfo1.DocumentType == OfficeInfo.DOCTYPE_WORD || (docInfo1.DocumentType == OfficeInfo.DOCTYPE_MSO_WORD && MSOOfficeInfo._baEmptyDoc != null))
+            if (docInfo.DocumentType == OfficeInfo.DOCTYPE_WORD || (docInfo.DocumentType == OfficeInfo.DOCTYPE_MSO_WORD && MSOOfficeInfo._baEmptyDoc != null))
                File.WriteAllBytes(localTmpCopyPath, MSOOfficeInfo._baEmptyDoc);
-            if (docInfo1.DocumentType == OfficeInfo.DOCTYPE_EXCEL || (docInfo1.DocumentType == OfficeInfo.DOCTYPE_MSO_EXCEL && MSOOfficeInfo._baEmptyDoc != null))
+            if (docInfo.DocumentType == OfficeInfo.DOCTYPE_EXCEL || (docInfo.DocumentType == OfficeInfo.DOCTYPE_MSO_EXCEL && MSOOfficeInfo._baEmptyDoc != null))
                File.WriteAllBytes(localTmpCopyPath, MSOOfficeInfo._baEmptyXls);
          }
-      else if (docInfo2.Binary != null && docInfo2.Binary.Length > 0)
+      else if (templInfo.Binary != null && templInfo.Binary.Length > 0)
       {
          var directory = (dir + name + DateTime.Now.Ticks / 10000).Replace('/', Path.DirectorySeparatorChar);
          Directory.CreateDirectory(directory);
-         filename = docInfo1.Title == null
-            ? docInfo2.Title == null ? "Unknown" : docInfo2.Title
-            : docInfo1.Title;
+         filename = docInfo.Title == null
+            ? templInfo.Title == null ? "Unknown" : templInfo.Title
+            : docInfo.Title;
          filename = OfficeInfo.FilenameNormalizeWithoutUmlauts(filename);
-         localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(docInfo2.DocumentType, isTemplate))
+         localTmpCopyPath = (directory + "/" + filename + DocTypeToExt(templInfo.DocumentType, isTemplate))
             .Replace('/', Path.DirectorySeparatorChar);
-         File.WriteAllBytes(localTmpCopyPath, docInfo2.Binary);
+         File.WriteAllBytes(localTmpCopyPath, templInfo.Binary);
       }
-      // Returns null when docInfo2 has a title but no binary, because no copy is written in that
+      // Returns null when templInfo has a title but no binary, because no copy is written in that
       // case.
       return localTmpCopyPath;
    }
@@ -682,9 +682,9 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
             // logs real errors. The table is not read afterwards.
             hashSelElementNames.Remove(selElementName);
          }
-         catch (Exception e1)
+         catch (Exception e)
          {
-            Log("Error removing element '" + selElementName + "': " + e1.Message);
+            Log("Error removing element '" + selElementName + "': " + e.Message);
          }
       }
    }
@@ -831,8 +831,8 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
    {
       Log("Start MSOAppInfo.DoMailMerge...");
 
-      var newDocPath = (string)null;
-      newDoc = (Document)null;
+      string newDocPath = null;
+      newDoc = null;
       string[] fieldsInDataSource = null;
       try
       {
@@ -1034,9 +1034,9 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       {
          Office.LogError("SetBuiltInDocumentProperty", e);
       }
-      catch (Exception e1)
+      catch (Exception e)
       {
-         Office.LogError("SetBuiltInDocumentProperty", e1);
+         Office.LogError("SetBuiltInDocumentProperty", e);
       }
    }
 
@@ -1061,9 +1061,9 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       {
          Office.LogError("SetBuiltInDocumentProperty", e);
       }
-      catch (Exception e1)
+      catch (Exception e)
       {
-         Office.LogError("SetBuiltInDocumentProperty", e1);
+         Office.LogError("SetBuiltInDocumentProperty", e);
       }
    }
 
@@ -1087,9 +1087,9 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       {
          Office.LogError("GetBuiltInDocumentProperty", e);
       }
-      catch (Exception e1)
+      catch (Exception e)
       {
-         Office.LogError("GetBuiltInDocumentProperty", e1);
+         Office.LogError("GetBuiltInDocumentProperty", e);
       }
       // Returns an empty string when the property cannot be read or has no value, never null.
       if (propertyValObj != null)
@@ -1118,9 +1118,9 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
       {
          Office.LogError("GetBuiltInDocumentProperty", e);
       }
-      catch (Exception e1)
+      catch (Exception e)
       {
-         Office.LogError("GetBuiltInDocumentProperty", e1);
+         Office.LogError("GetBuiltInDocumentProperty", e);
       }
       if (propertyValObj != null)
          return propertyValObj.ToString();
@@ -1375,9 +1375,8 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
             useDBF
                ? FileMode.Append
                : FileMode.Create);
-         // Despite the variable name, this is UTF-8. TextFieldParser in DoMailMerge reads this
-         // file.
-         var usAscii = Encoding.GetEncoding("utf-8");
+         // TextFieldParser in DoMailMerge reads this file.
+         var utf8 = Encoding.GetEncoding("utf-8");
          byte[] strBytes = null;
          var cntVars = userVariables == null ? 0 : userVariables.Length;
          if (!useDBF)
@@ -1387,32 +1386,32 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
                var name = userVariables[i].GetName();
                name = name.Replace("\"", "\"\"");
                name = name.Replace(".", "");
-               strBytes = usAscii.GetBytes("\"" + name + "\"");
+               strBytes = utf8.GetBytes("\"" + name + "\"");
                fos.Write(strBytes, 0, strBytes.Length);
                if (i < cntVars - 1)
                {
-                  strBytes = usAscii.GetBytes(";");
+                  strBytes = utf8.GetBytes(";");
                   fos.Write(strBytes, 0, strBytes.Length);
                }
                else
                {
-                  strBytes = usAscii.GetBytes("\r\n");
+                  strBytes = utf8.GetBytes("\r\n");
                   fos.Write(strBytes, 0, strBytes.Length);
                }
             }
          }
          for (var i = 0; i < cntVars; i++)
          {
-            strBytes = usAscii.GetBytes("\"" + (userVariables[i].GetValue() ?? "").Replace("\"", "\"\"") + "\"");
+            strBytes = utf8.GetBytes("\"" + (userVariables[i].GetValue() ?? "").Replace("\"", "\"\"") + "\"");
             fos.Write(strBytes, 0, strBytes.Length);
             if (i < cntVars - 1)
             {
-               strBytes = usAscii.GetBytes(";");
+               strBytes = utf8.GetBytes(";");
                fos.Write(strBytes, 0, strBytes.Length);
             }
             else
             {
-               strBytes = usAscii.GetBytes("\r\n");
+               strBytes = utf8.GetBytes("\r\n");
                fos.Write(strBytes, 0, strBytes.Length);
             }
          }
@@ -1999,10 +1998,10 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
             SetForegroundWindow(System.Diagnostics.Process.GetProcessesByName("WinWord")[0].MainWindowHandle.ToInt32());
             ((_Document)doc).Activate();
          }
-         Workbook workbook1 = null;
+         Workbook workbook = null;
          if (AType == EXCEL)
          {
-            workbook1 = MSOOfficeInfo.ExcelApp.Workbooks.Add(Missing.Value);
+            workbook = MSOOfficeInfo.ExcelApp.Workbooks.Add(Missing.Value);
             MSOOfficeInfo.ExcelApp.Visible = true;
             SetForegroundWindow(MSOOfficeInfo.ExcelApp.Hwnd);
          }
@@ -2012,7 +2011,7 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
             if (AType == WORD)
                doc = SetBuiltInDocumentProperties(doc, templInfo);
             else
-               workbook1 = SetBuiltInDocumentProperties(workbook1, templInfo);
+               workbook = SetBuiltInDocumentProperties(workbook, templInfo);
          }
          switch (AType)
          {
@@ -2076,8 +2075,8 @@ public partial class MSOAppInfo : AppInfo, IMessageFilter
             case EXCEL:
             {
                if (templInfo.SSheets != null)
-                  InsertSelection(templInfo, workbook1);
-               appObj = new MSOAppObject(workbook1, templInfo);
+                  InsertSelection(templInfo, workbook);
+               appObj = new MSOAppObject(workbook, templInfo);
                break;
             }
          }

@@ -77,7 +77,7 @@ namespace PrineLia
             docEventListener.SetPath(FilePath);
             docEventListener.SetDocID(_oldDocumentInfo.DocID);
             Office.Log("MS Word: Server document ID (docid/officedoc; tplid/officetempl): " + docEventListener.GetDocID());
-            docEventListener.SetOfficeType(2);
+            docEventListener.SetOfficeType((int)OfficeType.MSOFFICE);
 
             int specialId = -1;
             if(_nativeObject is Microsoft.Office.Interop.Excel.Workbook)
@@ -106,7 +106,7 @@ namespace PrineLia
             }
             else
             {
-                Office.Log("Native object not supported: " + ((Object)_nativeObject).GetType());
+                Office.Log("Native object not supported: " + _nativeObject.GetType());
                 // Unsupported objects get no special id and are never added to the native
                 // listener.
                 return;
@@ -395,7 +395,7 @@ namespace PrineLia
             protected Object RunMacro(object[] oRunArgs)
             {
                 Object oBasicApp = MSOOfficeInfo.WordApp;
-                return ((Object) MSOOfficeInfo.WordApp).GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, oBasicApp, oRunArgs);
+                return MSOOfficeInfo.WordApp.GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, oBasicApp, oRunArgs);
             }
 
             private void WordApp_OnWindowActivate(Microsoft.Office.Interop.Word.Document doc, Microsoft.Office.Interop.Word.Window wn)
@@ -475,11 +475,11 @@ namespace PrineLia
                             Office.Log("===== SaveAs mode (user initiated): Word 2010 -> Show dialog...");
                             Microsoft.Office.Interop.Word.Dialog dialog = ((Microsoft.Office.Interop.Word._Document) doc).Application.Dialogs[Microsoft.Office.Interop.Word.WdWordDialog.wdDialogFileProperties];
                             object oTimeout = System.Reflection.Missing.Value;
-                            int oButton = dialog.Show(ref oTimeout);
+                            int nButton = dialog.Show(ref oTimeout);
 
                             // Only -1 is treated as OK. Any other button ends the save without
                             // writing the file.
-                            if(oButton != -1)
+                            if(nButton != -1)
                             {
                                 Office.Log("===== SaveAs mode (user initiated): Word 2010 -> Dialog canceled.");
                                 return;
@@ -491,10 +491,10 @@ namespace PrineLia
                         }
 
                         _docInfos[nIdx] = MSOAppInfo.GetBuiltInDocumentProperties(_docInfos[nIdx], doc);
-                        String titleLease = _docInfos[nIdx].Title;
-                        Office.Log("===== SaveAs mode (user initiated): Title after: " + titleLease);
+                        String titleAfter = _docInfos[nIdx].Title;
+                        Office.Log("===== SaveAs mode (user initiated): Title after: " + titleAfter);
 
-                        Boolean titleChanged = !(titleBackup.Equals(titleLease));
+                        Boolean titleChanged = !(titleBackup.Equals(titleAfter));
                         // If the title is unchanged outside Word 2010, only a hint is shown in the
                         // caption and nothing is saved.
                         if(!titleChanged && !isWord2010)
@@ -507,7 +507,7 @@ namespace PrineLia
                         {
                             // Example: title "Report" becomes "Report.docx" in the document's
                             // current folder.
-                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleLease) + ".docx";
+                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleAfter) + ".docx";
                             path = ((Microsoft.Office.Interop.Word._Document) doc).Path + "/" + filename;
                             path = path.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
@@ -546,14 +546,14 @@ namespace PrineLia
                             // The file under the new name is a new document for the server, so its
                             // server id is cleared.
                             docEventListener.SetDocID(null);
-                            docEventListener.SetTitle(titleLease);
+                            docEventListener.SetTitle(titleAfter);
                             _docEventListeners[nIdx] = docEventListener;
                         }
 
                         if(titleChanged)
                         {
-                            ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit neuem Titel ('" + titleLease + "') neu angelegt.";
-                            NordeLor.Office.Log("===== SaveAs mode (user initiated): New Document saved with new title: '" + titleLease + "'.");
+                            ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit neuem Titel ('" + titleAfter + "') neu angelegt.";
+                            NordeLor.Office.Log("===== SaveAs mode (user initiated): New Document saved with new title: '" + titleAfter + "'.");
                         }
                         else
                         {
@@ -570,14 +570,14 @@ namespace PrineLia
 
                         /* Update old props with props cached before backup. */
                         _docInfos[nIdx] = MSOAppInfo.GetBuiltInDocumentProperties(_docInfos[nIdx], doc);
-                        String titleLease = _docInfos[nIdx].Title;
-                        Office.Log("===== Save mode (user initiated): Title after: " + titleLease);
+                        String titleAfter = _docInfos[nIdx].Title;
+                        Office.Log("===== Save mode (user initiated): Title after: " + titleAfter);
 
-                        Boolean titleChanged = !(titleBackup.Equals(titleLease));
+                        Boolean titleChanged = !(titleBackup.Equals(titleAfter));
 
                         if(titleChanged)
                         {
-                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleLease) + ".docx";
+                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleAfter) + ".docx";
                             path = ((Microsoft.Office.Interop.Word._Document) doc).Path + "/" + filename;
                             path = path.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
@@ -608,10 +608,10 @@ namespace PrineLia
                         if(!(path is null))
                         {
                             docEventListener.SetPath(path);
-                            docEventListener.SetTitle(titleLease);
+                            docEventListener.SetTitle(titleAfter);
                             _docEventListeners[nIdx] = docEventListener;
                         }
-                        ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit " + (titleChanged ? "neuem Titel ('" + titleLease + "')" : "altem Titel") + " überschrieben.";
+                        ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit " + (titleChanged ? "neuem Titel ('" + titleAfter + "')" : "altem Titel") + " überschrieben.";
                     }
                     else
                     {
@@ -636,14 +636,14 @@ namespace PrineLia
 
                         /* Update old props with props cached before backup. */
                         _docInfos[nIdx] = MSOAppInfo.GetBuiltInDocumentProperties(_docInfos[nIdx], doc);
-                        String titleLease = _docInfos[nIdx].Title;
-                        Office.Log("===== Save mode (closed via 'X'): Title after: " + titleLease);
+                        String titleAfter = _docInfos[nIdx].Title;
+                        Office.Log("===== Save mode (closed via 'X'): Title after: " + titleAfter);
 
-                        Boolean titleChanged = !(titleBackup.Equals(titleLease));
+                        Boolean titleChanged = !(titleBackup.Equals(titleAfter));
 
                         if(titleChanged)
                         {
-                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleLease) + ".docx";
+                            String filename = NordeLor.OfficeInfo.FilenameNormalize(titleAfter) + ".docx";
                             path = ((Microsoft.Office.Interop.Word._Document) doc).Path + "/" + filename;
                             path = path.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
@@ -672,10 +672,10 @@ namespace PrineLia
                         if(!(path is null))
                         {
                             docEventListener.SetPath(path);
-                            docEventListener.SetTitle(titleLease);
+                            docEventListener.SetTitle(titleAfter);
                             _docEventListeners[nIdx] = docEventListener;
                         }
-                        ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit " + (titleChanged ? "neuem ('" + titleLease + "')" : "altem") + " Titel überschrieben.";
+                        ((Microsoft.Office.Interop.Word._Application) MSOOfficeInfo.WordApp).Caption = "Dokument mit " + (titleChanged ? "neuem ('" + titleAfter + "')" : "altem") + " Titel überschrieben.";
                     }
                     // Properties are read again after the save, so the Saved event reports the
                     // title and fields as written.

@@ -18,7 +18,7 @@ namespace PrineLia
 		public MSODocumentInfo()
 			: base()
 		{
-			DocumentType = 4; 
+			DocumentType = DOCTYPE_MSO_WORD; 
 		}
 
 		/// <summary>
@@ -27,7 +27,7 @@ namespace PrineLia
 		public MSODocumentInfo(DocumentInfo docInfo)
 			: base(docInfo)
 		{
-			DocumentType = 4; 
+			DocumentType = DOCTYPE_MSO_WORD; 
 		}
 
 		/// <summary>
@@ -42,7 +42,7 @@ namespace PrineLia
 
 			try
 			{
-				if (File.Exists((string) _strURL))
+				if (File.Exists(_strURL))
 				{
 					Office.Log("Document path exists: " + _strURL);
 					using (FileStream fs = File.Open(_strURL, FileMode.Open, FileAccess.Read))
@@ -73,7 +73,7 @@ namespace PrineLia
 			if (_strURL == null)
 				return;
 
-			DocumentType = 4; 
+			DocumentType = DOCTYPE_MSO_WORD; 
 			Microsoft.Office.Interop.Word.Document oDoc = null;
 			int nOpen = 0;
 			try{
@@ -135,8 +135,8 @@ namespace PrineLia
 				typeProperty = oProperty.GetType();
 				ModifyDate = DateTime.Parse(typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString());
 
-				if (File.Exists((string) _strURL))
-					Binary = File.ReadAllBytes((string) _strURL);
+				if (File.Exists(_strURL))
+					Binary = File.ReadAllBytes(_strURL);
 
 				// The Word document is assigned only after every property read has succeeded. If a
 				// read fails, a document that this call opened is closed again.
@@ -172,7 +172,7 @@ namespace PrineLia
 			if (_strURL == null || _oNativeObject == null)
 				return;
 
-			DocumentType = 4; 
+			DocumentType = DOCTYPE_MSO_WORD; 
 			Office.Log("MSODocumentInfo Ctr: " + strURL + " " + nativeObject);
 			try
 			{
@@ -181,27 +181,27 @@ namespace PrineLia
 				object oBuiltInProperties = ((Microsoft.Office.Interop.Word.Document)_oNativeObject).BuiltInDocumentProperties;
 				Type typeDocBuiltInProperties = oBuiltInProperties.GetType();
 				object oProperty = null;
-				Type typePropertyProperty = null;
+				Type typeProperty = null;
 
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyAuthor});
-				typePropertyProperty = oProperty.GetType();
-				Author = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
+				typeProperty = oProperty.GetType();
+				Author = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyComments});
-				typePropertyProperty = oProperty.GetType();
-				Description = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
+				typeProperty = oProperty.GetType();
+				Description = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyKeywords});
-				typePropertyProperty = oProperty.GetType();
-				Keywords = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
+				typeProperty = oProperty.GetType();
+				Keywords = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertySubject});
-				typePropertyProperty = oProperty.GetType();
-				Theme = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
+				typeProperty = oProperty.GetType();
+				Theme = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 				oProperty = typeDocBuiltInProperties.InvokeMember("Item", BindingFlags.GetProperty, null, oBuiltInProperties, new object[]{Microsoft.Office.Interop.Word.WdBuiltInProperty.wdPropertyTitle});
-				typePropertyProperty = oProperty.GetType();
-				Title = typePropertyProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
+				typeProperty = oProperty.GetType();
+				Title = typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString();
 
 				Office.Log("Document path: " + _strURL);
 
-				if (File.Exists((string) _strURL))
+				if (File.Exists(_strURL))
 				{
 					Office.Log("Document path exists: " + _strURL);
 					using (FileStream fs = File.Open(_strURL, FileMode.Open, FileAccess.Read))

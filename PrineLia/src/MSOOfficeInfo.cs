@@ -160,10 +160,10 @@ namespace PrineLia
 				// Get the template
 				try
 				{
-					Assembly a1 = this.GetType().Assembly; // assembly containing the resources
+					Assembly assembly = this.GetType().Assembly; // assembly containing the resources
 					// The resource base name must match the embedded DocResources resource name,
 					// or GetObject fails.
-					ResourceManager rmResources = new ResourceManager("PrineLia.DocResources", a1);
+					ResourceManager rmResources = new ResourceManager("PrineLia.DocResources", assembly);
 
 					_baEmptyDoc = rmResources.GetObject("EmptyDoc") as byte[];
 					_baEmptyXls = rmResources.GetObject("EmptyXls") as byte[];
@@ -180,7 +180,7 @@ namespace PrineLia
 
 		public override int GetOfficeType()
 		{
-			return 2;
+			return (int)OfficeType.MSOFFICE;
 		}
 
 		public override string GetOfficeMode()

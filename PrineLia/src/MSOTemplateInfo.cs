@@ -15,7 +15,7 @@ namespace PrineLia
         {
             // Every constructor sets the same document type. The constructor taking a native
             // object sets it only after its null check passes.
-            DocumentType = 4;
+            DocumentType = DOCTYPE_MSO_WORD;
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace PrineLia
         public MSOTemplateInfo(NordeLor.DocumentInfo docInfo) :
             base(docInfo)
         {
-            DocumentType = 4;
+            DocumentType = DOCTYPE_MSO_WORD;
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace PrineLia
         public MSOTemplateInfo(string url) : base(url)
         {
             // Relies on base(url) having set _strURL, which is passed to Word below.
-            DocumentType = 4;
+            DocumentType = DOCTYPE_MSO_WORD;
             try
             {
                 // Needs MSOOfficeInfo.WordApp to be running. Any COM failure lands in the catch
@@ -169,7 +169,7 @@ namespace PrineLia
             // set, including its document type.
             if (_strURL == null || _oNativeObject == null) return;
 
-            DocumentType = 4;
+            DocumentType = DOCTYPE_MSO_WORD;
             try
             {
                 // The cast assumes nativeObject is a Word Document. Any other type throws here and
