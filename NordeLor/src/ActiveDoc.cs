@@ -84,6 +84,6 @@ namespace NordeLor
         }
 
         //-------------------------------------------------------------
-        protected int _nAType = 100;
+        protected int _nAType = (int)AppType.UNKNOWN;
     } // class ActiveDoc
 } // namespace NordeLor

@@ -105,6 +105,6 @@ namespace NordeLor
         /// <summary>
         /// Starts at 100, the same default used by ActiveDoc and AppObject.
         /// </summary>
-        protected int _atype = 100;
+        protected int _atype = (int)AppType.UNKNOWN;
     } // class AppInfo
 } // namespace NordeLor

@@ -104,6 +104,6 @@ namespace NordeLor
         protected DocumentInfo _documentInfo;
         protected DataSource _dataSource;
         protected string _strFilePath;
-        protected int _nAppType = 100;
+        protected int _nAppType = (int)AppType.UNKNOWN;
     } // class AppObject
 } // namespace NordeLor

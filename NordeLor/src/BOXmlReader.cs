@@ -200,8 +200,7 @@ namespace NordeLor
 		{
 			List<BOXmlObject> lst = this.GetObjects();
 			// Throws when GetObjects returns null, because the list is indexed without a check.
-			BOXmlObject o = lst[0];
-			return o;
+			return lst[0];
 		}
 
 

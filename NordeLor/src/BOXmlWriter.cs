@@ -101,7 +101,7 @@ namespace NordeLor
             }
             else
             {
-                this.Elem = (XmlElement)this.Elems.Pop();
+                this.Elem = this.Elems.Pop();
             }
         }
 

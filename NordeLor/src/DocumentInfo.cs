@@ -530,31 +530,31 @@ namespace NordeLor
                 // must check for null. If there is no child list at all, the arrays keep their
                 // earlier values.
                 _aSSheets = null;
-                int num = sheetsListObjects.Count;
-                if (num > 0)
+                int nSheets = sheetsListObjects.Count;
+                if (nSheets > 0)
                 {
-                    this._aSSheets = new SSheet[num];
-                    for (int i = 0; i < num; i++)
+                    this._aSSheets = new SSheet[nSheets];
+                    for (int i = 0; i < nSheets; i++)
                     {
                         this._aSSheets[i] = sheetsListObjects[i];
                     }
                 }
                 this._aUserVariables = null;
-                int num2 = userVarListObjects.Count;
-                if (num2 > 0)
+                int nUserVariables = userVarListObjects.Count;
+                if (nUserVariables > 0)
                 {
-                    this._aUserVariables = new UserVariable[num2];
-                    for (int i = 0; i < num2; i++)
+                    this._aUserVariables = new UserVariable[nUserVariables];
+                    for (int i = 0; i < nUserVariables; i++)
                     {
                         this._aUserVariables[i] = userVarListObjects[i];
                     }
                 }
                 this._aSelVariables = null;
-                int num3 = selVarListObjects.Count;
-                if (num3 > 0)
+                int nSelVariables = selVarListObjects.Count;
+                if (nSelVariables > 0)
                 {
-                    this._aSelVariables = new SelVariable[num3];
-                    for (int i = 0; i < num3; i++)
+                    this._aSelVariables = new SelVariable[nSelVariables];
+                    for (int i = 0; i < nSelVariables; i++)
                     {
                         this._aSelVariables[i] = selVarListObjects[i];
                     }

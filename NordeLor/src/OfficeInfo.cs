@@ -29,7 +29,7 @@ namespace NordeLor
         /// <summary>
         /// Type 100 is the default until set or read from XML.
         /// </summary>
-        protected int _nOfficeType = 100;
+        protected int _nOfficeType = (int)OfficeType.UNKNOWN;
         protected ActiveDoc[] _activeDocs;
 
         protected Hashtable _preparedSelResults = new Hashtable();
@@ -143,21 +143,21 @@ namespace NordeLor
             return filename.Replace("*", "").Replace("|", "").Replace("%", "").Replace("?", "").Replace("\"", "").Replace("\\", "").Replace("/", "").Replace(":", "").Replace(";", "").Replace("ö", "oe").Replace("ü", "ue").Replace("ä", "ae").Replace("Ö", "Oe").Replace("Ü", "Ue").Replace("Ä", "Ae").Replace("ß", "ss");
         }
 
-        public static String CreateSelFilename(long lNo1, int nNo2)
+        public static String CreateSelFilename(long lSRID, int nFileNo)
         {
-            // Example: TempDir "C:/tmp", lNo1 42, nNo2 3 gives "C:\tmp\SelResult42_3.xml". Double
+            // Example: TempDir "C:/tmp", lSRID 42, nFileNo 3 gives "C:\tmp\SelResult42_3.xml". Double
             // quotes are removed from the whole path.
-            return (Office.TempDir + "/" + Office._strSelResultPrefix + lNo1 + "_" + nNo2 + Office._strSelResultSuffix).Replace('/', System.IO.Path.DirectorySeparatorChar).Replace("\"", "");
+            return (Office.TempDir + "/" + Office._strSelResultPrefix + lSRID + "_" + nFileNo + Office._strSelResultSuffix).Replace('/', System.IO.Path.DirectorySeparatorChar).Replace("\"", "");
         }
 
-        public static String CreateTextDSFilename(long lNo1)
+        public static String CreateTextDSFilename(long lDSID)
         {
-            return CreateTextDSFilename(lNo1, Office._strTextDSSuffix);
+            return CreateTextDSFilename(lDSID, Office._strTextDSSuffix);
         }
 
-        public static String CreateTextDSFilename(long lNo1, String suffix)
+        public static String CreateTextDSFilename(long lDSID, String suffix)
         {
-            return (Office.TempDir + "/" + Office._strTextDSPrefix + lNo1 + suffix).Replace('/', System.IO.Path.DirectorySeparatorChar).Replace("\"", "");
+            return (Office.TempDir + "/" + Office._strTextDSPrefix + lDSID + suffix).Replace('/', System.IO.Path.DirectorySeparatorChar).Replace("\"", "");
         }
 
         public static String GetTextDSDir()
@@ -165,10 +165,10 @@ namespace NordeLor
             return Office.TempDir;
         }
 
-        public static String GetTextDSName(long lNo1)
+        public static String GetTextDSName(long lDSID)
         {
             // This is the data-source name without folder or suffix; for 42 it is "DataSource42".
-            return (Office._strTextDSPrefix + lNo1);
+            return (Office._strTextDSPrefix + lDSID);
         }
 
         public bool PrepareDataSource(XMLTable xmlTable)

@@ -125,25 +125,25 @@ namespace NordeLor
 			// of being reset.
 			if (vecObj != null)
 			{
-				List<SelResult> vec_phrase = new List<SelResult>();
+				List<SelResult> vec_selResult = new List<SelResult>();
 				for (int i = 0; i < vecObj.Count; i++)
 				{
 					BOXmlObject o = vecObj[i];
 					if (o is SelResult)
-						vec_phrase.Add((SelResult)o);
+						vec_selResult.Add((SelResult)o);
 				}
 
 				int nSize;
 
 				// No SelResult children gives null, never an empty array.
 				_selResults = null;
-				nSize = vec_phrase.Count;
+				nSize = vec_selResult.Count;
 				if (nSize > 0)
 				{
 					_selResults = new SelResult[nSize];
 					for (int i = 0; i < nSize; i++)
 					{
-						_selResults[i] = vec_phrase[i];
+						_selResults[i] = vec_selResult[i];
 					}
 				}
 			}
@@ -163,9 +163,9 @@ namespace NordeLor
 			outp.SetAttr("lines-gap", _nLinesGap);
 			if (_selResults != null)
 			{
-				foreach (SelResult phrase in _selResults)
+				foreach (SelResult selResult in _selResults)
 				{
-					phrase.ToXml(outp);
+					selResult.ToXml(outp);
 				}
 			}
 			outp.EndElement();
