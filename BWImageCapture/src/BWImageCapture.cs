@@ -379,7 +379,7 @@ namespace BWImageCapture
             x = (img.Width - (int)w) / 2;
             y = (img.Height - (int)h) / 2;
 
-            return new RectangleF((float)x, (float)y, (float)w, (float)h);
+            return new RectangleF(x, y, w, h);
         }
 
         private Bitmap getTransferImage()
@@ -555,9 +555,8 @@ namespace BWImageCapture
                     // check objects' type and highlight distinct quadrilaterals
                     using (Graphics g = Graphics.FromImage(img))
                     {
-                        int blbscount = blobs.Length;
                       
-                        for (int i = 0, n = blbscount; i < n; i++)
+                        for (int i = 0, n = blobs.Length; i < n; i++)
                         {
                             List<IntPoint> edgePoints = blobCounter.GetBlobsEdgePoints(blobs[i]);
                         List<IntPoint> corners;

@@ -104,7 +104,7 @@ namespace BWXmlRpcClient {
             DefaultTimeout = timeout;
             // The logger attaches itself to this proxy only when a log file is given, so the
             // instance needs no field.
-            new MyLogger(this, logfile);
+            new RpcFileLogger(this, logfile);
         }
 
         private void dumpResponse(WebResponse res)
@@ -158,8 +158,8 @@ namespace BWXmlRpcClient {
             {
                 // Looks up the public method by name; the names passed must match the method names
                 // here, not the "bws." remote names.
-                MethodInfo x = GetType().GetMethod(method);
-                return (T)Invoke(this, x, args);
+                MethodInfo methodInfo = GetType().GetMethod(method);
+                return (T)Invoke(this, methodInfo, args);
             }
             catch (BWCom1Exception e)
             {
@@ -192,8 +192,8 @@ namespace BWXmlRpcClient {
             }
             else {
                 try {
-                    MethodInfo x = GetType().GetMethod(method);
-                    return (T)Invoke(this, x, args);
+                    MethodInfo methodInfo = GetType().GetMethod(method);
+                    return (T)Invoke(this, methodInfo, args);
                 } catch (BWCom1Exception e) {
                     bwse = new BWCom1Exception(method, e);
                 } catch (Exception e) {
@@ -366,14 +366,14 @@ namespace BWXmlRpcClient {
         }
     }
 
-    internal class MyLogger : XmlRpcLogger {
+    internal class RpcFileLogger : XmlRpcLogger {
         /// <summary>
         /// Requests for these methods contain passwords or security tokens, so their body is
         /// replaced in the log.
         /// </summary>
         private static readonly string[] CREDENTIAL_METHODS = { "bws.login", "bws.trustedLogin", "bws.reconnect" };
         private string _logfile = null;
-        internal MyLogger(XmlRpcClientProtocol proxy, string logfile) {
+        internal RpcFileLogger(XmlRpcClientProtocol proxy, string logfile) {
             _logfile = logfile;
             if (!string.IsNullOrEmpty(_logfile))
                 Attach(proxy);

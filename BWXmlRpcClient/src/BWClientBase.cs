@@ -70,16 +70,16 @@ namespace BWXmlRpcClient {
         /// throws.
         /// </summary>
         protected T reInvoke<T>(XmlRpcRequest req, MethodInvoker d) {
-            int cr = getProperty<int>("CountRetry", 0);
-            int ct = getProperty<int>("CurrentRetry", 0);
-            if (cr > ct) {
+            int countRetry = getProperty<int>("CountRetry", 0);
+            int currentRetry = getProperty<int>("CurrentRetry", 0);
+            if (countRetry > currentRetry) {
                 int retryTimeout = getProperty<int>("RetryTimeout", 100);
                 try {
                     System.Threading.Thread.Sleep(retryTimeout);
                 } catch (Exception) {
                     //ignore
                 }
-                setProperty("CurrentRetry",++ct);
+                setProperty("CurrentRetry",++currentRetry);
                 // Recursion: each retry nests one doInvoke frame, and its failures come back here
                 // with the counter raised.
                 return doInvoke<T>(req);

@@ -12,11 +12,11 @@ namespace GardaRen {
             this.pipeClient = new NamedPipeClient<PipeMsg>(pipeName);
 
             this.pipeClient.Error += delegate (Exception e) {
-                Console.WriteLine((object)e);
+                Console.WriteLine(e);
             };
 
             this.pipeClient.ServerMessage += delegate (NamedPipeConnection<PipeMsg, PipeMsg> conn, PipeMsg pm) {
-                Console.WriteLine((object)pm);
+                Console.WriteLine(pm);
                 if(OnServerMsg != null)
                     OnServerMsg(pm);
             };

@@ -23,22 +23,22 @@ public class PipeServer: IDisposable {
         this.pipeServer = new NamedPipeServer<PipeMsg>(pipeName, pipeSa);
 
         this.pipeServer.ClientConnected += delegate (NamedPipeConnection<PipeMsg, PipeMsg> conn) {
-            Console.WriteLine("Client {0} is now connected!", (object)conn.Id);
+            Console.WriteLine("Client {0} is now connected!", conn.Id);
             conn.PushMessage(new PipeMsg(PipeMsg.Code.ClientConnected));
         };
 
         this.pipeServer.ClientDisconnected += delegate (NamedPipeConnection<PipeMsg, PipeMsg> conn) {
-            Console.WriteLine("Client {0} is now disconnected!", (object)conn.Id);
+            Console.WriteLine("Client {0} is now disconnected!", conn.Id);
         };
 
         this.pipeServer.ClientMessage += delegate (NamedPipeConnection<PipeMsg, PipeMsg> conn, PipeMsg pm) {
-            Console.WriteLine("Client {0} says: {1}", (object)conn.Id, (object)pm);
+            Console.WriteLine("Client {0} says: {1}", conn.Id, pm);
             if(OnClientMsg != null)
                 OnClientMsg(pm);
         };
 
         this.pipeServer.Error += delegate (Exception e) {
-            Console.WriteLine((object)e);
+            Console.WriteLine(e);
         };
     }
 

@@ -166,8 +166,8 @@ namespace GarneZo {
                 Process[] processes = System.Diagnostics.Process.GetProcesses();
                 foreach (Process toTest in processes) {
                     try {
-                        string p = toTest.MainModule.FileName;
-                        if (StringComparer.CurrentCultureIgnoreCase.Equals(p, _cmdLine)) {
+                        string fileName = toTest.MainModule.FileName;
+                        if (StringComparer.CurrentCultureIgnoreCase.Equals(fileName, _cmdLine)) {
                             return toTest;
                         }
                     }

@@ -173,15 +173,15 @@ namespace GarneZo {
 
         public static UpdateRegistry FromXmlText(string text) {
             BWXmlReader reader = new BWXmlReader();
-            UpdateRegistry state = null;
+            UpdateRegistry registry = null;
             using (Stream stream = GenerateStreamFromString(text)) {
                 reader.Map("update-registry", typeof(UpdateRegistry));
                 reader.Map("update-projects", typeof(UpdateProjectSet));
                 reader.Map("update-project", typeof(UpdateProject));
                 reader.ParseXML(text, false);
-                state = (UpdateRegistry) reader.GetObjects()[0];
+                registry = (UpdateRegistry) reader.GetObjects()[0];
             }
-            return state;
+            return registry;
         }
 
         public string GetXmlText() {

@@ -520,12 +520,12 @@ namespace GarneZo
 
         private int[] ParseProgressString(string progressString)
         {
-            int[] temp = null;
+            int[] values = null;
 
             try
             {
-                temp = new int[4];
-                int jj = -1;
+                values = new int[4];
+                int valueIdx = -1;
 
                 String[] fields = progressString.Split(':');
                 if (fields != null)
@@ -537,22 +537,22 @@ namespace GarneZo
                             String field = fields[i].Trim();
                             int fieldValue = -1;
                             Int32.TryParse(field, out fieldValue);
-                            temp[++jj] = fieldValue;
+                            values[++valueIdx] = fieldValue;
                         }
                     }
                 }
                 //fill the fields not read
-                while (++jj < temp.Length)
+                while (++valueIdx < values.Length)
                 {
-                    temp[jj] = -1;
+                    values[valueIdx] = -1;
                 }
             }
             catch (Exception ex)
             {
                 _updateLogger.Log("=== Exception parsing progress string: " + ex.Message);
-                temp = null;
+                values = null;
             }
-            return temp;
+            return values;
         }
 
         public void FlushMemory(bool gc)
