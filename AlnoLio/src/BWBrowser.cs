@@ -495,29 +495,29 @@ namespace AlnoLio {
                 XmlNode jopts = XMLUtils.findNode(cmdParams, "jopts");
                 XmlNode frag = XMLUtils.findNode(cmdParams, "frag");
 
-                BWCJsonOptions o;
+                BWCJsonOptions opts;
                 try {
                     // If jopts is missing or not valid JSON, the success and error callback names
                     // are read from child nodes instead.
-                    o = (BWCJsonOptions)JsonConvert.DeserializeObject(jopts.InnerText.Trim(), typeof(BWCJsonOptions));
+                    opts = (BWCJsonOptions)JsonConvert.DeserializeObject(jopts.InnerText.Trim(), typeof(BWCJsonOptions));
                 }
                 catch (Exception ie) {
                     // fallback on xml
-                    o = new BWCJsonOptions();
-                    o.success = XMLUtils.getNodeValue(XMLUtils.findNode(cmdParams, "success"));
-                    o.error = XMLUtils.getNodeValue(XMLUtils.findNode(cmdParams, "error"));
+                    opts = new BWCJsonOptions();
+                    opts.success = XMLUtils.getNodeValue(XMLUtils.findNode(cmdParams, "success"));
+                    opts.error = XMLUtils.getNodeValue(XMLUtils.findNode(cmdParams, "error"));
                 }
 
                 try {
                     HtmlDocument doc = getCtrl().Document;
-                    string sd = dom.InnerText.Trim();
-                    string ss = jopts != null ? jopts.InnerText.Trim() : "";
-                    if (!String.IsNullOrEmpty(sd)) {
+                    string markup = dom.InnerText.Trim();
+                    string optsText = jopts != null ? jopts.InnerText.Trim() : "";
+                    if (!String.IsNullOrEmpty(markup)) {
                         // With a success callback, the script gets the markup and the raw options
                         // string. Without one, the markup replaces the inner HTML of the "root"
                         // element, or of the body when no root is given.
-                        if (o.success != null) {
-                            object res = doc.InvokeScript(o.success, new object[] { sd, ss });
+                        if (opts.success != null) {
+                            object res = doc.InvokeScript(opts.success, new object[] { markup, optsText });
                             logDom("setDOM successCall returned: " + res);
                             if (_btt != null)
                                 _btt.handleDocChanged();
@@ -525,13 +525,13 @@ namespace AlnoLio {
                         else {
                             XmlNode n = XMLUtils.findNode(cmdParams, "root");
                             HtmlElement el = n != null ? doc.GetElementById(n.InnerText.Trim()) : doc.Body;
-                            el.InnerHtml = sd;
+                            el.InnerHtml = markup;
                         }
                     }
-                    else if (o.error != null) {
+                    else if (opts.error != null) {
                         // Empty markup with an error callback reports -1 as the code to the
                         // script.
-                        object res = doc.InvokeScript(o.error, new object[] { -1, ss });
+                        object res = doc.InvokeScript(opts.error, new object[] { -1, optsText });
                         logDom("setDOM errorCall returned: " + res);
                     }
                 }
@@ -741,7 +741,7 @@ namespace AlnoLio {
                 return;
             WebBrowser wb = (WebBrowser)_ctrl;
             string doctype = String.Empty;
-            string cnt = String.Empty;
+            string content = String.Empty;
             bool useFile = false;
             
             logDom("Browser.resetContent id: " + _id);
@@ -793,32 +793,32 @@ namespace AlnoLio {
                         el.PrependChild(_hbase);
                     }
                 }
-                cnt = data.InnerXml;
+                content = data.InnerXml;
             } else {
                 byte[] bytes = Convert.FromBase64String(data.InnerXml);
                 string targetEnc = XMLUtils.getAttrVal(data, "targetencoding", String.Empty);
                 if (String.IsNullOrEmpty(targetEnc)) {
-                    cnt = BWConfig.getEncoding().GetString(bytes);
+                    content = BWConfig.getEncoding().GetString(bytes);
                 }
                 else {
-                    cnt = Encoding.GetEncoding(targetEnc).GetString(bytes);
+                    content = Encoding.GetEncoding(targetEnc).GetString(bytes);
                 }
                 BWLog.dbg("targetencoding:" + targetEnc);
-                BWLog.dbg("content: " + cnt);
+                BWLog.dbg("content: " + content);
                 // insert base if not present
-                int hnode = cnt.IndexOf("<head");
+                int hnode = content.IndexOf("<head");
                 // Text scan for base64 content. For "<html><head><title>…", hnode is 6 and gt is
                 // 11. The base element is inserted right after "<head>" when no "<base" appears
                 // before "</head>". A head starting at index 0 or 1 is not scanned.
                 if (hnode > 1) {
-                    int gt = cnt.IndexOf(">", hnode + 5);
-                    int he = cnt.IndexOf("</head>", gt);
+                    int gt = content.IndexOf(">", hnode + 5);
+                    int he = content.IndexOf("</head>", gt);
                     if (he == -1)
-                        he = cnt.Length;
-                    int bn = cnt.IndexOf("<base", hnode + 5, he - hnode - 5);
+                        he = content.Length;
+                    int bn = content.IndexOf("<base", hnode + 5, he - hnode - 5);
                     if (bn == -1) {
                         _hbase = createBaseElement(data, out useFile);
-                        cnt = cnt.Substring(0, gt + 1) + _hbase.OuterXml + cnt.Substring(gt + 1);
+                        content = content.Substring(0, gt + 1) + _hbase.OuterXml + content.Substring(gt + 1);
                     }
                 }
             }
@@ -826,11 +826,11 @@ namespace AlnoLio {
             try {
                 // File-based bases go through the cache file. DocumentText is used otherwise.
                 if (useFile) {
-                    File.WriteAllText(_contentCache, doctype + cnt, BWConfig.getEncoding());
+                    File.WriteAllText(_contentCache, doctype + content, BWConfig.getEncoding());
                     wb.Navigate(_contentCache);
                 }
                 else {
-                    wb.DocumentText = doctype + cnt;
+                    wb.DocumentText = doctype + content;
                 }
             }
             catch (Exception ie) {
@@ -935,7 +935,7 @@ namespace AlnoLio {
         }
 
         private void web_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e) {
-            BWWebBrowser wb = (BWWebBrowser)getCtrl();
+            BWWebBrowser wb = getCtrl();
             // Busy is cleared when the browser reports Complete, or when the Url ends in ".pdf".
             if (wb.ReadyState == WebBrowserReadyState.Complete || e.Url.AbsolutePath.EndsWith(".pdf")) {
                 setBusyNav(false, null);
@@ -968,21 +968,21 @@ namespace AlnoLio {
                 return false;
             if (doc != null && doc.Body != null) {
                 // IE has already done the compatibility check for us by now
-                string sf = String.Format("zoom: {0}%", (int)(scale * 100f));
-                Console.WriteLine(sf);
+                string zoomStyle = String.Format("zoom: {0}%", (int)(scale * 100f));
+                Console.WriteLine(zoomStyle);
                 if (!String.IsNullOrEmpty(doc.Body.Style)) {
-                    string[] bs = doc.Body.Style.Split(';');
-                    for ( int i = 0; i < bs.Length; i++) {
-                        if (bs[i].StartsWith("zoom:")) {
-                            bs[i] = sf;
-                            doc.Body.Style = String.Join(";", bs);
+                    string[] parts = doc.Body.Style.Split(';');
+                    for ( int i = 0; i < parts.Length; i++) {
+                        if (parts[i].StartsWith("zoom:")) {
+                            parts[i] = zoomStyle;
+                            doc.Body.Style = String.Join(";", parts);
                             return true;
                         }
                     }
-                    doc.Body.Style = doc.Body.Style + ";" + sf;
+                    doc.Body.Style = doc.Body.Style + ";" + zoomStyle;
                 }
                 else {
-                    doc.Body.Style = sf;
+                    doc.Body.Style = zoomStyle;
                 }
                 return true;
             }
@@ -1124,8 +1124,8 @@ namespace AlnoLio {
             String cmd = null;
             // Only the opening tag is searched. Group 1 takes a quoted value, or an unquoted run
             // up to whitespace.
-            String sr = src.OuterHtml.Substring(0, src.OuterHtml.IndexOf('>') + 1).Trim();
-            Match m = _hrex.Match(sr);
+            String openTag = src.OuterHtml.Substring(0, src.OuterHtml.IndexOf('>') + 1).Trim();
+            Match m = _hrex.Match(openTag);
             if (m != null && m.Success) {
                 cmd = m.Groups[1].Value;
             }
@@ -1138,14 +1138,14 @@ namespace AlnoLio {
             }
             BWLog.dbg(String.Format("Clicked element:<{0}> id:'{1}' cmd:'{2}'", src.TagName, src.Id, cmd));
             if (!String.IsNullOrEmpty(cmd)) {
-                string h = src.GetAttribute("hash");
+                string hash = src.GetAttribute("hash");
                 // An in-page anchor equal to the element's hash scrolls within the page and
                 // cancels the default navigation.
-                if (!String.IsNullOrEmpty(h) && h.Equals(cmd)) {
+                if (!String.IsNullOrEmpty(hash) && hash.Equals(cmd)) {
                     // prevent 'leaving' the page
                     args.BubbleEvent = false;
                     args.ReturnValue = false;
-                    navigate(h);
+                    navigate(hash);
                     return;
                 } else if (cmd.StartsWith("javascript:")) {
                     return;
@@ -1168,10 +1168,10 @@ namespace AlnoLio {
                     // prevent a crash while locating *.sampds
                     args.BubbleEvent = false;
                     args.ReturnValue = false;
-                    string t = src.GetAttribute("target");
-                    if (String.IsNullOrEmpty(t))
+                    string target = src.GetAttribute("target");
+                    if (String.IsNullOrEmpty(target))
                         getCtrl().Navigate(cmd);
-                    else getCtrl().Navigate(cmd, t);
+                    else getCtrl().Navigate(cmd, target);
                     return;
                 } else if ( cmd.IndexOf("://") == -1 ) {
                     return;

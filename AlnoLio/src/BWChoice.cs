@@ -610,7 +610,7 @@ namespace AlnoLio {
 			XmlNode nSel = null;
 
 			if (XMLUtils.tryFindNode(cmdParams, ref nSel, "items")) {
-				ItemWrapper[] arr = loadItemData(new List<ItemWrapper>(), nSel, (BWElement)this);
+				ItemWrapper[] arr = loadItemData(new List<ItemWrapper>(), nSel, this);
 
 				getCtrl().Items.AddRange(arr);
 			}
@@ -646,7 +646,7 @@ namespace AlnoLio {
 			XmlNode[] idList = XMLUtils.findNodes(cmdParams, "items", "id");
 			if (idList[0] != null) {
 				ItemWrapper anchor = null;
-				ItemWrapper[] arr = loadItemData(new List<ItemWrapper>(), idList[0], (BWElement)this);
+				ItemWrapper[] arr = loadItemData(new List<ItemWrapper>(), idList[0], this);
 
 				if (idList[1] != null && findNamedItem(cb.Items, idList[1].InnerText.Trim(), ref anchor)) {
 					// Items are inserted in order starting at the anchor's position, so they end
@@ -681,13 +681,13 @@ namespace AlnoLio {
 		}
 
 		public void cmd_setSelectOnly(XmlNode cmd, XmlNodeList cmdParams) {
-			bool so = XMLUtils.getBoolValue(XMLUtils.findNode(cmdParams, "selectonly"), true);
+			bool selectOnly = XMLUtils.getBoolValue(XMLUtils.findNode(cmdParams, "selectonly"), true);
 
 			BWSysEvtFilter.filter(
 				true, this, () => {
 					// Select-only switches the control to the non-editable drop-down list style,
 					// and the size patch is applied again afterwards.
-					Editable = !so;
+					Editable = !selectOnly;
 					if (_ctrl != null) getCtrl().applySizePatch();
 				}, new string[] { "*" }
 				);
@@ -751,7 +751,7 @@ namespace AlnoLio {
 					char[] arrSep = XMLUtils.getAttrVal(nValue, "split", "#").ToCharArray();
 					string iarr = nValue.InnerText.Trim();
 					ItemWrapper[] arrItems = loadItemData(
-						new List<ItemWrapper>(), iarr, arrSep, (BWElement)this);
+						new List<ItemWrapper>(), iarr, arrSep, this);
 					applyContent(arrItems);
 				} else {
 
@@ -766,7 +766,7 @@ namespace AlnoLio {
 							char[] arrSep = XMLUtils.getAttrVal(nValue, "split", "#").ToCharArray();
 							string iarr = nValue.InnerText.Trim();
 							return loadItemData(
-								new List<ItemWrapper>(), iarr, arrSep, (BWElement)this);
+								new List<ItemWrapper>(), iarr, arrSep, this);
 						},
 						// apply data
 						(o) => {
@@ -795,11 +795,11 @@ namespace AlnoLio {
 				// no choicelist, so outer parents are never searched after it.
 				if (refid != null) {
 					// note: take only compounds to search for since the content tree is black-boxed usually
-					for (BWCompound ll = this.getParentElement<BWCompound>(); ll != null; ll = ll.getParentElement<BWCompound>()) {
-						if (ll._data != null) {
-							foreach (XmlElement data in ll._data) {
-								string didx = XMLUtils.getAttrVal(data, "id");
-								if (didx != null && didx.equalsIgnoreCase(refid)) {
+					for (BWCompound compound = this.getParentElement<BWCompound>(); compound != null; compound = compound.getParentElement<BWCompound>()) {
+						if (compound._data != null) {
+							foreach (XmlElement data in compound._data) {
+								string dataId = XMLUtils.getAttrVal(data, "id");
+								if (dataId != null && dataId.equalsIgnoreCase(refid)) {
 									if (XMLUtils.trySelectNode(data, ref nValue, "choicelist", "lbody")) {
 										loadChoiceList(nValue);
 									}
@@ -815,9 +815,9 @@ namespace AlnoLio {
 
 		private void loadChoiceList(XmlNode nData) {
 			if (nData.ChildNodes.Count < CBWChoice.DEFER_ITEM_SIZE) {
-				ItemWrapper[] laziness =
-					loadItemData(new List<ItemWrapper>(), nData, (BWElement)this);
-				applyContent(laziness);
+				ItemWrapper[] items =
+					loadItemData(new List<ItemWrapper>(), nData, this);
+				applyContent(items);
 			} else {
 
 				// Uses the same counter as the "iarray" path, so a choicelist load and a
@@ -827,7 +827,7 @@ namespace AlnoLio {
 					// parse LI items
 					() => {
 						return loadItemData(
-							new List<ItemWrapper>(), nData, (BWElement)this);
+							new List<ItemWrapper>(), nData, this);
 					},
 					// apply LI items
 					(o) => {
@@ -1005,8 +1005,8 @@ namespace AlnoLio {
 				evt.addHandler(this, "SelectedValueChanged", EventSync.blocking, new EventHandler(
 					(o, e) => {
 						// init: _validateSelect initial false + initially selected value true -> trigger validation
-						// set: _valSel true -> trigger validation
-						// set: (_valSel initial false + SelModified true + DropDownClosed false) -> trigger validation
+						// set: _validateSelect true -> trigger validation
+						// set: (_validateSelect initial false + SelModified true + DropDownClosed false) -> trigger validation
 						if (_validateSelect || !getCtrl().DroppedDown) {
 							if (getCtrl().checkSelModified()) {
 								processEvent(evt, null);
@@ -1017,7 +1017,7 @@ namespace AlnoLio {
 				evt.addHandler(this, "DropDownClosed", new EventHandler(
 					(o, e) => {
 						// init: _validateSelect initial false + initially selected value false -> trigger validation
-						// explicit: _valSel false + SelModified true -> trigger validation
+						// explicit: _validateSelect false + SelModified true -> trigger validation
 						if (!_validateSelect && getCtrl().checkSelModified()) {
 							processEvent(evt, null);
 						}
@@ -1104,26 +1104,26 @@ namespace AlnoLio {
 			Graphics g = cb.CreateGraphics();
 
 			// Note: combo.DropDownHeight sometimes leans to an insufficient height to cover the items
-			int dwy = 0;
-			int dww = 0;
-			foreach (Object o in ((ComboBox)sender).Items) {
+			int listHeight = 0;
+			int listWidth = 0;
+			foreach (Object o in cb.Items) {
 				ItemWrapper iw = o as ItemWrapper;
 
 				if (iw != null) {
-					dwy += iw.preferredHeight(0);
-					dww = Math.Max(iw.preferredWidth(g), dww);
+					listHeight += iw.preferredHeight(0);
+					listWidth = Math.Max(iw.preferredWidth(g), listWidth);
 				}
 			}
 
 			g.Dispose();
 
 			// if there will be a overlapping scroll bar, respect scrollbar width as well
-			if (dwy > cb.DropDownHeight)
-				dww += SystemInformation.VerticalScrollBarWidth;
+			if (listHeight > cb.DropDownHeight)
+				listWidth += SystemInformation.VerticalScrollBarWidth;
 
 			// The drop-down width only grows and never shrinks below its current value.
-			if (iMaxDDW < dww)
-				iMaxDDW = dww;
+			if (iMaxDDW < listWidth)
+				iMaxDDW = listWidth;
 			cb.DropDownWidth = iMaxDDW;
 
 			// Hover tips are only attached while the list is open and at least one item has a

@@ -110,15 +110,15 @@ namespace AlnoLio {
                 len = _responseStream.Read(_rData, 0, _rData.Length);		// blocking in client read channel
                 if (len > 0) {
                     /* parse and notify incoming events */
-                    byte cx = 0;
-                    int ix = 0;
-                    int zx = 0;
-                    while (zx < len) {
-                        // Messages are separated by zero bytes; cx is always 0.
-                        if (_rData[zx] == cx) {
+                    byte sep = 0;
+                    int start = 0;
+                    int pos = 0;
+                    while (pos < len) {
+                        // Messages are separated by zero bytes; sep is always 0.
+                        if (_rData[pos] == sep) {
                             // A zero right at the start of the pending range ends a message that
                             // was split across reads and held in contDat.
-                            if (zx == ix) {
+                            if (pos == start) {
                                 if (contDat.Length > 0) {
                                     if (!_canceled) {
                                         DateTime tStop = DateTime.Now;
@@ -126,12 +126,12 @@ namespace AlnoLio {
                                     }
                                     contDat.Length = 0;
                                 }
-                                ix++;	/* there was an unwanted null which causes server to close stream */
+                                start++;	/* there was an unwanted null which causes server to close stream */
                             } else {
                                 // Decoding happens per message, so a multibyte character split
                                 // across two reads is decoded in two halves.
-                                string s = enc.GetString( _rData, ix, zx - ix); 
-                                ix = zx + 1; 
+                                string s = enc.GetString( _rData, start, pos - start); 
+                                start = pos + 1; 
                                 if (contDat.Length > 0) {
                                     contDat.Append(s);
                                     s = contDat.ToString();	// Zusammenfügen
@@ -143,12 +143,12 @@ namespace AlnoLio {
                                 }
                             }
                         }
-                        zx++;
-                    } // while (zx < len)
+                        pos++;
+                    } // while (pos < len)
                     // Bytes after the last zero are kept as text and prefixed to the next message.
-                    if (ix < len) {
+                    if (start < len) {
                         /* last incomplete message goes back to cache */
-                        string cs = enc.GetString( _rData, ix, len - ix);	
+                        string cs = enc.GetString( _rData, start, len - start);	
                         contDat.Append(cs);
                     }
                 }

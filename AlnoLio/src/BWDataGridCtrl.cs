@@ -107,7 +107,7 @@ namespace AlnoLio {
         // each edit, which gets the handler anew.
         if (_cbc != ctrl) {
           _cbc = ctrl as DataGridViewComboBoxEditingControl;
-          _cbc.SelectedIndexChanged += new EventHandler(dynamicInvoke);// Workaround for immediate update when selection of datagridviewcombobox is changing
+          _cbc.SelectedIndexChanged += new EventHandler(combo_SelectedIndexChanged);// Workaround for immediate update when selection of datagridviewcombobox is changing
         }
       }
     }
@@ -160,7 +160,7 @@ namespace AlnoLio {
 
     private static Font DEF_FONT = BWFontFactory.get(DefaultFont);
 
-    private void dynamicInvoke(object sender, EventArgs args) {
+    private void combo_SelectedIndexChanged(object sender, EventArgs args) {
       BWTask.process(()  => { return this; },
                      (o) => {
                        DataGridView dv = ((DataGridViewComboBoxEditingControl)sender).EditingControlDataGridView;

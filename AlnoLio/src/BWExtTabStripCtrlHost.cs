@@ -20,12 +20,11 @@ namespace AlnoLio {
                 }
             }
             int stripHeight = Control != null ? ((Control as BWExtTabContainer)._erpms._stripHeight) : 27;
-            long twoPx = 0;
+            long remainder = 0;
             // The height always comes out odd: 27 gives 13 remainder 1, so 26+1=27; 26 gives 13
             // remainder 0, so 26+1=27.
-            long halfHeight = System.Math.DivRem((long)stripHeight, 2L, out twoPx);
-            Size size = new Size(Owner.DisplayRectangle.Width - itemWidths, (int)(2 * halfHeight + System.Math.Max(twoPx, 1)));
-            return size;
+            long halfHeight = System.Math.DivRem(stripHeight, 2L, out remainder);
+            return new Size(Owner.DisplayRectangle.Width - itemWidths, (int)(2 * halfHeight + System.Math.Max(remainder, 1)));
         }
     }
 }

@@ -259,9 +259,9 @@ namespace AlnoLio
 			return true;
 		}
 
-		private void logEntry(LogErrorEntry cc)
+		private void logEntry(LogErrorEntry err)
 		{
-			BWLog.log(AlnoLio.LogLevel.robot, cc.format());
+			BWLog.log(AlnoLio.LogLevel.robot, err.format());
 		}
 
 
@@ -296,8 +296,7 @@ namespace AlnoLio
 		{
 			try
 			{
-				string data = _sr.ReadToEnd();
-				return data;
+				return _sr.ReadToEnd();
 			}
 			catch(Exception)
 			{

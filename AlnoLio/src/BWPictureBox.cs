@@ -70,18 +70,18 @@ namespace AlnoLio
 		/// Keeps a grey copy of the standard image so the control can switch on enable changes
 		/// without rebuilding it; the copy is only rebuilt when a different image instance arrives.
 		/// </summary>
-		private void updateImage(string key, Image i0)
+		private void updateImage(string key, Image image)
 		{
-			if( i0 != null )
+			if( image != null )
 			{
-				if( !Object.ReferenceEquals(i0, _stdImage) )
+				if( !Object.ReferenceEquals(image, _stdImage) )
 				{
-					_stdImage = i0;
+					_stdImage = image;
 					// The disabled copy is owned here, so the previous one is disposed before
 					// being replaced; the standard image comes from the cache and is not disposed.
 					if ( _disImage != null )
 						_disImage.Dispose();
-					_disImage = ToolStripRenderer.CreateDisabledImage(i0);
+					_disImage = ToolStripRenderer.CreateDisabledImage(image);
 				}
 
 				// Requires the control to exist, so this must not run before preInitialize has
@@ -384,8 +384,8 @@ namespace AlnoLio
 
 			if( Site != null && Site.DesignMode )
 			{
-				System.Drawing.Brush brushSel4 = new System.Drawing.SolidBrush(System.Drawing.Color.Wheat);
-				pe.Graphics.FillRectangle(brushSel4, pe.ClipRectangle);
+				System.Drawing.Brush designBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Wheat);
+				pe.Graphics.FillRectangle(designBrush, pe.ClipRectangle);
 
 				pe.Graphics.DrawString("[Picture]", System.Drawing.SystemFonts.DefaultFont, System.Drawing.Brushes.Brown, rc, System.Drawing.StringFormat.GenericDefault);
 			}

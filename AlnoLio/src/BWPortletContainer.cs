@@ -273,9 +273,9 @@ namespace AlnoLio
             if (_splitColor != null)
             {
                 // A new brush is created on every paint from the configured colour string.
-                SolidBrush _fb = new SolidBrush((Color)BWColorConverter.Default.ConvertFromString(_splitColor));
+                SolidBrush brush = new SolidBrush((Color)BWColorConverter.Default.ConvertFromString(_splitColor));
                 e.Graphics.FillRectangle(
-                _fb,
+                brush,
                 sc.SplitterRectangle
                 );
             }

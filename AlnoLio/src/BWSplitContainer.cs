@@ -135,7 +135,7 @@ namespace AlnoLio
 		{
 			// see BWElement::getElementByPath(string[] path, int cursor)
 			BWElement	be = base.getElementByPath (path, cursor);
-			int cursor2;
+			int childCursor;
 			// A null result on a one-segment path means this element is the end of the path, so
 			// the panes are searched at the same cursor; on a longer path the search stops here.
 			if(be==null)
@@ -143,13 +143,13 @@ namespace AlnoLio
 				// If we got no element but have gotten as far as we could
 				// descend, we decend into our children.
 				if(path.Length == 1)
-					cursor2 = cursor;
+					childCursor = cursor;
 				else
 					return be;
 			}
 			else
 			{
-				cursor2 = cursor + 1;
+				childCursor = cursor + 1;
 			}
 
 			if(panes!=null)
@@ -157,9 +157,9 @@ namespace AlnoLio
 				// The first pane that resolves the path wins.
 				foreach(BWCompound bec in panes)
 				{
-					BWElement be2 = bec.getElementByPath(path,cursor2);
-					if(be2!=null)
-						return be2;
+					BWElement found = bec.getElementByPath(path,childCursor);
+					if(found!=null)
+						return found;
 				}
 			}
 
@@ -282,11 +282,11 @@ namespace AlnoLio
 			if(string.IsNullOrEmpty(_distance))
 				return;
 
-			int num = 0;
+			int px = 0;
 			SplitContainer sc = _ctrl as SplitContainer;
-			if (int.TryParse(_distance, out num))
+			if (int.TryParse(_distance, out px))
 			{
-				sc.SplitterDistance = num;
+				sc.SplitterDistance = px;
 			}
 			else if (_distance.EndsWith("%"))
 			{

@@ -90,27 +90,27 @@ namespace AlnoLio
             }
             else if (s.select == null) return false;
 
-            string e_sp, e_vl;
+            string key, val;
 
             // A selector "tagname='bw:button'" splits into 2 parts. A selector "@prop='x'" splits
             // into 3 parts, with an empty first part.
-            string[] ee = s.select.Split(new string[] { "@", "=" }, StringSplitOptions.None);
+            string[] parts = s.select.Split(new string[] { "@", "=" }, StringSplitOptions.None);
 
-            switch (ee.Length)
+            switch (parts.Length)
             {
                 case 2:
-                    e_sp = ee[0];
+                    key = parts[0];
                     // Removes the surrounding quote characters. A value shorter than two
                     // characters makes Substring throw.
-                    e_vl = ee[1].Substring(1, ee[1].Length - 2);
+                    val = parts[1].Substring(1, parts[1].Length - 2);
 
-                    if (BWSysUtils.equalsIgnoreCase(e_sp, "tagname"))
+                    if (BWSysUtils.equalsIgnoreCase(key, "tagname"))
                     {
                         // Drops a namespace prefix, so "bw:button" becomes "button". A value
                         // without a colon is used whole.
-                        e_vl = e_vl.Substring(e_vl.IndexOf(':') + 1);
+                        val = val.Substring(val.IndexOf(':') + 1);
 
-                        BWElemSpec st = BWCtrlTypeRegistry.Instance.byXmlName(e_vl);
+                        BWElemSpec st = BWCtrlTypeRegistry.Instance.byXmlName(val);
                         // Requires the exact runtime type; subclasses do not match.
                         if (st != null && st.getElemType().Equals(e.GetType()))
                         {
@@ -121,17 +121,17 @@ namespace AlnoLio
                     break;
 
                 case 3:
-                    e_sp = ee[1];                                   // indirect style template
-                    e_vl = ee[2].Substring(1, ee[2].Length - 2);
+                    key = parts[1];                                 // indirect style template
+                    val = parts[2].Substring(1, parts[2].Length - 2);
 
                     Type type = e.GetType();
 
-                    PropertyInfo pi = type.GetProperty(e_sp, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+                    PropertyInfo pi = type.GetProperty(key, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
                     if (pi != null)
                     {
                         // The match succeeds only when the property value is a string equal to
-                        // e_vl, and the comparison is case-sensitive.
-                        if (e_vl.Equals(pi.GetValue(e, null)))
+                        // val, and the comparison is case-sensitive.
+                        if (val.Equals(pi.GetValue(e, null)))
                         {
                             sels.Insert(0, s);
                             return true;
@@ -141,10 +141,10 @@ namespace AlnoLio
 
                     // Reached only when no public property has the name. The field lookup is
                     // case-sensitive, unlike the property lookup.
-                    FieldInfo fi = type.GetField(e_sp);
+                    FieldInfo fi = type.GetField(key);
                     if (fi != null)
                     {
-                        if (e_vl.Equals(fi.GetValue(e)))
+                        if (val.Equals(fi.GetValue(e)))
                         {
                             sels.Insert(0, s);
                             return true;
@@ -170,9 +170,9 @@ namespace AlnoLio
                     BWElemSpec st = BWCtrlTypeRegistry.Instance.byBWType(t);
                     if (st != null)
                     {
-                        string str = string.Format("tagname='bw:{0}'", st.xmlname);
+                        string selector = string.Format("tagname='bw:{0}'", st.xmlname);
                         return Array.Find(ss,
-                            style => (style.select != null) && style.select.Equals(str)
+                            style => (style.select != null) && style.select.Equals(selector)
                         );
                     }
                 }

@@ -195,7 +195,7 @@ namespace AlnoLio
 			}
 			// With learn set, Return adds the typed text to the list once; text already present is
 			// not added twice.
-			if(_learn) box.KeyUp += new KeyEventHandler(box_Validated); 
+			if(_learn) box.KeyUp += new KeyEventHandler(box_KeyUp); 
 			box.KeyDown += new KeyEventHandler(box_KeyDown);
 
 			// An out-of-range select, including the default -1, leaves nothing selected.
@@ -212,7 +212,7 @@ namespace AlnoLio
 			BWSysUtils.suppressKeyEnterBing(e);
 		}
 		// =====================================
-		private void box_Validated(object sender, KeyEventArgs e)
+		private void box_KeyUp(object sender, KeyEventArgs e)
 		{
 			ToolStripComboBox box = item as ToolStripComboBox;
 			if (e.KeyCode == Keys.Return)
@@ -316,19 +316,19 @@ namespace AlnoLio
 				// partners in another strip or drop-down are never unchecked.
 				foreach (ToolStripItem it in parent.Items)
 				{
-					BWToolbarCheckButton btn2 = it.Tag as BWToolbarCheckButton;
+					BWToolbarCheckButton other = it.Tag as BWToolbarCheckButton;
 					// Items are matched through their Tag, so only check buttons whose item
 					// carries the element in Tag take part in the group; the group name compares
 					// case-insensitively.
-					if (btn2 != null && btn2 != this)
+					if (other != null && other != this)
 					{
-						if (BWSysUtils.equalsIgnoreCase(_radioGroup, btn2._radioGroup)) 
+						if (BWSysUtils.equalsIgnoreCase(_radioGroup, other._radioGroup)) 
 						{
 							// to prevent recursion temporarily set Action to null
-							String ba = btn2.Action;
-							btn2.Action = null;
-							((ToolStripButton)btn2.item).Checked = false;
-							btn2.Action = ba;
+							String action = other.Action;
+							other.Action = null;
+							((ToolStripButton)other.item).Checked = false;
+							other.Action = action;
 						}
 					}
 				}
@@ -512,8 +512,7 @@ namespace AlnoLio
 		// =====================================
 		public override ToolStripItem createItem()
 		{
-			ToolStripSeparator sep = new ToolStripSeparator();
-			return sep;
+			return new ToolStripSeparator();
 		}
 	} // BWToolbarSeparator
 
@@ -615,8 +614,8 @@ namespace AlnoLio
 		internal const uint MA_NOACTIVATE = 3u;
 		internal const uint MA_NOACTIVATEANDEAT = 4u;
 
-		internal static nint MA_ACTIVATE = (nint)1;
-		internal static nint MA_ACTIVATEANDEAT = (nint)2;
+		internal static nint MA_ACTIVATE = 1;
+		internal static nint MA_ACTIVATEANDEAT = 2;
 
 		//
 		internal static void handle(ref Message m)
@@ -779,8 +778,8 @@ namespace AlnoLio
 				{
 					if (ti.Tag is BWToolStripElement)
 					{
-						Boolean f = (ti.Tag as BWToolStripElement).Enabled;
-						if (!f) ti.Enabled = false;
+						Boolean enabled = (ti.Tag as BWToolStripElement).Enabled;
+						if (!enabled) ti.Enabled = false;
 					}
 				}
 				else

@@ -75,8 +75,7 @@ namespace AlnoLio
         /// </summary>
         public Version getViewVersion()
         {
-            string str = getValue("0.0", "dialog", "version");
-            return new Version(str);
+            return new Version(getValue("0.0", "dialog", "version"));
         }
 
         public void setViewVersion(Version v)

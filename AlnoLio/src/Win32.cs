@@ -82,8 +82,8 @@ namespace AlnoLio
 		{
 			public bool PreFilterMessage(ref Message m)
 			{
-				if ((m.Msg == 0x100 || m.Msg == 0x101) && (Keys)(int)m.WParam == Keys.Tab)
-					_tabDown = m.Msg == 0x100;
+				if ((m.Msg == (int)NativeMethods.WindowMessages.WM_KEYDOWN || m.Msg == (int)NativeMethods.WindowMessages.WM_KEYUP) && (Keys)(int)m.WParam == Keys.Tab)
+					_tabDown = m.Msg == (int)NativeMethods.WindowMessages.WM_KEYDOWN;
 				return false;
 			}
 		}
@@ -197,8 +197,8 @@ namespace AlnoLio
 			if (c == null) return;
 			Point cp = c.PointToClient(p);
 			IntPtr l = new IntPtr((cp.Y << 16) | (cp.X & 0xFFFF));
-			SendMessage(c.Handle, 0x0201, new IntPtr(1), l);
-			SendMessage(c.Handle, 0x0202, IntPtr.Zero, l);
+			SendMessage(c.Handle, (int)NativeMethods.WindowMessages.WM_LBUTTONDOWN, new IntPtr(1), l);
+			SendMessage(c.Handle, (int)NativeMethods.WindowMessages.WM_LBUTTONUP, IntPtr.Zero, l);
 		}
 
 		// A window "DC" is the window handle itself; BitBlt copies that window's area of the screen into the
