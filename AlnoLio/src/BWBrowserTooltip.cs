@@ -124,12 +124,11 @@ namespace AlnoLio
 		{
 			switch (m.Msg)
 			{
-				case 0x100: // WM_KEYDOWN
+				case (int)NativeMethods.WindowMessages.WM_KEYDOWN:
 					if (Control.ModifierKeys == System.Windows.Forms.Keys.Control)
 					{
-						// Key code 69 is the E key; the message is swallowed even when there is no
-						// help to show.
-						if (m.WParam.ToInt32() == 69) // Letter E
+						// The message is swallowed even when there is no help to show.
+						if (m.WParam.ToInt32() == (int)Keys.E)
 						{
 							// Control + E (toggle detail help)
 							if (_currentElement != null)
@@ -162,7 +161,7 @@ namespace AlnoLio
 						}
 					}
 					break;
-				case 0x201: // WM_LBUTTONDOWN
+				case (int)NativeMethods.WindowMessages.WM_LBUTTONDOWN:
 					if (_ttForm != null)
 					{
 						// A click closes a normal tooltip but leaves the expanded help open.

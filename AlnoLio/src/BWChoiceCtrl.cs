@@ -53,7 +53,7 @@ namespace AlnoLio
 		public BWTextInputFilter Filter
 		{
 			get { return this._fc; }
-			set { this._fc = (BWTextInputFilter)value; }
+			set { this._fc = value; }
 		}
 
         string IfcTextInputWidget.SelectedText
@@ -122,8 +122,7 @@ namespace AlnoLio
         {
             get
             {
-                CreateParams cParams = base.CreateParams;
-                return cParams;
+                return base.CreateParams;
             }
         }
 

@@ -621,7 +621,7 @@ namespace AlnoLio
         public Rectangle getContentHull()
         {
             Rectangle hull = Rectangle.Empty;
-            Point o = BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), false,
+            BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), false,
                 delegate(BWElement be, ref Rectangle ber, int x0, int y0)
                 {
                     be.adjustLayout(ref ber);
@@ -657,7 +657,7 @@ namespace AlnoLio
                     _allElems[eindex] = el;
                 } // else new content
                 else _allElems.Add(el);
-                Control cc0 = el.createInContext(cc);
+                el.createInContext(cc);
             }
             cc.applyControls();
             // Layout resumes without an immediate pass; one explicit "Bounds" layout follows so
@@ -671,15 +671,15 @@ namespace AlnoLio
                 el.postInitialize(cc);
             }
         }
-        public void updateContent(BWCompound p1)
+        public void updateContent(BWCompound source)
         {
             Control c = getContainer();
             c.SuspendLayout();
             c.Controls.Clear();
-            _extElem = p1._extElem;
-            // The list is taken over from p1 by reference, and createChildren then appends new
+            _extElem = source._extElem;
+            // The list is taken over from source by reference, and createChildren then appends new
             // elements to that shared list.
-            _allElems = p1._allElems;
+            _allElems = source._allElems;
             CreateContext cc = new CreateContext(this, c, true, _session);
             createChildren(cc);
             c.ResumeLayout(false);
@@ -689,7 +689,7 @@ namespace AlnoLio
         //Handler
         protected void _deco_Click(Object sender, MouseEventArgs e)
         {
-            Point o = BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), true,
+            BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), true,
             delegate(BWElement be, ref Rectangle ber, int x0, int y0)
             {
                 if (be is BWDeco && ber.Contains(e.Location))

@@ -67,10 +67,10 @@ namespace AlnoLio
     /// </summary>
     public string[] getAbsPath(params string[] relPath)
     {
-      string[] destinationArray = new string[this._rootPath.Length + relPath.Length];
-      System.Array.Copy((System.Array) this._rootPath, (System.Array) destinationArray, this._rootPath.Length);
-      System.Array.Copy((System.Array) relPath, 0, (System.Array) destinationArray, this._rootPath.Length, relPath.Length);
-      return destinationArray;
+      string[] absPath = new string[this._rootPath.Length + relPath.Length];
+      System.Array.Copy(this._rootPath, absPath, this._rootPath.Length);
+      System.Array.Copy(relPath, 0, absPath, this._rootPath.Length, relPath.Length);
+      return absPath;
     }
 
     public T getValue<T>(T def, params string[] relPath)

@@ -20,8 +20,8 @@ namespace AlnoLio
 		{
 			BWDOMFilter f = new BWDOMFilter("pos");
 			string s = System.IO.File.ReadAllText(@"robot/10_response_0.bre");
-			string s1 = f.applyTo(s);
-			System.IO.File.WriteAllText(@"robot/10_response_0.brf", s1);
+			string filtered = f.applyTo(s);
+			System.IO.File.WriteAllText(@"robot/10_response_0.brf", filtered);
 		}
 		
 		/// <summary>
@@ -29,13 +29,13 @@ namespace AlnoLio
 		/// XML without a declaration. Input that has no tags or doesn't start with '&lt;' is
 		/// returned unchanged.
 		/// </summary>
-		public string applyTo(string s0)
+		public string applyTo(string xml)
 		{
 			if(_tags == null || _tags.Length == 0)
-                return s0;
-			if(!s0.StartsWith("<"))
-				return s0;
-			_doc.LoadXml(s0);
+                return xml;
+			if(!xml.StartsWith("<"))
+				return xml;
+			_doc.LoadXml(xml);
             foreach(string tag in _tags)
 			{
 				string filterX = "//bw:"+tag;

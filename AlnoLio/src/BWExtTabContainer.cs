@@ -20,7 +20,7 @@ namespace AlnoLio
 
         internal BWExtTabStripRenderParams _erpms = BWExtTabStripRenderParams.Default;
         private Timer _timer = new Timer();
-        internal Control _c0 = new Ittc();
+        internal Control _tabPanel = new Ittc();
         internal int _tabWidth = 300;
         internal int _totalScrollTabs = 0;
         internal int _xOffset = 0;
@@ -43,17 +43,17 @@ namespace AlnoLio
                 BackColor = Color.Transparent;
             }
 
-            _c0.Paint += _c0_Paint;
-            _c0.Padding = Padding.Empty;
-            _c0.Layout += _c0_Layout;
-            Controls.Add(_c0);
+            _tabPanel.Paint += _tabPanel_Paint;
+            _tabPanel.Padding = Padding.Empty;
+            _tabPanel.Layout += _tabPanel_Layout;
+            Controls.Add(_tabPanel);
         }
 
         internal BWExtTab Selection
         {
             get
             {
-                foreach (Control c in _c0.Controls)
+                foreach (Control c in _tabPanel.Controls)
                 {
                     BWExtTab t = c as BWExtTab;
                     if (t.IsSelected) return t;
@@ -64,8 +64,7 @@ namespace AlnoLio
 
         protected override void OnLayout(LayoutEventArgs levent)
         {
-            int xOffset = _xOffset;
-            _c0.SetBounds(xOffset, 0, Width - xOffset, Height);
+            _tabPanel.SetBounds(_xOffset, 0, Width - _xOffset, Height);
         }
 
         protected override void OnSizeChanged(EventArgs e)
@@ -75,7 +74,7 @@ namespace AlnoLio
             if (_idxOffset > 0)
             {
                 int totalTabsInWidth = (int)Math.Floor((double)Width / (double)_erpms._minTabWidth);
-                int excessTabsOffset = Math.Max(_c0.Controls.Count - totalTabsInWidth, 0);
+                int excessTabsOffset = Math.Max(_tabPanel.Controls.Count - totalTabsInWidth, 0);
 
                 if (excessTabsOffset < _idxOffset) _idxOffset = excessTabsOffset;
             }
@@ -86,14 +85,14 @@ namespace AlnoLio
             updateButtons();
         }
 
-        private void _c0_Paint(object sender, PaintEventArgs e)
+        private void _tabPanel_Paint(object sender, PaintEventArgs e)
         {
             if (!BWExtTabStrip.GlassMode) e.Graphics.FillRectangle(_erpms._brushBackTabStrip, e.ClipRectangle);
 
-            e.Graphics.DrawLine(_erpms._penBorder, 0, _c0.Height - 1, _c0.Width, _c0.Height - 1);
+            e.Graphics.DrawLine(_erpms._penBorder, 0, _tabPanel.Height - 1, _tabPanel.Width, _tabPanel.Height - 1);
         }
 
-        private void _c0_Layout(object sender, LayoutEventArgs e)
+        private void _tabPanel_Layout(object sender, LayoutEventArgs e)
         {
             long yOffset = 0;
             // Height is split into halves; the remainder becomes the top offset so tabs get an
@@ -103,11 +102,11 @@ namespace AlnoLio
             // While a soft scroll runs, tab sizes stay fixed so the target offset computed from
             // _tabWidth stays valid.
             if (_softScrolling) return;
-            if (_c0.Controls.Count == 0) return;
+            if (_tabPanel.Controls.Count == 0) return;
 
             // Tabs share the width evenly, clamped to the min and max tab width. Example: 1000 px
             // and 4 tabs gives 250 px if that lies in range.
-            int desiredTabwidth = Width / _c0.Controls.Count;
+            int desiredTabwidth = Width / _tabPanel.Controls.Count;
             int oldTabWidth = _tabWidth;
 
             if (desiredTabwidth < _erpms._minTabWidth) _tabWidth = _erpms._minTabWidth;
@@ -115,7 +114,7 @@ namespace AlnoLio
             else _tabWidth = desiredTabwidth;
 
             int left = 0;
-            foreach (Control c in _c0.Controls)
+            foreach (Control c in _tabPanel.Controls)
             {
                 c.SetBounds(left, (int)yOffset, _tabWidth, (int)renderHeight * 2);
                 // Each tab starts one pixel before the previous one ends so neighbouring borders
@@ -125,7 +124,7 @@ namespace AlnoLio
 
             // Repaint only when the width changed, since the strip line and tab faces depend on
             // it.
-            if (_tabWidth != oldTabWidth) _c0.Refresh();
+            if (_tabWidth != oldTabWidth) _tabPanel.Refresh();
         }
 
         internal void scroll(int dx)
@@ -196,14 +195,14 @@ namespace AlnoLio
         {
             if(Parent != null)
             {
-                if (_c0.Controls.Count > 0)
+                if (_tabPanel.Controls.Count > 0)
                 {
                     bool enablePrevButton = _idxOffset > 0;
-                    int pixelsSummary = _c0.Controls.Count - 1;
+                    int pixelsSummary = _tabPanel.Controls.Count - 1;
                     // Next is enabled while the tabs from _idxOffset on overrun the width;
                     // adjacent tabs overlap by one pixel, so Count - 1 is subtracted. Example: 5
                     // tabs, offset 1, width 100: 4*100 - 4 = 396 > Width.
-                    bool enableNextButton = (_c0.Controls.Count - _idxOffset) * _tabWidth - pixelsSummary > Width;
+                    bool enableNextButton = (_tabPanel.Controls.Count - _idxOffset) * _tabWidth - pixelsSummary > Width;
 
                     ToolStripItem prev_btn = (Parent as BWExtTabStrip).Items["ts_prev"];
                     ToolStripItem next_btn = (Parent as BWExtTabStrip).Items["ts_next"];
@@ -224,8 +223,8 @@ namespace AlnoLio
 
         public void scrollIntoView(BWExtTab t, bool soft)
         {
-            int indexInVisibleSpace = _c0.Controls.IndexOf(t) - _idxOffset;
-            Control.ControlCollection tabs = _c0.Controls;
+            int indexInVisibleSpace = _tabPanel.Controls.IndexOf(t) - _idxOffset;
+            Control.ControlCollection tabs = _tabPanel.Controls;
 
             if (indexInVisibleSpace < 0) // move back
             {
@@ -267,7 +266,7 @@ namespace AlnoLio
         bool added = false;
         List<Control> set = new List<Control>();
 
-        foreach (Control c in _c0.Controls)
+        foreach (Control c in _tabPanel.Controls)
         {
             if (c is BWExtTab)
             {
@@ -298,12 +297,12 @@ namespace AlnoLio
 
         // The collection is rebuilt in its new order with drawing deferred, so the intermediate
         // empty strip is never painted.
-        int savedState = Win32.deferUpdate(_c0);
-                    _c0.Controls.Clear();
+        int savedState = Win32.deferUpdate(_tabPanel);
+                    _tabPanel.Controls.Clear();
 
-                    _c0.Controls.AddRange(set.ToArray());
+                    _tabPanel.Controls.AddRange(set.ToArray());
 
-                    Win32.resumeUpdate(_c0, savedState, false);
+                    Win32.resumeUpdate(_tabPanel, savedState, false);
         }
 
         public BWExtTab add(BWExtTab t)
@@ -312,7 +311,7 @@ namespace AlnoLio
 
             string tgn = t.CurrentProcess?.GroupID;
 
-            if (string.IsNullOrEmpty(tgn)) _c0.Controls.Add(t); 
+            if (string.IsNullOrEmpty(tgn)) _tabPanel.Controls.Add(t); 
                     else insert(t, tgn);
 
             updateButtons();
@@ -321,7 +320,7 @@ namespace AlnoLio
     
         public BWExtTab getTab( BWExtTabDelegate d)
         {
-            foreach (Control c in _c0.Controls)
+            foreach (Control c in _tabPanel.Controls)
             {
                 BWExtTab t = c as BWExtTab;
                 if (d(t))
@@ -339,9 +338,9 @@ namespace AlnoLio
 
             int i = 0;
 
-            while( i < _c0.Controls.Count )
+            while( i < _tabPanel.Controls.Count )
             {
-                BWExtTab t = _c0.Controls[i] as BWExtTab;
+                BWExtTab t = _tabPanel.Controls[i] as BWExtTab;
                 // i only advances when nothing is removed, because removal shifts the next tab
                 // into slot i.
                 if( d(t) )
@@ -353,29 +352,29 @@ namespace AlnoLio
                     bool scrollTabBack = _idxOffset > 0 && t.IsLast && t.Index == _idxOffset;
                     if (scrollTabBack) scrollTab(1);
 
-                    _c0.Controls.Remove(t);
+                    _tabPanel.Controls.Remove(t);
                 }
                 else i++;
             }
 
-            if (result > 0) _c0.Refresh();
+            if (result > 0) _tabPanel.Refresh();
 
             return result;
         }
 
         public void remove( BWExtTabDelegate d )
         {
-            foreach( Control c in _c0.Controls )
+            foreach( Control c in _tabPanel.Controls )
             {
                 BWExtTab t = c as BWExtTab;
                 if( d(t) )
                 {
                     bool scrollTabBack = _idxOffset > 0 && t.IsLast && t.Index == _idxOffset;
                     if( scrollTabBack ) scrollTab(1);
-                    // Disposing the tab takes it out of _c0.Controls; the loop breaks right after,
+                    // Disposing the tab takes it out of _tabPanel.Controls; the loop breaks right after,
                     // so the collection is not enumerated again after the change.
                     t.Dispose();
-                    _c0.Refresh();
+                    _tabPanel.Refresh();
                     break;
                 }
             }
@@ -383,7 +382,7 @@ namespace AlnoLio
 
         public void select( bool soft, BWExtTabDelegate d )
         {
-            foreach( Control c in _c0.Controls )
+            foreach( Control c in _tabPanel.Controls )
             {
                 BWExtTab t = c as BWExtTab;
                 if( d(t) )
@@ -400,7 +399,7 @@ namespace AlnoLio
 
         public void setBusy( bool busy, TabBusyLevel lvl, BWExtTabDelegate d )
         {
-            foreach( Control c in (_c0.Controls) )
+            foreach( Control c in (_tabPanel.Controls) )
             {
                 BWExtTab t = c as BWExtTab;
                 if (d(t))
@@ -413,7 +412,7 @@ namespace AlnoLio
 
         public void clear()
         {
-            _c0.Controls.Clear();
+            _tabPanel.Controls.Clear();
         }
 
         internal bool fireSelect(BWExtTab t)
@@ -439,8 +438,8 @@ namespace AlnoLio
                     bool scrollTabBack = _idxOffset > 0 && t.IsLast && t.Index == _idxOffset;
                     if (scrollTabBack) scrollTab(1);
 
-                    _c0.Controls.Remove(t);
-                    _c0.Refresh();
+                    _tabPanel.Controls.Remove(t);
+                    _tabPanel.Refresh();
                     
                     return true;
                 }
@@ -464,8 +463,8 @@ namespace AlnoLio
         {
             // In glass mode, answering hit tests with -1 lets mouse input pass through to the
             // window behind.
-            if (BWExtTabStrip.GlassMode && m.Msg == 0x0084 /*WM_NCHITTEST*/)
-                m.Result = new System.IntPtr(-1); // "transparent" window
+            if (BWExtTabStrip.GlassMode && m.Msg == Win32.WM_NCHITTEST)
+                m.Result = new System.IntPtr(Win32.HTTRANSPARENT);
             else base.WndProc(ref m);
         }
     }

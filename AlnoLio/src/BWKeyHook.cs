@@ -13,10 +13,10 @@ namespace AlnoLio
         public static void processAccels(Form f)
         {
             f.KeyPreview = true;
-            f.KeyDown += new KeyEventHandler(f_KeyUp);
+            f.KeyDown += new KeyEventHandler(f_KeyDown);
         }
 
-        private static void f_KeyUp(object sender, KeyEventArgs e)
+        private static void f_KeyDown(object sender, KeyEventArgs e)
         {
             if (sender is Control)
                 travert((Control)sender, e);

@@ -388,10 +388,10 @@ namespace AlnoLio {
             {
                 // Minimums are scaled with the global LayoutScale, not this instance's scale. A
                 // value of -1 keeps the control's current minimum on that axis.
-                int vspc=(int) (BWSubsys.LayoutScale*hmin);
-                int hspc=(int) (BWSubsys.LayoutScale*wmin);
+                int minHeight=(int) (BWSubsys.LayoutScale*hmin);
+                int minWidth=(int) (BWSubsys.LayoutScale*wmin);
 
-                c.MinimumSize=new Size(hspc>-1 ? hspc: c.MinimumSize.Width, vspc>-1 ? vspc: c.MinimumSize.Height);
+                c.MinimumSize=new Size(minWidth>-1 ? minWidth: c.MinimumSize.Width, minHeight>-1 ? minHeight: c.MinimumSize.Height);
             }
         }
 

@@ -81,7 +81,7 @@ namespace AlnoLio
             {
                 // Changing the column does not redraw the arrows. Only setting Order calls
                 // setSortIcon, so set SortColumn before Order.
-                ColumnToSort = (int)value;
+                ColumnToSort = value;
             }
             get
             {

@@ -32,7 +32,7 @@ namespace AlnoLio
 			int iDelay = (t == LogEntryType.mouse) ? getDelay() : 0;
 			string eName = String.Format("{0}_{1}_{2}.bre", ++_count, t, iDelay);
 			ZipEntry ze = new ZipEntry(eName);
-			LogEntry le = new LogEntry(ze, _count, t, iDelay);
+			new LogEntry(ze, _count, t, iDelay);
             _zos.PutNextEntry(ze);
 		}
 

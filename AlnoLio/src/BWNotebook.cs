@@ -235,19 +235,17 @@ namespace AlnoLio
                 _tabPaintHandler = (object o, DrawItemEventArgs e) =>
                 {
                     Graphics g = e.Graphics;
-                    Pen t = new Pen(e.ForeColor);
-                    Font f = e.Font;
                     Brush br = Brushes.Black;
                     Rectangle r = getCtrl().GetTabRect(e.Index);
                     StringFormat sf = new StringFormat();
                     sf.LineAlignment = StringAlignment.Center;
                     sf.Alignment = StringAlignment.Near;
                     TabPage p = getCtrl().TabPages[e.Index];
-                    Font f1 = e.Font;
+                    Font f = e.Font;
                     // The selected tab label is drawn bold.
                     if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
-                        f1 = new Font(f1, FontStyle.Bold);
-                    g.DrawString(p.Text, f1, br, r, sf);
+                        f = new Font(f, FontStyle.Bold);
+                    g.DrawString(p.Text, f, br, r, sf);
 
                     Image img = Resources.Close2High;
                     // The close icon is right-aligned 5 px from the tab edge and centred

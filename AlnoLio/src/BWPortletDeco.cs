@@ -55,12 +55,12 @@ namespace AlnoLio
         /// <summary>
         /// Fallback image used for any icon resource that cannot be found.
         /// </summary>
-        static Image _i0 = BWImageMap.UnknownImage;
+        static Image _fallbackImg = BWImageMap.UnknownImage;
         /// <summary>
         /// Array order must match the SysIcon enum, which is used as the index into it.
         /// </summary>
-        static Image[] SysIcons = BWResourceManager.getResources<Image>(_i0, "PltClose", "PltMax", "PltMin", "PltRefresh", "PltPerspective");
-        static Image[] OverSysIcons = BWResourceManager.getResources<Image>(_i0, "PltClose_o", "PltMax_o", "PltMin_o", "PltRefresh_o", "PltPerspective_o");
+        static Image[] SysIcons = BWResourceManager.getResources<Image>(_fallbackImg, "PltClose", "PltMax", "PltMin", "PltRefresh", "PltPerspective");
+        static Image[] OverSysIcons = BWResourceManager.getResources<Image>(_fallbackImg, "PltClose_o", "PltMax_o", "PltMin_o", "PltRefresh_o", "PltPerspective_o");
         static Image TBBackImage = BWResourceManager.getResource<Image>("PltTitlebar", null);
 
         /// <summary>

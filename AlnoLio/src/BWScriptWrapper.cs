@@ -279,11 +279,10 @@ namespace AlnoLio
                 if ( _instance == null)
                     _instance  = Activator.CreateInstance(t);
             
-                Object o = _instance;
                 System.Reflection.FieldInfo fi   = t.GetField("self");
-                fi.SetValue(o, elem);
+                fi.SetValue(_instance, elem);
                 fi   = t.GetField("Doc");
-                fi.SetValue(o, new IDoc(_session, elem));
+                fi.SetValue(_instance, new IDoc(_session, elem));
             }
         }
 
@@ -295,14 +294,14 @@ namespace AlnoLio
         {
             if (_instance != null)
             {
-                Type asm    = _cres.CompiledAssembly.GetType(getAsmName());
-                System.Reflection.FieldInfo fi   = asm.GetField("self");
+                Type t    = _cres.CompiledAssembly.GetType(getAsmName());
+                System.Reflection.FieldInfo fi   = t.GetField("self");
                 fi.SetValue(_instance, null);
 
-                fi   = asm.GetField("Doc");
+                fi   = t.GetField("Doc");
                 fi.SetValue(_instance, null);
 
-                fi   = asm.GetField("sender");
+                fi   = t.GetField("sender");
                 fi.SetValue(_instance, null);
             }
             _instance   = null;
@@ -363,19 +362,18 @@ namespace AlnoLio
         {
             if (isValid())
             {
-                Type asm    = _cres.CompiledAssembly.GetType(getAsmName());
+                Type t    = _cres.CompiledAssembly.GetType(getAsmName());
 
                 if ( _instance == null)
-                    _instance  = Activator.CreateInstance(asm);
+                    _instance  = Activator.CreateInstance(t);
 
-                Object       o      = _instance;
                 
             
             
                 try {
-                    System.Reflection.MethodInfo mi = asm.GetMethod(method);
+                    System.Reflection.MethodInfo mi = t.GetMethod(method);
 
-                    return mi.Invoke(o, args);
+                    return mi.Invoke(_instance, args);
                 }
                 catch( Exception e ) {
                     BWLog.error("Script invokation exception", e);
@@ -393,13 +391,12 @@ namespace AlnoLio
         {
             if (isValid())
             {
-                Type asm    = _cres.CompiledAssembly.GetType(getAsmName());
+                Type t    = _cres.CompiledAssembly.GetType(getAsmName());
                 if ( _instance == null)
-                    _instance  = Activator.CreateInstance(asm);
+                    _instance  = Activator.CreateInstance(t);
 
-                Object       o      = _instance;
-                System.Reflection.MethodInfo mi  = asm.GetMethod(method);
-                return   mi.Invoke(o, args);
+                System.Reflection.MethodInfo mi  = t.GetMethod(method);
+                return   mi.Invoke(_instance, args);
             }
             return null;
         }
@@ -409,16 +406,16 @@ namespace AlnoLio
         {
             if (isValid())
             {
-                Type asm    = _cres.CompiledAssembly.GetType(getAsmName());
+                Type t    = _cres.CompiledAssembly.GetType(getAsmName());
 
                 if ( _instance == null)
-                    _instance  = Activator.CreateInstance(asm);
+                    _instance  = Activator.CreateInstance(t);
             
                 try {
                     // sender stays set on the shared instance after the call until the next
                     // callMethodBySender or Dispose.
-                    asm.GetField("sender").SetValue(_instance, sender);
-                    System.Reflection.MethodInfo mi = asm.GetMethod(method);
+                    t.GetField("sender").SetValue(_instance, sender);
+                    System.Reflection.MethodInfo mi = t.GetMethod(method);
 
                     return mi.Invoke(_instance, args);
                 }
@@ -439,8 +436,8 @@ namespace AlnoLio
         {
             if (isValid() && method != null)
             {
-                Type asm    = _cres.CompiledAssembly.GetType(getAsmName());
-                return asm.GetMethod(method);
+                Type t    = _cres.CompiledAssembly.GetType(getAsmName());
+                return t.GetMethod(method);
             }
             return null;
         }

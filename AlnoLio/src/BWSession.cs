@@ -120,8 +120,8 @@ namespace AlnoLio
         public static int BUSY_STATE_PROCESS = 1;
         public static int BUSY_STATE_GLOBAL = 2;
 
-        private static bool _comBusyFilter = (bool)BWSubsys.Default.getValue<bool>(true, "system", "combusyfilter");
-        private static bool _comBusyBeep = (bool)BWSubsys.Default.getValue<bool>(true, "system", "combusybeep");
+        private static bool _comBusyFilter = BWSubsys.Default.getValue<bool>(true, "system", "combusyfilter");
+        private static bool _comBusyBeep = BWSubsys.Default.getValue<bool>(true, "system", "combusybeep");
 
         private BWCmdEntry _currentCmd = null;
         private object _currentCmdLock = new object();
@@ -427,12 +427,12 @@ namespace AlnoLio
             else if (o is byte[])
             {
                 byte[] zd = o as byte[];
-                int ucLength = zd.Length;
+                int packedLength = zd.Length;
                 zd = BWCompression.deflate(zd, mode);
-                int cLength = zd.Length;
+                int unpackedLength = zd.Length;
                 // The ratio is the size before inflation divided by the size after, times 100. For
                 // example, 250 bytes that unpack to 1000 give 25.
-                ratio = (int)(100.0 * ((double)ucLength / (double)cLength));
+                ratio = (int)(100.0 * ((double)packedLength / (double)unpackedLength));
                 return Enc.GetString(zd, 0, zd.Length);
             }
             else
@@ -1118,8 +1118,7 @@ namespace AlnoLio
             // The transaction ends only when no blocking or user request is left, whether or not
             // the tag matched. The 60-second watchdog is then disarmed so it does not fire on a
             // later, unrelated transaction.
-            int sb = getBlockingRequestCount();
-            if (sb == 0)
+            if (getBlockingRequestCount() == 0)
             {
                 setTransactionState(BWTransactionState.finished);
                 if (_transactionTimer != null)
@@ -1614,11 +1613,10 @@ namespace AlnoLio
         {
             // FindLast means that when a handle appears more than once, the most recently added
             // process wins.
-            BWPrcInfo pi = _procs.FindLast(p =>
+            return _procs.FindLast(p =>
             {
                 return p.ProcessHandle == pid;
             });
-            return pi;
         }
 
         internal void processFinished(int pid)
@@ -1784,19 +1782,19 @@ namespace AlnoLio
             {
                 switch (m.Msg)
                 {
-                    case 0x201:
-                    case 0x203:
-                    case 0x204:
-                    case 0x206:
-                    case 0x207:
-                    case 0x209:
+                    case (int)NativeMethods.WindowMessages.WM_LBUTTONDOWN:
+                    case (int)NativeMethods.WindowMessages.WM_LBUTTONDBLCLK:
+                    case (int)NativeMethods.WindowMessages.WM_RBUTTONDOWN:
+                    case (int)NativeMethods.WindowMessages.WM_RBUTTONDBLCLK:
+                    case (int)NativeMethods.WindowMessages.WM_MBUTTONDOWN:
+                    case (int)NativeMethods.WindowMessages.WM_MBUTTONDBLCLK:
                         if (isWhiteMsg(m))
                             return false;
                         if (_comBusyBeep)
                             BWSysUtils.beep();
                         return true;
 
-                    case 0x200:
+                    case (int)NativeMethods.WindowMessages.WM_MOUSEMOVE:
                         return true;
                 }
             }
@@ -1804,7 +1802,7 @@ namespace AlnoLio
             {
                 switch (m.Msg)
                 {
-                    case 0x100:
+                    case (int)NativeMethods.WindowMessages.WM_KEYDOWN:
                     case 0x104:
                         if (isWhiteMsg(m))
                             return false;

@@ -36,7 +36,7 @@ namespace AlnoLio
         /// the label text.
         /// </summary>
         private int _actionHeight = 100;
-        private int _slideInterval = 10;
+        private int _slideInterval = DEF_SLIDE_INTERVAL;
         private string _lblShow = "Öffnen";
         private string _lblHide = "Schließen";
 
@@ -381,16 +381,16 @@ namespace AlnoLio
                 if (_container.SplitterDistance > 0)
                 {    
                     // The arrow points toward the way a click will slide: west closes, east opens.
-                    Cursors.PanWest.Draw(e.Graphics, new Rectangle(sr.X, DEF_SLIDE_INTERVAL, sr.Width, 15));
+                    Cursors.PanWest.Draw(e.Graphics, new Rectangle(sr.X, 10, sr.Width, 15));
                     StringFormat sf = new StringFormat(StringFormatFlags.DirectionVertical);
-                    e.Graphics.DrawString(_lblHide, SystemFonts.MenuFont, Brushes.Black, (float)sr.X + 5, (float)40, sf); 
+                    e.Graphics.DrawString(_lblHide, SystemFonts.MenuFont, Brushes.Black, sr.X + 5, 40, sf); 
 
                 }
                 else
                 {
-                    Cursors.PanEast.Draw(e.Graphics, new Rectangle(sr.X, DEF_SLIDE_INTERVAL, sr.Width, 15));
+                    Cursors.PanEast.Draw(e.Graphics, new Rectangle(sr.X, 10, sr.Width, 15));
                     StringFormat sf = new StringFormat(StringFormatFlags.DirectionVertical);
-                    e.Graphics.DrawString(_lblShow, SystemFonts.MenuFont, Brushes.Black, (float)sr.X + 5, (float)40, sf);
+                    e.Graphics.DrawString(_lblShow, SystemFonts.MenuFont, Brushes.Black, sr.X + 5, 40, sf);
                 }
             }
         }
@@ -409,9 +409,7 @@ namespace AlnoLio
                 else
                     height = TextRenderer.MeasureText(this._lblShow, SystemFonts.MenuFont).Width + 40;
             }
-            Rectangle result = new Rectangle(r.X, 0, r.Width, height);
-
-            return result;
+            return new Rectangle(r.X, 0, r.Width, height);
         }
 		#endregion
 	}	

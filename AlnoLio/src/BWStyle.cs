@@ -135,8 +135,7 @@ namespace AlnoLio {
 		/// </summary>
 		public BWStyle clone() {
 			string s = BWSysUtils.serialize(this);
-			BWStyle st = BWSysUtils.deserialize<BWStyle>(s);
-			return st;
+			return BWSysUtils.deserialize<BWStyle>(s);
 		}
 
 		/// <summary>
@@ -147,8 +146,7 @@ namespace AlnoLio {
 			if (e._ctrl != null) {
 				string[] propNames = { "BackColor","ForeColor","Font"};
 				foreach(string prop in propNames) {
-					Object val = null;
-					applyProp(e._ctrl, prop, val);
+					applyProp(e._ctrl, prop, null);
 				}
 			}
 		}

@@ -109,7 +109,7 @@ namespace AlnoLio
             using (Graphics g = c.CreateGraphics())
             {
                 // The float division keeps fractions, so 120 DPI gives 1.25.
-                DEVICE_SCALE_FACTOR = (float)(g.DpiX / 96);
+                DEVICE_SCALE_FACTOR = g.DpiX / 96;
                 g.Dispose();
             }
         }
@@ -196,12 +196,12 @@ namespace AlnoLio
             string[] dirs = path.Split(new char[] { '\\' });
             for (int i = 0; i < dirs.Length; i++)
             {
-                RegistryKey loop = root.OpenSubKey(dirs[i], true);
-                if (loop == null)
+                RegistryKey subKey = root.OpenSubKey(dirs[i], true);
+                if (subKey == null)
                 {
-                    loop = root.CreateSubKey(dirs[i]);
+                    subKey = root.CreateSubKey(dirs[i]);
                 }
-                root = loop;
+                root = subKey;
             }
             return root;
         }
@@ -223,7 +223,7 @@ namespace AlnoLio
             RegistryKey key = recursiveCreateFolders(Registry.CurrentUser, @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION");
             if (key != null)
             {
-                key.SetValue(myExe, (Int32)BROWSER_EMULATION, RegistryValueKind.DWord);
+                key.SetValue(myExe, BROWSER_EMULATION, RegistryValueKind.DWord);
                 key.Close();
                 return true;
             }

@@ -14,30 +14,29 @@ public class BWTransparentRaftingContainer: ToolStripContainer {
 	/// </summary>
 	protected override ControlCollection CreateControlsInstance() {
 		if (!GlassMode) {
-		ControlCollection ctrls = base.CreateControlsInstance();
-		return ctrls;
+		return base.CreateControlsInstance();
 		}
 
 		// Order is fixed: content 0, left 1, right 2, top 3, bottom 4; the accessors below index
 		// Controls by these positions.
-		ControlCollection ctrls2 = new ControlCollection(this);
+		ControlCollection ctrls = new ControlCollection(this);
 		ToolStripContentPanel tscp = new ToolStripContentPanel();
 		tscp.Dock = DockStyle.Fill;
-		ctrls2.Add(tscp);
+		ctrls.Add(tscp);
 		ToolStripPanel tsp = new ToolStripPanel();
 		tsp.Dock = DockStyle.Left;
-		ctrls2.Add(tsp);
+		ctrls.Add(tsp);
 		tsp = new ToolStripPanel();
 		tsp.Dock = DockStyle.Right;
-		ctrls2.Add(tsp);
+		ctrls.Add(tsp);
 		// Only the top panel is transparent, so clicks over it reach the glass window beneath.
 		tsp = new BWTransparentStripPanel();
 		tsp.Dock = DockStyle.Top;
-		ctrls2.Add(tsp);
+		ctrls.Add(tsp);
 		tsp = new ToolStripPanel();
 		tsp.Dock = DockStyle.Bottom;
-		ctrls2.Add(tsp);
-		return ctrls2;
+		ctrls.Add(tsp);
+		return ctrls;
 	}
 
 	/// <summary>
@@ -67,8 +66,7 @@ public class BWTransparentRaftingContainer: ToolStripContainer {
 	}
 
 	public ToolStripPanel TopToolStripPanel {
-		get { ToolStripPanel result = GlassMode ? Controls[3] as ToolStripPanel : base.TopToolStripPanel;
-			return result; }
+		get { return GlassMode ? Controls[3] as ToolStripPanel : base.TopToolStripPanel; }
 	}
 
 	public bool TopToolStripPanelVisible {

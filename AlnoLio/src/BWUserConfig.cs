@@ -33,7 +33,7 @@ namespace AlnoLio
       if (this._doc.DocumentElement != null)
         return;
       XmlElement element = this._doc.CreateElement("bw", "config", "http://www.configschema.example/2001/ehtml");
-      this._doc.AppendChild((XmlNode) element);
+      this._doc.AppendChild(element);
     }
 
     public abstract bool load();
@@ -63,7 +63,7 @@ namespace AlnoLio
         {
           TypeConverter converter = TypeDescriptor.GetConverter(typeof (T));
           if (converter.CanConvertFrom(typeof (string)))
-            return (T) converter.ConvertFrom((object) input);
+            return (T) converter.ConvertFrom(input);
         }
         catch (Exception)
         {
@@ -95,16 +95,16 @@ namespace AlnoLio
       }
       else
       {
-        xmlNode = (XmlNode) this._doc.DocumentElement;
+        xmlNode = this._doc.DocumentElement;
         foreach (string localName in path)
         {
-          XmlNode parentNode = xmlNode.SelectSingleNode("bw:" + localName, XMLUtils.BWNSManager);
-          if (parentNode == null)
+          XmlNode childNode = xmlNode.SelectSingleNode("bw:" + localName, XMLUtils.BWNSManager);
+          if (childNode == null)
           {
-            parentNode = (XmlNode) this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");
-            xmlNode.AppendChild(parentNode);
+            childNode = this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");
+            xmlNode.AppendChild(childNode);
           }
-          xmlNode = parentNode;
+          xmlNode = childNode;
         }
         xmlNode.InnerText = str;
       }

@@ -331,16 +331,16 @@ namespace AlnoLio
                 return null;
             stateIdx = Int32.Parse(header[0]);
             label = header[1];
-            BWCmdUnit node = new BWCmdUnit();
-            node._tCreate = new DateTime(Int64.Parse(header[2]));
-            node._tBeginCall = new DateTime(Int64.Parse(header[3]));
-            node._ratio = Int32.Parse(header[4]);
-            node.TSrv = Int64.Parse(header[5]);
-            node.TNet = Int64.Parse(header[6]);
-            node.TCli = Int64.Parse(header[7]);
+            BWCmdUnit unit = new BWCmdUnit();
+            unit._tCreate = new DateTime(Int64.Parse(header[2]));
+            unit._tBeginCall = new DateTime(Int64.Parse(header[3]));
+            unit._ratio = Int32.Parse(header[4]);
+            unit.TSrv = Int64.Parse(header[5]);
+            unit.TNet = Int64.Parse(header[6]);
+            unit.TCli = Int64.Parse(header[7]);
             // Total is rebuilt as a sum rather than read from the header.
-            node.TTot = node.TSrv + node.TNet + node.TCli;
-            node._cmd = BWCmdEntry.createCmd(node, BWMethod.parse(header[8])); // cmd from funcexpr
+            unit.TTot = unit.TSrv + unit.TNet + unit.TCli;
+            unit._cmd = BWCmdEntry.createCmd(unit, BWMethod.parse(header[8])); // cmd from funcexpr
             int msglen = Int32.Parse(header[9]);
             int rlen = Int32.Parse(header[10]);
             // mp len is optional
@@ -367,28 +367,27 @@ namespace AlnoLio
                 char[] buf = new char[mplen];
                 for (int c = 0; c < mplen; c++)
                     buf[c] = (char)r.Read();
-                node._mthProfiles = new List<BWMethodProfile>();
+                unit._mthProfiles = new List<BWMethodProfile>();
                 // Profiles are separated by '#', and the trailing separator leaves an empty token
                 // that is dropped.
                 String[] mpptokens = new String(buf).Split(new Char[] { '#' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (String mppe in mpptokens)
                 {
-                    node._mthProfiles.Add(BWMethodProfile.deserializeBIntern(mppe));
+                    unit._mthProfiles.Add(BWMethodProfile.deserializeBIntern(mppe));
                 }
             }
-            return node;
+            return unit;
         }
         #endregion
 
         public override string ToString()
         {
-            String res = String.Format("CmdCycle[{0}] total: {1}ms client: {2}ms net: {3}ms server: {4}ms",
+            return String.Format("CmdCycle[{0}] total: {1}ms client: {2}ms net: {3}ms server: {4}ms",
                 _cmd != null ? _cmd.toFuncExpr() : "Dummy",
                 (int)_sTot.TotalMilliseconds,
                 (int)(_sCli.TotalMilliseconds + _sParse.TotalMilliseconds),
                 (int)_sNet.TotalMilliseconds,
                 (int)_sSrv.TotalMilliseconds);
-            return res;
         }
     }//eoc
 
@@ -408,7 +407,7 @@ namespace AlnoLio
     /// </summary>
     public class BWDummyChannel : IBWChannel
     {
-        #region interface_IB4Channel Members
+        #region interface_IBWChannel Members
         public void setCallbacks(BWChannelResponsiveCallback crb, BWChannelDataSetReadyCallback cb, BWChannelClosedCallback ccc)
         {
         }

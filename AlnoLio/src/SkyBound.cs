@@ -77,7 +77,6 @@ public class SkyBound: IfcTooltip {
 	}
 
 	public static void showTip(object sender, EventArgs args) {
-		object tt = sender;
 	}
 
 	public bool supportsTarget(object cc) { return cc != null; }

@@ -176,7 +176,7 @@ namespace AlnoLio
                 return sb.ToString();
             else
             {
-                string htmlErrorCode = null;
+                string cookies = null;
                 int errorCode = Marshal.GetLastWin32Error();
                 if (errorCode == ERROR_INSUFFICIENT_BUFFER)
                 {
@@ -186,10 +186,10 @@ namespace AlnoLio
                     sb.Length = capacity;
 
                     if (InternetGetCookieEx(uri, null, sb, ref capacity, flags, IntPtr.Zero))
-                        htmlErrorCode = sb.ToString();
+                        cookies = sb.ToString();
                 }
 
-                return htmlErrorCode;
+                return cookies;
             }
         }
 
@@ -206,9 +206,7 @@ namespace AlnoLio
             // example "a=1;b=2" becomes "a=1; b=2".
             string[] cookies = sb.ToString().Split(new char[] { ',', ';' });
             cookies = System.Array.ConvertAll<string, string>(cookies, cookie => cookie.Trim());
-            string cookieString = string.Join("; ", cookies);
-
-            return cookieString;
+            return string.Join("; ", cookies);
         }
 
         public static Dictionary<string, string> getCookieMap(string url)
@@ -357,7 +355,7 @@ namespace AlnoLio
             WebBrowser wb = new WebBrowser();
             // DocumentCompleted can fire more than once, for example once per frame, so the
             // callback may receive cookies several times.
-            wb.DocumentCompleted += (s1, e1) =>
+            wb.DocumentCompleted += (sender, e) =>
             {
                 string cookies = getCookiesEx(uri);
                 ci(cookies);
@@ -446,8 +444,8 @@ namespace AlnoLio
             cookie = cookie + ';' + cookieParts[1] + ';' + cookieParts[3];
 
             var wininetSuccess = setCookiesEx(uri , cookie);
-            var ci = getCookiesEx(uri);
-            Console.WriteLine(String.IsNullOrEmpty(ci) ? "Session cookie not set." : "Session cookie set.");
+            var cookies = getCookiesEx(uri);
+            Console.WriteLine(String.IsNullOrEmpty(cookies) ? "Session cookie not set." : "Session cookie set.");
 
             // The method returns true only when WinInet reports Accept. The cookie read-back above
             // is only written to the console.
@@ -483,7 +481,7 @@ namespace AlnoLio
             allowDomainCookies(uri);
 
             WebBrowser wb = new WebBrowser();
-            wb.DocumentCompleted += (s1, e1) =>
+            wb.DocumentCompleted += (sender, e) =>
             {
                 string cookies = getCookiesEx(uri);
                 ci(cookies);
@@ -523,8 +521,7 @@ namespace AlnoLio
         public static IntPtr open()
         {
             // The proxy access type is used with a null proxy name.
-            IntPtr handle = __InternetOpen("MyDummyAgent", INTERNET_OPEN_TYPE_PROXY, null, null, 0);
-            return handle;
+            return __InternetOpen("MyDummyAgent", INTERNET_OPEN_TYPE_PROXY, null, null, 0);
         }
 
         /// <summary>
@@ -534,8 +531,7 @@ namespace AlnoLio
         /// <returns></returns>
         public static bool close(IntPtr inetHandle)
         {
-            bool success = __InternetCloseHandle(inetHandle);
-            return success;
+            return __InternetCloseHandle(inetHandle);
         }
 
         public static bool CheckInternetConnection()
@@ -561,10 +557,9 @@ namespace AlnoLio
         {
             try
             {
-                string whereIwant = @"Software\Microsoft\Internet Explorer";
-                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(whereIwant);
-                string version = rk.GetValue("Version").ToString();
-                return version;
+                string keyPath = @"Software\Microsoft\Internet Explorer";
+                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
+                return rk.GetValue("Version").ToString();
             }
             catch (Exception)
             {
@@ -608,9 +603,7 @@ namespace AlnoLio
             if (WinInet.SendARP((int)addr.Address, 0, mac, ref len) != 0)
                 return string.Empty;
             // The result has the form "AA-BB-CC-DD-EE-FF".
-            string result = BitConverter.ToString(mac, 0, len);
-
-            return result;
+            return BitConverter.ToString(mac, 0, len);
         }
          
         public static System.Collections.ArrayList FindUrlCacheEntries(string urlPattern) 
