@@ -23,7 +23,7 @@ namespace AlnoLio
 				Keys k;
 				try
 				{
-					k = (Keys) Enum.Parse(typeof(Keys), (string) s_arr[i], true);
+					k = (Keys) Enum.Parse(typeof(Keys), s_arr[i], true);
                     // Only parts before the last are modifiers, so "C-S" maps to Control plus the
                     // letter S, while a lone "C" stays the letter C.
                     if (i < s_arr.Length - 1)
@@ -54,7 +54,7 @@ namespace AlnoLio
         /// Here the first part is read one character per modifier, so "CA+X" gives Control, Alt and
         /// X. The last part has no catch, and an unknown key name throws ArgumentException.
         /// </summary>
-        public static Keys parseAccel_1(string accel)
+        public static Keys parseCompactAccel(string accel)
         {
             Keys kr = Keys.None;
             if (string.IsNullOrEmpty(accel))

@@ -71,11 +71,10 @@ namespace AlnoLio
 
             foreach (string ext in EXTS)
 			{
-                foreach (string item_pt in ext.Split(new char[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string item in ext.Split(new char[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var _item = item_pt;
-                    string tmpPath = Path.IsPathRooted(_item) ? _item
-                       : string.Format("{0}\\{1}", BASE_PATH, _item).Replace('\\', Path.DirectorySeparatorChar);
+                    string tmpPath = Path.IsPathRooted(item) ? item
+                       : string.Format("{0}\\{1}", BASE_PATH, item).Replace('\\', Path.DirectorySeparatorChar);
                     if (Directory.Exists(tmpPath))
                     {
                         addPath(tmpPath);
@@ -110,9 +109,7 @@ namespace AlnoLio
 
                 if (File.Exists(tmpPath))
 				{
-					Assembly asm = Assembly.LoadFrom(tmpPath);
-
-                    return asm;
+                    return Assembly.LoadFrom(tmpPath);
 				}
 			}
 

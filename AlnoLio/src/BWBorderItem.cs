@@ -11,12 +11,12 @@ namespace AlnoLio
             // The spec is parsed both as a 3D paint style and as a control BorderStyle. Adjust
             // marks that no 3D style matched.
             _style = BWSysUtils.parseEnum(spec, Border3DStyle.Adjust);
-            _style0 = BWSysUtils.parseEnum(spec, BorderStyle.FixedSingle);
+            _borderStyle = BWSysUtils.parseEnum(spec, BorderStyle.FixedSingle);
         }
 
         public bool applyTo(BWElement e)
         {
-            if (BWSysUtils.setProperty("BorderStyle", _style0.ToString(), e._ctrl))
+            if (BWSysUtils.setProperty("BorderStyle", _borderStyle.ToString(), e._ctrl))
             {
                 return true;
             }
@@ -40,6 +40,6 @@ namespace AlnoLio
     	
 		private string _spec;
         private Border3DStyle _style = Border3DStyle.Adjust;
-        private BorderStyle _style0 = BorderStyle.FixedSingle;
+        private BorderStyle _borderStyle = BorderStyle.FixedSingle;
 	}
 }

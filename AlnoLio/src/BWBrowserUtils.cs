@@ -83,7 +83,7 @@ namespace AlnoLio
 		/// <summary>
 		/// Deletes every cache group and then every cache entry through the WinINet enumeration.
 		/// </summary>
-		public static void clearCache_1()
+		public static void clearUrlCache()
 		{
 			long groupId = 0;
 			int cacheEntryInfoBuffSizeInitial = 0;

@@ -171,7 +171,7 @@ namespace AlnoLio
         if (n != null)
         {
           k = BWAccel.parseAccel(n.InnerText.Trim());
-          return (uint)k != 0;
+          return k != Keys.None;
         }
       }
       catch (Exception) { }

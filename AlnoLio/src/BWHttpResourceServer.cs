@@ -157,7 +157,7 @@ namespace AlnoLio
 
           }
           Encoding enc = BWSession.Enc;
-          buffer = enc.GetBytes((string)resObj);
+          buffer = enc.GetBytes(strRes);
           hContext.Response.ContentType = "text/plain";
           // The charset name goes in content-encoding; the client reads it to choose its decoder.
           hContext.Response.Headers["content-encoding"] = enc.HeaderName;

@@ -141,8 +141,7 @@ namespace AlnoLio
     {
       // Delays are 4-byte ints per frame in hundredths of a second. A value of 5 at _speed 100
       // gives 5*10*100/100 = 50 ms.
-      int timeout = BitConverter.ToInt32(_propDelay.Value, frame * 4) * 10 * 100 / _speed;
-      return timeout;
+      return BitConverter.ToInt32(_propDelay.Value, frame * 4) * 10 * 100 / _speed;
     }
     public void start(UpdateFrameDelegate h)
     {

@@ -461,8 +461,8 @@ namespace AlnoLio
             XmlNode nLnk = XMLUtils.selectNode(cmd, "link");
             if (nLnk != null)
             {
-                string accel = XMLUtils.getNodeValue(nLnk, null);
-                if (accel != null)
+                string linkData = XMLUtils.getNodeValue(nLnk, null);
+                if (linkData != null)
                 {
 
                     BWLabelCtrl lx = getCtrl();
@@ -477,7 +477,7 @@ namespace AlnoLio
                         lx.clearLinks();
 
                     LinkBehavior lb = BWSysUtils.parseEnum(XMLUtils.getAttrVal(nLnk, "behavior", null), LinkBehavior.HoverUnderline);
-                    LinkLabel.Link ll = new LinkLabel.Link(start, end - start, accel);
+                    LinkLabel.Link ll = new LinkLabel.Link(start, end - start, linkData);
                     lx.Links.Add(ll);
                     lx.TabStop = _tabindex > -1;
                     lx.LinkBehavior = lb;

@@ -117,7 +117,7 @@ namespace AlnoLio {
 					// Only -771 closes the channel and ends the polling; other fault codes are logged
 					// and polling continues with _resStat unchanged.
 					switch (ex.FaultCode) {
-						case -771:          //Communication Lost Shuting down client application
+						case BWController.COMM_LOST:          //Communication Lost Shuting down client application
 							notifyClosed(ex.FaultCode);
 							return;
 					}

@@ -518,7 +518,7 @@ namespace AlnoLio
 			}
 		}
 
-		public void addPortlets_1(params BWPortlet[] pa)
+		public void addPortletsAtRuntime(params BWPortlet[] pa)
 		{
 			foreach (BWPortlet p in pa)
 				addPortlet(p, true);

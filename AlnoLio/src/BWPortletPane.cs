@@ -167,7 +167,7 @@ namespace AlnoLio
         /// </summary>
         public static void c_Layout(object sender, LayoutEventArgs e)
         {
-            int NoRes, ph;
+            int flexHeight, ph;
 
             Control cc = sender as Control;
             if (cc.Width < 1)
@@ -183,7 +183,7 @@ namespace AlnoLio
                 return;
 
             BWPortletDeco deco = portal.portletDeco;
-            int NoPsne = getRemainingHeight(cc, out NoRes, deco);
+            int flexCount = getRemainingHeight(cc, out flexHeight, deco);
 
 
             int pd = deco.DEF_PORTLET_SPACE;
@@ -210,8 +210,8 @@ namespace AlnoLio
 
                 // Portlets that take up remaining space divide the leftover height evenly, but
                 // each keeps at least its minimum height; minimized or maximized ones keep theirs.
-                if(NoPsne>0 && p.VState == BWPortlet.ViewState.normal && p.bSz.hasRemainingHeight())
-                    ph = Math.Max(PsMinHeight,NoRes/NoPsne)  ; 
+                if(flexCount>0 && p.VState == BWPortlet.ViewState.normal && p.bSz.hasRemainingHeight())
+                    ph = Math.Max(PsMinHeight,flexHeight/flexCount)  ; 
                 else
                      ph = p.getPreferredHeight(Res+PsMinHeight,MaxHeight,deco);
 

@@ -17,8 +17,7 @@ namespace AlnoLio
             {
                 // Resolved on every access, so a change of the current session takes effect
                 // immediately.
-                BWSession target = _controller.CurrentSession;
-                return target;
+                return _controller.CurrentSession;
             }
         }
 

@@ -41,20 +41,20 @@ namespace AlnoLio
     /// </summary>
     public void cmd_applyExtState(XmlNode cmd, XmlNodeList cmdParams)
     {
-      XmlNode n = XMLUtils.findNode(cmdParams, "scrollposx");
-      XmlNode n1 = XMLUtils.findNode(cmdParams, "scrollposy");
+      XmlNode nx = XMLUtils.findNode(cmdParams, "scrollposx");
+      XmlNode ny = XMLUtils.findNode(cmdParams, "scrollposy");
 
-      if (n != null)
+      if (nx != null)
       {
-        string sx = n.InnerText.Trim();
+        string sx = nx.InnerText.Trim();
         if (!string.IsNullOrEmpty(sx))
           ScrollPosX = int.Parse(sx);
       }
-      if (n1 != null)
+      if (ny != null)
       {
-        string sx = n1.InnerText.Trim();
-        if (!string.IsNullOrEmpty(sx))
-          ScrollPosY = int.Parse(sx);
+        string sy = ny.InnerText.Trim();
+        if (!string.IsNullOrEmpty(sy))
+          ScrollPosY = int.Parse(sy);
       }
     }
 

@@ -190,11 +190,11 @@ namespace AlnoLio {
 			else if (destinationType == typeof(Font)) {
 				string[] sa = value.ToString().Split(new char[] {',',';'});
 				if (sa.Length > 1) {
-					string npm = sa[0];
+					string family = sa[0];
 					// Parsing throws on a bad size or style; getValue then returns its default.
 					float sz =  float.Parse(sa[1], NumberFormatInfo.InvariantInfo);
 					FontStyle st = sa.Length > 2 ? (FontStyle) Enum.Parse(typeof(FontStyle), sa[2].Replace(" ",", "), true) : FontStyle.Regular;
-					return BWFontFactory.create(npm,sz,st);
+					return BWFontFactory.create(family,sz,st);
 				}
 				else {
 					// A single token is tried first as a system font name, then by the base

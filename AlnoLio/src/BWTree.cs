@@ -460,19 +460,19 @@ namespace AlnoLio
                 }
                 if (nParams[2] != null)
                 {
-                    TreeNode nbd = null;
+                    TreeNode nBefore = null;
                     // beforeNodeId is searched only under the chosen parent. If it is not found,
                     // nothing is inserted at all.
-                    if (findNamedNode(null, tnc, nParams[2].InnerText, ref nbd))
+                    if (findNamedNode(null, tnc, nParams[2].InnerText, ref nBefore))
                     {
-                        // pgnd is increased after each insert to keep the original order; e.g.
+                        // insertPos is increased after each insert to keep the original order; e.g.
                         // with before-node at 3 and items A,B, A goes to 3, B to 4 and the old
                         // node moves to 5.
-                        int pgnd = nbd.Index;
+                        int insertPos = nBefore.Index;
                         // Each Insert detaches tn from n.Nodes while that collection is being
                         // enumerated.
                         foreach (TreeNode tn in n.Nodes)
-                            tnc.Insert(pgnd++, tn);
+                            tnc.Insert(insertPos++, tn);
                     }
                 }
                 else
@@ -494,11 +494,11 @@ namespace AlnoLio
                 // appended at the root.
                 foreach (TreeNode nn in nCont.Nodes)
                 {
-                    TreeNode nn2;
+                    TreeNode nOld;
                     // Enumerating nCont.Nodes while tnc.Add moves nodes out of it follows the same
                     // pattern as updateContent.
-                    if (includesNode(tnc, nn, true, out nn2))
-                        replaceNode(nn2, nn);
+                    if (includesNode(tnc, nn, true, out nOld))
+                        replaceNode(nOld, nn);
                     else
                         tnc.Add(nn);
                 }
@@ -555,13 +555,13 @@ namespace AlnoLio
         private int adjustItemHeight(TreeNode root)
         {
             TreeView v = this.getCtrl();
-            int max = v.Font.Height;
+            int fontHeight = v.Font.Height;
             int tmax = 0;
             if(root.Nodes != null)
             {
                 foreach (TreeNode nn in root.Nodes)
                 {
-                    tmax = Math.Max(tmax, nn.NodeFont != null ? nn.NodeFont.Height : max);
+                    tmax = Math.Max(tmax, nn.NodeFont != null ? nn.NodeFont.Height : fontHeight);
                     // A StateImageIndex or ImageIndex above -1 is read from the matching image
                     // list, so that list must exist and contain the index.
                     tmax = Math.Max(tmax, nn.StateImageIndex > -1 ? v.StateImageList.Images[nn.StateImageIndex].Height : tmax);
@@ -643,10 +643,10 @@ namespace AlnoLio
             {
                 foreach (XmlNode nItem in XMLUtils.selectNodes(nItems, "id"))
                 {
-                    TreeNode col = null;
-                    if (findNamedNode(null, v.Nodes, nItem.InnerText.Trim(), ref col))
+                    TreeNode match = null;
+                    if (findNamedNode(null, v.Nodes, nItem.InnerText.Trim(), ref match))
                     {
-                        deepCollect(nItem, col, lst);
+                        deepCollect(nItem, match, lst);
                     }
                 }
 
@@ -655,8 +655,8 @@ namespace AlnoLio
                     // idx addresses top-level nodes only. Text that is not a number, or an index
                     // out of range, throws.
                     int idx = Int32.Parse(nItem.InnerText.Trim());
-                    TreeNode col = v.Nodes[idx];
-                    deepCollect(nItem, col, lst);
+                    TreeNode match = v.Nodes[idx];
+                    deepCollect(nItem, match, lst);
                 }
 
 

@@ -69,7 +69,7 @@ namespace AlnoLio
             // Closed is signalled after the stop request and before the client is disposed.
             // Calling cancel before connect throws, because _client is still null.
             _client.StopOrFail(WebSocketCloseStatus.NormalClosure, "Close request");
-            notifyClosed(0);
+            notifyClosed(CommTerminationType.Ok);
             _client.Dispose();       
         }
 

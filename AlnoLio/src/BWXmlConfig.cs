@@ -84,61 +84,37 @@ namespace AlnoLio
     private static void overrideDefaults()
     {
       BWXmlConfig bwXmlConfig = new BWXmlConfig("BWConfig");
-      string str1 = bwXmlConfig.getValue("", "custom", "resourcepath");
-      string str2 = bwXmlConfig.getValue("", "initial", "path");
-      if (!string.IsNullOrEmpty(str1))
+      string resourcePath = bwXmlConfig.getValue("", "custom", "resourcepath");
+      string initialPath = bwXmlConfig.getValue("", "initial", "path");
+      if (!string.IsNullOrEmpty(resourcePath))
       {
         // A relative resourcepath is taken against the current directory; an absolute one replaces
         // it, as Path.Combine does.
-        string str3 = Path.Combine(Directory.GetCurrentDirectory(), str1);
-        string[] cfgLoadChain = BWXmlConfig.CFG_LOAD_CHAIN;
-        int index1 = 0;
-        string str4 = str3;
-        char directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str5 = directorySeparatorChar.ToString();
-        string str6 = str4 + str5;
-        cfgLoadChain[index1] = str6;
-        string[] cfgSaveChain = BWXmlConfig.CFG_SAVE_CHAIN;
-        int index2 = 0;
-        string str7 = str3;
-        directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str8 = directorySeparatorChar.ToString();
-        string str9 = str7 + str8;
-        cfgSaveChain[index2] = str9;
+        string resourceDir = Path.Combine(Directory.GetCurrentDirectory(), resourcePath);
+        BWXmlConfig.CFG_LOAD_CHAIN[0] = resourceDir + Path.DirectorySeparatorChar;
+        BWXmlConfig.CFG_SAVE_CHAIN[0] = resourceDir + Path.DirectorySeparatorChar;
         // The chains are already redirected even when the folder is missing; only the assembly
         // probing path is skipped.
-        if (!Directory.Exists(str3))
+        if (!Directory.Exists(resourceDir))
           return;
-        AppDomain.CurrentDomain.AppendPrivatePath(str3);
+        AppDomain.CurrentDomain.AppendPrivatePath(resourceDir);
       }
-      else if (!string.IsNullOrEmpty(str2))
+      else if (!string.IsNullOrEmpty(initialPath))
       {
         // The @USER, @CUSTOM, @BIN and @CURRENT tokens are matched ignoring case; any other value
         // is taken as a literal path with '/' turned into the platform separator.
-        if (BWSysUtils.equalsIgnoreCase(str2, "@USER"))
-          str2 = BWConst.USER_DATA_PATH;
-        else if (BWSysUtils.equalsIgnoreCase(str2, "@CUSTOM"))
-          str2 = BWXmlConfig.BW_CUSTOM_PATH;
-        else if (BWSysUtils.equalsIgnoreCase(str2, "@BIN"))
-          str2 = BWXmlConfig.BW_BIN_PATH;
-        else if (BWSysUtils.equalsIgnoreCase(str2, "@CURRENT"))
-          str2 = Directory.GetCurrentDirectory();
+        if (BWSysUtils.equalsIgnoreCase(initialPath, "@USER"))
+          initialPath = BWConst.USER_DATA_PATH;
+        else if (BWSysUtils.equalsIgnoreCase(initialPath, "@CUSTOM"))
+          initialPath = BWXmlConfig.BW_CUSTOM_PATH;
+        else if (BWSysUtils.equalsIgnoreCase(initialPath, "@BIN"))
+          initialPath = BWXmlConfig.BW_BIN_PATH;
+        else if (BWSysUtils.equalsIgnoreCase(initialPath, "@CURRENT"))
+          initialPath = Directory.GetCurrentDirectory();
         else
-          str2 = str2.Replace('/', Path.DirectorySeparatorChar);
-        string[] cfgLoadChain = BWXmlConfig.CFG_LOAD_CHAIN;
-        int index1 = 0;
-        string str3 = str2;
-        char directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str4 = directorySeparatorChar.ToString();
-        string str5 = str3 + str4;
-        cfgLoadChain[index1] = str5;
-        string[] cfgSaveChain = BWXmlConfig.CFG_SAVE_CHAIN;
-        int index2 = 0;
-        string str6 = str2;
-        directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str7 = directorySeparatorChar.ToString();
-        string str8 = str6 + str7;
-        cfgSaveChain[index2] = str8;
+          initialPath = initialPath.Replace('/', Path.DirectorySeparatorChar);
+        BWXmlConfig.CFG_LOAD_CHAIN[0] = initialPath + Path.DirectorySeparatorChar;
+        BWXmlConfig.CFG_SAVE_CHAIN[0] = initialPath + Path.DirectorySeparatorChar;
       }
       else
       {
@@ -146,20 +122,8 @@ namespace AlnoLio
         if (Directory.Exists(BWXmlConfig.BW_BIN_PATH))
           return;
         string callingPath = BWRuntime.CallingPath;
-        string[] cfgLoadChain = BWXmlConfig.CFG_LOAD_CHAIN;
-        int index1 = 0;
-        string str8 = callingPath;
-        char directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str3 = directorySeparatorChar.ToString();
-        string str4 = str8 + str3;
-        cfgLoadChain[index1] = str4;
-        string[] cfgSaveChain = BWXmlConfig.CFG_SAVE_CHAIN;
-        int index2 = 0;
-        string str5 = callingPath;
-        directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str6 = directorySeparatorChar.ToString();
-        string str7 = str5 + str6;
-        cfgSaveChain[index2] = str7;
+        BWXmlConfig.CFG_LOAD_CHAIN[0] = callingPath + Path.DirectorySeparatorChar;
+        BWXmlConfig.CFG_SAVE_CHAIN[0] = callingPath + Path.DirectorySeparatorChar;
       }
     }
 
@@ -170,30 +134,20 @@ namespace AlnoLio
     /// </summary>
     public static void overrideDefaultPaths(params string[] dirs)
     {
-      string[] strArray1 = new string[dirs.Length];
+      string[] loadChain = new string[dirs.Length];
       for (int index = 0; index < dirs.Length; ++index)
       {
-        string[] strArray2 = strArray1;
-        int index1 = index;
-        string dir = dirs[index];
-        char directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str = directorySeparatorChar.ToString();
-        strArray2[index1] = dir + str;
+        loadChain[index] = dirs[index] + Path.DirectorySeparatorChar;
       }
-      string[] strArray3 = new string[dirs.Length];
+      string[] saveChain = new string[dirs.Length];
       // Fills the save chain from the end of dirs, so the last directory searched when loading
       // comes first when saving.
       for (int index = dirs.Length - 1; index > -1; --index)
       {
-        string[] strArray2 = strArray3;
-        int index1 = dirs.Length - 1 - index;
-        string dir = dirs[index];
-        char directorySeparatorChar = Path.DirectorySeparatorChar;
-        string str = directorySeparatorChar.ToString();
-        strArray2[index1] = dir + str;
+        saveChain[dirs.Length - 1 - index] = dirs[index] + Path.DirectorySeparatorChar;
       }
-      BWXmlConfig.CFG_LOAD_CHAIN = strArray1;
-      BWXmlConfig.CFG_SAVE_CHAIN = strArray3;
+      BWXmlConfig.CFG_LOAD_CHAIN = loadChain;
+      BWXmlConfig.CFG_SAVE_CHAIN = saveChain;
     }
 
     public XmlElement DocElement
@@ -204,7 +158,7 @@ namespace AlnoLio
       }
     }
 
-    public BWXmlConfig(string name) : this((Type) null, name, false, (XmlConfigInitDelegate) null)
+    public BWXmlConfig(string name) : this((Type) null, name, false, null)
     {
     }
 
@@ -221,7 +175,7 @@ namespace AlnoLio
     private BWXmlConfig(string fName, string rName, bool crypt, XmlConfigInitDelegate d)
     {
       this._crypt = crypt;
-      this._fType = (Type) null;
+      this._fType = null;
       this._fName = fName;
       this._cfgInitDelegate = d;
       this._resName = rName;
@@ -286,7 +240,7 @@ namespace AlnoLio
     {
       // Key example: ns "Sales", section "Grid" gives "Sales_Grid", and the resource name
       // "SalesRes.Config_Grid".
-      string key = string.Format("{0}_{1}", (object) ns, (object) section);
+      string key = string.Format("{0}_{1}", ns, section);
       if (key != null && BWXmlConfig.AllConfigs.ContainsKey(key))
       {
         BWXmlConfig cfg = BWXmlConfig.AllConfigs[key];
@@ -294,7 +248,7 @@ namespace AlnoLio
           d(cfg);
         return cfg;
       }
-      string resName = string.Format("{0}Res.Config_{1}", (object) ns, (object) section);
+      string resName = string.Format("{0}Res.Config_{1}", ns, section);
       return new BWXmlConfig(key, resName, crypt, d);
     }
 
@@ -304,20 +258,20 @@ namespace AlnoLio
     /// </summary>
     public static void update(XmlElement docElement)
     {
-      string attrVal = XMLUtils.getAttrVal(docElement, "name", (string) null);
+      string attrVal = XMLUtils.getAttrVal(docElement, "name", null);
       if (attrVal == null)
         return;
       if (BWXmlConfig.AllConfigs.ContainsKey(attrVal))
       {
-        BWXmlConfig allConfig = BWXmlConfig.AllConfigs[attrVal];
-        allConfig._doc = docElement.OwnerDocument;
-        allConfig._docElem = docElement;
+        BWXmlConfig cfg = BWXmlConfig.AllConfigs[attrVal];
+        cfg._doc = docElement.OwnerDocument;
+        cfg._docElem = docElement;
         // Target variables are resolved before the init delegate runs, so the delegate sees
         // resolved values.
-        allConfig.applyClientTarget();
-        if (allConfig._cfgInitDelegate == null)
+        cfg.applyClientTarget();
+        if (cfg._cfgInitDelegate == null)
           return;
-        allConfig._cfgInitDelegate(allConfig);
+        cfg._cfgInitDelegate(cfg);
       }
       else
       {
@@ -349,12 +303,12 @@ namespace AlnoLio
       {
         if (this.loadFrom(this._fName) == null)
         {
-          string str = (string) null;
+          string xml = null;
           // With a type, the resource is looked up relative to that type; otherwise the resource
           // name is used, falling back to the file name.
-          str = this._fType == (Type) null ? (this._resName == null ? BWResourceManager.getResource<string>(this._fName) : BWResourceManager.getResource<string>(this._resName)) : BWResourceManager.getResource<string>(this._fType, this._fName);
-          if (str != null)
-            this._doc.LoadXml(str);
+          xml = this._fType == null ? (this._resName == null ? BWResourceManager.getResource<string>(this._fName) : BWResourceManager.getResource<string>(this._resName)) : BWResourceManager.getResource<string>(this._fType, this._fName);
+          if (xml != null)
+            this._doc.LoadXml(xml);
         }
         this._docElem = this._doc.DocumentElement;
         // A placeholder root keeps DocElement non-null, so lookups return their defaults instead
@@ -417,12 +371,12 @@ namespace AlnoLio
       this._fName = name;
       foreach (string path in BWXmlConfig.CFG_LOAD_CHAIN)
       {
-        string str = path + name + ".config";
-        if (this.configFileExists(str))
+        string cfgPath = path + name + ".config";
+        if (this.configFileExists(cfgPath))
         {
-          FileStream stream = File.OpenRead(str);
-          XmlDocument doc = XMLUtils.loadFrom(this._doc, (Stream) stream);
-          this.initWatchdog(doc, str);
+          FileStream stream = File.OpenRead(cfgPath);
+          XmlDocument doc = XMLUtils.loadFrom(this._doc, stream);
+          this.initWatchdog(doc, cfgPath);
           return doc;
         }
         string pathName = path + name + ".bca";
@@ -432,7 +386,7 @@ namespace AlnoLio
             return this.unarchive(PWD_ARC, arcStream);
         }
       }
-      return (XmlDocument) null;
+      return null;
     }
 
     /// <summary>
@@ -444,8 +398,8 @@ namespace AlnoLio
       string str;
       try
       {
-        XmlNode selectSingleNode = dd.SelectSingleNode("bw:config/bw:targets/bw:target[@name='" + target + "']/bw:var[@name='" + var + "']", XMLUtils.BWNSManager);
-        str = selectSingleNode.Attributes["value"].Value;
+        XmlNode varNode = dd.SelectSingleNode("bw:config/bw:targets/bw:target[@name='" + target + "']/bw:var[@name='" + var + "']", XMLUtils.BWNSManager);
+        str = varNode.Attributes["value"].Value;
       }
       catch (Exception)
       {
@@ -461,10 +415,10 @@ namespace AlnoLio
     /// </summary>
     public void applyClientTarget()
     {
-      string environmentVariable = Environment.GetEnvironmentVariable("ClientTarget");
-      if (string.IsNullOrEmpty(environmentVariable))
+      string clientTarget = Environment.GetEnvironmentVariable("ClientTarget");
+      if (string.IsNullOrEmpty(clientTarget))
         return;
-      this.resolveTargetVars(this._doc, environmentVariable, (XmlNode) this._docElem);
+      this.resolveTargetVars(this._doc, clientTarget, this._docElem);
     }
 
     /// <summary>
@@ -477,7 +431,7 @@ namespace AlnoLio
       {
         string input = attribute.Value;
         if (!string.IsNullOrEmpty(input) && input.IndexOf("$") > -1)
-          attribute.Value = BWXmlConfig._vre.Replace(input, (MatchEvaluator) (m => this.getTargetVar(dd, target, m.Groups["vn"].Value)));
+          attribute.Value = BWXmlConfig._vre.Replace(input, m => this.getTargetVar(dd, target, m.Groups["vn"].Value));
       }
       foreach (XmlNode childNode in root.ChildNodes)
       {
@@ -485,7 +439,7 @@ namespace AlnoLio
         {
           string input = ((XmlText) childNode).Value;
           if (!string.IsNullOrEmpty(input) && input.IndexOf("$") > -1)
-            childNode.Value = BWXmlConfig._vre.Replace(input, (MatchEvaluator) (m => this.getTargetVar(dd, target, m.Groups["vn"].Value)));
+            childNode.Value = BWXmlConfig._vre.Replace(input, m => this.getTargetVar(dd, target, m.Groups["vn"].Value));
         }
         else if (childNode is XmlElement)
           this.resolveTargetVars(dd, target, childNode);
@@ -503,36 +457,36 @@ namespace AlnoLio
         return;
       if (this._timer == null)
       {
-        this._timer = new Timer((double) attrNum);
+        this._timer = new Timer(attrNum);
         this._timer.Start();
       }
       else
       {
         this._timer.Stop();
-        this._timer.Interval = (double) attrNum;
+        this._timer.Interval = attrNum;
         this._timer.Start();
       }
       this._lastWriteTime = File.GetLastWriteTime(pathName);
       // A new handler is added on every call, so repeated loads cause repeated reloads per tick.
       // The timestamp only advances after a successful reload, so a failed reload is retried on
       // the next tick.
-      this._timer.Elapsed += (ElapsedEventHandler) ((sender, e) =>
+      this._timer.Elapsed += (sender, e) =>
       {
         DateTime lastWriteTime = File.GetLastWriteTime(pathName);
         if (lastWriteTime.Equals(this._lastWriteTime))
           return;
         if (this.reload())
           this._lastWriteTime = lastWriteTime;
-      });
+      };
     }
 
     public bool isFile()
     {
       foreach (string path in BWXmlConfig.CFG_LOAD_CHAIN)
       {
-        foreach (string str in new string[2]{ path + this._fName + ".config", path + this._fName + ".bca" })
+        foreach (string pathName in new string[2]{ path + this._fName + ".config", path + this._fName + ".bca" })
         {
-          if (this.configFileExists(str))
+          if (this.configFileExists(pathName))
             return true;
         }
       }
@@ -543,10 +497,10 @@ namespace AlnoLio
     {
       foreach (string path in BWXmlConfig.CFG_LOAD_CHAIN)
       {
-        foreach (string str in new string[2]{ path + this._fName + ".config", path + this._fName + ".bca" })
+        foreach (string pathName in new string[2]{ path + this._fName + ".config", path + this._fName + ".bca" })
         {
-          if (this.configFileExists(str))
-            return Path.GetDirectoryName(str);
+          if (this.configFileExists(pathName))
+            return Path.GetDirectoryName(pathName);
         }
       }
       // When no file is found, the folder of the resource assembly is used, or the executing
@@ -561,20 +515,20 @@ namespace AlnoLio
 
     public XmlDocument unarchive(string password, FileStream s)
     {
-      ZipInputStream zipInputStream = new ZipInputStream((Stream) s);
+      ZipInputStream zipInputStream = new ZipInputStream(s);
       if (!string.IsNullOrEmpty(password))
         zipInputStream.Password = password;
-      string str = this._fName + ".config";
+      string entryName = this._fName + ".config";
       ZipEntry nextEntry;
       // Entries are matched by exact name, case-sensitive, against "<name>.config". Other entries
       // are skipped; if none match, null is returned.
       for (nextEntry = zipInputStream.GetNextEntry(); nextEntry != null; nextEntry = zipInputStream.GetNextEntry())
       {
-        if (nextEntry.Name.Equals(str))
-          return XMLUtils.loadFrom(this._doc, (Stream) zipInputStream);
+        if (nextEntry.Name.Equals(entryName))
+          return XMLUtils.loadFrom(this._doc, zipInputStream);
         zipInputStream.CloseEntry();
       }
-      return (XmlDocument) null;
+      return null;
     }
 
     /// <summary>
@@ -590,13 +544,13 @@ namespace AlnoLio
       }
       else
       {
-        XmlNode parentNode = (XmlNode) this.DocElement;
+        XmlNode parentNode = this.DocElement;
         foreach (string localName in path)
         {
           XmlNode xmlNode = parentNode.SelectSingleNode("bw:" + localName, XMLUtils.BWNSManager);
           if (xmlNode == null)
           {
-            xmlNode = (XmlNode) this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");
+            xmlNode = this._doc.CreateElement("bw", localName, "http://www.configschema.example/2001/ehtml");
             parentNode.AppendChild(xmlNode);
           }
           parentNode = xmlNode;
@@ -614,7 +568,7 @@ namespace AlnoLio
     {
       // Each {…} token is passed whole, braces included, to BWVars.resolveVar, with the token
       // itself as the fallback.
-      s = Regex.Replace(s, "\\{(.+?)\\}", (MatchEvaluator) (m => BWVars.resolveVar(m.Value, m.Value)));
+      s = Regex.Replace(s, "\\{(.+?)\\}", m => BWVars.resolveVar(m.Value, m.Value));
     }
 
     /// <summary>
@@ -662,7 +616,7 @@ namespace AlnoLio
         {
           TypeConverter converter = TypeDescriptor.GetConverter(typeof (T));
           if (converter.CanConvertFrom(typeof (string)))
-            return (T) converter.ConvertFrom((object) input);
+            return (T) converter.ConvertFrom(input);
         }
         catch (Exception)
         {
@@ -684,7 +638,7 @@ namespace AlnoLio
         {
           TypeConverter converter = TypeDescriptor.GetConverter(typeof (T));
           if (converter.CanConvertFrom(typeof (string)))
-            return (T) converter.ConvertFrom((object) input);
+            return (T) converter.ConvertFrom(input);
         }
         catch (Exception)
         {
@@ -717,12 +671,12 @@ namespace AlnoLio
 
     public string getPath(string def, params string[] path)
     {
-      string str = this.getValue(def, path);
+      string val = this.getValue(def, path);
       // The match ignores case, but the replacement is case-sensitive, so "${clibin}" passes the
       // check and stays unchanged.
-      if (str.IndexOf("${CLIBIN}", StringComparison.CurrentCultureIgnoreCase) > -1)
-        str = str.Replace("${CLIBIN}", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-      return str;
+      if (val.IndexOf("${CLIBIN}", StringComparison.CurrentCultureIgnoreCase) > -1)
+        val = val.Replace("${CLIBIN}", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+      return val;
     }
 
     public bool hasElement(params string[] path)
@@ -742,17 +696,17 @@ namespace AlnoLio
 
     public Font getValue(Font def, params string[] path)
     {
-      string str = this.getValue(string.Empty, path);
-      if (!string.IsNullOrEmpty(str))
-        return BWFontElement.Parse(str, def);
+      string val = this.getValue(string.Empty, path);
+      if (!string.IsNullOrEmpty(val))
+        return BWFontElement.Parse(val, def);
       return def;
     }
 
     public Color getColor(Color def, params string[] path)
     {
-      string str = this.getValue(string.Empty, path);
-      if (!string.IsNullOrEmpty(str))
-        return BWColorElement.Parse(str, def);
+      string val = this.getValue(string.Empty, path);
+      if (!string.IsNullOrEmpty(val))
+        return BWColorElement.Parse(val, def);
       return def;
     }
 
@@ -770,7 +724,7 @@ namespace AlnoLio
       // "././img/logo.png" becomes "<resource assembly>.logo.png"; everything up to the last '/'
       // is replaced.
       if (r.StartsWith(BWXmlConfig.CURRENT_RESOURCE))
-        return Regex.Replace(r, "^.*\\/", string.Format("{0}.", (object) this.getResourceAssembly()));
+        return Regex.Replace(r, "^.*\\/", string.Format("{0}.", this.getResourceAssembly()));
       return r;
     }
 
@@ -831,35 +785,35 @@ namespace AlnoLio
     /// </summary>
     public bool tryGetResource(XmlNode n, Type tt, ref object val)
     {
-      string attrVal = XMLUtils.getAttrVal(n, "src", (string) null);
-      if (!string.IsNullOrEmpty(attrVal) && File.Exists(attrVal))
+      string src = XMLUtils.getAttrVal(n, "src", null);
+      if (!string.IsNullOrEmpty(src) && File.Exists(src))
       {
         if (tt.IsAssignableFrom(typeof (Image)))
         {
-          val = (object) Image.FromFile(attrVal);
+          val = Image.FromFile(src);
           return true;
         }
         if (tt.IsAssignableFrom(typeof (Icon)))
         {
-          val = (object) new Icon(attrVal);
+          val = new Icon(src);
           return true;
         }
         if (tt.IsAssignableFrom(typeof (string)))
         {
-          val = (object) File.ReadAllText(attrVal);
+          val = File.ReadAllText(src);
           return true;
         }
         if (!tt.IsAssignableFrom(typeof (byte[])))
           return false;
-        val = (object) File.ReadAllBytes(attrVal);
+        val = File.ReadAllBytes(src);
         return true;
       }
-      string attrVal1 = XMLUtils.getAttrVal(n, "resource", (string) null);
-      if (!string.IsNullOrEmpty(attrVal1))
+      string resourceKey = XMLUtils.getAttrVal(n, "resource", null);
+      if (!string.IsNullOrEmpty(resourceKey))
       {
-        if (attrVal1.StartsWith(BWXmlConfig.CURRENT_RESOURCE))
-          attrVal1 = this.expandResource(attrVal1);
-        val = BWResourceManager.getResource<object>(attrVal1);
+        if (resourceKey.StartsWith(BWXmlConfig.CURRENT_RESOURCE))
+          resourceKey = this.expandResource(resourceKey);
+        val = BWResourceManager.getResource<object>(resourceKey);
         if (val != null && tt.IsAssignableFrom(val.GetType()))
           return true;
       }
@@ -874,22 +828,22 @@ namespace AlnoLio
       {
         if (tt.IsAssignableFrom(typeof (Image)))
         {
-          val = (object) Image.FromFile(key);
+          val = Image.FromFile(key);
           return true;
         }
         if (tt.IsAssignableFrom(typeof (Icon)))
         {
-          val = (object) new Icon(key);
+          val = new Icon(key);
           return true;
         }
         if (tt.IsAssignableFrom(typeof (string)))
         {
-          val = (object) File.ReadAllText(key);
+          val = File.ReadAllText(key);
           return true;
         }
         if (!tt.IsAssignableFrom(typeof (byte[])))
           return false;
-        val = (object) File.ReadAllBytes(key);
+        val = File.ReadAllBytes(key);
         return true;
       }
       if (key.StartsWith(BWXmlConfig.CURRENT_RESOURCE))
@@ -901,9 +855,9 @@ namespace AlnoLio
     public Stream getResourceStream(string key)
     {
       if (string.IsNullOrEmpty(key))
-        return (Stream) null;
+        return null;
       if (File.Exists(key))
-        return (Stream) new FileStream(key, FileMode.Open);
+        return new FileStream(key, FileMode.Open);
       if (key.StartsWith(BWXmlConfig.CURRENT_RESOURCE))
         key = Regex.Replace(key, "^.*\\/", "");
       return BWResourceManager.getResourceStream(key);
@@ -925,32 +879,32 @@ namespace AlnoLio
         return def;
       string[] parts = sv.Split('.');
       string baseDir = BWRuntime.ResourceDir;
-      content=BWXmlConfig.RESOURCE_EXPRESSION.Replace(content, (MatchEvaluator) (m =>
+      content=BWXmlConfig.RESOURCE_EXPRESSION.Replace(content, m =>
       {
-        int num = m.Value.LastIndexOf('/');
-        string str = m.Value.Substring(num + 1);
+        int slash = m.Value.LastIndexOf('/');
+        string name = m.Value.Substring(slash + 1);
         // The resource is looked up in the assembly named by the first dot-separated part of the
         // expanded name.
-        object resource = BWResourceManager.getResource<object>(parts[0], str);
+        object resource = BWResourceManager.getResource<object>(parts[0], name);
         if (resource is Image)
         {
           if (resource != null)
-            ((Image) resource).Save(Path.Combine(baseDir, str));
+            ((Image) resource).Save(Path.Combine(baseDir, name));
         }
         else if (resource is byte[])
-          File.WriteAllBytes(Path.Combine(baseDir, str), resource as byte[]);
+          File.WriteAllBytes(Path.Combine(baseDir, name), resource as byte[]);
         else if (resource is string)
         {
           string input = resource as string;
-          string replacement=BWXmlConfig.RESOURCE_EXPRESSION.Replace(input, (MatchEvaluator) (mm =>
+          string replacement=BWXmlConfig.RESOURCE_EXPRESSION.Replace(input, mm =>
           {
             int startIndex = mm.Value.LastIndexOf('/');
             return mm.Value.Substring(startIndex+1);
-          }));
-          File.WriteAllText(Path.Combine(baseDir, str), replacement);
+          });
+          File.WriteAllText(Path.Combine(baseDir, name), replacement);
         }
-        return str;
-      }));
+        return name;
+      });
       string path = Path.Combine(baseDir, sv);
       File.WriteAllText(path, content);
       return path;
@@ -958,8 +912,8 @@ namespace AlnoLio
 
     public string getResourcePathName(XmlNode n, string attr)
     {
-      string attrVal = XMLUtils.getAttrVal(n, attr, (string) null);
-      return this.resolveSingleResource(attrVal, (string) null);
+      string attrVal = XMLUtils.getAttrVal(n, attr, null);
+      return this.resolveSingleResource(attrVal, null);
     }
 
     public string getTextResourcePathName(string def, params string[] path)

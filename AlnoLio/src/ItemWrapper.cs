@@ -118,16 +118,16 @@ namespace AlnoLio
 
         public int preferredHeight(int def)
         {
-            int iH = _img != null ? _img.Height : 0;
+            int imgHeight = _img != null ? _img.Height : 0;
             // Text height only counts once a font other than the shared menu default is set;
             // otherwise the caller's default height governs.
-            int iTEH = (_fnt != _defFnt ? _fntHeight : 0);
-            iH += 2 * _padding;
-            iTEH += 2 * _padding;
+            int textHeight = (_fnt != _defFnt ? _fntHeight : 0);
+            imgHeight += 2 * _padding;
+            textHeight += 2 * _padding;
             // The result never drops below the given default; image and text each add padding
             // above and below.
-            if (iH > def) def = iH;
-            if (iTEH > def) def = iTEH;
+            if (imgHeight > def) def = imgHeight;
+            if (textHeight > def) def = textHeight;
             return def;
         }
 
