@@ -77,8 +77,8 @@ namespace AlnoLio
                 return (bool)c.View.Invoke(new Func<bool>(() => handleProxyAuthXcpt(userCredential)));
             NetworkCredential credential = null;
             // Throws NullReferenceException when no default proxy is set.
-            ICredentials x = WebRequest.DefaultWebProxy.Credentials;
-            if (x == null)
+            ICredentials current = WebRequest.DefaultWebProxy.Credentials;
+            if (current == null)
             {
                 if (ProxyCredential != null)
                 {
@@ -89,7 +89,7 @@ namespace AlnoLio
                     credential = userCredential;
                 }
             }
-            else if (x == ProxyCredential)
+            else if (current == ProxyCredential)
             {
                 credential = userCredential;
             }

@@ -287,8 +287,8 @@ namespace AlnoLio
 			base.OnPaint(pevent);
 			if ( this.Tag is BWButton )
 			{
-				BWButton ridget = (this.Tag as BWButton);
-				BWController ctrl = ridget.Session != null ? ridget.Session.Controller : null;
+				BWButton button = (this.Tag as BWButton);
+				BWController ctrl = button.Session != null ? button.Session.Controller : null;
 				if (ctrl != null && ctrl.UIController != null && ctrl.UIController.needsButtonRenderPatch())
 				{
 					if (this.Focused)

@@ -164,8 +164,7 @@ namespace AlnoLio {
             bool res = false;
             BWCertInstallDlg dlg = new BWCertInstallDlg();
             // A cancelled dialog still calls d with false.
-            DialogResult d1 = dlg.ShowDialog(owner);
-            if ( d1 == DialogResult.OK) {
+            if ( dlg.ShowDialog(owner) == DialogResult.OK) {
                 try {
                     // A wrong password or bad data throws here and ends as false.
                     res = userInstall( new X509Certificate2(

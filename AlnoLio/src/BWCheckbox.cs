@@ -12,7 +12,7 @@ namespace AlnoLio
 	/// These strings match the parameter names read by cmd_setCheckState and cmd_setThreeState.
 	/// </summary>
 	internal class BWCheckboxC {
-		public const string CBA_TREE_STATE = "tri";
+		public const string CBA_THREE_STATE = "tri";
 		public const string CBA_CHECK_STATE = "checkstate";
 	}
 
@@ -128,11 +128,11 @@ namespace AlnoLio
 			if (b.Checked) {
 				// The group is scoped to the enclosing BWPortlet, not the whole form.
 				Control c = getParentElement<BWPortlet>()._ctrl;
-				ucTravertGroup(_group, c);
+				uncheckGroup(_group, c);
 			}
 		}
 
-		private void ucTravertGroup(string grp, Control c) {
+		private void uncheckGroup(string grp, Control c) {
 			if (c is CheckBox) {
 				BWCheckbox bw = c.Tag as BWCheckbox;
 				// Assumes every CheckBox in the portlet carries a BWCheckbox in Tag; a plain
@@ -148,7 +148,7 @@ namespace AlnoLio
 				// A CheckBox's own children are not searched; recursion stops at the first
 				// CheckBox.
 				foreach (Control child in c.Controls)
-					ucTravertGroup(grp, child);
+					uncheckGroup(grp, child);
 			}
 		}
 
@@ -169,7 +169,7 @@ namespace AlnoLio
     }
 
 		public void cmd_setThreeState (XmlNode cmd, XmlNodeList cmdParams) {
-			XmlNode n = XMLUtils.findNode(cmdParams, BWCheckboxC.CBA_TREE_STATE);
+			XmlNode n = XMLUtils.findNode(cmdParams, BWCheckboxC.CBA_THREE_STATE);
 			if (n != null) {
         ThreeState = Boolean.Parse (n.InnerText.Trim ());
       }

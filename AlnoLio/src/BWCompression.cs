@@ -60,8 +60,7 @@ namespace AlnoLio
 
 		public static Stream getStream(Stream sIn, Mode mode)
 		{
-			Mode m = mode;
-			switch (m)
+			switch (mode)
 			{
 				case Mode.impl:
 					// In impl mode, the first stream byte names the real mode, for example 0x66
@@ -190,8 +189,7 @@ namespace AlnoLio
 				if (extra[0] == 0x12)
 				{
 					string lpath = Encoding.ASCII.GetString(extra, 2, extra[1]);
-					string fname = Uri.UnescapeDataString(e.Name).Replace('+', ' ');
-					return fname;
+					return Uri.UnescapeDataString(e.Name).Replace('+', ' ');
 				}
 			}
 
@@ -223,10 +221,10 @@ namespace AlnoLio
 
 			try
 			{
-				using (FileStream sw = new FileStream(pathName, FileMode.Open, FileAccess.Read))
+				using (FileStream fsrc = new FileStream(pathName, FileMode.Open, FileAccess.Read))
 				{
 					byte[] buffer = new byte[4096];
-					ZipInputStream zstm = new ZipInputStream(sw);
+					ZipInputStream zstm = new ZipInputStream(fsrc);
 					string dstRoot = getRootPath(dstPath);
 
 					for (; ; )
@@ -259,7 +257,7 @@ namespace AlnoLio
 					}
 
 					zstm.Close();
-					sw.Close();
+					fsrc.Close();
 				}
 
 				return true;

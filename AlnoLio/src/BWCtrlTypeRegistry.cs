@@ -92,9 +92,7 @@ namespace AlnoLio {
 			if(o != null) {
 				s = new XmlSerializer(t, o);
 			} else {
-				XmlAttributeOverrides o2 = null;
-				if(o2 != null) s = new XmlSerializer(t, o2);
-				else s = new XmlSerializer(t);
+				s = new XmlSerializer(t);
 			}
 			return s;
 		}

@@ -216,8 +216,7 @@ namespace AlnoLio
                 {
                     Color c = (Color)value;
                     // Writes alpha first, so opaque red becomes "#FFFF0000".
-                    String s = String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", c.A, c.R, c.G, c.B);
-                    return s;
+                    return String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", c.A, c.R, c.G, c.B);
                 }
             }
             else if (destinationType == typeof(Color))
@@ -506,7 +505,6 @@ namespace AlnoLio
             {
                 if (value is BWBorderElement)
                 {
-                    BWBorderElement b = value as BWBorderElement;
                     // The target is BorderStyle but a ButtonBorderStyle is returned. Any element
                     // maps to Solid whatever its stored style.
                     return ButtonBorderStyle.Solid;

@@ -218,10 +218,10 @@ namespace AlnoLio
            {
                // Decimals become optional '#' in the flow mask and _desc records their count, e.g.
                // ".00" gives 2.
-               int lastComma = _flowMask.LastIndexOf('.');
-               if (lastComma > -1)
+               int lastDecimal = _flowMask.LastIndexOf('.');
+               if (lastDecimal > -1)
                {
-                   string _subMask = _flowMask.Substring(lastComma);
+                   string _subMask = _flowMask.Substring(lastDecimal);
                    string _numMask = _subMask.Replace('0', '#');
                    _desc = _numMask.Length - 1;
                    _flowMask = _flowMask.Replace(_subMask, _numMask);

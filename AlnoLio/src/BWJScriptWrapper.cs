@@ -104,17 +104,17 @@ namespace AlnoLio
                 foreach (String s in coptArr)
                     _cp.CompilerOptions += String.Format("/{0} ", s);
             }
-            foreach (string i in stdRefs)
+            foreach (string name in stdRefs)
             {
-                addAssembly(i);
+                addAssembly(name);
             }
-            foreach (string i in addRefs)
+            foreach (string name in addRefs)
             {
                 // Skips added imports already in the standard list so none is referenced or
                 // imported twice.
-                if (!Array.Exists(stdRefs, (s) => { return i.Equals(s); }))
+                if (!Array.Exists(stdRefs, (s) => { return name.Equals(s); }))
                 {
-                    addAssembly(i);
+                    addAssembly(name);
                 }
             }
             // These lines open the class and declare the fields that setSelf, Dispose and
@@ -135,8 +135,7 @@ namespace AlnoLio
                 // that file is referenced instead of a separate DLL.
                 if (BWRuntime.IsSingleExe || BWRuntime.IsMergedExe)
                 {
-                    string s = System.Reflection.Assembly.GetEntryAssembly().Location;
-                    _cp.ReferencedAssemblies.Add(s);
+                    _cp.ReferencedAssemblies.Add(System.Reflection.Assembly.GetEntryAssembly().Location);
                 }
                 else _cp.ReferencedAssemblies.Add(String.Format("{0}\\{1}.dll", dlls[0], dlls[1]));
                 _codeBuffer.AppendLine(String.Format("import {0};", dlls[1]));
@@ -190,13 +189,11 @@ namespace AlnoLio
                     _instance = Activator.CreateInstance(t);
 
 
-                object instance = _instance;
-
                 FieldInfo fi = t.GetField("self");
-                fi.SetValue(instance, elem);
+                fi.SetValue(_instance, elem);
 
                 fi = t.GetField("Doc");
-                fi.SetValue(instance, new IDoc(_session, elem));
+                fi.SetValue(_instance, new IDoc(_session, elem));
             }
         }
 
@@ -229,7 +226,7 @@ namespace AlnoLio
             _codeBuffer.AppendLine(def.Trim());
         }
 
-        public void addFuncDefs_1(string def)
+        public void addSplitFuncDefs(string def)
         {
             def = def.Trim();
             string[] defArr = def.Split(new string[]{"function"}, StringSplitOptions.RemoveEmptyEntries);
@@ -279,11 +276,10 @@ namespace AlnoLio
                 Type t = _cres.CompiledAssembly.GetType("JSWrapper");
                 if (_instance == null)
                     _instance = Activator.CreateInstance(t);
-                object instance = _instance;
                 try
                 {
                     MethodInfo mi = t.GetMethod(method);
-                    return mi.Invoke(instance, args);
+                    return mi.Invoke(_instance, args);
                 }
                 catch(Exception ex)
                 {

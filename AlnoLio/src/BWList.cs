@@ -253,11 +253,11 @@ namespace AlnoLio
                   //Windows will Free the allocated bitmap when it's changed or the Listview is deleted
                   lvbkImage.ulFlags = 0x11;
 
-                  //Send the message to set the image on our ListView1
+                  //Send the message to set the image on the ListView
                   Win32.SendMessage(_ctrl.Handle, 0x1044u, 0u, lvbkImage);
 
                   //Transparent text background
-                  Win32.SendMessage(_ctrl.Handle, 0x1026, IntPtr.Zero, (IntPtr)0xFFFFFFFF);
+                  Win32.SendMessage(_ctrl.Handle, Win32.LVM_SETTEXTBKCOLOR, IntPtr.Zero, (IntPtr)0xFFFFFFFF);
             }
         }
 
@@ -266,9 +266,9 @@ namespace AlnoLio
         public override bool isMsgBusyGranted(Message m)
         {
             if (base.isMsgBusyGranted(m)) return true;
-            // While busy, the only mouse message let through is 0x0203. Other mouse messages are
-            // dropped, and non-mouse messages follow the base rule.
-            if (Win32.isMouseMsg(m)) return m.Msg == 0x0203;
+            // While busy, the only mouse message let through is a left double-click. Other mouse
+            // messages are dropped, and non-mouse messages follow the base rule.
+            if (Win32.isMouseMsg(m)) return m.Msg == (int)NativeMethods.WindowMessages.WM_LBUTTONDBLCLK;
             return false;
         }
         public int getColWidth(int idx)
@@ -874,9 +874,9 @@ namespace AlnoLio
                     int width = StyleUtils.getProperty<int>(style, "width", -1);
                     if (width > -1) sWidth = width.ToString();
                 }
-                string l = XMLUtils.getAttrVal(cn, "id", null);
+                string id = XMLUtils.getAttrVal(cn, "id", null);
                 string type = XMLUtils.getAttrVal(cn, "type", null);
-                BWColSpec spec = new BWColSpec(style, sWidth, l, type);
+                BWColSpec spec = new BWColSpec(style, sWidth, id, type);
                 // A column without minwidth gets 10.
                 spec._minWidth = XMLUtils.getAttrNum(cn, "minwidth", 10);
                 ch.Tag = spec;
@@ -954,8 +954,8 @@ namespace AlnoLio
                         if (iMap.tryLoadImage(out imgID, n, Session.DataLoader))
                         {
                             lvi.ImageKey = imgID;
-                            if (((ListView)_ctrl).SmallImageList == null)
-                                ((ListView)_ctrl).SmallImageList = iMap.imgLst;
+                            if (lview.SmallImageList == null)
+                                lview.SmallImageList = iMap.imgLst;
                         }
                         // The first lc node sets the item's own text and style; later nodes become
                         // subitems, so with three lc nodes the item has two subitems after it.

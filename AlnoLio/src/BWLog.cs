@@ -329,12 +329,12 @@ namespace AlnoLio
 			string path = BWSubsys.Default.getValue ("", "debug", "pathname");
 			if (!string.IsNullOrEmpty(path)) {
 				string s = BWSysUtils.unwindException(x, msg);
-				string o = string.Format("[DEBUG]({0}) {1}", DateTime.Now, s);
+				string line = string.Format("[DEBUG]({0}) {1}", DateTime.Now, s);
 				using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write)) {
-					StreamWriter m_StreamWriter = new StreamWriter(fs);
-					m_StreamWriter.WriteLine(o);     
-					m_StreamWriter.Flush();
-					m_StreamWriter.Close();
+					StreamWriter writer = new StreamWriter(fs);
+					writer.WriteLine(line);     
+					writer.Flush();
+					writer.Close();
 				}
 			}
 		}

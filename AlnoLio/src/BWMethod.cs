@@ -102,7 +102,7 @@ namespace AlnoLio
 		[XmlIgnore]
 		public object[] ArgsArray
 		{
-			get { return (object[]) _args.ToArray();}
+			get { return _args.ToArray();}
 		}
 
 		/// <summary>
@@ -219,7 +219,7 @@ namespace AlnoLio
 		/// <summary>
 		/// deprecated
 		/// </summary>
-		public static BWMethod parseExt_1(string spec, IDictionary dict, params object[] srcs)
+		public static BWMethod parseExtLegacy(string spec, IDictionary dict, params object[] srcs)
 		{
 			BWMethod mth = new BWMethod();
 			int idxCol = spec.IndexOf( ':' );

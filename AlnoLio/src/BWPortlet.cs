@@ -576,9 +576,9 @@ namespace AlnoLio
 
             // Copying the handler to a local keeps an unsubscribe on another thread from nulling
             // it between the check and the call.
-            PortletCreatedHandler h1 = OnPortletCreated;
-            if (h1 != null)
-                h1(this);
+            PortletCreatedHandler handler = OnPortletCreated;
+            if (handler != null)
+                handler(this);
 
             // The created event fires after the children are built and their controls applied, so
             // handlers see a complete portlet.
@@ -590,9 +590,9 @@ namespace AlnoLio
         {
             // The destroyed event is raised before the references below are cleared, so handlers
             // can still reach the portal and the DOM.
-            PortletDestroyedHandler h1 = OnPortletDestroyed;
-            if (h1 != null)
-                h1(this);
+            PortletDestroyedHandler handler = OnPortletDestroyed;
+            if (handler != null)
+                handler(this);
 
             this.WeakParent = null;
             this.portal = null;
@@ -690,7 +690,7 @@ namespace AlnoLio
 			// An explicit style is applied first. The deco defaults below fill only the colors the
 			// style leaves as Color.Empty.
 			if (this._style != null) {
-            	this._style.applyTo((object)c);
+            	this._style.applyTo(c);
             	result = true;
             }
             
@@ -942,14 +942,14 @@ namespace AlnoLio
         /// </summary>
         public void updateTitle(ToolStrip strip)
         {
-            ToolStripItem i;
+            ToolStripItem item;
 
             if (this.portlet != null && strip != null)
             {
                 // A later call finds the item named "title" and changes only its text.
-                i = strip.Items["title"];
-                if (i != null)
-                    i.Text = this.portlet.Title;
+                item = strip.Items["title"];
+                if (item != null)
+                    item.Text = this.portlet.Title;
 
                 else
                 {

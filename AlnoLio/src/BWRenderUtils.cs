@@ -22,10 +22,10 @@ namespace AlnoLio {
 			if(string.IsNullOrEmpty(c.Text))
 				return Size.Empty;
 			using(Graphics g = c.CreateGraphics()) {
-				SizeF sz2 = g.MeasureString(c.Text, c.Font, sz);
+				SizeF measured = g.MeasureString(c.Text, c.Font, sz);
 
 				g.Dispose();
-				return new Size((int)sz2.Width, (int)sz2.Height);
+				return new Size((int)measured.Width, (int)measured.Height);
 			}
 		}
 
@@ -213,22 +213,22 @@ namespace AlnoLio {
             sz.Height += p.Top + p.Bottom;
 
             Bitmap bmp = new Bitmap(sz.Width, sz.Height);
-            using(Graphics ChartGraphics = Graphics.FromImage(bmp)) {
-                ChartGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                ChartGraphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                ChartGraphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            using(Graphics imageGraphics = Graphics.FromImage(bmp)) {
+                imageGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                imageGraphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                imageGraphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
 
                 StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
 
-                ChartGraphics.DrawString(txt,  // string
+                imageGraphics.DrawString(txt,  // string
                                         fnt,  // font
                                         Brushes.Black,  // brush
                                         new RectangleF(0, 0, bmp.Width, bmp.Height),  // bounding rect
                                         sf
                                         );
-                ChartGraphics.Flush();
+                imageGraphics.Flush();
             }
             return bmp;
         }
@@ -357,8 +357,7 @@ namespace AlnoLio {
 				new float[] {0, 0, 1, 0, 0},
 				new float[] {0, 0, 0, alpha, 0},
 				new float[] {0, 0, 0, 0, 1}};
-			ColorMatrix colorMatrix = new ColorMatrix(matrixItems);
-			return colorMatrix;
+			return new ColorMatrix(matrixItems);
 		}
 
 		public static Image createGrayedImage(Image img) {

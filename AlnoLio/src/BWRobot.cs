@@ -86,7 +86,7 @@ namespace AlnoLio
 					BWSysUtils.uiOp(ctrl.View, delegate()
 					{
 						if(_mouse == null)
-							_mouse = new FilterBase("ROBOT", onMouseDown, 0x0201);
+							_mouse = new FilterBase("ROBOT", onMouseDown, PInvoke.WM_LBUTTONDOWN);
 						_mouse.start(ctrl.View);
 					});
 			}

@@ -304,7 +304,7 @@ namespace AlnoLio
         /// Uses its own stream, but it changes settings on the shared static formatter without
         /// holding the lock, so those settings also apply to later deepCopy calls.
         /// </summary>
-        static public T deepCopy_1<T>(object o)
+        static public T deepCopySimpleFormat<T>(object o)
         {
             using (MemoryStream ms = new MemoryStream())
             {
@@ -615,21 +615,21 @@ namespace AlnoLio
             rtb.Text = xmlContent;
             int i = x.Message.IndexOf("Line ");
             int j = x.Message.IndexOf(',', i + 5);
-            int l1 = int.Parse(x.Message.Substring(i + 5, j - i - 5));
+            int errLine = int.Parse(x.Message.Substring(i + 5, j - i - 5));
             i = x.Message.IndexOf("position ", j);
             j = x.Message.IndexOf('.', i + 9);
             int p = int.Parse(x.Message.Substring(i + 9, j - i - 9));
-            int l2 = 0;
+            int lineNo = 0;
             int c = 0;
             foreach (string line in rtb.Lines)
             {
                 // Adds one character for each line break before the error line. Example: lines of
                 // length 5 and 7 with the error on line 3 at position 2 select from 13+2-1=14.
-                if (l2 < l1 - 1)
+                if (lineNo < errLine - 1)
                     c += line.Length + 1;
                 else
                     break;
-                l2++;
+                lineNo++;
             }
             rtb.Select(c + p - 1, 3);
             f.Controls.Add(rtb);
@@ -926,8 +926,7 @@ namespace AlnoLio
         /// <returns></returns>
         public static XmlSerializer createSerializer(Type type)
         {
-            XmlSerializer s = BWCtrlTypeRegistry.Instance.getSerializer(type);
-            return s;
+            return BWCtrlTypeRegistry.Instance.getSerializer(type);
         }
         public static XmlSerializer getSerializer(Type t)
         {
@@ -1048,8 +1047,8 @@ namespace AlnoLio
             {
                 try
                 {
-                    int p = (int) short.Parse(parts[parts.Length - 2]);
-                    int line = (int) short.Parse(parts[parts.Length - 1]);
+                    int p = short.Parse(parts[parts.Length - 2]);
+                    int line = short.Parse(parts[parts.Length - 1]);
                     int offs = 0;
                     // search back until begin of tag is found
                     int beg = line;
@@ -1146,8 +1145,7 @@ namespace AlnoLio
             if (name != null)
             {
                 Control[] ctrls = getRootContainer(c).Controls.Find(name, true);
-                Control ret = (ctrls != null && ctrls.Length > 0) ? ctrls[0] : null;
-                return ret;
+                return (ctrls != null && ctrls.Length > 0) ? ctrls[0] : null;
             }
             return null;
         }
@@ -1612,9 +1610,9 @@ namespace AlnoLio
             // iterate thru all tags with references to ctrl
             List<BWElement> res = new List<BWElement>();
             getCtrlInstances<WebBrowser>(f, res);
-            foreach (BWBrowser b0 in res)
+            foreach (BWBrowser browser in res)
             {
-                b0.useWaitCursor(b);
+                browser.useWaitCursor(b);
             }
         }
 
@@ -1953,12 +1951,12 @@ namespace AlnoLio
             {
                 using (StringReader reader = new StringReader(Encoding.Default.GetString(data)))
                 {
-                    string s0 = reader.ReadLine();
-                    if (s0 != null)
+                    string line = reader.ReadLine();
+                    if (line != null)
                     {
-                        int idx = s0.IndexOf(':');
-                        string tag = s0.Substring(0, idx).Trim();
-                        string val = s0.Substring(idx + 1).Trim();
+                        int idx = line.IndexOf(':');
+                        string tag = line.Substring(0, idx).Trim();
+                        string val = line.Substring(idx + 1).Trim();
                         res.Add(tag, val);
                     }
                 }
@@ -1974,7 +1972,7 @@ namespace AlnoLio
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
-        public static string normalizePath_1(string path)
+        public static string normalizeSlashes(string path)
         {
             if ( path == null )
                 return string.Empty;
@@ -2040,8 +2038,7 @@ namespace AlnoLio
 
         public static Rectangle screenAdjust(Rectangle r)
         {
-            Size s0 = Screen.PrimaryScreen.WorkingArea.Size;
-            constrainTo(ref r, s0);
+            constrainTo(ref r, Screen.PrimaryScreen.WorkingArea.Size);
             return r;
         }
 
@@ -2301,13 +2298,13 @@ namespace AlnoLio
                 if (!ext.StartsWith("."))
                     ext = "." + ext;
 
-                RegistryKey Ext = Registry.ClassesRoot.OpenSubKey(ext);
+                RegistryKey extensionKey = Registry.ClassesRoot.OpenSubKey(ext);
 
-                string appName = (Ext.OpenSubKey("OpenWithList").GetSubKeyNames()[0]);
+                string appName = (extensionKey.OpenSubKey("OpenWithList").GetSubKeyNames()[0]);
 
-                RegistryKey vAPP = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\Applications\" + appName);
-                string subPath = (vAPP.OpenSubKey("shell").GetSubKeyNames()[0]);
-                string cmd = vAPP.OpenSubKey(@"shell\" + subPath + @"\command")
+                RegistryKey appKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\Applications\" + appName);
+                string subPath = (appKey.OpenSubKey("shell").GetSubKeyNames()[0]);
+                string cmd = appKey.OpenSubKey(@"shell\" + subPath + @"\command")
                     .GetValue("").ToString().Split('"')[1];
                 return cmd;
             }

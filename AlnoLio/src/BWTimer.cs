@@ -48,8 +48,7 @@ public class BWTimer {
   }
   static public long getTimeSpan( DateTime t1, DateTime t2 ) {
     TimeSpan ts = ( t2 - t1 );
-    long   ls = (long) ts.TotalMilliseconds;
-    return ls;
+    return (long) ts.TotalMilliseconds;
   }
   /// <summary>
   /// Adds a closing probe, then lists each gap in ms. For example, probes at 0, 12 and 42 ms plus

@@ -223,8 +223,8 @@ public class BWToolbar: BWToolStrip {
   public void cmd_addElements( XmlNode cmd, XmlNodeList args ){
     ToolStrip c = getCtrl();
     // Every child under elements is tried; unknown tags are skipped.
-    foreach( XmlNode id in XMLUtils.selectNodes( cmd, new string[] {"elements", "*"} ) ){
-      BWToolbarElement l_Elem = BWSysUtils.getChoiceElemInst<BWToolbarElement, BWToolbar>("elem", id );
+    foreach( XmlNode n in XMLUtils.selectNodes( cmd, new string[] {"elements", "*"} ) ){
+      BWToolbarElement l_Elem = BWSysUtils.getChoiceElemInst<BWToolbarElement, BWToolbar>("elem", n );
       if( l_Elem != null ) {
         c.Items.Add( l_Elem.initElement( _session ) );
       }
@@ -431,7 +431,7 @@ abstract public class BWToolbarElement: BWToolStripElement,
       return true;            //to be initialized via evt
     else if( _action != null){
       _clickHandler = new EventHandler( 
-             delegate( Object o, EventArgs e1 ) {
+             delegate( Object o, EventArgs e ) {
          if( _action != null ) {
            // passoc redirects the action to a sibling item by name. If no sibling is found, this
            // element is used.

@@ -165,7 +165,7 @@ namespace AlnoLio
             XmlNode cn = XMLUtils.selectNode(n, "color");
             if (cn != null)
             {
-                string c = XMLUtils.getNodeValue(cn, (string)null);
+                string c = XMLUtils.getNodeValue(cn, null);
                 if (!String.IsNullOrEmpty(c))
                     return new SolidBrush(ColorTranslator.FromHtml(c));
             }
@@ -173,8 +173,8 @@ namespace AlnoLio
             cn = XMLUtils.selectNode(n, "brush");
             if (cn != null)
                 return new LinearGradientBrush(
-                    new Point(0, 0), new Point((int)XMLUtils.getNumValue(XMLUtils.selectNode(cn, "width"), w),
-                    (int)XMLUtils.getNumValue(XMLUtils.selectNode(cn, "height"), h)),
+                    new Point(0, 0), new Point(XMLUtils.getNumValue(XMLUtils.selectNode(cn, "width"), w),
+                    XMLUtils.getNumValue(XMLUtils.selectNode(cn, "height"), h)),
                     ColorTranslator.FromHtml(XMLUtils.getNodeValue(XMLUtils.selectNode(cn, "c0"), "Gray")),
                     ColorTranslator.FromHtml(XMLUtils.getNodeValue(XMLUtils.selectNode(cn, "c1"), "Gray")));
             return def;

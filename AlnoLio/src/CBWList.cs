@@ -28,18 +28,18 @@ namespace AlnoLio
         public bool Ascend=false;
         public BWColSpec CSpec;
 
-        public int Compare(object l0, object l1)
+        public int Compare(object x, object y)
         {
             // With no sort column, every pair reports "less", so the order is not defined.
             if (CSpec==null) return -1; 
-            ListViewItem l_0=l0 as ListViewItem;
-            ListViewItem l_1=l1 as ListViewItem;
-            if (l_0.SubItems!=null && l_0.SubItems.Count>0)
+            ListViewItem lvi0=x as ListViewItem;
+            ListViewItem lvi1=y as ListViewItem;
+            if (lvi0.SubItems!=null && lvi0.SubItems.Count>0)
             {
                 // The first item having sub-items is taken to mean both items have the column
                 // index; a shorter item throws here.
-                ListViewItem.ListViewSubItem s0=l_0.SubItems[CSpec._idx];
-                ListViewItem.ListViewSubItem s1=l_1.SubItems[CSpec._idx];
+                ListViewItem.ListViewSubItem s0=lvi0.SubItems[CSpec._idx];
+                ListViewItem.ListViewSubItem s1=lvi1.SubItems[CSpec._idx];
                 TypeConverter c=CSpec._typeConv;
                 // Cells are compared as converted values, for example numbers compared as numbers
                 // and not as text, so each cell text must parse with the column converter.
@@ -49,7 +49,7 @@ namespace AlnoLio
                 // result.
                 return Comparer.Default.Compare(Ascend ? o0: o1, Ascend ? o1: o0);
             }
-            return Comparer.Default.Compare(Ascend ? l_0.Text: l_1.Text, Ascend ? l_1.Text: l_0.Text);
+            return Comparer.Default.Compare(Ascend ? lvi0.Text: lvi1.Text, Ascend ? lvi1.Text: lvi0.Text);
         }
         public bool isSelected(int idx)
         {

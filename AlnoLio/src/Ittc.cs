@@ -22,9 +22,9 @@ namespace AlnoLio {
         }
 
         protected override void WndProc(ref Message m) {
-            // 0x0084 is WM_NCHITTEST. Answering -1 (HTTRANSPARENT) in glass mode sends mouse input
-            // to the window underneath this control.
-            if (BWExtTabStrip.GlassMode && m.Msg == 0x0084) m.Result = new IntPtr(-1);
+            // Answering WM_NCHITTEST with HTTRANSPARENT in glass mode sends mouse input to the
+            // window underneath this control.
+            if (BWExtTabStrip.GlassMode && m.Msg == Win32.WM_NCHITTEST) m.Result = new IntPtr(Win32.HTTRANSPARENT);
             else base.WndProc(ref m);
         }
     }

@@ -69,7 +69,7 @@ namespace AlnoLio
 
         public static T getProperty<T>(BWStyle style, String key, T def)
         {
-            if (style == null || style.attr == null) return (T)def;
+            if (style == null || style.attr == null) return def;
 
             // The first case-insensitive name match wins, and later attributes with the same name
             // are ignored. setProperty and tryGetValue follow the same rule.
@@ -80,7 +80,7 @@ namespace AlnoLio
                     return psa.getValue<T>(def);
                 }
             }
-            return (T)def;
+            return def;
         }
 
         public static Boolean setProperty(BWStyle style, String key, Object val)
@@ -116,7 +116,7 @@ namespace AlnoLio
         public static Boolean getFont(BWStyle s, out Font fnt, Font def)
         {
             fnt = def;
-            Font o = fnt;
+            Font orig = fnt;
 
             // "font" sets the base, then family, size and style each replace one part of the
             // current font, so the narrower keys win over "font".
@@ -125,8 +125,8 @@ namespace AlnoLio
             if (hasProperty(s, "fontfamily"))
             {
                 // def must be non-null when "fontfamily" or "fontstyle" is present.
-                FontFamily tp = getProperty(s, "fontfamily", def.FontFamily);
-                fnt = BWFontFactory.create(tp, fnt.Size, fnt.Style);
+                FontFamily family = getProperty(s, "fontfamily", def.FontFamily);
+                fnt = BWFontFactory.create(family, fnt.Size, fnt.Style);
             }
             if (hasProperty(s, "fontsize"))
             {
@@ -140,7 +140,7 @@ namespace AlnoLio
             }
 
             // Reports whether the result differs from def by value.
-            if (o == null)
+            if (orig == null)
             {
                 if (fnt == null)
                 {
@@ -151,7 +151,7 @@ namespace AlnoLio
                 else return true;
             }
             else
-                return !o.Equals(fnt);
+                return !orig.Equals(fnt);
         }
 
         public static object getTypeValue(String val, ref object refObj)
