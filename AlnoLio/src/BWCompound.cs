@@ -325,7 +325,7 @@ namespace AlnoLio
             }
             return null;
         }
-        public override void travertElements(Action<BWElement> cb)
+        public override void traverseElements(Action<BWElement> cb)
         {
             cb(this);
             foreach (BWElement el in _allElems) cb(el);
@@ -589,7 +589,7 @@ namespace AlnoLio
             // since children would otherwise be placed into an empty area.
             if (sz.Width <= 0 && Layout != null && Layout.ASMode != BWLayout.ASizeMode.width) return false;
             if (sz.Height <= 0 && Layout != null && Layout.ASMode != BWLayout.ASizeMode.height) return false;
-            BWCompoundLayouter.boundsTravert(_allElems, cp, sz, true, 
+            BWCompoundLayouter.boundsTraverse(_allElems, cp, sz, true, 
                 delegate(BWElement be, ref Rectangle ber, int x0, int y0)
                 {
                     if (be._ctrl != null)
@@ -621,7 +621,7 @@ namespace AlnoLio
         public Rectangle getContentHull()
         {
             Rectangle hull = Rectangle.Empty;
-            BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), false,
+            BWCompoundLayouter.boundsTraverse(_allElems, _ctrl, getClientSize(), false,
                 delegate(BWElement be, ref Rectangle ber, int x0, int y0)
                 {
                     be.adjustLayout(ref ber);
@@ -689,7 +689,7 @@ namespace AlnoLio
         //Handler
         protected void _deco_Click(Object sender, MouseEventArgs e)
         {
-            BWCompoundLayouter.boundsTravert(_allElems, _ctrl, getClientSize(), true,
+            BWCompoundLayouter.boundsTraverse(_allElems, _ctrl, getClientSize(), true,
             delegate(BWElement be, ref Rectangle ber, int x0, int y0)
             {
                 if (be is BWDeco && ber.Contains(e.Location))

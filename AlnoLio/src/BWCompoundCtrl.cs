@@ -295,13 +295,13 @@ namespace AlnoLio
 			return true;
 		}
 
-		public static Point boundsTravert
+		public static Point boundsTraverse
 		(
 			ICollection<BWElement> col,
 			Control parent,
 			Size clientSize,
 			bool useOffsets,
-			BoundsTravertDelegate bb
+			BoundsTraverseDelegate bb
 		)
 		{
 			Rectangle chainBounds = Rectangle.Empty;
@@ -338,7 +338,7 @@ namespace AlnoLio
 		}
 	
 		/// <summary>
-		/// Runs the same chain as boundsTravert, with no callback, and appends newElem last. If
+		/// Runs the same chain as boundsTraverse, with no callback, and appends newElem last. If
 		/// newElem is excluded or has no layout, the result is the last placed element's bounds, or
 		/// Rectangle.Empty when none was placed.
 		/// </summary>

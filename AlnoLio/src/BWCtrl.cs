@@ -356,7 +356,7 @@ namespace AlnoLio
 			base.dispose(full);
 		}
 
-		public virtual void travertElements(Action<BWElement> a) { a(this); }
+		public virtual void traverseElements(Action<BWElement> a) { a(this); }
 
 		public virtual BWExtBorder lookupBorder(string refID)
 		{

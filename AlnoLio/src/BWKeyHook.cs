@@ -19,7 +19,7 @@ namespace AlnoLio
         private static void f_KeyDown(object sender, KeyEventArgs e)
         {
             if (sender is Control)
-                travert((Control)sender, e);
+                traverse((Control)sender, e);
         }
 
 
@@ -27,7 +27,7 @@ namespace AlnoLio
         /// Depth-first over the control tree; the first control whose keys handle the event stops
         /// the search, including for its siblings.
         /// </summary>
-        private static void travert(Control c, KeyEventArgs e)
+        private static void traverse(Control c, KeyEventArgs e)
         {
             if (!e.Handled)
             {
@@ -42,7 +42,7 @@ namespace AlnoLio
                     }
                 }
                 foreach (Control cc in c.Controls)
-                    travert(cc, e);
+                    traverse(cc, e);
             }
         }
 

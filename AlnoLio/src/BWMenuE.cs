@@ -107,7 +107,7 @@ namespace AlnoLio
 		[XmlAttribute("action")]
 		public string _action;
 
-		public static void	travertItems (ToolStripItemCollection col, MenuItemTraverter t) {
+		public static void	traverseItems (ToolStripItemCollection col, MenuItemTraverser t) {
       foreach (ToolStripItem item in col) {
         ToolStripMenuItem mi = item as ToolStripMenuItem;
 				if (mi != null) {
@@ -115,7 +115,7 @@ namespace AlnoLio
 					// other items are skipped with their children.
 					t (mi);
 					if (mi.HasDropDownItems)
-						travertItems (mi.DropDownItems, t);
+						traverseItems (mi.DropDownItems, t);
 				}
 			}
 		}

@@ -653,7 +653,7 @@ namespace AlnoLio
 
             XmlNode comp = null;
             if (dom != null)
-                XMLUtils.travertNode(
+                XMLUtils.traverseNode(
                     dom, delegate(XmlNode n)
                     {
                         // id must not be null when a DOM is present. Nodes without an id attribute

@@ -175,7 +175,7 @@ namespace AlnoLio
 				Panel ctrlParent = (idx==0 ? sc.Panel1 : sc.Panel2);
 				// Lays the pane out inside its panel's bounds size; each element is sized by its
 				// own layout mode, if any, before the bounds are applied.
-				BWCompoundLayouter.boundsTravert(new BWElement[] {be}, ctrlParent, ctrlParent.Bounds.Size, true, delegate(BWElement lbe, ref System.Drawing.Rectangle lber, int x0, int y0)
+				BWCompoundLayouter.boundsTraverse(new BWElement[] {be}, ctrlParent, ctrlParent.Bounds.Size, true, delegate(BWElement lbe, ref System.Drawing.Rectangle lber, int x0, int y0)
 				{
 					// Adjust the bounds for the element according to the compounds layout.
 					if(lbe.Layout.ASMode!=0) lbe._doLayout(lbe._ctrl, lber.Size, true);

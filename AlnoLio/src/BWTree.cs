@@ -215,19 +215,19 @@ namespace AlnoLio
             return clr;
         }
 
-        private void travertTreeNodes(TreeNodeCollection col, TreeNodeCallback cb)
+        private void traverseTreeNodes(TreeNodeCollection col, TreeNodeCallback cb)
         {
             foreach (TreeNode n in col)
             {
                 cb.DynamicInvoke((TreeView)this._ctrl, n);
-                travertTreeNodes(n.Nodes, cb);
+                traverseTreeNodes(n.Nodes, cb);
             }
         }
 
-        private void travertTreeNode(TreeNode nRoot, TreeNodeCallback cb)
+        private void traverseTreeNode(TreeNode nRoot, TreeNodeCallback cb)
         {
             cb.DynamicInvoke((TreeView)this._ctrl, nRoot);
-            travertTreeNodes(nRoot.Nodes, cb);
+            traverseTreeNodes(nRoot.Nodes, cb);
         }
 
 
@@ -302,7 +302,7 @@ namespace AlnoLio
             {
                 if (deep)
                 {
-                    travertTreeNode(n, (TreeView v, TreeNode nn) =>
+                    traverseTreeNode(n, (TreeView v, TreeNode nn) =>
                     {
                         checkNode(nn, checkState, notify);
                     });
@@ -669,7 +669,7 @@ namespace AlnoLio
                     string range = nRange.InnerText.Trim();
                     if (BWSysUtils.equalsIgnoreCase(range, "all"))
                     {
-                        travertTreeNodes(v.Nodes, (TreeView vv, TreeNode nn) =>
+                        traverseTreeNodes(v.Nodes, (TreeView vv, TreeNode nn) =>
                         {
                             lst.Add(nn);
                         });
@@ -695,7 +695,7 @@ namespace AlnoLio
         {
             if (XMLUtils.getAttrBool(nRoot, "deep", false))
             {
-                travertTreeNode(match, (TreeView v, TreeNode nn) =>
+                traverseTreeNode(match, (TreeView v, TreeNode nn) =>
                 {
                     nodes.Add(nn);
                 });
@@ -788,7 +788,7 @@ namespace AlnoLio
         private Size getExtImgSize()
         {
             Size sz = new Size(0, 0);
-            travertTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
+            traverseTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
             {
                 BWTreeNode n = nn as BWTreeNode;
                 if (n != null)
@@ -813,7 +813,7 @@ namespace AlnoLio
                 {
                     getCtrl().ImageList = cil;
                 }
-                travertTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
+                traverseTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
                 {
                     BWTreeNode n = nn as BWTreeNode;
                     if (n != null)
@@ -834,7 +834,7 @@ namespace AlnoLio
             ImageList il = new ImageList();
             il.ImageSize = szExt;
             getCtrl().ImageList = il;
-            travertTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
+            traverseTreeNodes(getCtrl().Nodes, (TreeView v, TreeNode nn) =>
             {
                 BWTreeNode n = nn as BWTreeNode;
                 if (n != null)

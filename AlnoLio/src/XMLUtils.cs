@@ -102,16 +102,16 @@ namespace AlnoLio
 			return true;
 		}
 
-		public static void travertNode(XmlNode n, Func<XmlNode, bool> cb)
+		public static void traverseNode(XmlNode n, Func<XmlNode, bool> cb)
 		{
-			travert(n, cb);
+			traverse(n, cb);
 		}
 
-		private static bool travert(XmlNode n, Func<XmlNode, bool> cb)
+		private static bool traverse(XmlNode n, Func<XmlNode, bool> cb)
 		{
 			if (cb(n)) return true;
 			foreach (XmlNode c in n.ChildNodes)
-				if (c is XmlElement && travert(c, cb)) return true;
+				if (c is XmlElement && traverse(c, cb)) return true;
 			return false;
 		}
 

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+
+namespace AlnoLio
+{
+	public delegate void MenuItemTraverser(ToolStripItem mi);
+}

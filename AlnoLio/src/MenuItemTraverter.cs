@@ -1,6 +1,0 @@
-using System.Windows.Forms;
-
-namespace AlnoLio
-{
-	public delegate void MenuItemTraverter(ToolStripItem mi);
-}
