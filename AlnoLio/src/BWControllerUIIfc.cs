@@ -22,7 +22,7 @@ namespace AlnoLio
 		void removeToolbarItems(params string[] ids);
 		void addMenuItem(BWMenuElement elem, string subKey, BWSession s);
 		void setMenuItemsEnabled(bool enabled, params string[] ids);
-		void setMenuItemsChecked(bool enabled, params string[] ids);
+		void setMenuItemsChecked(bool check, params string[] ids);
 		void removeMenuItems(params string[] ids);
 		void triggerEvent(string name, Hashtable args);
 		void showStatus(string status);

@@ -35,7 +35,7 @@ namespace AlnoLio
 
         public virtual void addMenuItem( BWMenuElement elem, string subKey, BWSession s ) {}
         public virtual void setMenuItemsEnabled( bool enabled, params string[] ids ) {}
-        public virtual void setMenuItemsChecked( bool enabled, params string[] ids ) {}
+        public virtual void setMenuItemsChecked( bool check, params string[] ids ) {}
         public virtual void removeMenuItems( params string[] ids ) {}
 
         public virtual void triggerEvent( string name, Hashtable args ) {}

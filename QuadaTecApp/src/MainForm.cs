@@ -524,9 +524,9 @@ namespace QuadaTecApp
 
 		public void setMenuItemsEnabled(bool enabled, params string[] ids) { ui(delegate { eachItem(_menu.Items, ids, i => i.Enabled = enabled); }); }
 
-		public void setMenuItemsChecked(bool enabled, params string[] ids)
+		public void setMenuItemsChecked(bool check, params string[] ids)
 		{
-			ui(delegate { eachItem(_menu.Items, ids, i => { if (i is ToolStripMenuItem) ((ToolStripMenuItem)i).Checked = enabled; }); });
+			ui(delegate { eachItem(_menu.Items, ids, i => { if (i is ToolStripMenuItem) ((ToolStripMenuItem)i).Checked = check; }); });
 		}
 
 		public void removeMenuItems(params string[] ids)
