@@ -272,7 +272,7 @@ namespace BWXmlEx
         {
             Xml.Load(inDoc);
 
-            if (bValidate)
+            if (bValidate && Xml.Schemas.Count > 0)
             {
                 Xml.Validate(ValidationError);
             }
@@ -305,7 +305,7 @@ namespace BWXmlEx
         {
             Xml.LoadXml(xmlString);
 
-            if (bValidate)
+            if (bValidate && Xml.Schemas.Count > 0)
             {
                 Xml.Validate(ValidationError);
             }

@@ -319,7 +319,8 @@ namespace NordeLor
         {
             // Loading replaces the document content, so any previously parsed document is lost.
             this.Xml.Load(inDoc);
-            if (bValidate)
+            // Validate needs a schema; without one on the document there is nothing to check.
+            if (bValidate && this.Xml.Schemas.Count > 0)
             {
                 // Validation errors are recorded through ValidationError instead of being thrown;
                 // check WasValidationError afterwards.
@@ -352,7 +353,7 @@ namespace NordeLor
         public virtual XmlDocument ParseXML(string xmlString, bool bValidate)
         {
             this.Xml.LoadXml(xmlString);
-            if (bValidate)
+            if (bValidate && this.Xml.Schemas.Count > 0)
             {
                 this.Xml.Validate(ValidationError);
             }

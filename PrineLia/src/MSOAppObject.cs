@@ -58,13 +58,14 @@ namespace PrineLia
         public const String PROP_SPECIAL_ID = "SpecialId";
 
         /// <summary>
-        /// Returns only 0 to 999, so two documents registered within the same millisecond of
-        /// different seconds get the same id. ListenerSearch then matches whichever listener was
-        /// added first.
+        /// Each call gives a new id (the first from the clock's millisecond, then counting up), so
+        /// no two documents registered in this process share one and ListenerSearch finds each
+        /// document's own listener.
         /// </summary>
+        private static int _lastSpecialId = DateTime.Now.Millisecond;
         private int CreateSpecialId()
         {
-            return DateTime.Now.Millisecond;
+            return Interlocked.Increment(ref _lastSpecialId);
         }
 
         /// <summary>
@@ -237,6 +238,11 @@ namespace PrineLia
             /// tell a user save apart from the save prompt shown on close.
             /// </summary>
             private int _currentDocID;
+
+            /// <summary>
+            /// True while BeforeSave runs its own Save or SaveAs, which fires BeforeSave again.
+            /// </summary>
+            private bool _ownSave;
 
             public NativeEventListener()
             {
@@ -439,6 +445,8 @@ namespace PrineLia
             private void WordApp_OnDocumentBeforeSave(Microsoft.Office.Interop.Word.Document doc, ref bool saveAsUI, ref bool cancel)
             {
                 Office.Log("WordApp_OnDocumentBeforeSave; Native DocID: " + doc.DocID);
+                // The save that this handler itself started goes through as it is.
+                if(_ownSave) return;
                 int nIdx = -1;
                 NordeLor.DocEventListener docEventListener = ListenerSearch(doc, out nIdx);
                 if(docEventListener != null)
@@ -522,11 +530,11 @@ namespace PrineLia
                         Object objectPath = path;
                         try
                         {
+                            _ownSave = true;
                             if(titleChanged)
                             {
-                                // SaveAs with a new path fires BeforeSave again. ListenerSearch
-                                // still finds the listener because the special id property is
-                                // saved in the file.
+                                // SaveAs with a new path fires BeforeSave again, which _ownSave
+                                // lets through.
                                 Object missing = System.Type.Missing;
                                 ((Microsoft.Office.Interop.Word._Document) doc).SaveAs(ref objectPath, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing);
                             }
@@ -538,6 +546,10 @@ namespace PrineLia
                         catch(Exception e)
                         {
                             Office.LogError("===== SaveAs mode (user initiated): Error saving document with new title", e);
+                        }
+                        finally
+                        {
+                            _ownSave = false;
                         }
 
                         if(titleChanged && path != null)
@@ -588,6 +600,7 @@ namespace PrineLia
                         Object objectPath = path;
                         try
                         {
+                            _ownSave = true;
                             if(titleChanged)
                             {
                                 Object missing = System.Type.Missing;
@@ -601,6 +614,10 @@ namespace PrineLia
                         catch(Exception e)
                         {
                             Office.LogError("===== Save mode (user initiated): Error saving document", e);
+                        }
+                        finally
+                        {
+                            _ownSave = false;
                         }
 
                         // path is set only when the title changed, so path and title are updated
@@ -654,6 +671,7 @@ namespace PrineLia
                         Object objectPath = path;
                         try
                         {
+                            _ownSave = true;
                             if(titleChanged)
                             {
                                 Object missing = System.Type.Missing;
@@ -667,6 +685,10 @@ namespace PrineLia
                         catch(Exception e)
                         {
                             Office.LogError("===== Save mode (closed via 'X'): Error saving document", e);
+                        }
+                        finally
+                        {
+                            _ownSave = false;
                         }
 
                         if(!(path is null))

@@ -135,8 +135,13 @@ namespace PrineLia
 				typeProperty = oProperty.GetType();
 				ModifyDate = DateTime.Parse(typeProperty.InvokeMember("Value", BindingFlags.GetProperty, null, oProperty, null).ToString());
 
+				// Word has the document open, so its writes are shared.
 				if (File.Exists(_strURL))
-					Binary = File.ReadAllBytes(_strURL);
+					using (FileStream fs = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+					{
+						_baBinary = new byte[(int) fs.Length];
+						fs.Read(_baBinary,0,(int) fs.Length);
+					}
 
 				// The Word document is assigned only after every property read has succeeded. If a
 				// read fails, a document that this call opened is closed again.
@@ -204,7 +209,8 @@ namespace PrineLia
 				if (File.Exists(_strURL))
 				{
 					Office.Log("Document path exists: " + _strURL);
-					using (FileStream fs = File.Open(_strURL, FileMode.Open, FileAccess.Read))
+					// Word has the document open, so its writes are shared.
+					using (FileStream fs = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 					{
 						_baBinary = new byte[(int) fs.Length];
 						fs.Read(_baBinary,0,(int) fs.Length);

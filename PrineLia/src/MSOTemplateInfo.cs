@@ -75,6 +75,8 @@ namespace PrineLia
                 // Needs MSOOfficeInfo.WordApp to be running. Any COM failure lands in the catch
                 // below and leaves the remaining properties unset.
                 var docs = MSOOfficeInfo.WordApp.Documents;
+                // Counted before Open, so a document the user already has open is not closed below.
+                int nOpen = docs.Count;
                 object fileName = _strURL;
                 object confirmConversions = false;
                 object readOnly = false;
@@ -86,7 +88,7 @@ namespace PrineLia
                 object isVisible = false;
                 object openAndRepair = true;
                 object noEncodingDialog = true;
-                // This document is opened here and not closed in this constructor.
+                // Opened here only to read its properties; closed again below.
                 var doc = docs.Open(ref fileName,
                     ref confirmConversions, ref readOnly, ref addToRecentFiles, ref missing,
                     ref missing, ref missing, ref missing, ref missing,
@@ -150,9 +152,20 @@ namespace PrineLia
                     System.Reflection.BindingFlags.GetProperty, null /* binder */,
                     objDocProps, null /* args */).ToString();
 
-                // Unlike UpdateBinary, this reads the file while Word still has it open, so a lock
-                // on the file would send this to the catch.
-                if (File.Exists(_strURL)) Binary = File.ReadAllBytes(_strURL);
+                if (docs.Count > nOpen)
+                {
+                    object saveChanges = false;
+                    ((Microsoft.Office.Interop.Word._Document)doc).Close(ref saveChanges, ref missing, ref missing);
+                }
+
+                // Word may still have the file open (the user's own window), so its writes are
+                // shared.
+                if (File.Exists(_strURL))
+                    using (FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        _baBinary = new byte[fBuffer.Length];
+                        fBuffer.Read(_baBinary, 0, (int)fBuffer.Length);
+                    }
 
             }
             catch (Exception ex) { NordeLor.Office.LogError("MSOTemplateInfo.Ctr", ex); }
@@ -234,9 +247,8 @@ namespace PrineLia
                 if (File.Exists(_strURL))
                 {
                     NordeLor.Office.Log("Template path exists: " + _strURL);
-                    // Requests read access only, but still depends on the file's current share
-                    // mode from Word.
-                    FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read);
+                    // Word has the document open, so its writes are shared.
+                    FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     _baBinary = new byte[fBuffer.Length];
                     fBuffer.Read(_baBinary, 0, (int)fBuffer.Length);
                     fBuffer.Close();

@@ -29,6 +29,7 @@ public class BWXmlExTests
 
         var r = new BWXmlReader();
         r.Map("item", typeof(Item));
+        Assert.NotNull(r.ParseXML(new MemoryStream(ms.ToArray()), true).DocumentElement);   // validation asked, no schema given
         r.SetXML(r.ParseXML(new MemoryStream(ms.ToArray()), false));
         var back = (Item)r.GetFirstObject();
         Assert.Equal("box", back.Name);

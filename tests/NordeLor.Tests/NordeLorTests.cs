@@ -32,6 +32,9 @@ public class NordeLorTests
         Assert.Equal("D7", again.DocID);
         Assert.Equal(2, again.DocumentType);
         Assert.Equal("ACME", again.UserVariables[0].GetValue());
+        BOXmlReader checking = new BOXmlReader();                       // validation asked, no schema given
+        Assert.Equal("document-info", checking.ParseXML(Xml(doc.GetXmlString()), true).DocumentElement.Name);
+        Assert.False(checking.WasValidationError());
 
         TemplateInfo tpl = TemplateInfo.GetTemplateInfo(Xml("<template-info title='Letter' docid='T1'/>"));
         TemplateInfo tpl2 = TemplateInfo.GetTemplateInfo(Xml(tpl.GetXmlString()));

@@ -109,6 +109,27 @@ public class PrineLiaTests
       Assert.False(File.Exists(listener.GetPath()));
    }
 
+   [Fact]
+   public void TemplateInfoReadsTheFileWordHoldsAndClosesWhatItOpened()
+   {
+      var obj = Create(new DocumentInfo { Title = "Vorlage", Author = "A", Description = "Kommentar", Keywords = "k", Theme = "t",
+         DocumentType = OfficeInfo.DOCTYPE_MSO_WORD });
+      var copy = Path.Combine(Work, "Vorlage-Kopie.docx");
+      File.Copy(obj.FilePath, copy, true);
+      using (new FileStream(obj.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))   // Word's handle on the open file
+      {
+         Assert.NotEmpty(new MSOTemplateInfo(obj.FilePath, obj.GetNativeObject()).Binary);
+         Assert.NotEmpty(new MSODocumentInfo(obj.FilePath, obj.GetNativeObject()).Binary);
+      }
+      int open = MSOOfficeInfo.WordApp.Documents.Count;
+
+      var templ = new MSOTemplateInfo(copy);
+
+      Assert.Equal(open, MSOOfficeInfo.WordApp.Documents.Count);
+      Assert.Equal("Kommentar", templ.Description);
+      Assert.Equal(File.ReadAllBytes(copy), templ.Binary);
+   }
+
    class Listener : DocEventListener
    {
       public readonly List<DocEvent> Events = new List<DocEvent>();

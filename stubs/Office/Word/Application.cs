@@ -37,13 +37,14 @@ namespace Microsoft.Office.Interop.Word
          if (_host != null && !_host.HasExited) _host.Kill();
       }
 
-      // Events are not raised again while a handler runs (its own Save/SaveAs calls).
+      // As in Word, a Save/SaveAs that a BeforeSave handler makes raises BeforeSave again; BeforeClose
+      // is not raised while a handler runs.
       internal bool BeforeSave(Document doc, bool saveAsUI)
       {
-         bool cancel = false;
-         if (_inEvent || DocumentBeforeSave == null) return false;
+         bool cancel = false, outer = _inEvent;
+         if (DocumentBeforeSave == null) return false;
          _inEvent = true;
-         try { DocumentBeforeSave(doc, ref saveAsUI, ref cancel); } finally { _inEvent = false; }
+         try { DocumentBeforeSave(doc, ref saveAsUI, ref cancel); } finally { _inEvent = outer; }
          return cancel;
       }
 
