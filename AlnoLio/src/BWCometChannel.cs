@@ -74,9 +74,10 @@ namespace AlnoLio {
                 BWLog.logHttpResponse(_response);
                 _responseStream = _response.GetResponseStream();
                 Encoding enc = DEF_ENC;
-                if (_response is HttpWebResponse) {
-                    string sce = ((HttpWebResponse)_response).ContentEncoding;
-                    if (!string.IsNullOrEmpty(sce)) enc = Encoding.GetEncoding(sce);
+                // The charset of the content type, when it names one (Content-Encoding names a
+                // compression, not a charset).
+                if (_response is HttpWebResponse && _response.ContentType.IndexOf("charset=", StringComparison.OrdinalIgnoreCase) >= 0) {
+                    enc = Encoding.GetEncoding(((HttpWebResponse)_response).CharacterSet);
                 }
                 // The stream stays open indefinitely; only cancel or the server ends the read.
                 _responseStream.ReadTimeout = Timeout.Infinite;
@@ -169,9 +170,10 @@ namespace AlnoLio {
                 int n = buflen;
                 ms.SetLength(0);
                 // ReadBytes may return fewer bytes than asked, so this loops until the whole frame
-                // of buflen bytes is read.
+                // of buflen bytes is read; none at all means the stream ended inside the frame.
                 do {
                     byte[] data = b.ReadBytes(n);
+                    if (data.Length == 0) throw new EndOfStreamException();
                     if (data != null) {
                         ms.Write(data, 0, data.Length);
                         n -= data.Length;

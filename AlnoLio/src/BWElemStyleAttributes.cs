@@ -505,9 +505,9 @@ namespace AlnoLio
             {
                 if (value is BWBorderElement)
                 {
-                    // The target is BorderStyle but a ButtonBorderStyle is returned. Any element
-                    // maps to Solid whatever its stored style.
-                    return ButtonBorderStyle.Solid;
+                    // Inset and outset borders are drawn 3D, the other lines as a single line.
+                    ButtonBorderStyle s = ((BWBorderElement)value).bStyle;
+                    return s == ButtonBorderStyle.None ? BorderStyle.None : s == ButtonBorderStyle.Inset || s == ButtonBorderStyle.Outset ? BorderStyle.Fixed3D : BorderStyle.FixedSingle;
                 }
                 else
                     return (ButtonBorderStyle)Enum.Parse(typeof(ButtonBorderStyle), value.ToString(), true);

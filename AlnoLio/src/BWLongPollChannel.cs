@@ -173,14 +173,14 @@ namespace AlnoLio {
 				if (BWSubsys.USE_GUI_STATE) xreq = new XmlRpcRequest("bws.execStateCmd", new Object[] { _ses.SessionID, _ses.createGuiStateTag(), "longPollRequest", new Object[] { _resStat.ToString() } });
 				else xreq = new XmlRpcRequest("bws.execCmd", new Object[] { _ses.SessionID, "longPollRequest", new Object[] { _resStat.ToString() } });
 
+				// Set unique Request-ID as header, before writing starts
+				if (_req is HttpWebRequest) {
+					HttpWebRequest h_req = req as HttpWebRequest;
+					h_req.Headers.Add("Request-ID", _currentUnit.Id.ToString());
+					h_req.ContentType = "text/xml";
+				}
 				using (Stream out_strm = req.GetRequestStream()) {
 					_reqser.SerializeRequest(out_strm, xreq);
-					// Set unique Request-ID as header
-					if (_req is HttpWebRequest) {
-						HttpWebRequest h_req = req as HttpWebRequest;
-						h_req.Headers.Add("Request-ID", _currentUnit.Id.ToString());
-						h_req.ContentType = "text/xml";
-					}
 				}
 			}
 			BWLog.dbgFileLog("initRequest() end.");

@@ -62,11 +62,9 @@ namespace AlnoLio
                 _colRef.Clear();
                 if (e.Style != null)
                     _colSel.Add(e.Style);
+                ret = BWStyle.combine(_colSel.ToArray());
+                _colSel.Clear();
             }
-            // Runs outside the lock; _colSel can be cleared by another thread that has entered
-            // create.
-            ret = BWStyle.combine(_colSel.ToArray());
-            _colSel.Clear();
             return ret;
         }
 

@@ -55,7 +55,7 @@ namespace AlnoLio
             USER_SCALE_FACTOR = 1f,                 // wish of the user (from Settings, etc.)
             DEVICE_SCALE_FACTOR = 1f;               // native device DPI factor
         public static float
-            FONT_ADJUST_FACTOR = 1f;                // font factor (user or?)
+            FONT_ADJUST_FACTOR;                     // font factor (user or?), set from the config above (1 by default)
 
         /// <summary>
         /// With user scale 1.25 and font adjust 0.9, fonts scale by 1.125.

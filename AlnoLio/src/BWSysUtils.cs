@@ -334,8 +334,7 @@ namespace AlnoLio
 
         /// <summary>
         /// Returns the position of the first entry that matches value ignoring case, and -1 for a
-        /// null or empty value. When nothing matches it returns 0, which cannot be told apart from
-        /// a match on the first entry.
+        /// null or empty value or when nothing matches.
         /// </summary>
         public static int indexOf(string value, params string[] range)
         {
@@ -346,7 +345,7 @@ namespace AlnoLio
                 if (equalsIgnoreCase(value, range[i]))
                     return i;
             }
-            return 0;
+            return -1;
         }
 
         /// <summary>
@@ -1499,9 +1498,8 @@ namespace AlnoLio
         {
             // search for toplevel form and then ask for active control as it keeps track in container subj:=topform
             ContainerControl form = null;
-            // The loop stops before the root control itself, so a top-level form is never chosen.
-            // form ends up as the outermost ContainerControl found below the root.
-            for( Control c = c0; c.Parent != null; c = c.Parent ) 
+            // form ends up as the outermost ContainerControl, the top-level form itself included.
+            for( Control c = c0; c != null; c = c.Parent ) 
                 if ( c as ContainerControl != null )
                     form = c as ContainerControl;
 
@@ -1741,16 +1739,17 @@ namespace AlnoLio
 
         /// <summary>
         /// Converts milliseconds since 1970 to a DateTime and back. It scales to 100 ns ticks from
-        /// 1601 and then shifts by 369 years. Example: 0 maps to 1970-01-01 UTC.
+        /// 1601 and then shifts by the ticks from 1601 to 1970. Example: 0 maps to 1970-01-01 UTC.
         /// </summary>
         public static DateTime dateTimeFromUTime(long tm)
         {
-            return DateTime.FromFileTimeUtc(tm*10000L).AddYears(369);
+            return DateTime.FromFileTimeUtc(tm*10000L + FILETIME_1970);
         }
+        private const long FILETIME_1970 = 116444736000000000L;
 
         public static long utimeFromDateTime(DateTime dt)
         {
-            return dt.AddYears(-369).ToFileTimeUtc()/10000L;
+            return (dt.ToFileTimeUtc() - FILETIME_1970)/10000L;
         }
 
         public static bool splitRange<T>(object o, string key, out T[] range)
@@ -1897,7 +1896,8 @@ namespace AlnoLio
 
         /// <summary>
         /// A due time of zero or less runs the callback at once on the caller's thread. Otherwise a
-        /// one-shot threading timer is created and no reference to it is kept.
+        /// one-shot threading timer runs it; the callback holds the timer, so it is not collected
+        /// before it fires, and disposes it.
         /// </summary>
         public static void processLater(TimerCallback tb, int dueTime)
         {
@@ -1907,7 +1907,9 @@ namespace AlnoLio
             }
             else
             {
-                System.Threading.Timer t = new System.Threading.Timer(tb, null, dueTime, Timeout.Infinite);
+                System.Threading.Timer t = null;
+                t = new System.Threading.Timer(o => { t.Dispose(); tb(o); }, null, Timeout.Infinite, Timeout.Infinite);
+                t.Change(dueTime, Timeout.Infinite);
             }
         }
 
@@ -2254,7 +2256,7 @@ namespace AlnoLio
                             string ups = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + cu;
                             using (RegistryKey appDat = Registry.LocalMachine.OpenSubKey(ups))
                             {
-                                if (appDat != null)
+                                if (appDat != null && appDat.GetValue("Path") != null)
                                 {
                                     string fp = appDat.GetValue("Path").ToString() + System.IO.Path.DirectorySeparatorChar + cu;
                                     if (File.Exists(fp))
@@ -2273,6 +2275,8 @@ namespace AlnoLio
                     {
                         using (RegistryKey shellOpenCmd = Registry.ClassesRoot.OpenSubKey(valueName + @"\shell\open\command"))
                         {
+                            // A ProgID without an open command, or with an empty one, is skipped.
+                            if (shellOpenCmd == null || shellOpenCmd.ValueCount == 0) continue;
                             string subKey = shellOpenCmd.GetValue(shellOpenCmd.GetValueNames()[0]).ToString();
                             Console.WriteLine(subKey);
                             lp.Add(subKey);

@@ -141,7 +141,7 @@ namespace AlnoLio
             AllowDrop = _allowDrop;
 
             // Holding Delete is collapsed by the blocker; when the key is released, the current
-            // selection is reported once as AfterSelect.
+            // selection is reported once more as AfterSelect.
             _repeatBlocker = new KbdRepeatBlocker(v, Keys.Delete);
             _repeatBlocker.OnReleaseLock += _repeatBlocker_OnReleaseLock;
 
@@ -149,8 +149,7 @@ namespace AlnoLio
 
         private void _repeatBlocker_OnReleaseLock(Control c, Keys k, int count)
         {
-            // Keyboard selection changes are skipped by the "selected" handler, so this is where
-            // they reach the server, after the key is released.
+            // The current selection is sent once more after the key is released.
             processEvent(getEventBySystemName("AfterSelect"), getCtrl().SelectedNode);
         }
 
@@ -1026,10 +1025,7 @@ namespace AlnoLio
                         {
                             switch (e.Action)
                             {
-                                case TreeViewAction.ByKeyboard:
-                                // Keyboard and code-driven selections are not reported here;
-                                // keyboard ones are sent once from the repeat blocker when the key
-                                // is released.
+                                // Code-driven selections are not reported.
                                 case TreeViewAction.Unknown:
                                     break;
                                 default:

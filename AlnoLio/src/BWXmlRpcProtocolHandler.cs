@@ -7,8 +7,8 @@ namespace AlnoLio
     {
         public bool process(BWCtrl c, BWMethod mth, params object[] args)
         {
-            // Explicit args replace the parsed method args entirely; only null selects ArgsArray.
-            BWCmdEntry ce = new BWCmdEntry(c.Session, c, null, mth.Name, 0, BWCmdEntry.CmdMode.User, BWCmdEntry.EntryMode.consolidated, args != null ? args : mth.ArgsArray);
+            // Explicit args replace the parsed method args entirely; none given selects ArgsArray.
+            BWCmdEntry ce = new BWCmdEntry(c.Session, c, null, mth.Name, 0, BWCmdEntry.CmdMode.User, BWCmdEntry.EntryMode.consolidated, args != null && args.Length > 0 ? args : mth.ArgsArray);
             return ce.post();
         }
     }

@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using AlnoLio;
 using Xunit;
@@ -45,4 +50,40 @@ public class BWChannelTests
 
 	[Fact]
 	public void LongPollGzip() { pushArrives("longpoll", "gzip", typeof(BWLongPollChannel)); }
+
+	/// <summary>
+	/// A raw comet stream is read in the charset that its content type names, and a stream that
+	/// ends inside a compressed frame closes the channel as broken.
+	/// </summary>
+	[Fact]
+	public void CometStreamTakesTheCharsetAndEndsOnACutFrame()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		byte[][] bodies = { Encoding.GetEncoding("iso-8859-1").GetBytes("Gr\u00fcn\0"), new byte[] { 100, 0, 0, 0, 1, 2, 3 } };
+		new Thread(() =>
+		{
+			foreach (byte[] body in bodies)
+				using (TcpClient c = l.AcceptTcpClient())
+				{
+					NetworkStream ns = c.GetStream();
+					StreamReader r = new StreamReader(ns);
+					while (r.ReadLine() != "") { }
+					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain; charset=iso-8859-1\r\nConnection: close\r\n\r\n");
+					ns.Write(head, 0, head.Length);
+					ns.Write(body, 0, body.Length);
+				}
+		}) { IsBackground = true }.Start();
+		Uri u = new Uri("http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/comet/1");
+		string data = null;
+		int closed = 0;
+		BWChannelFactory.create(u, null, BWChannelType.stream, BWCompression.Mode.none, 5000, null, (d, tm, rt) => data = d, r => closed = r);
+		Assert.True(AppServer.waitFor(() => closed != 0));
+		Assert.Equal("Gr\u00fcn", data);
+		closed = 0;
+		BWChannelFactory.create(u, null, BWChannelType.stream, BWCompression.Mode.gzip, 5000, null, null, r => closed = r);
+		Assert.True(AppServer.waitFor(() => closed != 0));
+		Assert.Equal((int)BWCometChannel.CloseReason.connectionBroken, closed);
+		l.Stop();
+	}
 }
