@@ -46,7 +46,9 @@ namespace PrineLia
                 if (File.Exists(_strURL))
                 {
                     NordeLor.Office.Log("Template path exists: " + _strURL);
-                    FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read);
+                    // Word may still have the file open (the user's own window), so its writes
+                    // are shared.
+                    FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     _baBinary = new byte[fBuffer.Length];
                     // A single Read call may return fewer bytes than requested, and its return
                     // value is not checked. The cast to int limits the file to 2 GB.
@@ -158,14 +160,7 @@ namespace PrineLia
                     ((Microsoft.Office.Interop.Word._Document)doc).Close(ref saveChanges, ref missing, ref missing);
                 }
 
-                // Word may still have the file open (the user's own window), so its writes are
-                // shared.
-                if (File.Exists(_strURL))
-                    using (FileStream fBuffer = File.Open(_strURL, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    {
-                        _baBinary = new byte[fBuffer.Length];
-                        fBuffer.Read(_baBinary, 0, (int)fBuffer.Length);
-                    }
+                UpdateBinary(_strURL);
 
             }
             catch (Exception ex) { NordeLor.Office.LogError("MSOTemplateInfo.Ctr", ex); }
